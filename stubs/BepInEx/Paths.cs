@@ -1,0 +1,1 @@
+// Stand-in for BepInEx: see README.md.

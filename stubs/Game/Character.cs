@@ -1,0 +1,1 @@
+// Stand-in for the game's own assembly: see README.md.
