@@ -197,7 +197,7 @@ namespace MutagenicWilds
                 {
                     var tinted = new Sprite[sh.m_icons.Length];
                     for (int i = 0; i < tinted.Length; i++)
-                        tinted[i] = sh.m_icons[i] != null ? PregnancyItems.Tinted(sh.m_icons[i], Black, glow: true) : null;
+                        tinted[i] = sh.m_icons[i] != null ? PregnancyItems.Tinted(sh.m_icons[i], Black, silverEdge: true) : null;
                     sh.m_icons = tinted;
                 }
                 catch (Exception e)

@@ -418,7 +418,7 @@ namespace MutagenicWilds
             float motherProgress = 0f;
             if (_e.Has(Mut.Mother) && On("mother") && ZNet.instance != null)
             {
-                long trigger = MotherEffect.Dues(z);
+                List<long> trigger = MotherEffect.Dues(z);
                 motherProgress = AmbientRules.MotherGlow(
                     AmbientRules.SecondsToBirth(trigger, ZNet.instance.GetTime().Ticks),
                     5f);

@@ -252,7 +252,7 @@ namespace MutagenicWilds
             return template;
         }
 
-        public static void Prewarm(string name, Color? tint, int lights, int maxParticles)
+        public static void Prewarm(string name, Color? tint, int lights, int maxParticles = BlastParticles)
         {
             try
             {
@@ -609,7 +609,7 @@ namespace MutagenicWilds
         }
 
         // Every prefab whose name contains any of the words, ordered by name.
-        public static IEnumerable<string> Find(IEnumerable<string> words)
+        public static IEnumerable<string> Find(params string[] words)
         {
             var scene = ZNetScene.instance;
             if (scene == null) return new string[0];
@@ -627,7 +627,7 @@ namespace MutagenicWilds
         // Sends one routed message: on the server, to every ready peer within range of the effect
         // (and to the server's own player unless it is dedicated); otherwise, or when the peers
         // cannot be picked, to everybody.
-        public static void Send(Vector3 pos, float range, string rpc, object[] args)
+        public static void Send(Vector3 pos, float range, string rpc, params object[] args)
         {
             var routed = ZRoutedRpc.instance;
             if (routed == null) return;

@@ -177,7 +177,7 @@ public class MutagenHost : MonoBehaviour
             // Cleared before the coroutine starts, so a second failure does not queue another
             // retry.
             RollGaveUp = false;
-            StartCoroutine(CharacterAwakePatch.RollNextFrame(_c));
+            StartCoroutine(CharacterAwakePatch.RollNextFrame(_c, null));
         }
 
         if (!_plain && MutationStore.IsRolled(z))

@@ -13,6 +13,7 @@ using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Component = UnityEngine.Component;
 namespace MutagenicWilds;
 
 public class MobEntry

@@ -291,7 +291,7 @@ namespace MutagenicWilds
             var r = go.GetComponent<ParticleSystemRenderer>();
             r.renderMode = ParticleSystemRenderMode.Billboard;          // always turned to the camera, so always visible
             r.sharedMaterial = mat;
-            Visuals.RecolourMaterials(r, Color.white);
+            Visuals.RecolourMaterials(r, Color.white, null);
             try
             {
                 // Reading material rather than sharedMaterial makes a per-renderer instance, so

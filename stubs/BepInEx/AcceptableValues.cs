@@ -1,0 +1,61 @@
+// Stand-in for the BepInEx mod loader: see README.md. The values a setting accepts; others are clamped.
+using System;
+using System.Globalization;
+using System.Linq;
+
+namespace BepInEx.Configuration
+{
+    public abstract class AcceptableValueBase
+    {
+        public Type ValueType { get; }
+        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
+        public abstract object Clamp(object value);
+        public abstract bool IsValid(object value);
+        public abstract string ToDescriptionString();
+    }
+
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public virtual T MinValue { get; }
+        public virtual T MaxValue { get; }
+
+        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        {
+            if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
+            if (minValue == null) throw new ArgumentNullException(nameof(minValue));
+            if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0) return MinValue;
+            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            return value;
+        }
+
+        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
+
+        public override string ToDescriptionString() => "# Acceptable value range: From "
+            + Convert.ToString(MinValue, CultureInfo.InvariantCulture) + " to " + Convert.ToString(MaxValue, CultureInfo.InvariantCulture);
+    }
+
+    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    {
+        public virtual T[] AcceptableValues { get; }
+
+        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        {
+            if (acceptableValues == null || acceptableValues.Length == 0)
+                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
+            AcceptableValues = acceptableValues;
+        }
+
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
+        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
+
+        public override string ToDescriptionString() => "# Acceptable values: "
+            + string.Join(", ", AcceptableValues.Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
+    }
+}

@@ -1,0 +1,46 @@
+// Stand-in for the BepInEx mod loader: see README.md. Log sources; every line goes to the console and to Lines.
+using System;
+using System.Collections.Generic;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = Fatal | Error | Warning | Message | Info | Debug
+    }
+
+    public class ManualLogSource
+    {
+        // Every line written by any source, "[Level: Source] text", in order; tests read it.
+        public static readonly List<string> Lines = new List<string>();
+        public static event Action<LogLevel, string, string> Logged;
+
+        public string SourceName { get; }
+
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+
+        public void Log(LogLevel level, object data)
+        {
+            string text = data?.ToString() ?? "";
+            string line = "[" + level + ": " + SourceName + "] " + text;
+            lock (Lines) Lines.Add(line);
+            Console.WriteLine(line);
+            Logged?.Invoke(level, SourceName, text);
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}

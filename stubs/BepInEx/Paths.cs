@@ -1,1 +1,0 @@
-// Stand-in for BepInEx: see README.md.

@@ -1,0 +1,91 @@
+// Stand-in for the game's own assembly: see README.md.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+// A text console: commands register themselves in the shared table; a typed line runs the
+// command named by its first word, and output lines are kept in m_chatBuffer.
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public Terminal Context;
+
+        public ConsoleEventArgs(string line, Terminal context)
+        {
+            Context = context;
+            Args = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
+        }
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        private readonly ConsoleEvent action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            IsCheat = isCheat;
+            this.action = action;
+            commands[Command] = this;
+        }
+
+        public void RunAction(ConsoleEventArgs args) { action(args); }
+    }
+
+    private static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    private static bool m_terminalInitialized;
+
+    public const int m_maxLines = 200;
+    public List<string> m_chatBuffer = new List<string>();
+
+    protected virtual void Awake() { InitTerminal(); }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void InitTerminal()
+    {
+        if (m_terminalInitialized) return;
+        m_terminalInitialized = true;
+        new ConsoleCommand("removedrops", "remove every item lying on the ground", args =>
+        {
+            int n = 0;
+            foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>())
+            {
+                if (ZNetScene.instance != null) ZNetScene.instance.Destroy(drop.gameObject);
+                else Object.Destroy(drop.gameObject);
+                n++;
+            }
+            args.Context.AddString("Removed item drops: " + n);
+        }, true);
+    }
+
+    public virtual void AddString(string text)
+    {
+        m_chatBuffer.Add(text);
+        while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
+    }
+
+    // Runs a typed line, echoing it first as the console does.
+    public void InputText(string text)
+    {
+        AddString(text);
+        TryRunCommand(text);
+    }
+
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        var args = new ConsoleEventArgs(text ?? "", this);
+        if (args.Args.Length == 0) return;
+        if (commands.TryGetValue(args.Args[0].ToLowerInvariant(), out ConsoleCommand command))
+            command.RunAction(args);
+        else if (!silentFail)
+            AddString("Unknown command: " + args.Args[0]);
+    }
+}

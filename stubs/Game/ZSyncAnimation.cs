@@ -1,0 +1,6 @@
+// Stand-in for the game's own assembly: see README.md.
+using UnityEngine;
+
+public class ZSyncAnimation : MonoBehaviour
+{
+}
