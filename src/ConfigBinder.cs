@@ -185,7 +185,7 @@ namespace MutagenicWilds
             { "golden",      new[]{ "coins","coinsMeadows","coinsBlackForest","coinsSwamp","coinsMountain","coinsPlains","coinsMistlands","coinsAshLands","coinsDeepNorth",
                                     "gemsMeadows","gemsBlackForest","gemsSwamp","gemsMountain","gemsPlains","gemsMistlands","gemsAshLands","gemsDeepNorth",
                                     "gemMin","gemMax","vanishSeconds","vanishDistance","spotDistance","spotConeDegrees","wallsBlock","startleSeconds","driftAfterSeconds","revealDistance",
-                                    "vanishMessage","bodyGlow" } },
+                                    "vanishMessage","bodyGlow","fleeSpeed" } },
             { "shedding",    new[]{ "intervalSec","amount","drops" } },
             { "alpha",       new[]{ "herdRadius","herdMax","callCooldown","rallySeconds","leash","rallyBiteBonus","ambientLook","ambientColour" } },
             { "drenching",   new[]{ "auraRadius","sizeScaling","wetSeconds","poisonDamage","auraVisual","auraOpacity","tint","ambientLook" } },

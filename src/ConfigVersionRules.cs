@@ -101,7 +101,7 @@ namespace MutagenicWilds
                 Note = "A Golden creature runs a touch slower (8% above its normal speed)." },
             new ConfigStep { Version = 6,
                 Section = "Mutation - Undying",
-                Key = "Oozer grace seconds", OldDefault = "1.5", NewDefault = "0.5",
+                Key = "Oozer grace sec", OldDefault = "1.5", NewDefault = "0.5",
                 Note = "The Oozer is protected for half a second after it appears (was 1.5)." },
             new ConfigStep { Version = 7,
                 Section = "Mutation - Vampiric",

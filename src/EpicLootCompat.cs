@@ -39,12 +39,12 @@ internal static class EpicLootCompat
             try
             {
                 var plugins = Chainloader.PluginInfos;
-                if (plugins == null || !plugins.ContainsKey("example.mods.epicloot") || plugins["example.mods.epicloot"].Instance == null)
+                if (plugins == null || !plugins.ContainsKey(Compat.EpicLootGuid) || plugins[Compat.EpicLootGuid].Instance == null)
                 {
                     return null;
                 }
 
-                _helper = plugins["example.mods.epicloot"].Instance.GetType().Assembly.GetType(HelperType);
+                _helper = plugins[Compat.EpicLootGuid].Instance.GetType().Assembly.GetType(HelperType);
                 if (_helper == null)
                 {
                     return null;
@@ -301,7 +301,7 @@ internal static class EpicLootCorpseRollsPatch
         return TargetMethod() != null;
     }
 
-    [HarmonyAfter("example.mods.epicloot")]
+    [HarmonyAfter(Compat.EpicLootGuid)]
     private static void Postfix(Ragdoll __instance, Vector3 __0)
     {
         try
@@ -363,7 +363,7 @@ internal static class EpicLootInstantRollsPatch
         return TargetMethod() != null;
     }
 
-    [HarmonyAfter("example.mods.epicloot")]
+    [HarmonyAfter(Compat.EpicLootGuid)]
     private static void Postfix(CharacterDrop __instance)
     {
         try

@@ -1,7 +1,6 @@
 // Stand-in for the BepInEx mod loader: see README.md. The values a setting accepts; others are clamped.
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace BepInEx.Configuration
 {
@@ -39,23 +38,5 @@ namespace BepInEx.Configuration
 
         public override string ToDescriptionString() => "# Acceptable value range: From "
             + Convert.ToString(MinValue, CultureInfo.InvariantCulture) + " to " + Convert.ToString(MaxValue, CultureInfo.InvariantCulture);
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public virtual T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(x => x.Equals(v));
-
-        public override string ToDescriptionString() => "# Acceptable values: "
-            + string.Join(", ", AcceptableValues.Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
     }
 }

@@ -35,7 +35,7 @@ namespace BepInEx.Bootstrap
                         log.LogWarning("Skipping [" + meta.Name + "]: a plug-in with GUID " + meta.GUID + " is already loaded");
                         continue;
                     }
-                    var info = new PluginInfo { Metadata = meta, Location = asm.Location, TypeName = t.FullName };
+                    var info = new PluginInfo { Metadata = meta, Location = asm.Location };
                     PluginInfos[meta.GUID] = info;
                     found.Add((info, t));
                 }
@@ -54,7 +54,7 @@ namespace BepInEx.Bootstrap
                     log.LogError("Error loading [" + info + "]: " + (e is TargetInvocationException && e.InnerException != null ? e.InnerException : e));
                 }
             }
-            log.LogMessage("Chainloader startup complete");
+            log.LogInfo("Chainloader startup complete");
         }
     }
 }

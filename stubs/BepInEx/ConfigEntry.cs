@@ -96,7 +96,7 @@ namespace BepInEx.Configuration
 
         internal abstract void RaiseOwnChanged(object sender, SettingChangedEventArgs e);
 
-        public void WriteDescription(StreamWriter writer)
+        internal void WriteDescription(StreamWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
                 writer.WriteLine("## " + Description.Description.Replace("\n", "\n## "));

@@ -37,20 +37,7 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-        public bool Remove(ConfigDefinition key) => _entries.Remove(key);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(configDefinition, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
             => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);

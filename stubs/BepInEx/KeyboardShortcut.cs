@@ -22,9 +22,9 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => (_keys ?? new KeyCode[0]).Skip(1);
 
         // "K", "K + LeftShift"; an empty shortcut is "None".
-        public string Serialize() => _keys == null || _keys.Length == 0 ? "None" : string.Join(" + ", _keys);
+        internal string Serialize() => _keys == null || _keys.Length == 0 ? "None" : string.Join(" + ", _keys);
 
-        public static KeyboardShortcut Deserialize(string str)
+        internal static KeyboardShortcut Deserialize(string str)
         {
             KeyCode[] parts = str.Split(new[] { ' ', '+', ',', ';', '|' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => (KeyCode)Enum.Parse(typeof(KeyCode), p, true)).ToArray();

@@ -21,7 +21,6 @@ namespace BepInEx.Logging
     {
         // Every line written by any source, "[Level: Source] text", in order; tests read it.
         public static readonly List<string> Lines = new List<string>();
-        public static event Action<LogLevel, string, string> Logged;
 
         public string SourceName { get; }
 
@@ -33,14 +32,10 @@ namespace BepInEx.Logging
             string line = "[" + level + ": " + SourceName + "] " + text;
             lock (Lines) Lines.Add(line);
             Console.WriteLine(line);
-            Logged?.Invoke(level, SourceName, text);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

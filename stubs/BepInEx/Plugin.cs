@@ -28,7 +28,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         public override string ToString() => Metadata?.Name + " " + Metadata?.Version;
     }
 
@@ -47,7 +46,7 @@ namespace BepInEx
             if (Paths.ConfigPath == null)
                 throw new InvalidOperationException("Chainloader.Start sets the paths before a plug-in is made");
             if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) || info.Instance != null)
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, TypeName = GetType().FullName };
+                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
             info.Instance = this;
             Info = info;
             Logger = new ManualLogSource(meta.Name);
@@ -57,19 +56,12 @@ namespace BepInEx
 
     public static class Paths
     {
-        public static string GameRootPath { get; private set; }
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
 
         internal static void SetRoot(string root)
         {
-            GameRootPath = Path.GetFullPath(root);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            ConfigPath = Path.Combine(Path.GetFullPath(root), "BepInEx", "config");
             Directory.CreateDirectory(ConfigPath);
-            Directory.CreateDirectory(PluginPath);
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace BepInEx.Configuration
 {
-    public static class TomlTypeConverter
+    internal static class TomlTypeConverter
     {
         public static bool CanConvert(Type type) =>
             type == typeof(string) || type == typeof(bool) || type.IsEnum || type == typeof(KeyboardShortcut)

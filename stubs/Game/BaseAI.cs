@@ -59,7 +59,11 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAlerted() { return m_alerted; }
 
-    public void SetAlerted(bool alert) { m_alerted = alert; }
+    public void SetAlerted(bool alert)
+    {
+        if (alert && !m_alerted) Character.CreateEffects(m_alertedEffects, transform.position, Quaternion.identity, -1);
+        m_alerted = alert;
+    }
 
     public void SetPatrolPoint() { m_patrol = true; m_patrolPoint = transform.position; }
 

@@ -275,6 +275,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
         SetHealth(GetHealth() - total);
+        if (triggerEffects) CreateEffects(m_hitEffects, hit.m_point, Quaternion.identity, hit.m_variant);
         OnDamaged(hit);
     }
 
@@ -294,20 +295,29 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected void Die(bool destroy)
     {
         m_dead = true;
-        if (m_deathEffects != null && m_deathEffects.m_effectPrefabs != null)
+        foreach (GameObject go in CreateEffects(m_deathEffects, transform.position, transform.rotation, -1))
         {
-            foreach (EffectList.EffectData effect in m_deathEffects.m_effectPrefabs)
-            {
-                if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
-                GameObject go = Instantiate(effect.m_prefab, transform.position, transform.rotation);
-                Ragdoll ragdoll = go.GetComponent<Ragdoll>();
-                if (ragdoll != null) OnRagdollCreated(ragdoll);
-            }
+            Ragdoll ragdoll = go.GetComponent<Ragdoll>();
+            if (ragdoll != null) OnRagdollCreated(ragdoll);
         }
         if (m_onDeath != null) m_onDeath();
         if (!destroy) return;
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
+    }
+
+    /// <summary>Spawns an effect list's prefabs (of the variant, when both name one) at a spot.</summary>
+    internal static List<GameObject> CreateEffects(EffectList effects, Vector3 pos, Quaternion rot, int variant)
+    {
+        var made = new List<GameObject>();
+        if (effects == null || effects.m_effectPrefabs == null) return made;
+        foreach (EffectList.EffectData effect in effects.m_effectPrefabs)
+        {
+            if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
+            if (effect.m_variant >= 0 && variant >= 0 && effect.m_variant != variant) continue;
+            made.Add(Instantiate(effect.m_prefab, pos, rot));
+        }
+        return made;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,7 +5,7 @@ public class HitData
 {
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Burning, Freezing, Poisoned, Smoke, Self }
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Burning, Freezing, Poisoned, Smoke }
 
     public struct DamageModifiers
     {
@@ -28,16 +28,6 @@ public class HitData
             m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
         }
 
-        public void Add(DamageTypes other, int multiplier = 1)
-        {
-            m_damage += other.m_damage * multiplier; m_blunt += other.m_blunt * multiplier;
-            m_slash += other.m_slash * multiplier; m_pierce += other.m_pierce * multiplier;
-            m_chop += other.m_chop * multiplier; m_pickaxe += other.m_pickaxe * multiplier;
-            m_fire += other.m_fire * multiplier; m_frost += other.m_frost * multiplier;
-            m_lightning += other.m_lightning * multiplier; m_poison += other.m_poison * multiplier;
-            m_spirit += other.m_spirit * multiplier;
-        }
-
         public void ApplyArmor(float ac)
         {
             if (ac <= 0f) return;
@@ -50,7 +40,7 @@ public class HitData
 
         public static float ApplyArmor(float dmg, float ac)
         {
-            // Full armour halves the hit when the hit is at most twice the armour; above that it takes armour off.
+            // Armour below half the hit is taken off it; more armour makes the hit fall off as dmg^2 / (4 * armour).
             float result = ac < dmg / 2f ? dmg - ac : dmg * dmg / (ac * 4f);
             return result < 0f ? 0f : result;
         }
@@ -94,10 +84,6 @@ public class HitData
     public int m_variant = -1;
     public HitType m_hitType;
 
-    public HitData() { }
-
-    public HitData(float damage) { m_damage.m_damage = damage; }
-
     public HitData Clone() { return (HitData)MemberwiseClone(); }
 
     public float GetTotalDamage()
@@ -107,14 +93,6 @@ public class HitData
     }
 
     public void ApplyArmor(float ac) { m_damage.ApplyArmor(ac); }
-
-    public void ApplyModifier(float multiplier) { m_damage.Modify(multiplier); }
-
-    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
-    {
-        m_damage.ApplyModifiers(modifiers);
-        significantModifier = DamageModifier.Normal;
-    }
 
     public void SetAttacker(Character attacker)
     {

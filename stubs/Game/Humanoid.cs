@@ -54,7 +54,6 @@ public class Humanoid : Character
         if (item == null) return;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
         else m_rightItem = item;
-        item.m_equipped = true;
         if (m_visEquipment != null && item.m_dropPrefab != null)
         {
             if (item == m_leftItem) m_visEquipment.SetLeftItem(item.m_dropPrefab.name);

@@ -29,8 +29,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public int m_quality = 1;
-        public float m_durability = 100f;
         public bool m_equipped;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();

@@ -58,6 +58,8 @@ public class Terminal : MonoBehaviour
             int n = 0;
             foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>())
             {
+                // Prefabs are templates, not drops.
+                if (ObjectDB.instance != null && ObjectDB.instance.GetItemPrefab(drop.name) == drop.gameObject) continue;
                 if (ZNetScene.instance != null) ZNetScene.instance.Destroy(drop.gameObject);
                 else Object.Destroy(drop.gameObject);
                 n++;

@@ -18,9 +18,7 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
-    private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public ZDO() { }
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
@@ -30,7 +28,6 @@ public class ZDO
 
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
     public int GetPrefab() { return m_prefab; }
@@ -54,12 +51,8 @@ public class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value; }
     public void Set(string name, Vector3 value) { Set(H(name), value); }
     public void Set(int hash, Vector3 value) { m_vec3[hash] = value; }
-    public void Set(string name, Quaternion value) { Set(H(name), value); }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; }
     public void Set(string name, ZDOID value) { Set(H(name), value); }
     public void Set(int hash, ZDOID value) { m_zdoids[hash] = value; }
-    public void Set(string name, byte[] value) { Set(H(name), value); }
-    public void Set(int hash, byte[] value) { m_byteArrays[hash] = value; }
 
     public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(H(name), defaultValue); }
     public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
@@ -75,14 +68,8 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue; }
     public bool GetVec3(string name, out Vector3 value) { return GetVec3(H(name), out value); }
     public bool GetVec3(int hash, out Vector3 value) { return m_vec3.TryGetValue(hash, out value); }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return m_quats.TryGetValue(H(name), out Quaternion v) ? v : defaultValue; }
     public ZDOID GetZDOID(string name) { return GetZDOID(H(name)); }
     public ZDOID GetZDOID(int hash) { return m_zdoids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None; }
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) { return m_byteArrays.TryGetValue(H(name), out byte[] v) ? v : defaultValue; }
-
-    public bool RemoveInt(string name) { return m_ints.Remove(H(name)); }
-    public bool RemoveFloat(string name) { return m_floats.Remove(H(name)); }
-    public bool RemoveLong(string name) { return m_longs.Remove(H(name)); }
 
     public override string ToString() { return "ZDO " + m_uid; }
 }

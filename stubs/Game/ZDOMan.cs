@@ -43,8 +43,6 @@ public class ZDOMan
         zdo.Invalidate();
     }
 
-    public int NrOfObjects() { return m_objectsByID.Count; }
-
     public void Shutdown()
     {
         m_objectsByID.Clear();

@@ -54,7 +54,7 @@ public class ZNet : MonoBehaviour
             if (peer.IsReady()) peer.m_rpc.Invoke("RefPos", refPos);
     }
 
-    public Vector3 GetReferencePosition()
+    private Vector3 GetReferencePosition()
     {
         if (Player.m_localPlayer != null) return Player.m_localPlayer.transform.position;
         Camera cam = Utils.GetMainCamera();
@@ -69,7 +69,6 @@ public class ZNet : MonoBehaviour
 
     public DateTime GetTime() { return new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond)); }
     public double GetTimeSeconds() { return m_netTime; }
-    public void SetNetTime(double time) { m_netTime = time; }
 
     public List<ZNetPeer> GetPeers() { return m_peers; }
 

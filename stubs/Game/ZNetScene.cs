@@ -9,7 +9,6 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
 
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
 
     private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
@@ -19,7 +18,6 @@ public class ZNetScene : MonoBehaviour
     {
         instance = this;
         foreach (GameObject prefab in m_prefabs) AddNamed(prefab);
-        foreach (GameObject prefab in m_nonNetViewPrefabs) AddNamed(prefab);
     }
 
     private void AddNamed(GameObject prefab)
@@ -42,8 +40,6 @@ public class ZNetScene : MonoBehaviour
 
     public int GetPrefabHash(GameObject go) { return go.name.GetStableHashCode(); }
 
-    public bool IsPrefab(GameObject go) { return m_namedPrefabs.ContainsValue(go); }
-
     internal void AddInstance(ZDO zdo, ZNetView nview) { m_instances[zdo] = nview; }
     internal void RemoveInstance(ZDO zdo) { m_instances.Remove(zdo); }
 
@@ -58,8 +54,6 @@ public class ZNetScene : MonoBehaviour
         ZNetView nv = FindInstance(zdo);
         return nv != null ? nv.gameObject : null;
     }
-
-    public int NrOfInstances() { return m_instances.Count; }
 
     // Removes a networked object for everybody: its ZDO goes with it.
     public void Destroy(GameObject go)

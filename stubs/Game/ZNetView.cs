@@ -10,9 +10,6 @@ public class ZNetView : MonoBehaviour
     // Set while making prefabs, so that they get no ZDO.
     public static bool m_forceDisableInit;
 
-    public bool m_persistent;
-    public bool m_distant;
-
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -35,27 +32,22 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public void ResetZDO() { m_zdo = null; }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
-    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
 
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     // Calls go to the ZDO's owner; only calls for this peer (or everybody) run here.
     public void InvokeRPC(string method, params object[] parameters)
     {
-        InvokeRPC(IsValid() ? m_zdo.GetOwner() : ZRoutedRpc.Everybody, method, parameters);
+        if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters);
     }
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        if (targetID != ZRoutedRpc.Everybody && targetID != ZDOMan.GetSessionID()) return;
+        if (!IsValid() || (targetID != ZRoutedRpc.Everybody && targetID != ZDOMan.GetSessionID())) return;
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
         var args = new object[(parameters?.Length ?? 0) + 1];
         args[0] = ZDOMan.GetSessionID();

@@ -31,7 +31,6 @@ public class ZRoutedRpc
 
     public void RemovePeer(ZNetPeer peer) { m_peers.Remove(peer); }
 
-    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }

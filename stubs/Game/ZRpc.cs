@@ -16,8 +16,6 @@ public class ZRpc
         b.m_remote = a;
     }
 
-    public bool IsConnected() { return m_remote != null; }
-
     public void Unlink()
     {
         if (m_remote != null && m_remote.m_remote == this) m_remote.m_remote = null;
@@ -26,9 +24,6 @@ public class ZRpc
 
     public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<ZRpc, T> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U>(string name, Action<ZRpc, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     public void Invoke(string method, params object[] parameters)
     {

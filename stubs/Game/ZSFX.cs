@@ -9,14 +9,13 @@ public class ZSFX : MonoBehaviour
     public float m_maxPitch = 1f;
     public float m_minVol = 1f;
     public float m_maxVol = 1f;
-    public bool m_playOnAwake = true;
 
     private AudioSource m_audioSource;
 
     private void Awake()
     {
         m_audioSource = GetComponent<AudioSource>();
-        if (m_playOnAwake) Play();
+        Play();
     }
 
     public void Play()

@@ -24,11 +24,10 @@ namespace UnityEngine
         sealed class InvokeEntry
         {
             public MonoBehaviour owner;
-            public string name;
             public MethodInfo method;
             public double due;
             public float rate;
-            public bool cancelled;
+            public bool done;
         }
 
         /// <summary>Advances one frame: Start, FixedUpdate, Invoke, Update, coroutines, LateUpdate, OnGUI, then destroys.</summary>
@@ -57,14 +56,15 @@ namespace UnityEngine
             RunCoroutines();
             Broadcast("LateUpdate");
             Broadcast("OnGUI");
-            RunDestroys(false);
+            RunDestroys();
         }
 
         /// <summary>Destroys every object (OnDisable/OnDestroy run) and sets Time back to zero.</summary>
         public static void Reset()
         {
-            foreach (var go in GameObject.s_scene.ToArray())
-                if (!go.m_destroyed && go.transform.m_parent == null) DestroyNow(go);
+            for (int pass = 0; pass < 10 && GameObject.s_scene.Count > 0; pass++)
+                foreach (var go in GameObject.s_scene.ToArray())
+                    if (!go.m_destroyed && go.transform.m_parent == null) DestroyNow(go);
             foreach (var o in Object.Loaded().ToArray()) DestroyNow(o);
             GameObject.s_scene.Clear();
             s_behaviours.Clear();
@@ -152,7 +152,7 @@ namespace UnityEngine
             bool want = active && mb.m_enabled;
             if (want && !mb.m_live) { mb.m_live = true; Send(mb, "OnEnable"); }
             else if (!want && mb.m_live) { mb.m_live = false; Send(mb, "OnDisable"); }
-            if (!active) StopCoroutines(mb, c => true);
+            if (!active) StopCoroutines(mb);
         }
 
         internal static void Refresh(GameObject root)
@@ -181,7 +181,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + mb.name + "' is inactive!");
                 return null;
             }
-            var co = new Coroutine { m_owner = mb, m_routine = routine };
+            var co = new Coroutine { m_owner = mb };
             co.m_stack.Push(routine);
             s_coroutines.Add(co);
             Advance(co);
@@ -240,10 +240,10 @@ namespace UnityEngine
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
-        internal static void StopCoroutines(MonoBehaviour mb, Func<Coroutine, bool> which)
+        static void StopCoroutines(MonoBehaviour mb)
         {
             foreach (var co in s_coroutines.ToArray())
-                if (co.m_owner == (object)mb && !co.m_done && which(co)) Finish(co);
+                if (co.m_owner == (object)mb && !co.m_done) Finish(co);
         }
 
         // ---- invokes ----
@@ -252,43 +252,34 @@ namespace UnityEngine
         {
             var mi = FindMethod(mb.GetType(), methodName);
             if (mi == null) { Debug.LogError("Trying to Invoke method: " + mb.GetType().Name + "." + methodName + " couldn't be called."); return; }
-            s_invokes.Add(new InvokeEntry { owner = mb, name = methodName, method = mi, due = Time.timeAsDouble + Math.Max(0f, time), rate = repeatRate });
+            s_invokes.Add(new InvokeEntry { owner = mb, method = mi, due = Time.timeAsDouble + Math.Max(0f, time), rate = repeatRate });
         }
-
-        internal static void CancelInvokes(MonoBehaviour mb, string methodName)
-        {
-            foreach (var e in s_invokes)
-                if (e.owner == (object)mb && (methodName == null || e.name == methodName)) e.cancelled = true;
-        }
-
-        internal static bool IsInvoking(MonoBehaviour mb, string methodName)
-            => s_invokes.Any(e => !e.cancelled && e.owner == (object)mb && (methodName == null || e.name == methodName));
 
         static void RunInvokes()
         {
             foreach (var e in s_invokes.ToArray())
             {
-                for (int n = 0; n < 10000 && !e.cancelled && Time.timeAsDouble + Eps >= e.due; n++)
+                for (int n = 0; n < 10000 && !e.done && Time.timeAsDouble + Eps >= e.due; n++)
                 {
-                    if (e.owner.m_destroyed) { e.cancelled = true; break; }
-                    if (e.rate > 0f) e.due += e.rate; else e.cancelled = true;
+                    if (e.owner.m_destroyed) { e.done = true; break; }
+                    if (e.rate > 0f) e.due += e.rate; else e.done = true;
                     Call(e.owner, e.method);
                 }
             }
-            s_invokes.RemoveAll(e => e.cancelled || e.owner.m_destroyed);
+            s_invokes.RemoveAll(e => e.done || e.owner.m_destroyed);
         }
 
         // ---- destroy ----
 
         internal static void ScheduleDestroy(Object obj, float t) => s_destroys.Add((obj, Time.timeAsDouble + Math.Max(0f, t)));
 
-        static void RunDestroys(bool all)
+        static void RunDestroys()
         {
             for (int pass = 0; pass < 10; pass++)
             {
-                var due = s_destroys.Where(d => all || d.due <= Time.timeAsDouble + Eps).ToList();
+                var due = s_destroys.Where(d => d.due <= Time.timeAsDouble + Eps).ToList();
                 if (due.Count == 0) break;
-                s_destroys.RemoveAll(d => all || d.due <= Time.timeAsDouble + Eps);
+                s_destroys.RemoveAll(d => d.due <= Time.timeAsDouble + Eps);
                 foreach (var d in due) if (!d.obj.m_destroyed) DestroyNow(d.obj);
             }
             s_behaviours.RemoveAll(b => b.m_destroyed);
@@ -312,7 +303,7 @@ namespace UnityEngine
                         foreach (var c in g.m_comps) c.m_destroyed = true;
                         g.m_destroyed = true;
                     }
-                    var gone = new HashSet<GameObject>(tree);
+                    var gone = new HashSet<GameObject>(tree, ReferenceEqualityComparer.Instance);
                     GameObject.s_scene.RemoveAll(gone.Contains);
                     break;
                 }
@@ -410,7 +401,6 @@ namespace UnityEngine
             var go = new GameObject(src.m_name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : null);
             go.m_active = src.m_active;
             go.layer = src.layer;
-            go.tag = src.tag;
             go.hideFlags = src.hideFlags;
             ctx.map[src] = go;
             Transform st = src.transform, gt = go.transform;
@@ -418,10 +408,13 @@ namespace UnityEngine
             gt.m_localPosition = st.m_localPosition;
             gt.m_localRotation = st.m_localRotation;
             gt.m_localScale = st.m_localScale;
+            var made = new HashSet<Component>(ReferenceEqualityComparer.Instance);
             foreach (var c in src.m_comps.ToArray())
             {
                 if (c is Transform || c.m_destroyed) continue;
-                var copy = go.AddQuiet(c.GetType());
+                // A component another one's constructor already added (as RequireComponent does) is reused.
+                var copy = go.m_comps.FirstOrDefault(x => x.GetType() == c.GetType() && !(x is Transform) && !made.Contains(x)) ?? go.AddQuiet(c.GetType());
+                made.Add(copy);
                 if (c is Behaviour b) ((Behaviour)copy).m_enabled = b.m_enabled;
                 copy.hideFlags = c.hideFlags;
                 ctx.map[c] = copy;

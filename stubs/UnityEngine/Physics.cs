@@ -2,7 +2,6 @@
 // Physics queries answered from the colliders in the scene; nothing is simulated.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -32,7 +31,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -54,15 +52,11 @@ namespace UnityEngine
         public float distance => m_Data?.distance ?? 0f;
         public Collider collider => m_Data?.collider;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 1 << 2;
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out _);
@@ -74,13 +68,11 @@ namespace UnityEngine
             => Cast(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Colliders(layerMask, queryTriggerInteraction).Where(c => c.Distance(position) <= radius).ToArray();
         public static void SyncTransforms() { }
 
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (var go in GameObject.s_scene.ToArray())
             {
                 if (go.m_destroyed || (mask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
@@ -127,7 +119,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         // World-space distance from a point to the shape's surface (negative inside).
@@ -139,11 +130,6 @@ namespace UnityEngine
                 Distance(p + new Vector3(0, e, 0)) - Distance(p - new Vector3(0, e, 0)),
                 Distance(p + new Vector3(0, 0, e)) - Distance(p - new Vector3(0, 0, e)));
             return n.normalized;
-        }
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            float d = Distance(position);
-            return d <= 0f ? position : position - Normal(position) * d;
         }
         internal static float MaxAbs(float a, float b) => Mathf.Max(Mathf.Abs(a), Mathf.Abs(b));
     }
@@ -223,7 +209,6 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public class Joint : Component
