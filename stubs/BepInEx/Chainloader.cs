@@ -46,7 +46,10 @@ namespace BepInEx.Bootstrap
                 log.LogInfo("Loading [" + info + "]");
                 try
                 {
-                    info.Instance = (BaseUnityPlugin)new GameObject(info.Metadata.Name).AddComponent(type);
+                    var go = new GameObject(info.Metadata.Name);
+                    // Plug-ins live for the whole game, across worlds.
+                    UnityEngine.Object.DontDestroyOnLoad(go);
+                    info.Instance = (BaseUnityPlugin)go.AddComponent(type);
                 }
                 catch (Exception e)
                 {

@@ -204,7 +204,7 @@ namespace UnityEngine
             var t = (Transform)Create(type);
             t.m_localPosition = old.m_localPosition; t.m_localRotation = old.m_localRotation; t.m_localScale = old.m_localScale;
             t.m_parent = old.m_parent;
-            if (old.m_parent != null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = t;
+            if (old.m_parent is not null) old.m_parent.m_children[old.m_parent.m_children.IndexOf(old)] = t;
             t.m_children.AddRange(old.m_children);
             foreach (var ch in t.m_children) ch.m_parent = t;
             old.m_children.Clear();
@@ -229,7 +229,7 @@ namespace UnityEngine
             get
             {
                 if (m_destroyed) return false;
-                for (var t = m_transform; t != null; t = t.m_parent) if (!t.m_go.m_active) return false;
+                for (var t = m_transform; t is not null; t = t.m_parent) if (!t.m_go.m_active) return false;
                 return true;
             }
         }
@@ -262,7 +262,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public T GetComponentInParent<T>()
         {
-            for (var t = m_transform; t != null; t = t.m_parent)
+            for (var t = m_transform; t is not null; t = t.m_parent)
             {
                 if (!t.m_go.activeInHierarchy) continue;
                 var c = t.m_go.GetComponent<T>();
@@ -286,16 +286,16 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => m_parent == null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
-            set => m_localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+            get => m_parent is null ? m_localPosition : m_parent.TransformPoint(m_localPosition);
+            set => m_localPosition = m_parent is null ? value : m_parent.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
-            get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
-            set => m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+            get => m_parent is null ? m_localRotation : m_parent.rotation * m_localRotation;
+            set => m_localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
         public Vector3 eulerAngles => rotation.eulerAngles;
-        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+        public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -304,11 +304,11 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 position)
         {
             var p = m_localRotation * Vector3.Scale(m_localScale, position) + m_localPosition;
-            return m_parent == null ? p : m_parent.TransformPoint(p);
+            return m_parent is null ? p : m_parent.TransformPoint(p);
         }
         public Vector3 InverseTransformPoint(Vector3 position)
         {
-            var p = m_parent == null ? position : m_parent.InverseTransformPoint(position);
+            var p = m_parent is null ? position : m_parent.InverseTransformPoint(position);
             p = Quaternion.Inverse(m_localRotation) * (p - m_localPosition);
             return new Vector3(Div(p.x, m_localScale.x), Div(p.y, m_localScale.y), Div(p.z, m_localScale.z));
         }
@@ -320,7 +320,7 @@ namespace UnityEngine
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == m_parent || m_destroyed) return;
+            if ((object)parent == m_parent || m_destroyed) return;
             if (parent != null && parent.IsChildOf(this)) { Debug.LogError("SetParent: a transform cannot be its own ancestor"); return; }
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
@@ -335,10 +335,10 @@ namespace UnityEngine
             }
             EngineLoop.Refresh(m_go);
         }
-        public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public Transform root { get { var t = this; while (t.m_parent is not null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_parent) if (t == parent) return true; return false; }
+        public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t.m_parent) if (ReferenceEquals(t, parent)) return true; return false; }
         public Transform Find(string n)
         {
             var t = this;

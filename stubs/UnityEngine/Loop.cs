@@ -64,7 +64,7 @@ namespace UnityEngine
         {
             for (int pass = 0; pass < 10 && GameObject.s_scene.Count > 0; pass++)
                 foreach (var go in GameObject.s_scene.ToArray())
-                    if (!go.m_destroyed && go.transform.m_parent == null) DestroyNow(go);
+                    if (!go.m_destroyed && go.transform.m_parent is null) DestroyNow(go);
             foreach (var o in Object.Loaded().ToArray()) DestroyNow(o);
             GameObject.s_scene.Clear();
             s_behaviours.Clear();

@@ -51,7 +51,6 @@ namespace UnityEngine
         public Vector3 normal => m_Data?.normal ?? default;
         public float distance => m_Data?.distance ?? 0f;
         public Collider collider => m_Data?.collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -64,8 +63,6 @@ namespace UnityEngine
             => Cast(origin, direction, 0f, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out _);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Cast(start, end - start, 0f, (end - start).magnitude, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
         public static void SyncTransforms() { }
