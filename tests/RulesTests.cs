@@ -1,19 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using MutagenicWilds;
 using Xunit;
 
 namespace MutagenicWilds.Tests;
 
+/// <summary>The pure rules the jobs rest on, related cases grouped.</summary>
 public class RulesTests
 {
+    static MutationConfig Default() => MutationConfig.FromText(Plugin.DefaultText());
+
     [Fact]
-    public void BlastArmourScalesAndInverts()
+    public void ConfigTextIsRejectedWhenEmptyOrIncomplete()
     {
-        Assert.Equal(6f, BlastRules.AfterArmour(10f, 4f));
-        Assert.Equal(2.5f, BlastRules.AfterArmour(10f, 10f));
-        Assert.Equal(10f, BlastRules.BeforeArmour(2.5f, 10f), 3);
-        // A blast under the victim's cap passes untouched; one over it is cut to the cap.
-        Assert.Equal(10f, BlastRules.ForVictim(10f, 100f, 0f, 0.5f));
-        Assert.Equal(50f, BlastRules.ForVictim(80f, 100f, 0f, 0.5f));
+        Assert.Equal("config: empty", Assert.Throws<Exception>(() => MutationConfig.FromText("null")).Message);
+        Assert.Equal("config: no mutations defined", Assert.Throws<Exception>(() => MutationConfig.FromText("{\"pairs\":{}}")).Message);
+        Assert.Equal("config: no pairs defined",
+            Assert.Throws<Exception>(() => MutationConfig.FromText("{\"mutations\":{\"rabid\":{\"label\":\"Rabid\"}}}")).Message);
+        string two = "{\"mutations\":{\"rabid\":{\"label\":\"Rabid\"},\"alpha\":{\"label\":\"Alpha\"}},\"pairs\":{}}";
+        Assert.Equal("config: missing pair names: alpha+rabid", Assert.Throws<Exception>(() => MutationConfig.FromText(two)).Message);
+        var a = Default();
+        Assert.Equal(64, a.Hash.Length);
+        Assert.Equal(0.75f, a.EffectFloat("vampiric", "lifesteal", 0f), 3);
+        Assert.Equal(9f, a.EffectFloat("vampiric", "nosuch", 9f));
+    }
+
+    [Fact]
+    public void SeededRollsRepeatAndKeepToTheCap()
+    {
+        var cfg = Default();
+        var traits = new MobTraits { Hostile = true, Melee = true };
+        var first = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Plains", new Random(i))).ToList();
+        var again = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Plains", new Random(i))).ToList();
+        Assert.Equal(first.Select(l => string.Join(",", l)), again.Select(l => string.Join(",", l)));
+        Assert.Contains(first, l => l.Count > 0);
+        Assert.Contains(first, l => l.Count == 0);
+        Assert.All(first, l => Assert.True(MutationRoller.RealCount(l) <= cfg.spawnChance.extraMutation.maxTotal));
+        // No boss down: the Meadows hold one mutation, sizes aside.
+        var gameKeys = MutationRoller.GlobalKey;
+        MutationRoller.GlobalKey = k => false;
+        cfg.spawnChance.chanceMultiplier = 5f;
+        var meadows = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Meadows", new Random(i))).ToList();
+        Assert.All(meadows, l => Assert.True(l.Count(id => !MutationConfig.IsSize(id) && id != "golden") <= 1));
+        Assert.False(MutationRoller.ImmortalUnlocked(cfg));
+        MutationRoller.GlobalKey = k => k == "defeated_bonemass";
+        Assert.True(MutationRoller.ImmortalUnlocked(cfg));
+        MutationRoller.GlobalKey = gameKeys;
+    }
+
+    [Fact]
+    public void UpgradePlanReplacesOnlyOldDefaultsAndChainsSteps()
+    {
+        var file = new Dictionary<string, string>
+        {
+            ["Mutation - Drenching/Tint colour"] = "#26948C",
+            ["Mutation - Golden/Spot distance"] = "28",
+        };
+        var plan = ConfigVersionRules.Plan(ConfigVersionRules.Steps, 1, 7,
+            (s, k) => file.TryGetValue(s + "/" + k, out var v) ? v : null);
+        var tint = plan.Where(c => c.Step.Key == "Tint colour").ToList();
+        Assert.Equal(new[] { ConfigVersionRules.Outcome.Replaced, ConfigVersionRules.Outcome.Replaced }, tint.Select(c => c.Outcome));
+        Assert.Equal("#1AEBA8", tint[1].Was);
+        Assert.Equal(ConfigVersionRules.Outcome.KeptCustom, plan.Single(c => c.Step.Key == "Spot distance").Outcome);
+        Assert.Equal(ConfigVersionRules.Outcome.Missing, plan.First(c => c.Step.Key == "Elder chance").Outcome);
+        Assert.Empty(ConfigVersionRules.Plan(ConfigVersionRules.Steps, 7, 7, (s, k) => "x"));
     }
 
     [Fact]
@@ -26,5 +77,41 @@ public class RulesTests
         Assert.Equal("Ann X", back.Get("m:vampiric").name);
         Assert.Equal(2, bad);
         Assert.Null(FirstFindBook.Parse("not the header", out _));
+    }
+
+    [Fact]
+    public void BlastArmourScalesAndInverts()
+    {
+        Assert.Equal(6f, BlastRules.AfterArmour(10f, 4f));
+        Assert.Equal(2.5f, BlastRules.AfterArmour(10f, 10f));
+        Assert.Equal(10f, BlastRules.BeforeArmour(2.5f, 10f), 3);
+        // A blast under the victim's cap passes untouched; one over it is cut to the cap.
+        Assert.Equal(10f, BlastRules.ForVictim(10f, 100f, 0f, 0.5f));
+        Assert.Equal(50f, BlastRules.ForVictim(80f, 100f, 0f, 0.5f));
+    }
+
+    [Fact]
+    public void ShelterBurnCarriesTheRemainder()
+    {
+        float owed = 0f;
+        Assert.Equal(0f, ShelterRules.BurnNow(ref owed, 100f, 0.01f, 0.5f));
+        Assert.Equal(1.5f, ShelterRules.BurnNow(ref owed, 100f, 0.01f, 1f), 3);
+        Assert.Equal(0f, owed);
+        Assert.False(ShelterRules.Wants(true, 0.01f, false, false));
+        Assert.False(ShelterRules.Wants(true, 0.01f, true, true));
+        Assert.NotEqual(ShelterRules.Cell(-1f, 0f), ShelterRules.Cell(1f, 0f));
+    }
+
+    [Fact]
+    public void AbsorbGainIsCappedAndTheGlassCannonSparesFullHealth()
+    {
+        Assert.Equal(15f, AbsorbRules.Gain(40f, 0.5f, 10f, 1.5f));
+        Assert.Equal(20f, AbsorbRules.Gain(40f, 0.5f, 10f, 0f));
+        Assert.False(AbsorbRules.Digesting(100, 95, 0f));
+        Assert.True(AbsorbRules.Digesting(100, 95, 10f));
+        Assert.True(AbsorbRules.SparesFullHealth(true, 100f, 100f, true));
+        Assert.False(AbsorbRules.SparesFullHealth(false, 100f, 100f, true));
+        Assert.Equal(40f, AbsorbRules.GlassCannonTopUp(100f, 0.5f, 10f));
+        Assert.Equal(0f, AbsorbRules.GlassCannonTopUp(100f, 1f, 10f));
     }
 }
