@@ -28,6 +28,29 @@ public static class Host
         Chainloader.Start(Root, typeof(Plugin).Assembly);
     }
 
+    static string _bootRoot;
+
+    /// <summary>A fresh world with the local player, the plug-in loaded with default settings.</summary>
+    public static Player Boot(Heightmap.Biome biome = Heightmap.Biome.Meadows)
+    {
+        if (_bootRoot == null || Root != _bootRoot)
+        {
+            Load();
+            _bootRoot = Root;
+        }
+        Player p = GameWorld.Start(biome: biome);
+        Frames(2);
+        return p;
+    }
+
+    /// <summary>Runs a console line and returns what it printed.</summary>
+    public static string Run(string line) => string.Join("\n", GameWorld.Command(line));
+
+    /// <summary>Spawns a prefab through ZNetScene, as the game's spawners do.</summary>
+    public static Character Spawn(string prefab, Vector3 at) => GameWorld.Spawn(prefab, at).GetComponent<Character>();
+
+    public static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+
     public static string NewRoot()
     {
         string dir = Path.Combine(Path.GetTempPath(), "mw-tests", Guid.NewGuid().ToString("N"));

@@ -34,6 +34,8 @@ public class Localization
     {
         m_language = language;
         m_translations.Clear();
+        // The game's own texts (only English ones exist here).
+        foreach (KeyValuePair<string, string> word in GameContent.Words) m_translations[word.Key] = word.Value;
         return true;
     }
 

@@ -45,6 +45,8 @@ public class Terminal : MonoBehaviour
 
     public const int m_maxLines = 200;
     public List<string> m_chatBuffer = new List<string>();
+    // Lines added so far (the buffer drops old ones): the host prints what a command added.
+    internal int m_added;
 
     protected virtual void Awake() { InitTerminal(); }
 
@@ -71,6 +73,7 @@ public class Terminal : MonoBehaviour
     public virtual void AddString(string text)
     {
         m_chatBuffer.Add(text);
+        m_added++;
         while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
     }
 

@@ -88,7 +88,12 @@ namespace UnityEngine
         {
             if (!IsNull(obj)) EngineLoop.DestroyNow(obj);
         }
-        public static void DontDestroyOnLoad(Object target) { }
+        // Keeps the object's root across scene loads (EngineLoop.UnloadScene).
+        public static void DontDestroyOnLoad(Object target)
+        {
+            var go = target as GameObject ?? (target as Component)?.m_go;
+            if (go is not null) go.transform.root.m_go.m_keep = true;
+        }
 
         // Objects in the scene on active objects; for other types (not in a scene) every loaded one.
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -160,6 +165,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_scene = new List<GameObject>();
         internal readonly List<Component> m_comps = new List<Component>();
         internal bool m_active = true;
+        internal bool m_keep;
         Transform m_transform;
 
         public GameObject() : this("New Game Object") { }

@@ -80,6 +80,19 @@ namespace UnityEngine
             Time.fixedDeltaTime = 0.02f;
         }
 
+        /// <summary>Unloads the scene as a scene change does: destroys, newest first, every root object not
+        /// kept with DontDestroyOnLoad (OnDisable/OnDestroy run). Time runs on.</summary>
+        public static void UnloadScene()
+        {
+            for (int pass = 0; pass < 10; pass++)
+            {
+                var gone = GameObject.s_scene.Where(g => !g.m_destroyed && !g.m_keep && g.transform.m_parent is null).Reverse().ToArray();
+                if (gone.Length == 0) break;
+                foreach (var go in gone) DestroyNow(go);
+            }
+            s_behaviours.RemoveAll(b => b.m_destroyed);
+        }
+
         // ---- messages ----
 
         internal static MethodInfo FindMethod(Type type, string name)
