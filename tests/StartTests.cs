@@ -79,4 +79,20 @@ public class StartTests
         Plugin.UseLocalConfig();
         Assert.Same(Plugin.LocalCfg, Plugin.Cfg);
     }
+
+    [Fact]
+    public void DiagnosticsLogEachFaultOnceAndSlowSpawnsAndFrames()
+    {
+        Host.Boot();
+        int mark = Host.Mark();
+        for (int i = 0; i < 2; i++) Safe.Err("test place", new System.InvalidOperationException("boom"));
+        Assert.Single(Host.LogSince(mark), l => l.Contains("test place") && l.Contains("InvalidOperationException"));
+        var sw = Perf.Start();
+        System.Threading.Thread.Sleep(5);
+        Perf.Stop(sw, "test step");
+        Assert.Contains(Host.LogSince(mark), l => l.Contains("Slow spawn step: test step took"));
+        // Frames of 50 ms for more than three seconds: Plugin.Update feeds the probe.
+        Host.Frames(70, 0.05f);
+        Assert.Contains(Host.LogSince(mark), l => l.Contains("Slow frames: "));
+    }
 }
