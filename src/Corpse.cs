@@ -134,11 +134,11 @@ public static class Corpse
     }
 
     /// <summary>
-    /// When Epic Loot is active, the extra rolls it owes for this creature are stored on the corpse.
+    /// When Epic Loot is active and drops at the corpse, the extra rolls it owes for this creature are stored on the corpse.
     /// </summary>
     private static void OweEpicLootRolls(Character c, Ragdoll r)
     {
-        if (!EpicLootCompat.Active) return;
+        if (!EpicLootCompat.Active || EpicLootCompat.InstantDropsNow()) return;
         int rolls = EpicLootCompat.ExtraRolls(c);
         if (rolls <= 0) return;
         var nv = r.GetComponent<ZNetView>();

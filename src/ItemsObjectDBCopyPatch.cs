@@ -42,5 +42,8 @@ namespace MutagenicWilds
             KinSlayerItem.RegisterPrefabs(__instance);
             CompendiumItem.RegisterPrefabs(__instance);
         }
+
+        // The scene's name lookup is filled in Awake itself, so the book's old name (mw_book) can only be added after it.
+        static void Postfix(ZNetScene __instance) => CompendiumItem.RegisterPrefabs(__instance);
     }
 }

@@ -91,7 +91,11 @@ public class StartTests
         System.Threading.Thread.Sleep(5);
         Perf.Stop(sw, "test step");
         Assert.Contains(Host.LogSince(mark), l => l.Contains("Slow spawn step: test step took"));
-        // Frames of 50 ms for more than three seconds: Plugin.Update feeds the probe.
+        // Frames of 50 ms for more than three seconds: Plugin.Update feeds the probe. Earlier tests'
+        // coarse frames used up the window's lines, so it starts as in a fresh game.
+        var window = Traverse.Create(typeof(PerfProbe)).Field("Window").GetValue();
+        Traverse.Create(window).Field("_logs").SetValue(0);
+        Traverse.Create(window).Field("_lastLog").SetValue(-1000f);
         Host.Frames(70, 0.05f);
         Assert.Contains(Host.LogSince(mark), l => l.Contains("Slow frames: "));
     }

@@ -40,6 +40,8 @@ namespace BepInEx.Bootstrap
                     found.Add((info, t));
                 }
             }
+            // In the order of their GUIDs, as the loader does when no dependency says otherwise.
+            found.Sort((x, y) => string.CompareOrdinal(x.info.Metadata.GUID, y.info.Metadata.GUID));
             log.LogInfo(found.Count + " plugin" + (found.Count == 1 ? "" : "s") + " to load");
             foreach (var (info, type) in found)
             {

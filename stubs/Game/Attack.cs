@@ -58,6 +58,15 @@ public class Attack
             if (to.sqrMagnitude > 0.0001f && Vector3.Angle(m_character.GetLookDir(), to) > halfAngle) continue;
             c.Damage(MakeHit(c.GetCenterPoint(), to.normalized));
         }
+        // A swing also strikes the built pieces within its reach.
+        foreach (WearNTear piece in Object.FindObjectsOfType<WearNTear>())
+        {
+            Vector3 to = piece.transform.position - origin;
+            to.y = 0f;
+            if (to.magnitude > m_attackRange + m_character.GetRadius()) continue;
+            if (to.sqrMagnitude > 0.0001f && Vector3.Angle(m_character.GetLookDir(), to) > halfAngle) continue;
+            piece.Damage(MakeHit(piece.transform.position, to.normalized));
+        }
     }
 
     private void FireProjectile()

@@ -25,6 +25,9 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
+    // A switched-off AI no longer steers its character.
+    protected virtual void OnDisable() { StopMoving(); }
+
     protected virtual void Update()
     {
         if (m_nview == null || !m_nview.IsOwner() || m_character == null || m_character.IsDead()) return;
@@ -92,7 +95,7 @@ public class BaseAI : MonoBehaviour
     {
         if (!m_avoidFire && !m_afraidOfFire) return false;
         EffectArea fire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Fire, 3f);
-        if (fire == null || fire.GetComponentInParent<Character>() == m_character) return false;
+        if (fire == null) return false;
         return Flee(dt, fire.transform.position);
     }
 

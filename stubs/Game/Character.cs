@@ -171,7 +171,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool InInterior() { return false; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected bool IsUnderRoof() { return false; }
+    protected bool IsUnderRoof()
+    {
+        return Physics.Raycast(GetCenterPoint(), Vector3.up, 100f, LayerMask.GetMask("Default", "static_solid", "piece"), QueryTriggerInteraction.Ignore);
+    }
 
     public virtual float GetBodyArmor() { return 0f; }
 

@@ -4,7 +4,8 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 // Health bars over creatures near the local player: one HudData (a GUI object) per creature,
-// placed each frame at the creature's top point as seen by the main camera.
+// placed each frame at the creature's top point as seen by the main camera, with the creature's
+// name and a bar coloured by whether it is an enemy of the player.
 public class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance;
@@ -19,7 +20,7 @@ public class EnemyHud : MonoBehaviour
         public Character m_character;
         public GameObject m_gui;
         public GuiBar m_healthSlow;
-        public RectTransform m_name;
+        public UnityEngine.UI.Text m_name;
         public bool m_isMount;
     }
 
@@ -60,7 +61,7 @@ public class EnemyHud : MonoBehaviour
             m_character = c,
             m_gui = gui,
             m_healthSlow = health.AddComponent<GuiBar>(),
-            m_name = (RectTransform)name.transform,
+            m_name = name.AddComponent<UnityEngine.UI.Text>(),
             m_isMount = isMount
         };
     }
@@ -92,6 +93,8 @@ public class EnemyHud : MonoBehaviour
             if (hud.m_gui.activeSelf != visible) hud.m_gui.SetActive(visible);
             float max = c.GetMaxHealth();
             hud.m_healthSlow.SetValue(max > 0f ? c.GetHealth() / max : 0f);
+            hud.m_healthSlow.SetColor(player != null && !BaseAI.IsEnemy(player, c) ? new Color(0.3f, 0.8f, 0.2f) : new Color(0.8f, 0.1f, 0.1f));
+            hud.m_name.text = c.GetHoverName();
         }
         foreach (Character c in gone)
         {

@@ -126,6 +126,15 @@ public static class GameContent
         foreach (string pair in new[] { "MeadBaseHealthMinor:MeadHealthMinor", "MeadBaseStaminaMinor:MeadStaminaMinor" })
             fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = Drop(pair.Split(':')[0]), m_to = Drop(pair.Split(':')[1]), m_producedItems = 6 });
         Piece("piece_chest_wood", "Chest");
+        // Fires, each with its looping flame sound on a child.
+        foreach (string fire in new[] { "fire_pit:Campfire", "hearth:Hearth", "bonfire:Bonfire" })
+        {
+            var flames = new GameObject("sfx_" + fire.Split(':')[0] + "_loop");
+            flames.transform.SetParent(Piece(fire.Split(':')[0], fire.Split(':')[1]).transform, false);
+            var src = flames.AddComponent<AudioSource>();
+            src.clip = AudioClip.Create(flames.name, 44100, 1, 44100, false);
+            src.loop = true;
+        }
 
         // Creatures: young first, so the adults can name them.
         var piggy = Mob("Boar_piggy", "Piggy", Faction.AnimalsVeg, 5f, 2f, 5f, new HitData.DamageTypes { m_blunt = 2f }, "LeatherScraps:1:1:0.5");
@@ -141,7 +150,7 @@ public static class GameContent
         Tame(chick, "Blueberries", null, hen);
         Tame(hen, "Blueberries", chick, null);
         Mob("Deer", "Deer", Faction.AnimalsVeg, 10f, 3f, 10f, default, "RawMeat:1:2:1,DeerHide:1:2:1", animal: true);
-        Mob("Greydwarf", "Greydwarf", Faction.ForestMonsters, 40f, 2f, 6f, new HitData.DamageTypes { m_slash = 10f }, "Wood:1:2:1,Resin:1:1:0.5");
+        Mob("Greydwarf", "Greydwarf", Faction.ForestMonsters, 40f, 2f, 6f, new HitData.DamageTypes { m_slash = 10f }, "Wood:1:2:1,Resin:1:1:0.5").GetComponent<BaseAI>().m_avoidFire = true;
         Mob("Troll", "Troll", Faction.ForestMonsters, 600f, 3f, 7f, new HitData.DamageTypes { m_blunt = 50f }, "Coins:10:20:1", size: 2.5f, attack: Attack.AttackType.Area);
         Mob("Neck", "Neck", Faction.ForestMonsters, 5f, 2f, 5f, new HitData.DamageTypes { m_pierce = 6f }, "TrophyNeck:1:1:0.1");
         Mob("Skeleton", "Skeleton", Faction.Undead, 40f, 2f, 6f, new HitData.DamageTypes { m_slash = 15f }, "BoneFragments:1:2:1").m_damageModifiers =
@@ -159,6 +168,7 @@ public static class GameContent
 
         // The local player's body.
         var playerGO = Net("Player");
+        playerGO.layer = LayerMask.NameToLayer("character");
         playerGO.AddComponent<CapsuleCollider>();
         var player = playerGO.AddComponent<Player>();
         player.m_name = Word("human", "Human");
@@ -263,6 +273,7 @@ public static class GameContent
     {
         var go = Net(name);
         go.AddComponent<Piece>();
+        go.AddComponent<WearNTear>();
         Word("piece_" + name.Replace("piece_", "").Replace("_", ""), text);
         s_prefabs.Add(go);
         return go;
@@ -305,10 +316,13 @@ public static class GameContent
     {
         string low = name.ToLowerInvariant();
         var go = Net(name);
+        go.layer = LayerMask.NameToLayer("character");
         var body = go.AddComponent<CapsuleCollider>();
         body.radius = 0.5f * size;
         body.height = 1.6f * size;
-        new GameObject("Visual").transform.SetParent(go.transform, false);
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>(); // its playback speed is the pace of the creature's attacks
         Character c = animal ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
         c.m_name = Word("enemy_" + low.Replace("_", ""), text);
         c.m_faction = faction;

@@ -11,11 +11,17 @@ public static class GameWorld
 
     // Starts a world (ending the one running): ZNet wakes first, then ObjectDB and ZNetScene with the
     // game's content, the world's systems, HUD and console, and last the local player at the spawn point.
+    // openPort >= 0 opens the server to players on that loopback port (0: any free one); a serverHost
+    // makes this game a client of the server there instead (it connects on the first frame).
     public static Player Start(string worldName = "World", Heightmap.Biome biome = Heightmap.Biome.Meadows,
-        long playerID = 1L, string playerName = "Player")
+        long playerID = 1L, string playerName = "Player", int openPort = -1, string serverHost = null, int serverPort = 0)
     {
         if (ZNet.instance != null) Stop();
-        ZNet.m_isServer = true;
+        ZNet.m_isServer = serverHost == null;
+        ZNet.m_openServer = openPort >= 0;
+        ZNet.m_hostPort = openPort;
+        ZNet.m_serverHost = serverHost ?? "";
+        ZNet.m_serverPort = serverPort;
         ZNet.m_isDedicated = false;
         ZNet.m_worldName = worldName;
         Heightmap.m_worldBiome = biome;
@@ -34,7 +40,7 @@ public static class GameWorld
 
         var gui = new GameObject("_GUI");
         gui.SetActive(false);
-        foreach (var t in new[] { typeof(Hud), typeof(MessageHud), typeof(EnemyHud), typeof(Menu), typeof(Minimap), typeof(InventoryGui) })
+        foreach (var t in new[] { typeof(Hud), typeof(MessageHud), typeof(EnemyHud), typeof(Menu), typeof(Minimap), typeof(InventoryGui), typeof(TextInput) })
             gui.AddComponent(t);
         foreach (var t in new[] { typeof(Console), typeof(Chat) })
         {

@@ -5,6 +5,10 @@ using UnityEngine;
 public class GuiBar : MonoBehaviour
 {
     private float m_value = 1f;
+    private Color m_color = Color.white;
+
+    public void SetColor(Color color) { m_color = color; }
+    public Color GetColor() { return m_color; }
 
     public void SetValue(float value) { m_value = Mathf.Clamp01(value); }
     public float GetValue() { return m_value; }

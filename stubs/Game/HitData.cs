@@ -7,11 +7,13 @@ public class HitData
 
     public enum HitType { Undefined, EnemyHit, PlayerHit, Burning, Freezing, Poisoned, Smoke }
 
+    [System.Serializable]
     public struct DamageModifiers
     {
         public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     }
 
+    [System.Serializable]
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;

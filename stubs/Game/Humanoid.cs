@@ -94,7 +94,10 @@ public class Humanoid : Character
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null || weapon.m_shared.m_attack == null || InAttack()) return false;
         m_currentAttack = weapon.m_shared.m_attack.Clone();
-        m_attackEnd = Time.time + m_currentAttack.m_attackDuration;
+        // The attack lasts as long as its animation plays: a faster animator ends it sooner.
+        Animator animator = GetComponentInChildren<Animator>();
+        float pace = animator != null && animator.enabled && animator.speed > 0.01f ? animator.speed : 1f;
+        m_attackEnd = Time.time + m_currentAttack.m_attackDuration / pace;
         return m_currentAttack.Start(this, weapon, target);
     }
 

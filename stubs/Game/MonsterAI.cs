@@ -15,6 +15,7 @@ public class MonsterAI : BaseAI
     private float m_timeSinceSensedTargetCreature;
     private Vector3 m_lastKnownTargetPos = Vector3.zero;
     private bool m_beenAtLastPos;
+    private float m_updateTargetTimer;
 
     public bool IsEventCreature() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("EventCreature", false); }
 
@@ -61,10 +62,12 @@ public class MonsterAI : BaseAI
         m_timeSinceSensedTargetCreature += dt;
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature)))
             m_targetCreature = null;
-        if (m_targetCreature == null)
+        m_updateTargetTimer -= dt;
+        if (m_targetCreature == null || m_updateTargetTimer <= 0f)
         {
-            m_targetCreature = FindEnemy();
-            if (m_targetCreature != null) { SetAlerted(true); m_timeSinceSensedTargetCreature = 0f; }
+            m_updateTargetTimer = 2f;
+            Character found = FindEnemy();
+            if (found != null && found != m_targetCreature) { m_targetCreature = found; SetAlerted(true); m_timeSinceSensedTargetCreature = 0f; }
         }
         if (m_targetCreature == null) return;
         float dist = Vector3.Distance(m_targetCreature.transform.position, transform.position);

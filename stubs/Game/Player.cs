@@ -114,11 +114,11 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(GameObject go, bool hold, bool alt)
+    public void Interact(GameObject go, bool hold, bool alt)
     {
-        if (go == null || InAttack() || InDodge()) return false;
+        if (go == null || InAttack() || InDodge()) return;
         Interactable interactable = go.GetComponentInParent<Interactable>();
-        return interactable != null && interactable.Interact(this, hold, alt);
+        if (interactable != null) interactable.Interact(this, hold, alt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -17,6 +17,7 @@ public class Ragdoll : MonoBehaviour
         Invoke("DestroyNow", m_ttl);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character character, CharacterDrop characterDrop)
     {
         if (m_nview != null && m_nview.IsValid())

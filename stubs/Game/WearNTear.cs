@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 // A built piece's health: hits wear it down until it breaks.
-public class WearNTear : MonoBehaviour
+public class WearNTear : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
 

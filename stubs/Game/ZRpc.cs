@@ -4,11 +4,15 @@ using System.Collections.Generic;
 using System.Reflection;
 
 // One end of a connection: calls made here are packed and run by the handlers registered on the
-// linked end (two ends are linked in-process by Link).
+// other end, in-process (two ends linked by Link) or over a ZSocket (run when Update reads them).
 public class ZRpc
 {
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     private ZRpc m_remote;
+    private ZSocket m_socket;
+
+    public ZRpc() { }
+    public ZRpc(ZSocket socket) { m_socket = socket; }
 
     public static void Link(ZRpc a, ZRpc b)
     {
@@ -20,6 +24,21 @@ public class ZRpc
     {
         if (m_remote != null && m_remote.m_remote == this) m_remote.m_remote = null;
         m_remote = null;
+        if (m_socket != null) m_socket.Close();
+        m_socket = null;
+    }
+
+    public bool IsConnected() { return m_remote != null || (m_socket != null && m_socket.IsConnected()); }
+
+    // Runs the calls that have arrived over the socket; a failing handler is logged, the rest still run.
+    public void Update()
+    {
+        ZPackage pkg;
+        while (m_socket != null && (pkg = m_socket.Recv()) != null)
+        {
+            try { Receive(pkg.ReadInt(), pkg); }
+            catch (Exception e) { UnityEngine.Debug.LogException(e); }
+        }
     }
 
     public void Register(string name, Action<ZRpc> f) { m_functions[name.GetStableHashCode()] = f; }
@@ -27,10 +46,13 @@ public class ZRpc
 
     public void Invoke(string method, params object[] parameters)
     {
-        if (m_remote == null) return;
+        if (m_remote == null && m_socket == null) return;
         var pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
         if (parameters != null) foreach (object p in parameters) pkg.WriteObject(p);
-        m_remote.Receive(method.GetStableHashCode(), new ZPackage(pkg.GetArray()));
+        if (m_socket != null) { m_socket.Send(pkg); return; }
+        var sent = new ZPackage(pkg.GetArray());
+        m_remote.Receive(sent.ReadInt(), sent);
     }
 
     private void Receive(int hash, ZPackage pkg)

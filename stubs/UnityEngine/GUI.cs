@@ -154,6 +154,7 @@ namespace UnityEngine
         static GUISkin _skin;
         public static GUISkin skin { get => _skin ??= (_default ??= new GUISkin { name = "GameSkin" }); set => _skin = value; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static Color color { get; set; } = Color.white;
 
         static readonly Dictionary<string, int> _controlIds = new Dictionary<string, int>();
         public static void FocusControl(string name)
@@ -283,5 +284,16 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    // A text on a canvas: the text and the width it needs (half the font size a character, tags left out).
+    public class Text : Behaviour
+    {
+        public string text = "";
+        public int fontSize = 14;
+        public float preferredWidth => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "").Length * fontSize * 0.5f;
     }
 }

@@ -55,8 +55,14 @@ namespace UnityEngine
             Broadcast("Update");
             RunCoroutines();
             Broadcast("LateUpdate");
-            Broadcast("OnGUI");
+            // OnGUI runs once per event, a layout pass and then a repaint.
+            foreach (var kind in new[] { EventType.Layout, EventType.Repaint })
+            {
+                Event.current = new Event { type = kind };
+                Broadcast("OnGUI");
+            }
             RunDestroys();
+            Input.EndFrame();
         }
 
         /// <summary>Destroys every object (OnDisable/OnDestroy run) and sets Time back to zero.</summary>

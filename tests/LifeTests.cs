@@ -1,0 +1,268 @@
+using System.Collections.Generic;
+using System.Linq;
+using MutagenicWilds;
+using UnityEngine;
+using Xunit;
+
+namespace MutagenicWilds.Tests;
+
+/// <summary>J55-J66: mothers, impregnators, breeding, growth and loyal companions.</summary>
+public class LifeTests
+{
+    static List<Character> Mobs(string prefab) =>
+        Character.GetAllCharacters().Where(c => c != null && !c.IsPlayer() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
+
+    static List<string> Ids(Character c) => MutationStore.GetIds(Host.Zdo(c));
+
+    static long Now => ZNet.instance.GetTime().Ticks;
+
+    /// <summary>A creature spawned as the game's spawners do, its mutations set before its roll (as mw_spawn does).</summary>
+    static Character Mob(string prefab, Vector3 at, params string[] ids)
+    {
+        var c = Host.Spawn(prefab, at);
+        MutationStore.AssignRolled(Host.Zdo(c), ids.ToList());
+        return c;
+    }
+
+    static HitData Hit(Character attacker, float slash)
+    {
+        var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = slash }, m_point = attacker.transform.position };
+        hit.SetAttacker(attacker);
+        return hit;
+    }
+
+    static ItemDrop.ItemData Give(Humanoid who, string item)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+        var data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_dropPrefab = prefab;
+        who.GetInventory().AddItem(data);
+        return data;
+    }
+
+    // Far from the player at the spawn point, so no creature here sees or hunts the player.
+    static readonly Vector3 Away = new Vector3(100f, 0f, 100f);
+
+    [Fact]
+    public void AMotherBearsACalfWithHerIdsAndAnotherWhenDue()
+    {
+        Host.Boot();
+        Host.Run("mw_spawn Boar mother,giant");
+        var mom = Mobs("Boar").Single();
+        Host.Seconds(3);
+        var calves = Mobs("Boar").Where(c => c != mom).ToList();
+        Assert.InRange(calves.Count, 1, 2);
+        Assert.Equal(new[] { "giant" }, Ids(calves[0]));
+        Assert.Equal(mom.GetComponent<ZNetView>().GetZDO().GetPrefab(), AgeGroups.KidOfPrefab(Host.Zdo(calves[0])));
+        // A pregnancy that came due bears one more calf, counted towards her lifetime cap.
+        Host.Zdo(mom).Set("pm_mom_due", Now.ToString());
+        Host.Seconds(2);
+        Assert.Equal(calves.Count + 2, Mobs("Boar").Count);
+        Assert.Equal(calves.Count + 1, MotherEffect.Born(Host.Zdo(mom)));
+    }
+
+    [Fact]
+    public void AnImpregnatorsHitStacksAPregnancyThatIsBornAfterTheGestation()
+    {
+        Host.Boot();
+        var boar = Mob("Boar", Away);
+        var father = Mob("Greydwarf", Away + new Vector3(0f, 0f, 3f), "impregnator");
+        Host.Seconds(2);
+        int mark = Host.Mark();
+        boar.Damage(Hit(father, 1f));
+        var z = Host.Zdo(boar);
+        Assert.Equal(1, PregnancyStore.Count(z));
+        Assert.StartsWith("Greydwarf|impregnator|", z.GetString("pm_preg_q"));
+        Assert.Contains(Host.LogSince(mark), l => l.Contains("Pregnancy: Greydwarf added a stack to Boar"));
+        Host.Seconds(45);
+        Assert.Single(Mobs("Greydwarf"));
+        Host.Seconds(7);
+        Assert.Equal(0, PregnancyStore.Count(z));
+        var child = Mobs("Greydwarf").Single(c => c != father);
+        Assert.InRange(Vector3.Distance(child.transform.position, boar.transform.position), 1f, 2.5f);
+    }
+
+    [Fact]
+    public void DeathLogoutAndDisconnectBearTheFirstChildAndDropTheRest()
+    {
+        var me = Host.Boot();
+        var father = Mob("Greydwarf", Away + new Vector3(0f, 0f, 3f), "impregnator");
+        var boar = Mob("Boar", Away);
+        var remote = Host.Spawn("Player", new Vector3(100f, 0f, 40f)); // a connected player's body, out of sight
+        Host.Seconds(2);
+        var victims = new Character[] { boar, me, remote };
+        var zdos = victims.Select(Host.Zdo).ToList();
+        for (int i = 0; i < 2; i++) { foreach (var v in victims) v.Damage(Hit(father, 1f)); Host.Seconds(2); }
+        Assert.Equal("2,2,2", string.Join(",", zdos.Select(PregnancyStore.Count)));
+
+        boar.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } }); // a fall, no father
+        Game.instance.Logout();
+        var peer = new ZNetPeer(new ZRpc(), false) { m_uid = 42L, m_characterID = zdos[2].m_uid };
+        ZNet.instance.OnNewConnection(peer);
+        ZNet.instance.Disconnect(peer);
+        Host.Frames(2);
+
+        Assert.True(boar == null);
+        Assert.All(zdos, z => Assert.Equal(0, PregnancyStore.Count(z)));
+        Assert.Equal(4, Mobs("Greydwarf").Count);
+    }
+
+    [Fact]
+    public void PregnancyShowsItsStatusesAndThePotionsBlockOrHurryIt()
+    {
+        var me = Host.Boot();
+        var father = Mob("Greydwarf", Away, "impregnator");
+        me.EatFood(Give(me, "Honey"));
+        Host.Seconds(2);
+        var effects = Plugin.Cfg.mutations["impregnator"].effects;
+        object chance = effects["sicknessChance"];
+        effects["sicknessChance"] = 1.0; // every sickness interval throws up
+        try
+        {
+            me.Damage(Hit(father, 1f));
+            Host.Seconds(2);
+            me.Damage(Hit(father, 1f));
+            var pregnant = (SE_Pregnant)me.GetSEMan().GetStatusEffect(SE_Pregnant.Hash);
+            Assert.Equal("2x", pregnant.GetIconText());
+            Assert.Contains("Next birth in 4", pregnant.GetTooltipString());
+            Assert.True(me.GetSEMan().HaveStatusEffect(SE_PrepartumSickness.Hash));
+            Host.Seconds(11);
+            Assert.Contains(MessageHud.instance.m_messages, m => m.m_text == "You throw up your Honey.");
+        }
+        finally { effects["sicknessChance"] = chance; }
+
+        me.UseItem(null, Give(me, "pm_ChildfreePotion"), false);
+        Host.Seconds(2);
+        me.Damage(Hit(father, 1f));
+        Assert.Equal(2, PregnancyStore.Count(Host.Zdo(me)));
+        Assert.False(me.GetSEMan().HaveStatusEffect(SE_PrepartumSickness.Hash));
+        // Frenzy replaces the remedy and pulls the next birth in to its 10 s gestation.
+        me.UseItem(null, Give(me, "pm_FreyjasFrenzy"), false);
+        Assert.False(me.GetSEMan().HaveStatusEffect(SE_Childfree.Hash));
+        Host.Seconds(11);
+        Assert.Equal(1, PregnancyStore.Count(Host.Zdo(me)));
+        Assert.Equal(2, Mobs("Greydwarf").Count);
+    }
+
+    [Fact]
+    public void YoungBredByTheGameAndGrownUpKeepTheirParentsMutations()
+    {
+        Host.Boot();
+        var mom = Mob("Boar", Away, "elemental", "giant", "shedding");
+        Host.Zdo(mom).Set("pm_elem", "frost");
+        var dad = Mob("Boar", Away + new Vector3(1f, 0f, 0f), "drenching");
+        mom.SetTamed(true);
+        dad.SetTamed(true);
+        Host.Zdo(mom).Set("pregnant", Now - System.TimeSpan.FromSeconds(30).Ticks); // carried to term
+        Host.Seconds(16); // Procreation.Procreate runs every 10 s
+        var piggy = Mobs("Boar_piggy").Single();
+        dad.transform.position += new Vector3(20f, 0f, 0f); // no second litter
+        string[] expected = { "drenching", "elemental", "giant", "shedding" };
+        Assert.Equal(expected, Ids(piggy).OrderBy(i => i));
+        Assert.Equal("frost", Host.Zdo(piggy).GetString("pm_elem"));
+        Host.Seconds(75); // Growup.GrowUpdate after its 60 s
+        Assert.True(piggy == null);
+        var grown = Mobs("Boar").Single(c => c != mom && c != dad);
+        Assert.Equal(expected, Ids(grown).OrderBy(i => i));
+        Assert.Equal("frost", Host.Zdo(grown).GetString("pm_elem"));
+        Assert.True(grown.IsTamed());
+    }
+
+    [Fact]
+    public void ThePiecesOfASplitCreatureKeepItsIdsButTheListedOnes()
+    {
+        Host.Boot();
+        var oozer = Mob("BlobElite", Away, "drenching", "impregnator", "radiating", "golden");
+        Host.Seconds(2);
+        oozer.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } });
+        Host.Seconds(2);
+        Assert.True(oozer == null);
+        var pieces = Mobs("Blob");
+        Assert.Equal(2, pieces.Count);
+        Assert.All(pieces, b => Assert.Equal(new[] { "drenching", "radiating" }, Ids(b).OrderBy(i => i)));
+    }
+
+    [Fact]
+    public void AnOwnedCalfSpawnsBesideItsMotherWithHerIdsAndGrowsUpFromTiny()
+    {
+        var me = Host.Boot();
+        Host.Run("mw_spawn Boar mother,loyal");
+        var mom = Mobs("Boar").Single();
+        // Held still: in the newborn's first frame, before it is known as a companion, the
+        // stand-in's instant swings would have the two fight (see the report).
+        mom.GetComponent<BaseAI>().enabled = false;
+        for (int i = 0; i < 50 && Mobs("Boar").Count == 1; i++) Host.Frames(1);
+        var calf = Mobs("Boar").Single(c => c != mom);
+        var z = Host.Zdo(calf);
+        Vector3 gap = calf.transform.position - mom.transform.position;
+        Assert.Equal(1.5f, new Vector2(gap.x, gap.z).magnitude, 2);
+        Assert.Equal(new[] { "friendly" }, Ids(calf));
+        Assert.Equal(me.GetPlayerID(), CompanionEffect.OwnerId(z));
+        Assert.Equal("Boar".GetStableHashCode(), AgeGroups.KidOfPrefab(z));
+        Host.Seconds(1);
+        Assert.Equal(0.6f, calf.transform.localScale.x, 2);
+        Host.Frames(300, 1f);
+        Assert.Equal(0.8f, calf.transform.localScale.x, 1);
+        Host.Frames(300, 1f);
+        Assert.False(StatMods.IsGrowing(z));
+        Assert.Equal(1f, calf.transform.localScale.x, 2);
+    }
+
+    static Character Loyal(string prefab)
+    {
+        Host.Run("mw_spawn " + prefab + " loyal");
+        var c = Mobs(prefab).Last();
+        Host.Seconds(1.5f);
+        return c;
+    }
+
+    [Fact]
+    public void TheOwnerTellsACompanionToStayRenamesItAndOthersAreTurnedAway()
+    {
+        var me = Host.Boot();
+        var wolf = Loyal("Wolf");
+        var z = Host.Zdo(wolf);
+        me.Interact(wolf.gameObject, false, false);
+        Assert.True(z.GetBool(CompanionEffect.StayKey));
+        Assert.Equal("Wolf will stay here", MessageHud.instance.GetLastMessage());
+        Vector3 post = wolf.transform.position;
+        me.transform.position = new Vector3(0f, 0f, -25f);
+        Host.Seconds(5);
+        Assert.True(Vector3.Distance(post, wolf.transform.position) < 1f);
+        // Alt: the rename box; what is typed becomes its name.
+        me.Interact(wolf.gameObject, false, true);
+        TextInput.instance.OnEnter("  Fang ");
+        Assert.Equal("Fang", z.GetString(CompanionCommand.KName));
+        // Someone else's companion only says whose it is, through the tame's own Interact too.
+        CompanionEffect.SetOwner(z, 99L, "Bob");
+        Assert.True(wolf.GetComponent<Tameable>().Interact(me, false, false));
+        Assert.Equal("Wolf belongs to Bob", MessageHud.instance.GetLastMessage());
+        Assert.True(z.GetBool(CompanionEffect.StayKey));
+    }
+
+    [Fact]
+    public void ACompanionRunsToItsOwnerStopsNearAndWandersClose()
+    {
+        var me = Host.Boot();
+        var wolf = Loyal("Wolf");
+        wolf.transform.position = new Vector3(0f, 0f, 30f);
+        Host.Seconds(1);
+        float far = wolf.transform.position.z;
+        Host.Seconds(1);
+        Assert.True(far - wolf.transform.position.z > 5f); // runs (9 m/s) while farther than 10 m
+        // It stops within its 4 m band (aiming at 0.8 of it), then now and then wanders close by.
+        Vector3? stop = null;
+        bool wandered = false;
+        for (int i = 0; i < 60; i++)
+        {
+            Host.Seconds(0.5f);
+            float d = Vector3.Distance(wolf.transform.position, me.transform.position);
+            if (stop == null && d <= 4.1f) stop = wolf.transform.position;
+            if (stop == null) continue;
+            Assert.True(d < 6.5f);
+            wandered |= Vector3.Distance(stop.Value, wolf.transform.position) > 0.5f;
+        }
+        Assert.NotNull(stop);
+        Assert.True(wandered);
+    }
+}
