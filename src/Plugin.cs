@@ -90,7 +90,7 @@ namespace MutagenicWilds
         private static void BindOwn(ConfigFile f)
         {
             const string mod = "00 - Mod", display = "07 - Display", items = "08 - Items", book = "12 - Compendium";
-            RequireClientMod = f.Bind(mod, "Require client mod", true, "On a server: turn away players who don't run this mod (same version).");
+            RequireClientMod = f.Bind(mod, "Require Mutagenic Wilds on players", true, "On a server: turn away players who don't run this mod (same version).");
             LeaveOnMismatch = f.Bind(mod, "Leave on mismatch", true, "On a client: leave a server that runs another version of this mod, or none.");
             AmbientLooks = f.Bind(display, "Ambient looks", true, "Small looks around mutated creatures near you (hearts, mist, drips, stars, embers).");
             AmbientMost = f.Bind(display, "Ambient looks - most at once", 12, new ConfigDescription("How many creatures near you show their ambient look at once (the nearest).", new AcceptableValueRange<int>(0, 12)));
