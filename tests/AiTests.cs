@@ -2,16 +2,12 @@ using System.Linq;
 using MutagenicWilds;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace MutagenicWilds.Tests;
 
 /// <summary>J43-J54: whom the mutated creatures fight and how they move.</summary>
 public class AiTests
 {
-    readonly ITestOutputHelper _out;
-    public AiTests(ITestOutputHelper o) { _out = o; }
-
     /// <summary>A creature spawned by the console with these ids (or "plain"), then placed.</summary>
     static Character Spawn(string prefab, string ids, Vector3 at, int level = 1)
     {
@@ -24,6 +20,9 @@ public class AiTests
     static Character Target(Character c) => AiAccess.Target((MonsterAI)c.GetBaseAI());
 
     static ZDOID Id(Character c) => Host.Zdo(c).m_uid;
+
+    static HitData Hit(Character from, float damage) =>
+        new HitData { m_damage = new HitData.DamageTypes { m_damage = damage }, m_attacker = from != null ? Id(from) : ZDOID.None };
 
     [Fact]
     public void RelentlessKeepsItsFirstTargetUntilItDies()
@@ -38,7 +37,7 @@ public class AiTests
         Host.Seconds(3);
         Assert.Same(first, Target(mob));
         Assert.Equal(0f, ((MonsterAI)mob.GetBaseAI()).m_maxChaseDistance);
-        first.Damage(new HitData { m_damage = new HitData.DamageTypes { m_damage = 1000f } });
+        first.Damage(Hit(null, 1000f));
         Host.Seconds(3);
         Assert.Equal(Id(p), Host.Zdo(mob).GetZDOID("pm_rel_t"));
         Assert.Same(p, Target(mob));
@@ -80,9 +79,6 @@ public class AiTests
         Assert.Equal(System.MathF.Round(lost), lost);
     }
 
-    static HitData Hit(Character from, float damage) =>
-        new HitData { m_damage = new HitData.DamageTypes { m_damage = damage }, m_attacker = Id(from) };
-
     [Fact]
     public void AWardenTakesOnWhoeverHitsNearIt()
     {
@@ -120,12 +116,11 @@ public class AiTests
     public void AFriendlyCreatureHitByThePlayerStaysCalm()
     {
         Player p = Host.Boot();
-        Character friend = Spawn("Greydwarf", "friendly", new Vector3(0, 0, 40));
-        Host.Seconds(2);
-        friend.transform.position = new Vector3(0, 0, 2);
+        Character friend = Spawn("Greydwarf", "friendly", new Vector3(0, 0, 2));
+        Host.Seconds(1);
         float hp = p.GetHealth();
         friend.Damage(Hit(p, 5f));
-        Host.Seconds(2);
+        Host.Seconds(3);
         Assert.Null(Target(friend));
         Assert.False(friend.GetBaseAI().IsAlerted());
         Assert.Equal(hp, p.GetHealth());

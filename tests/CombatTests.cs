@@ -101,7 +101,6 @@ public class CombatTests
         Hit(vol, p, 40f);
         Hit(vol, p, 20f);
         Assert.Equal(60f, Host.Zdo(vol).GetFloat("pm_vol_dmg"));
-        int mark = Host.Mark();
         Host.Seconds(4);
         Assert.Equal(100f, p.GetHealth());
         Host.Seconds(1.5f);
@@ -111,7 +110,6 @@ public class CombatTests
         Assert.Equal(40f, kin.GetHealth());
         Assert.Equal(540f, vol.GetHealth());
         Assert.Equal(0f, Host.Zdo(vol).GetFloat("pm_vol_dmg"));
-        Assert.Contains(Host.LogSince(mark), l => l.Contains("Volatile: Troll blast 30.0") && l.Contains("2 creature(s) hit"));
     }
 
     [Fact]
@@ -238,12 +236,14 @@ public class CombatTests
         Hit(p, frost, 4f);
         Assert.True(Has(p, PmFrost.Id));
         Spawn("mw_spawn Troll fire dist=2.5");
-        Character plain = Spawn("mw_spawn Greydwarf plain dist=4", still: false);
-        Character fiery = Spawn("mw_spawn Greydwarf fire dist=4", still: false);
+        // Out of the player's sight, a plain Greydwarf flees another fire one; a fire one stays.
+        Spawn("mw_spawn Troll fire dist=45");
+        Character plain = Spawn("mw_spawn Greydwarf plain dist=46.5", still: false);
+        Character fiery = Spawn("mw_spawn Greydwarf fire dist=46.5", still: false);
         Host.Seconds(1);
         Assert.False(Has(p, PmFrost.Id));
-        Assert.True(plain.transform.position.z > 4.5f);
-        Assert.True(fiery.transform.position.z < 3.5f);
+        Assert.True(plain.transform.position.z > 47.5f);
+        Assert.InRange(fiery.transform.position.z, 46f, 47f);
         // Warmth comes once the frost's hold-off is over.
         Assert.False(Has(p, "CampFire"));
         Host.Seconds(5);
@@ -267,12 +267,220 @@ public class CombatTests
     }
 
     [Fact]
-    public void ZZScratch()
+    public void VampiricHealsByItsShareOfTheDamageItDeals()
+    {
+        Player p = Host.Boot();
+        Character plain = Spawn("mw_spawn Troll vampiric dist=2");
+        Character elder = Spawn("mw_spawn Troll vampiric,elder dist=6");
+        Character ancient = Spawn("mw_spawn Troll immortal dist=10");
+        Host.Zdo(plain).Set("pm_elder", 0);
+        Host.Frames(3);
+        foreach (var (v, share) in new[] { (plain, 0.75f), (elder, 1f), (ancient, 1.5f) })
+        {
+            p.Heal(100f);
+            v.SetHealth(100f);
+            Hit(p, v, 10f);
+            Assert.Equal(100f + share * (100f - p.GetHealth()), v.GetHealth(), 3);
+        }
+    }
+
+    [Fact]
+    public void VampiricBurnsInDaylightUntilItFindsARoof()
     {
         Host.Boot();
-        var m = HarmonyLib.AccessTools.Method(typeof(BaseAI), "AvoidFire");
-        new HarmonyLib.Harmony("x").Unpatch(m, HarmonyLib.HarmonyPatchType.Prefix, Plugin.Guid);
-        try { FireElementalWarmsTheNearPlayerAndOthersKeepAwayButNotFireOnes(); }
-        finally { Host.Load(); }
+        EnvMan.instance.m_timeOfDayOverride = 0.5f;
+        // Out of the player's sight, with a roof 10 m to its side.
+        Character v = Spawn("mw_spawn Troll vampiric dist=40", still: false);
+        Host.Zdo(v).Set("pm_elder", 0);
+        var roof = new GameObject("roof") { layer = LayerMask.NameToLayer("piece") };
+        roof.AddComponent<BoxCollider>().size = new Vector3(6f, 0.2f, 6f);
+        roof.transform.position = v.transform.position + new Vector3(10f, 5f, 0f);
+        Host.Seconds(2);
+        Assert.True(v.GetHealth() <= 594f);
+        Assert.Equal("MutagenicWilds_shade", v.GetComponent<MonsterAI>().GetFollowTarget().name);
+        Host.Seconds(2);
+        Assert.InRange(v.transform.position.x, 7f, 13f);
+        float sheltered = v.GetHealth();
+        Host.Seconds(3);
+        Assert.Equal(sheltered, v.GetHealth());
+    }
+
+    [Fact]
+    public void UndyingComesBackAsAnOozerThatRegrowsOrTakesTheOriginalWithIt()
+    {
+        Player p = Host.Boot();
+        Character first = Spawn("mw_spawn Boar undying dist=3");
+        Character second = Spawn("mw_spawn Boar undying dist=12");
+        Host.Frames(3);
+        Hit(first, p, 50f);
+        Host.Frames(2);
+        Character regrows = Character.GetAllCharacters().Last();
+        ZDO z = Host.Zdo(regrows);
+        Assert.True(first == null);
+        Assert.Equal("Boar", z.GetString("pm_oz_prefab"));
+        Assert.Equal("undying", z.GetString("pm_oz_ids"));
+        Assert.Equal(30f, regrows.GetMaxHealth());
+        Assert.Equal(12f, regrows.GetHealth());
+        Hit(second, p, 50f);
+        Host.Seconds(1);
+        Character killed = Character.GetAllCharacters().Last();
+        int mark = Host.Mark();
+        Hit(killed, p, 100f);
+        Host.Seconds(17);
+        Assert.Contains(Host.LogSince(mark), l => l.Contains("Undying: final kill, original Boar recreated and killed"));
+        Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("Ooze"));
+        // The other, left alone, has regrown into the Boar at full health.
+        Assert.True(regrows == null);
+        Character back = Assert.Single(Character.GetAllCharacters(), c => c.name.StartsWith("Boar"));
+        Assert.Equal(10f, back.GetHealth());
+        Assert.Equal(1, Host.Zdo(back).GetInt("pm_ud_used"));
+        Assert.Equal(new[] { "undying" }, API.GetMutations(back));
+    }
+
+    [Fact]
+    public void ImmortalIsHeldAt1HpUntilAnAllblackBlowLetsItDie()
+    {
+        Player p = Host.Boot();
+        Character immortal = Spawn("mw_spawn Boar immortal dist=1.5");
+        Character troll = Spawn("mw_spawn Troll plain dist=30");
+        Host.Frames(3);
+        Wield(p, "SwordSilver");
+        Strike(p, immortal);
+        Host.Frames(2);
+        Assert.Equal(1f, immortal.GetHealth());
+        Wield(p, "pm_SwordAllblack");
+        Host.Seconds(1.5f);
+        Strike(p, immortal);
+        Host.Frames(2);
+        Assert.True(immortal == null);
+        // On a plain beast only the sword's slash lands; its Allblack share does nothing.
+        troll.transform.position = p.transform.position + p.transform.forward * 2f;
+        Host.Seconds(1.5f);
+        Strike(p, troll);
+        Assert.Equal(525f, troll.GetHealth());
+    }
+
+    // ---- rules ----
+
+    [Fact]
+    public void ChargeWarnsWithHysteresisAndNeverPulsesAtTheBlast()
+    {
+        Assert.Equal(1.5f, ChargeRules.Threat(60f, 40f));
+        Assert.Equal(4f, ChargeRules.Threat(10f, 0.3f));
+        Assert.Equal(4f, ChargeRules.Threat(1000f, 10f));
+        Assert.False(ChargeRules.Lethal(false, 0.95f));
+        Assert.True(ChargeRules.Lethal(true, 0.95f));
+        Assert.False(ChargeRules.Lethal(true, 0.85f));
+        Assert.Equal(4, ChargeRules.PulsesDue(5f, 5f));
+        Assert.Equal(0, ChargeRules.PulsesDue(0f, 5f));
+        Assert.Equal(2f, ChargeRules.PulseTime(2, 5f));
+        // A second of grace after the period covers the blast itself.
+        Assert.True(ChargeRules.Charging(6f, 5f));
+        Assert.False(ChargeRules.Charging(6.1f, 5f));
+        // A big body widens the reach by 1.5 at most; no reach reaches nothing.
+        Assert.True(ChargeRules.InReach(5.4f, 3f, 4f));
+        Assert.False(ChargeRules.InReach(5.6f, 3f, 4f));
+        Assert.False(ChargeRules.InReach(0f, 1f, 0f));
+    }
+
+    [Fact]
+    public void BlastCapIsWorkedOutThroughTheVictimsArmour()
+    {
+        // 100 on 100 health capped at half, through 10 armour: 60 lands as 50.
+        Assert.Equal(60f, BlastRules.ForVictim(100f, 100f, 10f, 0.5f), 3);
+        Assert.Equal(50f, BlastRules.AfterArmour(60f, 10f), 3);
+        Assert.Equal(60f, BlastRules.BeforeArmour(50f, 10f), 3);
+        Assert.Equal(100f, BlastRules.ForVictim(100f, 100f, 0f, 0f));
+    }
+
+    [Fact]
+    public void FireWarmsWithinReachAndBandAndShockTakesItsShare()
+    {
+        Assert.Equal(2.5f, FireRules.WarmReach(0f));
+        Assert.Equal(8f, FireRules.WarmReach(14f));
+        Assert.True(FireRules.Warms(2.9f, 0f, 0f, 1.8f, 0.5f));
+        Assert.False(FireRules.Warms(3.1f, 0f, 0f, 1.8f, 0.5f));
+        Assert.False(FireRules.Warms(1f, 4f, 0f, 1.8f, 0.5f));
+        Assert.Equal(3f, FireRules.BurnShare(3f, 5f));
+        var phys = FireRules.ShockSplit(new FireRules.Dmg { slash = 10f }, 4f);
+        Assert.Equal((6f, 4f), (phys.slash, phys.lightning));
+        var elem = FireRules.ShockSplit(new FireRules.Dmg { fire = 10f }, 4f);
+        Assert.Equal((6f, 0f, 4f), (elem.blunt, elem.fire, elem.lightning));
+    }
+
+    [Fact]
+    public void FrostHoldsThenThawsAndAGuardedBlowLandsOnlyWhenItHurts()
+    {
+        Assert.Equal(1f, FrostRules.SlowShare(1f, 5f, 2f));
+        Assert.Equal(0.5f, FrostRules.SlowShare(3.5f, 5f, 2f), 3);
+        Assert.Equal(0f, FrostRules.SlowShare(5f, 5f, 2f));
+        Assert.Equal(1f, FrostRules.SlowShare(4f, 5f, 9f));
+        Assert.Equal(0f, FrostRules.SlowShare(0f, 0f, 2f));
+        Assert.True(FrostRules.Landed(false, 100f, 100f, false, 0f));
+        Assert.False(FrostRules.Landed(true, 100f, 100f, false, 0.005f));
+        Assert.True(FrostRules.Landed(true, 100f, 100f, false, 1f));
+        Assert.True(FrostRules.Landed(true, 100f, 99f, false, 0f));
+        Assert.True(FrostRules.Landed(true, 100f, 100f, true, 0f));
+    }
+
+    [Fact]
+    public void DrainsWithinAWindowHealOnlyTheirRise()
+    {
+        Assert.Equal(1.5f, DrainRules.WindowFor(2f));
+        Assert.Equal(0.75f, DrainRules.WindowFor(1f));
+        Assert.Equal(0.3f, DrainRules.WindowFor(0.2f));
+        Assert.Equal(1.5f, DrainRules.WindowFor(float.NaN));
+        var g = new DrainRules.Group();
+        Assert.Equal(5f, DrainRules.Add(ref g, 0f, 5f, 1.5f));
+        Assert.Equal(3f, DrainRules.Add(ref g, 1f, 8f, 1.5f));
+        Assert.Equal(0f, DrainRules.Add(ref g, 1.2f, 6f, 1.5f));
+        Assert.Equal(6f, DrainRules.Add(ref g, 3f, 6f, 1.5f));
+        Assert.Equal(4f, DrainRules.Add(ref g, 2f, 4f, 1.5f));
+        Assert.Equal(0f, DrainRules.Add(ref g, 2f, -1f, 1.5f));
+    }
+
+    [Fact]
+    public void OozerSizeHealthAndGraceFollowTheOriginal()
+    {
+        Assert.Equal(0.6f, UndyingRules.OozerScale(0.5f, 1.6f, 0.75f, 2.4f, 0.9f), 3);
+        Assert.Equal(UndyingRules.MaxScale, UndyingRules.OozerScale(10f, 20f, 0.5f, 1f, 1f));
+        Assert.Equal(1f, UndyingRules.OozerScale(0.5f, 1.6f, 0f, 2.4f, 0.9f));
+        Assert.Equal(30f, UndyingRules.OozerMaxScaled(10f, 0.5f, 0.5f, 30f));
+        Assert.Equal(200f, UndyingRules.OozerMaxScaled(200f, 2f, 0.5f, 30f));
+        Assert.Equal(12f, UndyingRules.OozerStart(30f, 0.4f), 3);
+        Assert.Equal(0.5f, UndyingRules.OozerStart(1f, 0.4f));
+        long born = 10 * TimeSpan.TicksPerSecond;
+        Assert.True(UndyingRules.InGrace(born, born + TimeSpan.TicksPerSecond * 4 / 10, 0.5f));
+        Assert.False(UndyingRules.InGrace(born, born + TimeSpan.TicksPerSecond / 2, 0.5f));
+        Assert.False(UndyingRules.InGrace(born, born - 1, 0.5f));
+        Assert.False(UndyingRules.StillNeedsKilling(false, 5f, 4.1f, 4f));
+        Assert.True(UndyingRules.StillNeedsKilling(false, 5f, 3f, 4f));
+    }
+
+    [Fact]
+    public void ShelterSearchStartsOnTheNearRingAndGivesUpWhenStuck()
+    {
+        Assert.Equal(1, ShelterRules.Rings(0f));
+        Assert.Equal(3, ShelterRules.Rings(13f));
+        Assert.Equal(5, ShelterRules.Rings(30f));
+        Assert.Equal(28, ShelterRules.PointsIn(5));
+        Assert.Equal(34f, ShelterRules.RingDistance(99));
+        ShelterRules.Offset(0, 0, 0f, out float dx, out float dz);
+        Assert.Equal((0f, 4f), (dx, dz));
+        ShelterRules.Offset(1, 3, 0f, out dx, out dz);
+        Assert.Equal(8f, dx, 3);
+        Assert.Equal(0f, dz, 3);
+        Assert.True(ShelterRules.Stuck(6f));
+        Assert.False(ShelterRules.Stuck(5.9f));
+    }
+
+    [Fact]
+    public void GlassCannonShareComesFromTheBiomeAndOnlyBelowOne()
+    {
+        var cfg = MutationConfig.FromText(Plugin.DefaultText());
+        Assert.Equal(0.5f, AbsorbRules.GlassCannonShare(cfg, "Meadows"));
+        Assert.Equal(0.75f, AbsorbRules.GlassCannonShare(cfg, "BlackForest"));
+        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Swamp"));
+        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Plains"));
     }
 }

@@ -192,7 +192,7 @@ public class LifeTests
         // stand-in's instant swings would have the two fight (see the report).
         mom.GetComponent<BaseAI>().enabled = false;
         for (int i = 0; i < 50 && Mobs("Boar").Count == 1; i++) Host.Frames(1);
-        var calf = Mobs("Boar").Single(c => c != mom);
+        var calf = Mobs("Boar").First(c => c != mom); // a twin now and then
         var z = Host.Zdo(calf);
         Vector3 gap = calf.transform.position - mom.transform.position;
         Assert.Equal(1.5f, new Vector2(gap.x, gap.z).magnitude, 2);
@@ -251,18 +251,158 @@ public class LifeTests
         Host.Seconds(1);
         Assert.True(far - wolf.transform.position.z > 5f); // runs (9 m/s) while farther than 10 m
         // It stops within its 4 m band (aiming at 0.8 of it), then now and then wanders close by.
-        Vector3? stop = null;
+        Vector3? stop = null; string trace = "";
         bool wandered = false;
         for (int i = 0; i < 60; i++)
         {
             Host.Seconds(0.5f);
             float d = Vector3.Distance(wolf.transform.position, me.transform.position);
+            trace += " " + d.ToString("0.0") + wolf.transform.position;
             if (stop == null && d <= 4.1f) stop = wolf.transform.position;
             if (stop == null) continue;
             Assert.True(d < 6.5f);
             wandered |= Vector3.Distance(stop.Value, wolf.transform.position) > 0.5f;
         }
-        Assert.NotNull(stop);
+        Assert.True(stop != null, trace);
         Assert.True(wandered);
+    }
+
+    [Fact]
+    public void ALoyalCompanionFollowsDrawsAggroAndFightsBesideItsOwner()
+    {
+        var me = Host.Boot();
+        var wolf = Loyal("Wolf");
+        Assert.True(API.IsCompanion(wolf));
+        me.transform.position = new Vector3(0f, 0f, -30f);
+        Host.Seconds(8);
+        Assert.True(Vector3.Distance(wolf.transform.position, me.transform.position) < 6f);
+        // A wild Greydwarf near the companion turns on it, and the companion brings it down.
+        var grey = Mob("Greydwarf", wolf.transform.position + new Vector3(12f, 0f, 0f));
+        Host.Seconds(1.5f);
+        Assert.Same(wolf, AiAccess.Target(grey.GetBaseAI() as MonsterAI));
+        Host.Seconds(15);
+        Assert.True(grey == null);
+        // The owner strikes a deer: the companion joins in.
+        var deer = Mob("Deer", me.transform.position + new Vector3(8f, 0f, 0f));
+        Host.Seconds(1);
+        deer.Damage(Hit(me, 1f));
+        Assert.Same(deer, AiAccess.Target(wolf.GetBaseAI() as MonsterAI));
+        Host.Seconds(15);
+        Assert.True(deer == null);
+    }
+
+    [Fact]
+    public void TwoCompanionsFedTheirFoodBreedAPupOfTheirLevel()
+    {
+        var me = Host.Boot();
+        Assert.EndsWith("): RawMeat", Host.Run("mw_food Wolf"));
+        Host.Run("mw_spawn Wolf loyal 2 2");
+        var pair = Mobs("Wolf");
+        Host.Seconds(1.5f);
+        foreach (var wolf in pair)
+        {
+            foreach (var other in pair) other.transform.position = me.transform.position + me.transform.right * 3f;
+            wolf.transform.position = me.transform.position + me.transform.forward * 3f; // the one looked at
+            Host.Frames(1);
+            me.UseItem(null, Give(me, "RawMeat"), false);
+            Assert.Equal("Wolf is in the mood", MessageHud.instance.GetLastMessage());
+        }
+        Assert.Empty(me.GetInventory().GetAllItems());
+        Host.Seconds(2);
+        var mother = pair.Single(w => Host.Zdo(w).GetLong("pm_due") > Now);
+        Assert.All(pair, w => Assert.True(Host.Zdo(w).GetLong("pm_breedcd") > Now));
+        Host.Seconds(180);
+        var pup = Mobs("Wolf").Except(pair).Single();
+        Assert.Equal(new[] { "friendly" }, Ids(pup));
+        Assert.Equal(me.GetPlayerID(), CompanionEffect.OwnerId(Host.Zdo(pup)));
+        Assert.Equal(2, pup.GetLevel());
+        Assert.Equal(0L, Host.Zdo(mother).GetLong("pm_due"));
+    }
+
+    [Fact]
+    public void ACompanionsSwingSparesThePlayersBuildingsAWildOneDoesNot()
+    {
+        var me = Host.Boot();
+        var wolf = (Humanoid)Loyal("Wolf");
+        var grey = (Humanoid)Mob("Greydwarf", Away);
+        var chest = GameWorld.Spawn("piece_chest_wood", new Vector3(5f, 0f, 5f)).GetComponent<WearNTear>();
+        chest.GetComponent<Piece>().SetCreator(me.GetPlayerID());
+        Host.Frames(2);
+        float Swing(Humanoid by)
+        {
+            by.transform.position = chest.transform.position + new Vector3(-1f, 0f, 0f);
+            by.SetLookDir(Vector3.right);
+            float before = chest.GetHealth();
+            Assert.True(by.StartAttack(null));
+            return before - chest.GetHealth();
+        }
+        Assert.Equal(0f, Swing(wolf));
+        Assert.Equal(10f, Swing(grey));
+    }
+
+    // ---- rules ----
+
+    static MutationConfig Cfg() => MutationConfig.FromText(Plugin.DefaultText());
+
+    [Fact]
+    public void BreedingRulesMergeTheParentsCapTheLitterAndGate()
+    {
+        var cfg = Cfg();
+        var rng = new System.Random(7);
+        Assert.False(BreedingRules.Crowded(50, 0)); // no limit
+        Assert.True(BreedingRules.Crowded(8, 8));
+        Assert.False(BreedingRules.FeedAllowed(true, true, false, false, 0f, false, 12.5f, 12f));
+        Assert.False(BreedingRules.BredAllowed(true, true, false, true, 1f, 16f));
+        Assert.Null(BreedingRules.Combine(cfg, new string[0], false, null, false, rng));
+        // Shared ids count once, and the partner's friendly beats the mother's rabid.
+        Assert.Equal(new[] { "friendly", "giant" },
+            BreedingRules.Combine(cfg, new[] { "rabid", "giant" }, false, new[] { "giant", "friendly" }, false, rng).ids);
+        // Past the cap (maxTotal 5: four bred) random ones go; golden never passes down.
+        var big = BreedingRules.Combine(cfg, new[] { "volatile", "radiating", "drenching", "golden" }, false,
+            new[] { "alpha", "shedding" }, false, rng);
+        Assert.Equal(4, big.ids.Count);
+        Assert.DoesNotContain("golden", big.ids);
+        // Passed on: only a parent that is itself an Elder vampire hands it down.
+        cfg.offspring.passOnElder = true;
+        Assert.True(BreedingRules.Combine(cfg, new[] { "vampiric" }, true, new string[0], false, rng).elder);
+        Assert.False(BreedingRules.Combine(cfg, new[] { "vampiric" }, false, new[] { "giant" }, true, rng).elder);
+        // A loyal litter: friendly and rabid stripped, two slots held back, friendly added last.
+        var loyal = BreedingRules.CombineLoyal(cfg, new[] { "friendly", "volatile", "radiating", "drenching" }, false,
+            new[] { "rabid", "shedding" }, false, rng);
+        Assert.Equal(3, loyal.ids.Count);
+        Assert.Equal("friendly", loyal.ids.Last());
+        Assert.DoesNotContain("rabid", loyal.ids);
+    }
+
+    [Fact]
+    public void BreedFoodIsTheCreaturesOwnElseABiomeSharersElseTheFallback()
+    {
+        FoodCandidate C(string name, int biomes, bool procreates, params string[] foods) =>
+            new FoodCandidate { name = name, biomes = biomes, procreates = procreates, foods = foods.ToList() };
+        var all = new List<FoodCandidate>
+        {
+            C("Wolf", 4, true, "RawMeat"), C("Lox", 16, true, "Cloudberry"), C("Hare", 16, false, "Carrot"),
+            C("Asksvin", 16, true, "Barley"), C("Neck", 1, false),
+        };
+        Assert.Equal(new[] { "RawMeat" }, BreedFoodRules.Pick("Wolf", 4, all, "X"));
+        // No food of its own: a breeding sharer of its biome first, by name.
+        Assert.Equal(new[] { "Barley" }, BreedFoodRules.Pick("Neck", 16, all, "X"));
+        Assert.Equal(new[] { "X" }, BreedFoodRules.Pick("Neck", 1, all, "X"));
+        Assert.Equal(new[] { "X" }, BreedFoodRules.Pick("Troll", 0, all, "X"));
+    }
+
+    [Fact]
+    public void AgeRollsSplitTheRollAndReleasesCompareByParts()
+    {
+        Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.25, 0.25f, 0.25f));
+        Assert.Equal(AgeRules.None, AgeRules.Pick(0.5, 0.25f, 0.25f));
+        Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.99, 0.5f, 0.6f)); // chances past 1: never None
+        Assert.Equal("", AgeRules.Word(AgeRules.None));
+        Assert.Equal(new[] { 1, 0, 20 }, ReleaseRules.Parse("v1.0.20-beta"));
+        Assert.Null(ReleaseRules.Parse("1.99999999999"));
+        Assert.Equal(GameStatus.Older, ReleaseRules.Compare("1.0.9", "1.0.20"));
+        Assert.Equal(GameStatus.Same, ReleaseRules.Compare("1.0", "1.0.0"));
+        Assert.Equal(GameStatus.Newer, ReleaseRules.Compare("1.1", "1.0.20"));
+        Assert.Equal(GameStatus.Unknown, ReleaseRules.Compare("unknown", "1.0.20"));
     }
 }

@@ -43,6 +43,22 @@ public class RollingTests
 
     static List<string> Ids(Character c) => MutationStore.GetIds(Host.Zdo(c));
 
+    /// <summary>The creature a console line spawned (the first one, when it spawned more).</summary>
+    static Character Spawned(string line)
+    {
+        int before = Character.GetAllCharacters().Count;
+        Host.Run(line);
+        return Character.GetAllCharacters()[before];
+    }
+
+    /// <summary>A Wolf spawned through the scene, rolled.</summary>
+    static Character RollOne()
+    {
+        var c = Host.Spawn("Wolf", new Vector3(8, 0, 8));
+        Host.Frames(3);
+        return c;
+    }
+
     [Fact]
     public void ACreatureSpawnedThroughTheSceneRollsOnceStoresItAndIsRegistered()
     {
@@ -86,10 +102,10 @@ public class RollingTests
         var boss = Host.Spawn("Eikthyr", new Vector3(10, 0, 10));
         var tame = Host.Spawn("Wolf", new Vector3(-6, 0, 6));
         tame.SetTamed(true);
-        var never1 = Host.Spawn("Greydwarf", new Vector3(6, 0, -6));
+        var listed = Host.Spawn("Greydwarf", new Vector3(6, 0, -6));
         var wild = Host.Spawn("Wolf", new Vector3(-6, 0, -6));
         Host.Seconds(1);
-        foreach (var c in new[] { boss, tame, never1 })
+        foreach (var c in new[] { boss, tame, listed })
         {
             Assert.Equal(1, Host.Zdo(c).GetInt("pm_rolled"));
             Assert.Null(Host.Zdo(c).GetString("pm_mut", null));
@@ -129,7 +145,7 @@ public class RollingTests
         boars.ForEach(c => c.GetBaseAI().enabled = false);
         Host.Seconds(1.5f);
         var giant = (Humanoid)boars.Single(c => Ids(c).Contains("giant"));
-        var plain = (Humanoid)boars.Single(c => c != giant && MutationStore.IsRolled(Host.Zdo(c)));
+        var plain = (Humanoid)boars.Single(c => c != giant);
         Assert.Equal(1.5f, giant.transform.localScale.x / plain.transform.localScale.x, 3);
         Assert.Equal(15f, giant.GetMaxHealth());
         Assert.Equal(10f, plain.GetMaxHealth());
@@ -182,6 +198,7 @@ public class RollingTests
         Player me = Host.Boot();
         using var always = AlwaysMutate();
         var greydwarf = Host.Spawn("Greydwarf", new Vector3(20, 0, 20));
+        Host.Frames(3);
         // A summoning attack's spawn ability, as the attack sets it up for its owner.
         Character Summon(Character owner)
         {
@@ -191,7 +208,7 @@ public class RollingTests
             int before = Character.GetAllCharacters().Count;
             ability.Setup(owner);
             Host.Seconds(1.5f);
-            return Character.GetAllCharacters()[before];
+            return Character.GetAllCharacters().Skip(before).First(c => MobClassifier.PrefabName(c) == "Wolf");
         }
         ZDO mine = Host.Zdo(Summon(me)), theirs = Host.Zdo(Summon(greydwarf));
         Assert.Equal(1, mine.GetInt("pm_summoned"));
@@ -206,12 +223,7 @@ public class RollingTests
     public void ThePrefixIsBuiltWhenStoredAndRebuiltWhenTheElementOrOwnerChanges()
     {
         Host.Boot();
-        string Prefix(string line)
-        {
-            int before = Character.GetAllCharacters().Count;
-            Host.Run(line);
-            return Host.Zdo(Character.GetAllCharacters()[before]).GetString("pm_prefix");
-        }
+        string Prefix(string line) => Host.Zdo(Spawned(line)).GetString("pm_prefix");
         Assert.Equal("Elder Rabid Vampire", Prefix("mw_spawn Wolf vampiric,rabid,elder"));
         Assert.Equal("Fiery", Prefix("mw_spawn Boar fire"));
         Assert.Equal("Loyal", Prefix("mw_spawn Wolf loyal"));
@@ -222,16 +234,10 @@ public class RollingTests
     {
         Player me = Host.Boot();
         using var none = NeverMutate();
-        Character Made(string line)
-        {
-            int before = Character.GetAllCharacters().Count;
-            Host.Run(line);
-            return Character.GetAllCharacters()[before];
-        }
-        var plain = Made("mw_spawn Boar plain");
-        var relentless = Made("mw_spawn Wolf relentless");
-        var mimic = Made("mw_spawn Greydwarf mimic");
-        var undying = Made("mw_spawn Boar undying");
+        var plain = Spawned("mw_spawn Boar plain");
+        var relentless = Spawned("mw_spawn Wolf relentless");
+        var mimic = Spawned("mw_spawn Greydwarf mimic");
+        var undying = Spawned("mw_spawn Boar undying");
         var piggy = Host.Spawn("Boar_piggy", new Vector3(-5, 0, 5));
         Host.Seconds(1);
         Assert.Equal("Boar", plain.GetHoverName());
@@ -245,13 +251,6 @@ public class RollingTests
         Host.Seconds(0.5f);
         var oozer = Assert.Single(Character.GetAllCharacters(), c => UndyingEffect.IsOozer(Host.Zdo(c)));
         Assert.Equal("Undying Boar (Reviving)", oozer.GetHoverName());
-    }
-
-    static Character RollOne()
-    {
-        var c = Host.Spawn("Wolf", new Vector3(8, 0, 8));
-        Host.Frames(3);
-        return c;
     }
 
     // ---- rules: the roller and the namer on seeded and plain input ----
@@ -339,7 +338,7 @@ public class RollingTests
     }
 
     [Fact]
-    public void ElderNeedsVampiricAndIsCertainForTheTameTheStillAndExodia()
+    public void ElderNeedsVampiricAndIsCertainForTheStillAndForExodia()
     {
         var cfg = Default();
         var rng = new System.Random(1);

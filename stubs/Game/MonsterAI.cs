@@ -14,7 +14,7 @@ public class MonsterAI : BaseAI
     private GameObject m_follow;
     private float m_timeSinceSensedTargetCreature;
     private Vector3 m_lastKnownTargetPos = Vector3.zero;
-    private bool m_beenAtLastPos;
+    private bool m_beenAtLastPos = true;
     private float m_updateTargetTimer;
 
     public bool IsEventCreature() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("EventCreature", false); }

@@ -68,6 +68,23 @@ public class Terminal : MonoBehaviour
             }
             args.Context.AddString("Removed item drops: " + n);
         }, true);
+        // The game's own spawn: the ZNetScene prefab, instantiated a few metres ahead of the player.
+        new ConsoleCommand("spawn", "spawn <prefab> [amount] [level]", args =>
+        {
+            GameObject prefab = args.Args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args.Args[1]) : null;
+            Player me = Player.m_localPlayer;
+            if (prefab == null || me == null) { args.Context.AddString("Missing object " + (args.Args.Length > 1 ? args.Args[1] : "")); return; }
+            int amount = args.Args.Length > 2 && int.TryParse(args.Args[2], out int a) ? a : 1;
+            int level = args.Args.Length > 3 && int.TryParse(args.Args[3], out int l) ? l : 1;
+            for (int i = 0; i < amount; i++)
+            {
+                Vector3 at = me.transform.position + me.transform.forward * 2f + Random.insideUnitSphere * 0.5f * i;
+                at.y = me.transform.position.y;
+                Character c = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Character>();
+                if (c != null && level > 1) c.SetLevel(level);
+            }
+            args.Context.AddString("Spawning object " + args.Args[1]);
+        }, true);
     }
 
     public virtual void AddString(string text)
