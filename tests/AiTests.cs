@@ -182,6 +182,7 @@ public class AiTests
         Host.Seconds(10);
         int coins = Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Coins"));
         Assert.Equal(200, coins);   // a Meadows golden one's coins
+        Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("Amber"));   // and its gems
     }
 
     [Fact]

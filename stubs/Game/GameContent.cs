@@ -97,6 +97,8 @@ public static class GameContent
             ("Honey", "Honey", ItemType.Consumable, 50, 0.2f), ("Raspberry", "Raspberries", ItemType.Consumable, 50, 0.1f),
             ("Blueberries", "Blueberries", ItemType.Consumable, 50, 0.1f), ("Cloudberry", "Cloudberries", ItemType.Consumable, 50, 0.1f),
             ("Carrot", "Carrot", ItemType.Consumable, 50, 0.3f),
+            ("Amber", "Amber", ItemType.Material, 50, 0.1f), ("AmberPearl", "Amber pearl", ItemType.Material, 50, 0.1f),
+            ("Ruby", "Ruby", ItemType.Material, 50, 0.1f),
             ("MeadBaseHealthMinor", "Mead base: Minor healing", ItemType.Material, 1, 1f),
             ("MeadBaseStaminaMinor", "Mead base: Minor stamina", ItemType.Material, 1, 1f) })
             Item(it.name, it.text, it.type, it.stack, it.weight);
