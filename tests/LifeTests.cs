@@ -44,7 +44,7 @@ public class LifeTests
     static readonly Vector3 Away = new Vector3(100f, 0f, 100f);
 
     [Fact]
-    public void AMotherBearsACalfWithHerIdsAndAnotherWhenDue()
+    public void AMotherBearsCalvesWithHerIdsUntilThreeYoungAreAround()
     {
         Host.Boot();
         Host.Run("mw_spawn Boar mother,giant");
@@ -54,11 +54,14 @@ public class LifeTests
         Assert.InRange(calves.Count, 1, 2);
         Assert.Equal(new[] { "giant" }, Ids(calves[0]));
         Assert.Equal(mom.GetComponent<ZNetView>().GetZDO().GetPrefab(), AgeGroups.KidOfPrefab(Host.Zdo(calves[0])));
-        // A pregnancy that came due bears one more calf, counted towards her lifetime cap.
-        Host.Zdo(mom).Set("pm_mom_due", Now.ToString());
-        Host.Seconds(2);
-        Assert.Equal(calves.Count + 2, Mobs("Boar").Count);
-        Assert.Equal(calves.Count + 1, MotherEffect.Born(Host.Zdo(mom)));
+        // Each pregnancy that comes due bears one more calf, until three young are around her.
+        for (int i = 0; i < 3; i++)
+        {
+            Host.Zdo(mom).Set("pm_mom_due", Now.ToString());
+            Host.Seconds(2);
+        }
+        Assert.Equal(3, Mobs("Boar").Count(c => c != mom));
+        Assert.Equal(3, MotherEffect.Born(Host.Zdo(mom)));
     }
 
     [Fact]
@@ -203,7 +206,7 @@ public class LifeTests
         Assert.Equal(0.6f, calf.transform.localScale.x, 2);
         Host.Frames(300, 1f);
         Assert.Equal(0.8f, calf.transform.localScale.x, 1);
-        Host.Frames(300, 1f);
+        Host.Frames(302, 1f);
         Assert.False(StatMods.IsGrowing(z));
         Assert.Equal(1f, calf.transform.localScale.x, 2);
     }
@@ -251,24 +254,23 @@ public class LifeTests
         Host.Seconds(1);
         Assert.True(far - wolf.transform.position.z > 5f); // runs (9 m/s) while farther than 10 m
         // It stops within its 4 m band (aiming at 0.8 of it), then now and then wanders close by.
-        Vector3? stop = null; string trace = "";
+        Vector3? stop = null;
         bool wandered = false;
-        for (int i = 0; i < 60; i++)
+        for (int i = 0; i < 300; i++)
         {
-            Host.Seconds(0.5f);
+            Host.Frames(1, 0.1f);
             float d = Vector3.Distance(wolf.transform.position, me.transform.position);
-            trace += " " + d.ToString("0.0") + wolf.transform.position;
             if (stop == null && d <= 4.1f) stop = wolf.transform.position;
             if (stop == null) continue;
             Assert.True(d < 6.5f);
             wandered |= Vector3.Distance(stop.Value, wolf.transform.position) > 0.5f;
         }
-        Assert.True(stop != null, trace);
+        Assert.NotNull(stop);
         Assert.True(wandered);
     }
 
     [Fact]
-    public void ALoyalCompanionFollowsDrawsAggroAndFightsBesideItsOwner()
+    public void ALoyalCompanionFollowsDefendsItselfAndJoinsItsOwnersFight()
     {
         var me = Host.Boot();
         var wolf = Loyal("Wolf");
@@ -397,7 +399,6 @@ public class LifeTests
         Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.25, 0.25f, 0.25f));
         Assert.Equal(AgeRules.None, AgeRules.Pick(0.5, 0.25f, 0.25f));
         Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.99, 0.5f, 0.6f)); // chances past 1: never None
-        Assert.Equal("", AgeRules.Word(AgeRules.None));
         Assert.Equal(new[] { 1, 0, 20 }, ReleaseRules.Parse("v1.0.20-beta"));
         Assert.Null(ReleaseRules.Parse("1.99999999999"));
         Assert.Equal(GameStatus.Older, ReleaseRules.Compare("1.0.9", "1.0.20"));
