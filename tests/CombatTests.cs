@@ -29,11 +29,12 @@ public class CombatTests
         victim.Damage(hit);
     }
 
-    /// <summary>The attacker swings its weapon at the target, as its AI or the player would.</summary>
+    /// <summary>The attacker swings its weapon at the target, as its AI or the player would, until it lands.</summary>
     static void Strike(Humanoid attacker, Character target)
     {
         attacker.SetLookDir(target.transform.position - attacker.transform.position);
         Assert.True(attacker.StartAttack(target));
+        Host.Seconds(0.5f);
     }
 
     static void Wield(Player p, string item)

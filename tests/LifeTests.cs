@@ -191,9 +191,6 @@ public class LifeTests
         var me = Host.Boot();
         Host.Run("mw_spawn Boar mother,loyal");
         var mom = Mobs("Boar").Single();
-        // Held still: in the newborn's first frame, before it is known as a companion, the
-        // stand-in's instant swings would have the two fight (see the report).
-        mom.GetComponent<BaseAI>().enabled = false;
         for (int i = 0; i < 50 && Mobs("Boar").Count == 1; i++) Host.Frames(1);
         var calf = Mobs("Boar").First(c => c != mom); // a twin now and then
         var z = Host.Zdo(calf);
@@ -336,6 +333,7 @@ public class LifeTests
             by.SetLookDir(Vector3.right);
             float before = chest.GetHealth();
             Assert.True(by.StartAttack(null));
+            Host.Seconds(0.5f); // the swing lands partway through the attack
             return before - chest.GetHealth();
         }
         Assert.Equal(0f, Swing(wolf));

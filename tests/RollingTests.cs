@@ -157,12 +157,13 @@ public class RollingTests
             boar.SetLookDir(-me.transform.forward);
             float before = me.GetHealth();
             Assert.True(boar.StartAttack(me));
+            Host.Seconds(1f); // the bite lands partway through the attack
             return before - me.GetHealth();
         }
         Assert.Equal(10f, Bite(plain), 3);
         Assert.Equal(15f, Bite(giant), 3);
-        // Attack speed 0.6: the giant's bite takes 1/0.6 as long.
-        Host.Seconds(2f);
+        // Attack speed 0.6: the giant's bite takes 1/0.6 as long (2 s after it began).
+        Host.Seconds(1f);
         Assert.False(plain.InAttack());
         Assert.True(giant.InAttack());
     }

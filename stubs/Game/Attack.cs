@@ -13,6 +13,7 @@ public class Attack
     public float m_attackRange = 1.5f;
     public float m_attackAngle = 90f;
     public float m_attackDuration = 1f;
+    public float m_hitTime = 0.3f; // share of the duration after which a swing lands
     public float m_attackForce = 20f;
     public float m_damageMultiplier = 1f;
     public float m_projectileVel = 10f;
@@ -30,13 +31,19 @@ public class Attack
         m_target = target;
         switch (m_attackType)
         {
-            case AttackType.Area: DoAreaAttack(); break;
             case AttackType.Projectile:
             case AttackType.TriggerProjectile: FireProjectile(); break;
             case AttackType.None: return false;
-            default: DoMeleeAttack(); break;
         }
         return true;
+    }
+
+    // A melee or area swing lands at its hit time: the wielder calls this then (Humanoid.Update).
+    public void OnAttackTrigger()
+    {
+        if (m_character == null || m_character.IsDead()) return;
+        if (m_attackType == AttackType.Area) DoAreaAttack();
+        else if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,6 +14,7 @@ public class Humanoid : Character
     protected bool m_blocking;
     protected float m_blockTimer = -1f;
     protected float m_attackEnd;
+    protected float m_attackHit = -1f;
     protected Attack m_currentAttack;
 
     protected override void Awake()
@@ -45,6 +46,9 @@ public class Humanoid : Character
     {
         base.Update();
         if (m_blocking) m_blockTimer += Time.deltaTime;
+        if (m_attackHit < 0f || Time.time < m_attackHit) return;
+        m_attackHit = -1f;
+        m_currentAttack.OnAttackTrigger();
     }
 
     public Inventory GetInventory() { return m_inventory; }
@@ -98,6 +102,7 @@ public class Humanoid : Character
         Animator animator = GetComponentInChildren<Animator>();
         float pace = animator != null && animator.enabled && animator.speed > 0.01f ? animator.speed : 1f;
         m_attackEnd = Time.time + m_currentAttack.m_attackDuration / pace;
+        m_attackHit = Time.time + m_currentAttack.m_attackDuration * m_currentAttack.m_hitTime / pace;
         return m_currentAttack.Start(this, weapon, target);
     }
 
