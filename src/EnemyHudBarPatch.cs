@@ -35,11 +35,7 @@ namespace MutagenicWilds
             return f?.GetValue(o);
         }
 
-        private static void Prefix(out bool __state)
-        {
-            NameColor.InHud++;
-            __state = true;
-        }
+        private static void Prefix() => NameColor.InHud++;
 
         /// <summary>Runs before the fading, so the bar it measures has this frame's rows.</summary>
         [HarmonyPriority(Priority.High)]
@@ -70,9 +66,6 @@ namespace MutagenicWilds
             catch (Exception e) { Safe.Err("Glyph bars", e); }
         }
 
-        private static void Finalizer(bool __state)
-        {
-            if (__state) NameColor.InHud--;
-        }
+        private static void Finalizer() => NameColor.InHud--;
     }
 }

@@ -11,8 +11,7 @@ public class AiTests
     /// <summary>A creature spawned by the console with these ids (or "plain"), then placed.</summary>
     static Character Spawn(string prefab, string ids, Vector3 at, int level = 1)
     {
-        Host.Run($"mw_spawn {prefab} {ids} {level}");
-        Character c = Character.GetAllCharacters().Last();
+        Character c = Host.Spawned($"mw_spawn {prefab} {ids} {level}");
         c.transform.position = at;
         return c;
     }
@@ -20,9 +19,6 @@ public class AiTests
     static Character Target(Character c) => AiAccess.Target((MonsterAI)c.GetBaseAI());
 
     static ZDOID Id(Character c) => Host.Zdo(c).m_uid;
-
-    static HitData Hit(Character from, float damage) =>
-        new HitData { m_damage = new HitData.DamageTypes { m_damage = damage }, m_attacker = from != null ? Id(from) : ZDOID.None };
 
     [Fact]
     public void RelentlessKeepsItsFirstTargetUntilItDies()
@@ -37,7 +33,7 @@ public class AiTests
         Host.Seconds(3);
         Assert.Same(first, Target(mob));
         Assert.Equal(0f, ((MonsterAI)mob.GetBaseAI()).m_maxChaseDistance);
-        first.Damage(Hit(null, 1000f));
+        Host.Hit(first, 1000f);
         Host.Seconds(3);
         Assert.Equal(Id(p), Host.Zdo(mob).GetZDOID("pm_rel_t"));
         Assert.Same(p, Target(mob));
@@ -89,7 +85,7 @@ public class AiTests
         warden.transform.position = new Vector3(0, 0, 20);
         Host.Seconds(3);
         Assert.Null(Target(warden));
-        victim.Damage(Hit(p, 1f));
+        Host.Hit(victim, 1f, p);
         Host.Seconds(1);
         Assert.Same(p, WardenEffect.Targets.Get(warden));
         Assert.Same(p, Target(warden));
@@ -119,7 +115,7 @@ public class AiTests
         Character friend = Spawn("Greydwarf", "friendly", new Vector3(0, 0, 2));
         Host.Seconds(1);
         float hp = p.GetHealth();
-        friend.Damage(Hit(p, 5f));
+        Host.Hit(friend, 5f, p);
         Host.Seconds(3);
         Assert.Null(Target(friend));
         Assert.False(friend.GetBaseAI().IsAlerted());
@@ -178,7 +174,7 @@ public class AiTests
 
         Character loot = Spawn("Greydwarf", "golden", p.transform.position + new Vector3(0, 0, 6));
         Host.Seconds(1);
-        loot.Damage(Hit(p, 1000f));
+        Host.Hit(loot, 1000f, p);
         Host.Seconds(10);
         int coins = Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Coins"));
         Assert.Equal(200, coins);   // a Meadows golden one's coins
@@ -202,9 +198,7 @@ public class AiTests
     public void AParriedBiteStunsTheRabidOne()
     {
         Player p = Host.Boot();
-        var spear = ObjectDB.instance.GetItemPrefab("SpearWolfFang").GetComponent<ItemDrop>().m_itemData.Clone();
-        p.GetInventory().AddItem(spear);
-        p.EquipItem(spear);
+        p.EquipItem(Host.Give(p, "SpearWolfFang"));
         Character rabid = Spawn("Troll", "rabid", new Vector3(0, 0, 3));
         float hp = p.GetHealth();
         double until = 0;
@@ -227,7 +221,7 @@ public class AiTests
         Character alpha = Spawn("Greydwarf", "alpha", new Vector3(0, 0, 20));
         var kin = new[] { 22, 24, 26, 28, 70 }.Select(z => Spawn("Greydwarf", "plain", new Vector3(0, 0, z))).ToArray();
         Host.Seconds(1);
-        alpha.Damage(Hit(p, 5f));
+        Host.Hit(alpha, 5f, p);
         Host.Seconds(1);
         Assert.True(Host.Zdo(alpha).GetLong("pm_alpha_call") > 0);
         for (int i = 0; i < kin.Length; i++)

@@ -10,23 +10,12 @@ namespace MutagenicWilds.Tests;
 /// <summary>J29-J42: combat mutations, driven through Character.Damage, attacks and frames.</summary>
 public class CombatTests
 {
-    /// <summary>Runs an mw_spawn line and returns the creature it made (the newest one), its AI
-    /// switched off before its first frame unless it should move.</summary>
+    /// <summary>The creature an mw_spawn line made, its AI switched off before its first frame unless it should move.</summary>
     static Character Spawn(string line, bool still = true)
     {
-        Assert.StartsWith("spawned 1 x", Host.Run(line));
-        Character c = Character.GetAllCharacters().Last(x => !x.IsPlayer());
+        Character c = Host.Spawned(line);
         if (still) c.GetComponent<BaseAI>().enabled = false;
         return c;
-    }
-
-    /// <summary>A plain weapon blow from the attacker.</summary>
-    static void Hit(Character victim, Character from, float slash)
-    {
-        var hit = new HitData { m_point = victim.transform.position };
-        hit.m_damage.m_slash = slash;
-        hit.SetAttacker(from);
-        victim.Damage(hit);
     }
 
     /// <summary>The attacker swings its weapon at the target, as its AI or the player would, until it lands.</summary>
@@ -35,15 +24,6 @@ public class CombatTests
         attacker.SetLookDir(target.transform.position - attacker.transform.position);
         Assert.True(attacker.StartAttack(target));
         Host.Seconds(0.5f);
-    }
-
-    static void Wield(Player p, string item)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        ItemDrop.ItemData data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        data.m_dropPrefab = prefab;
-        p.GetInventory().AddItem(data);
-        p.EquipItem(data);
     }
 
     static bool Has(Character c, string status) => c.GetSEMan().HaveStatusEffect(status.GetStableHashCode());
@@ -60,8 +40,8 @@ public class CombatTests
             Character boar = Spawn("mw_spawn Boar volatile");
             Character undying = Spawn("mw_spawn Greydwarf undying dist=6");
             Host.Frames(3);
-            Hit(undying, p, 500f);
-            Hit(boar, p, 500f);
+            Host.Hit(undying, 500f, p);
+            Host.Hit(boar, 500f, p);
             Host.Frames(3);
             var kill = Assert.Single(kills);
             Assert.Equal(new[] { "volatile" }, kill.ids);
@@ -79,14 +59,14 @@ public class CombatTests
         var gc = (Humanoid)Spawn("mw_spawn Greydwarf glass_cannon dist=2");
         Host.Frames(3);
         Assert.Equal(1f, gc.GetMaxHealth());
-        Wield(p, "SwordSilver");
+        p.EquipItem(Host.Give(p, "SwordSilver"));
         p.Block(true);
         Strike(gc, p);
         Assert.Equal(1f, p.GetHealth(), 3);
         Host.Seconds(2);
         Strike(gc, p);
         Assert.True(p.GetHealth() <= 0f);
-        Hit(gc, p, 1f);
+        Host.Hit(gc, 1f, p);
         Host.Frames(2);
         Assert.True(gc == null);
     }
@@ -99,8 +79,8 @@ public class CombatTests
         Character kin = Spawn("mw_spawn Greydwarf plain dist=2.5");
         Character boar = Spawn("mw_spawn Boar plain dist=1.5");
         Host.Frames(3);
-        Hit(vol, p, 40f);
-        Hit(vol, p, 20f);
+        Host.Hit(vol, 40f, p);
+        Host.Hit(vol, 20f, p);
         Assert.Equal(60f, Host.Zdo(vol).GetFloat("pm_vol_dmg"));
         Host.Seconds(4);
         Assert.Equal(100f, p.GetHealth());
@@ -154,7 +134,7 @@ public class CombatTests
     {
         Host.Boot();
         MutationConfig game = Plugin.Cfg;
-        var only = MutationConfig.FromText(Plugin.DefaultText());
+        var only = Host.DefaultConfig();
         foreach (MutationDef d in only.mutations.Values) d.weight = 0;
         only.mutations["elemental"].weight = 10;
         only.spawnChance.chanceMultiplier = 10f;
@@ -174,8 +154,8 @@ public class CombatTests
         Character surtling = Spawn("mw_spawn Surtling plain dist=6");
         Character skeleton = Spawn("mw_spawn Skeleton plain dist=8");
         Host.Frames(3);
-        Hit(surtling, frost, 10f);
-        Hit(skeleton, poison, 10f);
+        Host.Hit(surtling, 10f, frost);
+        Host.Hit(skeleton, 10f, poison);
         Assert.Equal(5f, surtling.GetHealth(), 3);
         Assert.Equal(40f, skeleton.GetHealth());
     }
@@ -189,7 +169,7 @@ public class CombatTests
         {
             Character m = Spawn("mw_spawn Greydwarf " + element + " dist=3");
             Host.Frames(2);
-            Hit(p, m, 10f);
+            Host.Hit(p, 10f, m);
             Assert.True(Has(p, status), element);
             if (element == "frost")
             {
@@ -234,7 +214,7 @@ public class CombatTests
         Player p = Host.Boot();
         Character frost = Spawn("mw_spawn Boar frost dist=20");
         Host.Frames(3);
-        Hit(p, frost, 4f);
+        Host.Hit(p, 4f, frost);
         Assert.True(Has(p, PmFrost.Id));
         Spawn("mw_spawn Troll fire dist=2.5");
         // Out of the player's sight, a plain Greydwarf flees another fire one; a fire one stays.
@@ -280,7 +260,7 @@ public class CombatTests
         {
             p.Heal(100f);
             v.SetHealth(100f);
-            Hit(p, v, 10f);
+            Host.Hit(p, 10f, v);
             Assert.Equal(100f + share * (100f - p.GetHealth()), v.GetHealth(), 3);
         }
     }
@@ -313,7 +293,7 @@ public class CombatTests
         Character first = Spawn("mw_spawn Boar undying dist=3");
         Character second = Spawn("mw_spawn Boar undying dist=12");
         Host.Frames(3);
-        Hit(first, p, 50f);
+        Host.Hit(first, 50f, p);
         Host.Frames(2);
         Character regrows = Character.GetAllCharacters().Last();
         ZDO z = Host.Zdo(regrows);
@@ -322,11 +302,11 @@ public class CombatTests
         Assert.Equal("undying", z.GetString("pm_oz_ids"));
         Assert.Equal(30f, regrows.GetMaxHealth());
         Assert.Equal(12f, regrows.GetHealth());
-        Hit(second, p, 50f);
+        Host.Hit(second, 50f, p);
         Host.Seconds(1);
         Character killed = Character.GetAllCharacters().Last();
         int mark = Host.Mark();
-        Hit(killed, p, 100f);
+        Host.Hit(killed, 100f, p);
         Host.Seconds(17);
         Assert.Contains(Host.LogSince(mark), l => l.Contains("Undying: final kill, original Boar recreated and killed"));
         Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("Ooze"));
@@ -345,11 +325,11 @@ public class CombatTests
         Character immortal = Spawn("mw_spawn Boar immortal dist=1.5");
         Character troll = Spawn("mw_spawn Troll plain dist=30");
         Host.Frames(3);
-        Wield(p, "SwordSilver");
+        p.EquipItem(Host.Give(p, "SwordSilver"));
         Strike(p, immortal);
         Host.Frames(2);
         Assert.Equal(1f, immortal.GetHealth());
-        Wield(p, "pm_SwordAllblack");
+        p.EquipItem(Host.Give(p, "pm_SwordAllblack"));
         Host.Seconds(1.5f);
         Strike(p, immortal);
         Host.Frames(2);
@@ -382,16 +362,6 @@ public class CombatTests
         Assert.True(ChargeRules.InReach(5.4f, 3f, 4f));
         Assert.False(ChargeRules.InReach(5.6f, 3f, 4f));
         Assert.False(ChargeRules.InReach(0f, 1f, 0f));
-    }
-
-    [Fact]
-    public void BlastCapIsWorkedOutThroughTheVictimsArmour()
-    {
-        // 100 on 100 health capped at half, through 10 armour: 60 lands as 50.
-        Assert.Equal(60f, BlastRules.ForVictim(100f, 100f, 10f, 0.5f), 3);
-        Assert.Equal(50f, BlastRules.AfterArmour(60f, 10f), 3);
-        Assert.Equal(60f, BlastRules.BeforeArmour(50f, 10f), 3);
-        Assert.Equal(100f, BlastRules.ForVictim(100f, 100f, 0f, 0f));
     }
 
     [Fact]
@@ -456,32 +426,5 @@ public class CombatTests
         Assert.False(UndyingRules.InGrace(born, born - 1, 0.5f));
         Assert.False(UndyingRules.StillNeedsKilling(false, 5f, 4.1f, 4f));
         Assert.True(UndyingRules.StillNeedsKilling(false, 5f, 3f, 4f));
-    }
-
-    [Fact]
-    public void ShelterSearchStartsOnTheNearRingAndGivesUpWhenStuck()
-    {
-        Assert.Equal(1, ShelterRules.Rings(0f));
-        Assert.Equal(3, ShelterRules.Rings(13f));
-        Assert.Equal(5, ShelterRules.Rings(30f));
-        Assert.Equal(28, ShelterRules.PointsIn(5));
-        Assert.Equal(34f, ShelterRules.RingDistance(99));
-        ShelterRules.Offset(0, 0, 0f, out float dx, out float dz);
-        Assert.Equal((0f, 4f), (dx, dz));
-        ShelterRules.Offset(1, 3, 0f, out dx, out dz);
-        Assert.Equal(8f, dx, 3);
-        Assert.Equal(0f, dz, 3);
-        Assert.True(ShelterRules.Stuck(6f));
-        Assert.False(ShelterRules.Stuck(5.9f));
-    }
-
-    [Fact]
-    public void GlassCannonShareComesFromTheBiomeAndOnlyBelowOne()
-    {
-        var cfg = MutationConfig.FromText(Plugin.DefaultText());
-        Assert.Equal(0.5f, AbsorbRules.GlassCannonShare(cfg, "Meadows"));
-        Assert.Equal(0.75f, AbsorbRules.GlassCannonShare(cfg, "BlackForest"));
-        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Swamp"));
-        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Plains"));
     }
 }

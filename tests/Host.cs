@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -17,15 +18,20 @@ public static class Host
 {
     public static string Root;
 
-    /// <summary>A fresh start of the game with the plug-in, in a new root folder unless one is given.</summary>
-    public static void Load(string root = null)
+    /// <summary>A fresh start of the game with the plug-in (and other plug-ins' assemblies), in a new root folder unless one is given.</summary>
+    public static void Load(string root = null, params Assembly[] others)
     {
-        // A restarted game has no patches left from the last run.
-        new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        Unload();
+        Root = root ?? NewRoot();
+        Chainloader.Start(Root, others.Prepend(typeof(Plugin).Assembly).ToArray());
+    }
+
+    /// <summary>Ends the last run: a restarted game has none of its plug-ins or patches left.</summary>
+    public static void Unload()
+    {
+        foreach (string id in Chainloader.PluginInfos.Keys.Append(Plugin.Guid).Distinct().ToList()) new Harmony(id).UnpatchAll(id);
         foreach (var info in Chainloader.PluginInfos.Values.Where(i => i.Instance != null))
             UnityEngine.Object.DestroyImmediate(info.Instance.gameObject);
-        Root = root ?? NewRoot();
-        Chainloader.Start(Root, typeof(Plugin).Assembly);
     }
 
     static string _bootRoot;
@@ -49,7 +55,39 @@ public static class Host
     /// <summary>Spawns a prefab through ZNetScene, as the game's spawners do.</summary>
     public static Character Spawn(string prefab, Vector3 at) => GameWorld.Spawn(prefab, at).GetComponent<Character>();
 
+    /// <summary>Runs an mw_spawn line, as a player would, and returns the (first) creature it made.</summary>
+    public static Character Spawned(string line)
+    {
+        int before = Character.GetAllCharacters().Count;
+        Assert.StartsWith("spawned ", Run(line));
+        return Character.GetAllCharacters()[before];
+    }
+
+    /// <summary>A plain weapon blow (slash) on the victim, from the attacker if one is given.</summary>
+    public static void Hit(Character victim, float slash, Character attacker = null)
+    {
+        var hit = new HitData { m_point = victim.transform.position };
+        hit.m_damage.m_slash = slash;
+        hit.SetAttacker(attacker);
+        victim.Damage(hit);
+    }
+
+    /// <summary>An item from the database into the inventory, as a pick-up puts it there.</summary>
+    public static ItemDrop.ItemData Give(Humanoid who, string item)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+        var data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        data.m_dropPrefab = prefab;
+        who.GetInventory().AddItem(data);
+        return data;
+    }
+
     public static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+
+    public static System.Collections.Generic.List<string> Ids(Character c) => MutationStore.GetIds(Zdo(c));
+
+    /// <summary>The plug-in's default mutation config, fresh.</summary>
+    public static MutationConfig DefaultConfig() => MutationConfig.FromText(Plugin.DefaultText());
 
     public static string NewRoot()
     {

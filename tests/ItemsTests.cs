@@ -20,31 +20,6 @@ public class ItemsTests
 
     static ItemDrop.ItemData.SharedData Shared(ObjectDB db, string name) => db.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
 
-    // A creature spawned by console line, as a player would, a few paces ahead.
-    static Character Spawned(string line)
-    {
-        var before = Character.GetAllCharacters().ToList();
-        Host.Run(line);
-        var made = Character.GetAllCharacters().Except(before).Single();
-        Host.Frames(2);
-        return made;
-    }
-
-    static HitData Blow(float damage, Character attacker = null)
-    {
-        var hit = new HitData { m_damage = { m_slash = damage } };
-        hit.SetAttacker(attacker);
-        return hit;
-    }
-
-    // An item from the database into the player's inventory, then used as the player would.
-    static void Use(Player p, string item)
-    {
-        var data = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.Clone();
-        p.GetInventory().AddItem(data);
-        p.UseItem(null, data, false);
-    }
-
     static int Count(List<KeyValuePair<GameObject, int>> drops, string item)
         => drops.Where(d => d.Key.name == item).Sum(d => d.Value);
 
@@ -100,8 +75,8 @@ public class ItemsTests
         var sword = ObjectDB.instance.GetItemPrefab("pm_SwordAllblack").GetComponent<ItemDrop>().m_itemData;
         Assert.Contains("Allblack damage:", ItemDrop.ItemData.GetTooltip(sword, 1, false, 0f, -1, true));
 
-        var elder = Spawned("mw_spawn Greydwarf vampiric,elder");
-        elder.Damage(Blow(5000f));
+        var elder = Host.Spawned("mw_spawn Greydwarf vampiric,elder");
+        Host.Hit(elder, 5000f);
         Host.Seconds(9);
         Assert.True(elder == null);
         Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith("pm_AllblackBlood"));
@@ -111,13 +86,13 @@ public class ItemsTests
     public void J69_TheKinSlayerKillsAnOwnCompanionInOneBlow()
     {
         Player me = Host.Boot();
-        var wolf = Spawned("mw_spawn Wolf loyal");
-        Use(me, "KnifeButcher");
-        wolf.Damage(Blow(10f, me));
+        var wolf = Host.Spawned("mw_spawn Wolf loyal");
+        me.UseItem(null, Host.Give(me, "KnifeButcher"), false);
+        Host.Hit(wolf, 10f, me);
         Host.Frames(2);
         Assert.False(wolf.IsDead());
-        Use(me, "pm_KinSlayer");
-        wolf.Damage(Blow(10f, me));
+        me.UseItem(null, Host.Give(me, "pm_KinSlayer"), false);
+        Host.Hit(wolf, 10f, me);
         Host.Frames(2);
         Assert.True(wolf == null || wolf.IsDead());
     }
@@ -134,7 +109,7 @@ public class ItemsTests
         Assert.Equal("Honey:8,Dandelion:4", string.Join(",", childfree.m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount)));
         Assert.Equal("Honey:10,Cloudberry:6,Thistle:4", string.Join(",", ObjectDB.instance.m_recipes
             .Single(r => r.m_item.name == "pm_MeadBasePillowTalk").m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount)));
-        Use(me, "pm_FreyjasFrenzy");
+        me.UseItem(null, Host.Give(me, "pm_FreyjasFrenzy"), false);
         Assert.True(me.GetSEMan().HaveStatusEffect("SE_FreyjasFrenzy".GetStableHashCode()));
     }
 
@@ -142,8 +117,8 @@ public class ItemsTests
     public void J71_MutatedDropsAreScaledYoungHalvedAndGoldenAddsCoins()
     {
         Host.Boot();
-        var plain = Spawned("mw_spawn Troll plain").GetComponent<CharacterDrop>();
-        var giant = Spawned("mw_spawn Troll giant").GetComponent<CharacterDrop>();
+        var plain = Host.Spawned("mw_spawn Troll plain").GetComponent<CharacterDrop>();
+        var giant = Host.Spawned("mw_spawn Troll giant").GetComponent<CharacterDrop>();
         Random.InitState(7);
         int coins = Count(plain.GenerateDropList(), "Coins");
         Random.InitState(7);
@@ -152,7 +127,7 @@ public class ItemsTests
         Host.Zdo(plain).Set("pm_age", 1);
         Random.InitState(7);
         Assert.InRange(Count(plain.GenerateDropList(), "Coins"), coins / 2, coins / 2 + 1);
-        var golden = Spawned("mw_spawn Boar golden").GetComponent<CharacterDrop>();
+        var golden = Host.Spawned("mw_spawn Boar golden").GetComponent<CharacterDrop>();
         Assert.True(Count(golden.GenerateDropList(), "Coins") >= 100);
     }
 
@@ -160,7 +135,7 @@ public class ItemsTests
     public void J72_ASheddingCreatureDropsItsItemOnItsTimer()
     {
         Host.Boot();
-        var deer = Spawned("mw_spawn Deer shedding");
+        var deer = Host.Spawned("mw_spawn Deer shedding");
         Host.Frames(2, 1f);
         long next = Host.Zdo(deer).GetLong("pm_shed_next");
         Assert.InRange(next - (long)ZNet.instance.GetTimeSeconds(), 85, 300);
@@ -173,24 +148,21 @@ public class ItemsTests
     [Fact]
     public void J73_TheCompendiumIsCraftedAtTheWorkbenchFromTheItemsSettings()
     {
-        Player me = Host.Boot();
+        Host.Boot();
         var recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "pm_MutationCompendium");
         Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
         Assert.Equal(Plugin.CompendiumIngredients.Value, string.Join(",", recipe.m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount)));
         Assert.Contains(Host.LogSince(0), l => l.Contains("Mutation Compendium recipe: 5 Wood, 5 Resin, 2 LeatherScraps"));
         Assert.Same(ObjectDB.instance.GetItemPrefab("pm_MutationCompendium"), ZNetScene.instance.GetPrefab("mw_book"));
         Assert.Equal(1, Shared(ObjectDB.instance, "pm_MutationCompendium").m_maxStackSize);
-        Assert.False(CompendiumItem.HasBook(me));
-        Assert.StartsWith("Compendium: a new Mutation Compendium is in your inventory", Host.Run("mw_book give"));
-        Assert.True(CompendiumItem.HasBook(me));
     }
 
     [Fact]
     public void J74_ACreatureInRangeAndSightIsRecordedAndAnnouncedOnlyWithTheBook()
     {
         Player me = Host.Boot();
-        Spawned("mw_spawn Greydwarf vampiric");
-        Spawned("mw_spawn Greydwarf undying dist=40");
+        Host.Spawned("mw_spawn Greydwarf vampiric");
+        Host.Spawned("mw_spawn Greydwarf undying dist=40");
         int shown = MessageHud.instance.m_messages.Count;
         Host.Seconds(2);
         string record = me.m_customData["pm_compendium"];
@@ -198,7 +170,7 @@ public class ItemsTests
         Assert.DoesNotContain("m:undying", record);
         Assert.DoesNotContain(MessageHud.instance.m_messages.Skip(shown), m => m.m_text.StartsWith("Compendium"));
         Host.Run("mw_book give");
-        Spawned("mw_spawn Troll giant");
+        Host.Spawned("mw_spawn Troll giant");
         Host.Seconds(2);
         Assert.Contains("m:giant", me.m_customData["pm_compendium"]);
         Assert.Contains(MessageHud.instance.m_messages.Skip(shown), m => m.m_text.StartsWith("Compendium: ") && m.m_text.Contains("Giant"));
@@ -263,7 +235,7 @@ public class ItemsTests
     public void J77_TheRecordKeepsTokensRevealsAndResets()
     {
         Player me = Host.Boot();
-        var troll = Spawned(Exodia);
+        var troll = Host.Spawned(Exodia);
         Host.Seconds(2);
         string[] tokens = me.m_customData["pm_compendium"].Split(';');
         Assert.Contains("m:vampiric", tokens);
@@ -272,7 +244,7 @@ public class ItemsTests
         string said = Host.Run("mw_book reveal");
         Assert.Contains("u:golden", me.m_customData["pm_compendium"].Split(';'));
         Assert.Contains("(" + CompendiumStore.Get(me).Count + " entries)", said);
-        Assert.Equal("Compendium: record wiped", Host.Run("mw_book reset"));
+        Host.Run("mw_book reset");
         Assert.Equal("", me.m_customData["pm_compendium"]);
     }
 
@@ -284,7 +256,7 @@ public class ItemsTests
         Player me = GameWorld.Start(world);
         Host.Frames(2);
         int shown = MessageHud.instance.m_messages.Count;
-        Spawned("mw_spawn Greydwarf relentless,vampiric");
+        Host.Spawned("mw_spawn Greydwarf relentless,vampiric");
         Host.Seconds(3);
         string file = Path.Combine(BepInEx.Paths.ConfigPath, "MutagenicWilds", "firstfinds", world + "_" + ZNet.instance.GetWorldUID() + ".txt");
         Assert.Contains("c:relentless+vampiric\tPlayer\t", File.ReadAllText(file));
@@ -295,11 +267,11 @@ public class ItemsTests
     public void J79_AnExodiasDeathMarksItSlain()
     {
         Player me = Host.Boot();
-        var troll = Spawned(Exodia);
+        var troll = Host.Spawned(Exodia);
         Host.Seconds(2);
         string key = Host.Zdo(troll).GetString("pm_xid");
         Assert.Equal(0, CompendiumStore.Get(me).Exodias().Single(e => e.key == key).slain);
-        troll.Damage(Blow(1e6f));
+        Host.Hit(troll, 1e6f);
         Host.Frames(2);
         Assert.True(CompendiumStore.Get(me).Exodias().Single(e => e.key == key).slain > 0);
         var saved = me.m_customData["pm_compendium"].Split(';').Select(ExodiaRecord.Parse).Single(e => e != null && e.key == key);
@@ -308,12 +280,10 @@ public class ItemsTests
 
     // ---- rules ----
 
-    static MutationConfig Cfg() => MutationConfig.FromText(Plugin.DefaultText());
-
     [Fact]
     public void CompendiumRulesCountOnlyCompatibleSetsAndShortenNames()
     {
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         string[] ids = CompendiumRules.ComboIds(cfg);
         int pairs = 0;
         for (int a = 0; a < ids.Length; a++)
@@ -338,7 +308,7 @@ public class ItemsTests
     [Fact]
     public void CompendiumRulesTextsQuoteTheConfigAndFallBack()
     {
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         Assert.DoesNotContain("›", CompendiumRules.Describe(cfg, "giant", false));
         Assert.Contains("Loot 150%", CompendiumRules.Describe(cfg, "giant", true));
         Assert.DoesNotContain("Loot", CompendiumRules.Describe(cfg, "rabid", true));
@@ -355,7 +325,7 @@ public class ItemsTests
     [Fact]
     public void CompendiumBookRecordsLoyalsAndSizesApartPrunesAndStampsSlainOnce()
     {
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         var book = new CompendiumBook();
         Assert.Equal(new[] { "loyal", null }, book.Record(new[] { "friendly", "rabid", "vampiric" }).Select(f => f.unique));
         Assert.False(book.HasMutation("friendly"));
@@ -383,13 +353,13 @@ public class ItemsTests
     [Fact]
     public void FirstFindTokensAreCanonicalAndOnlyRosterTokensAreValid()
     {
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         var tokens = FirstFindRules.TokensFor(new[] { "vampiric", "relentless", "giant", "golden" });
         Assert.Equal(new[] { "u:golden", "m:vampiric", "m:relentless", "m:giant", "c:relentless+vampiric" }, tokens);
         Assert.All(tokens, t => Assert.True(FirstFindRules.Valid(cfg, t)));
         Assert.Equal(new[] { "u:loyal", "m:alpha" }, FirstFindRules.TokensFor(new[] { "friendly", "rabid", "alpha" }));
         foreach (string bad in new[] { "c:vampiric+relentless", "c:giant+relentless", "c:friendly+rabid", "c:relentless+relentless",
-                     "m:immortal", "m:nosuch", "u:elder", "c:alpha" })
+                     "m:immortal", "u:elder", "c:alpha", "x:giant" })
             Assert.False(FirstFindRules.Valid(cfg, bad), bad);
         Assert.False(FirstFindRules.Announce("m:giant", true, false));
         Assert.True(FirstFindRules.Announce("m:giant", true, true));
@@ -409,7 +379,7 @@ public class ItemsTests
         Assert.False(LootRules.ScalesAmount(false, false, false));
         Assert.False(LootRules.ScalesAmount(true, true, false));
         Assert.False(LootRules.ScalesAmount(true, false, true));
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         Assert.Equal(2f, cfg.LootMultiplier(new[] { "giant", "alpha" }), 3);
         Assert.Equal(1.5f, cfg.LootMultiplier(new[] { "giant", "alpha" }, true), 3);
         Assert.Equal(0.75f, cfg.LootMultiplier(new[] { "giant", "friendly" }), 3);

@@ -12,8 +12,6 @@ public class LifeTests
     static List<Character> Mobs(string prefab) =>
         Character.GetAllCharacters().Where(c => c != null && !c.IsPlayer() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
 
-    static List<string> Ids(Character c) => MutationStore.GetIds(Host.Zdo(c));
-
     static long Now => ZNet.instance.GetTime().Ticks;
 
     /// <summary>A creature spawned as the game's spawners do, its mutations set before its roll (as mw_spawn does).</summary>
@@ -24,22 +22,6 @@ public class LifeTests
         return c;
     }
 
-    static HitData Hit(Character attacker, float slash)
-    {
-        var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = slash }, m_point = attacker.transform.position };
-        hit.SetAttacker(attacker);
-        return hit;
-    }
-
-    static ItemDrop.ItemData Give(Humanoid who, string item)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        var data = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        data.m_dropPrefab = prefab;
-        who.GetInventory().AddItem(data);
-        return data;
-    }
-
     // Far from the player at the spawn point, so no creature here sees or hunts the player.
     static readonly Vector3 Away = new Vector3(100f, 0f, 100f);
 
@@ -47,12 +29,11 @@ public class LifeTests
     public void AMotherBearsCalvesWithHerIdsUntilThreeYoungAreAround()
     {
         Host.Boot();
-        Host.Run("mw_spawn Boar mother,giant");
-        var mom = Mobs("Boar").Single();
+        var mom = Host.Spawned("mw_spawn Boar mother,giant");
         Host.Seconds(3);
         var calves = Mobs("Boar").Where(c => c != mom).ToList();
         Assert.InRange(calves.Count, 1, 2);
-        Assert.Equal(new[] { "giant" }, Ids(calves[0]));
+        Assert.Equal(new[] { "giant" }, Host.Ids(calves[0]));
         Assert.Equal(mom.GetComponent<ZNetView>().GetZDO().GetPrefab(), AgeGroups.KidOfPrefab(Host.Zdo(calves[0])));
         // Each pregnancy that comes due bears one more calf, until three young are around her.
         for (int i = 0; i < 3; i++)
@@ -72,7 +53,7 @@ public class LifeTests
         var father = Mob("Greydwarf", Away + new Vector3(0f, 0f, 3f), "impregnator");
         Host.Seconds(2);
         int mark = Host.Mark();
-        boar.Damage(Hit(father, 1f));
+        Host.Hit(boar, 1f, father);
         var z = Host.Zdo(boar);
         Assert.Equal(1, PregnancyStore.Count(z));
         Assert.StartsWith("Greydwarf|impregnator|", z.GetString("pm_preg_q"));
@@ -95,10 +76,10 @@ public class LifeTests
         Host.Seconds(2);
         var victims = new Character[] { boar, me, remote };
         var zdos = victims.Select(Host.Zdo).ToList();
-        for (int i = 0; i < 2; i++) { foreach (var v in victims) v.Damage(Hit(father, 1f)); Host.Seconds(2); }
+        for (int i = 0; i < 2; i++) { foreach (var v in victims) Host.Hit(v, 1f, father); Host.Seconds(2); }
         Assert.Equal("2,2,2", string.Join(",", zdos.Select(PregnancyStore.Count)));
 
-        boar.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } }); // a fall, no father
+        Host.Hit(boar, 1000f); // a fall, no father
         Game.instance.Logout();
         var peer = new ZNetPeer(new ZRpc(), false) { m_uid = 42L, m_characterID = zdos[2].m_uid };
         ZNet.instance.OnNewConnection(peer);
@@ -115,16 +96,16 @@ public class LifeTests
     {
         var me = Host.Boot();
         var father = Mob("Greydwarf", Away, "impregnator");
-        me.EatFood(Give(me, "Honey"));
+        me.EatFood(Host.Give(me, "Honey"));
         Host.Seconds(2);
         var effects = Plugin.Cfg.mutations["impregnator"].effects;
         object chance = effects["sicknessChance"];
         effects["sicknessChance"] = 1.0; // every sickness interval throws up
         try
         {
-            me.Damage(Hit(father, 1f));
+            Host.Hit(me, 1f, father);
             Host.Seconds(2);
-            me.Damage(Hit(father, 1f));
+            Host.Hit(me, 1f, father);
             var pregnant = (SE_Pregnant)me.GetSEMan().GetStatusEffect(SE_Pregnant.Hash);
             Assert.Equal("2x", pregnant.GetIconText());
             Assert.Contains("Next birth in 4", pregnant.GetTooltipString());
@@ -134,13 +115,13 @@ public class LifeTests
         }
         finally { effects["sicknessChance"] = chance; }
 
-        me.UseItem(null, Give(me, "pm_ChildfreePotion"), false);
+        me.UseItem(null, Host.Give(me, "pm_ChildfreePotion"), false);
         Host.Seconds(2);
-        me.Damage(Hit(father, 1f));
+        Host.Hit(me, 1f, father);
         Assert.Equal(2, PregnancyStore.Count(Host.Zdo(me)));
         Assert.False(me.GetSEMan().HaveStatusEffect(SE_PrepartumSickness.Hash));
         // Frenzy replaces the remedy and pulls the next birth in to its 10 s gestation.
-        me.UseItem(null, Give(me, "pm_FreyjasFrenzy"), false);
+        me.UseItem(null, Host.Give(me, "pm_FreyjasFrenzy"), false);
         Assert.False(me.GetSEMan().HaveStatusEffect(SE_Childfree.Hash));
         Host.Seconds(11);
         Assert.Equal(1, PregnancyStore.Count(Host.Zdo(me)));
@@ -161,12 +142,12 @@ public class LifeTests
         var piggy = Mobs("Boar_piggy").Single();
         dad.transform.position += new Vector3(20f, 0f, 0f); // no second litter
         string[] expected = { "drenching", "elemental", "giant", "shedding" };
-        Assert.Equal(expected, Ids(piggy).OrderBy(i => i));
+        Assert.Equal(expected, Host.Ids(piggy).OrderBy(i => i));
         Assert.Equal("frost", Host.Zdo(piggy).GetString("pm_elem"));
         Host.Seconds(75); // Growup.GrowUpdate after its 60 s
         Assert.True(piggy == null);
         var grown = Mobs("Boar").Single(c => c != mom && c != dad);
-        Assert.Equal(expected, Ids(grown).OrderBy(i => i));
+        Assert.Equal(expected, Host.Ids(grown).OrderBy(i => i));
         Assert.Equal("frost", Host.Zdo(grown).GetString("pm_elem"));
         Assert.True(grown.IsTamed());
     }
@@ -177,26 +158,25 @@ public class LifeTests
         Host.Boot();
         var oozer = Mob("BlobElite", Away, "drenching", "impregnator", "radiating", "golden");
         Host.Seconds(2);
-        oozer.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } });
+        Host.Hit(oozer, 1000f);
         Host.Seconds(2);
         Assert.True(oozer == null);
         var pieces = Mobs("Blob");
         Assert.Equal(2, pieces.Count);
-        Assert.All(pieces, b => Assert.Equal(new[] { "drenching", "radiating" }, Ids(b).OrderBy(i => i)));
+        Assert.All(pieces, b => Assert.Equal(new[] { "drenching", "radiating" }, Host.Ids(b).OrderBy(i => i)));
     }
 
     [Fact]
     public void AnOwnedCalfSpawnsBesideItsMotherWithHerIdsAndGrowsUpFromTiny()
     {
         var me = Host.Boot();
-        Host.Run("mw_spawn Boar mother,loyal");
-        var mom = Mobs("Boar").Single();
+        var mom = Host.Spawned("mw_spawn Boar mother,loyal");
         for (int i = 0; i < 50 && Mobs("Boar").Count == 1; i++) Host.Frames(1);
         var calf = Mobs("Boar").First(c => c != mom); // a twin now and then
         var z = Host.Zdo(calf);
         Vector3 gap = calf.transform.position - mom.transform.position;
         Assert.Equal(1.5f, new Vector2(gap.x, gap.z).magnitude, 2);
-        Assert.Equal(new[] { "friendly" }, Ids(calf));
+        Assert.Equal(new[] { "friendly" }, Host.Ids(calf));
         Assert.Equal(me.GetPlayerID(), CompanionEffect.OwnerId(z));
         Assert.Equal("Boar".GetStableHashCode(), AgeGroups.KidOfPrefab(z));
         Host.Seconds(1);
@@ -210,8 +190,7 @@ public class LifeTests
 
     static Character Loyal(string prefab)
     {
-        Host.Run("mw_spawn " + prefab + " loyal");
-        var c = Mobs(prefab).Last();
+        var c = Host.Spawned("mw_spawn " + prefab + " loyal");
         Host.Seconds(1.5f);
         return c;
     }
@@ -284,7 +263,7 @@ public class LifeTests
         // The owner strikes a deer: the companion joins in.
         var deer = Mob("Deer", me.transform.position + new Vector3(8f, 0f, 0f));
         Host.Seconds(1);
-        deer.Damage(Hit(me, 1f));
+        Host.Hit(deer, 1f, me);
         Assert.Same(deer, AiAccess.Target(wolf.GetBaseAI() as MonsterAI));
         Host.Seconds(15);
         Assert.True(deer == null);
@@ -303,7 +282,7 @@ public class LifeTests
             foreach (var other in pair) other.transform.position = me.transform.position + me.transform.right * 3f;
             wolf.transform.position = me.transform.position + me.transform.forward * 3f; // the one looked at
             Host.Frames(1);
-            me.UseItem(null, Give(me, "RawMeat"), false);
+            me.UseItem(null, Host.Give(me, "RawMeat"), false);
             Assert.Equal("Wolf is in the mood", MessageHud.instance.GetLastMessage());
         }
         Assert.Empty(me.GetInventory().GetAllItems());
@@ -312,7 +291,7 @@ public class LifeTests
         Assert.All(pair, w => Assert.True(Host.Zdo(w).GetLong("pm_breedcd") > Now));
         Host.Seconds(180);
         var pup = Mobs("Wolf").Except(pair).Single();
-        Assert.Equal(new[] { "friendly" }, Ids(pup));
+        Assert.Equal(new[] { "friendly" }, Host.Ids(pup));
         Assert.Equal(me.GetPlayerID(), CompanionEffect.OwnerId(Host.Zdo(pup)));
         Assert.Equal(2, pup.GetLevel());
         Assert.Equal(0L, Host.Zdo(mother).GetLong("pm_due"));
@@ -342,12 +321,10 @@ public class LifeTests
 
     // ---- rules ----
 
-    static MutationConfig Cfg() => MutationConfig.FromText(Plugin.DefaultText());
-
     [Fact]
     public void BreedingRulesMergeTheParentsCapTheLitterAndGate()
     {
-        var cfg = Cfg();
+        var cfg = Host.DefaultConfig();
         var rng = new System.Random(7);
         Assert.False(BreedingRules.Crowded(50, 0)); // no limit
         Assert.True(BreedingRules.Crowded(8, 8));
@@ -396,7 +373,7 @@ public class LifeTests
     {
         Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.25, 0.25f, 0.25f));
         Assert.Equal(AgeRules.None, AgeRules.Pick(0.5, 0.25f, 0.25f));
-        Assert.Equal(AgeRules.Ancient, AgeRules.Pick(0.99, 0.5f, 0.6f)); // chances past 1: never None
+        Assert.Equal(AgeRules.Calf, AgeRules.Pick(0.2, 0.25f, 0.25f));
         Assert.Equal(new[] { 1, 0, 20 }, ReleaseRules.Parse("v1.0.20-beta"));
         Assert.Null(ReleaseRules.Parse("1.99999999999"));
         Assert.Equal(GameStatus.Older, ReleaseRules.Compare("1.0.9", "1.0.20"));

@@ -13,12 +13,6 @@ namespace MutagenicWilds.Tests;
 /// <summary>J8, J80-J88: texts and translations, the HUD (bar height, fading, glyphs, name colours) and looks.</summary>
 public class LooksTests
 {
-    static Character Spawned(string line)
-    {
-        Assert.StartsWith("spawned", Host.Run(line));
-        return Character.GetAllCharacters().Last(c => !(c is Player));
-    }
-
     static object HudOf(Character c) =>
         ((IDictionary)EnemyHudBarPatch.FieldOf(EnemyHud.instance, "m_huds"))[c];
 
@@ -26,7 +20,7 @@ public class LooksTests
     public void AMutatedCreatureInViewGetsGlyphRowsAndAColouredHudName()
     {
         Host.Boot();
-        var boar = Spawned("mw_spawn Boar vampiric,rabid,fire");
+        var boar = Host.Spawned("mw_spawn Boar vampiric,rabid,fire");
         Host.Seconds(1);
         var gui = (GameObject)EnemyHudBarPatch.FieldOf(HudOf(boar), "m_gui");
         var bar = gui.GetComponent<GlyphBar>();
@@ -64,8 +58,8 @@ public class LooksTests
     public void AFriendlyCreatureHasAGreenBarAndIsNoEnemyWhileTheHudIsBuilt()
     {
         Player player = Host.Boot();
-        var friendly = Spawned("mw_spawn Greydwarf friendly");
-        var wild = Spawned("mw_spawn Greydwarf plain");
+        var friendly = Host.Spawned("mw_spawn Greydwarf friendly");
+        var wild = Host.Spawned("mw_spawn Greydwarf plain");
         Host.Seconds(0.5f);
         Color Bar(Character c) => ((GuiBar)EnemyHudBarPatch.FieldOf(HudOf(c), "m_healthSlow")).GetColor();
         Assert.True(Bar(friendly).g > Bar(friendly).r);
@@ -77,7 +71,7 @@ public class LooksTests
     public void AGiantsHealthBarSitsAboveItsGrownBody()
     {
         Host.Boot();
-        var giant = Spawned("mw_spawn Boar giant");
+        var giant = Host.Spawned("mw_spawn Boar giant");
         Host.Seconds(1);
         float s = giant.GetComponent<MutagenHost>().SizeFactor();
         float h = giant.GetComponent<CapsuleCollider>().height;
@@ -90,8 +84,8 @@ public class LooksTests
     public void ABarCoveredByANearerOneFadesToTheSetOpacity()
     {
         Host.Boot();
-        var near = Spawned("mw_spawn Boar plain dist=10");
-        var far = Spawned("mw_spawn Boar plain dist=14");
+        var near = Host.Spawned("mw_spawn Boar plain dist=10");
+        var far = Host.Spawned("mw_spawn Boar plain dist=14");
         Host.Seconds(0.5f);
         GameObject Gui(Character c) => (GameObject)EnemyHudBarPatch.FieldOf(HudOf(c), "m_gui");
         Assert.Equal(0.35f, Gui(far).GetComponent<CanvasGroup>().alpha, 3);
@@ -103,7 +97,7 @@ public class LooksTests
     public void HudNamesTakeTheirTierColourFromTheSettings()
     {
         Host.Boot();
-        var boar = Spawned("mw_spawn Boar giant");
+        var boar = Host.Spawned("mw_spawn Boar giant");
         Host.Frames(2);
         string Name() => ((UnityEngine.UI.Text)EnemyHudBarPatch.FieldOf(HudOf(boar), "m_name")).text;
         Assert.StartsWith("<color=#5CE65C>", Name());
@@ -131,9 +125,9 @@ public class LooksTests
     public void ElementalCreaturesWearTheirElementsColourAndEffects()
     {
         Host.Boot();
-        var frost = Spawned("mw_spawn Greydwarf frost");
-        var fire = Spawned("mw_spawn Greydwarf fire");
-        var bolt = Spawned("mw_spawn Greydwarf lightning");
+        var frost = Host.Spawned("mw_spawn Greydwarf frost");
+        var fire = Host.Spawned("mw_spawn Greydwarf fire");
+        var bolt = Host.Spawned("mw_spawn Greydwarf lightning");
         Host.Seconds(2);
         Assert.Equal(ElementalEffect.ColourOf("frost"), frost.GetComponent<ElementalMark>().col);
         Assert.Equal("frost", frost.GetComponent<WeaponFx>().kind);
@@ -149,7 +143,7 @@ public class LooksTests
     public void AnAurasHitFlashesTheScreenAtAQuarter()
     {
         Player player = Host.Boot();
-        var glow = Spawned("mw_spawn Greydwarf radiating");
+        var glow = Host.Spawned("mw_spawn Greydwarf radiating");
         Host.Frames(2);
         // The aura's hit as the radiating wave makes it: no push, no stagger.
         var hit = new HitData { m_pushForce = 0f, m_staggerMultiplier = 0f, m_toolTier = 779 };
@@ -168,14 +162,11 @@ public class LooksTests
     public void AGiantElementalsCorpseKeepsItsSizeAndTint()
     {
         Player player = Host.Boot();
-        var gd = Spawned("mw_spawn Greydwarf giant,frost");
+        var gd = Host.Spawned("mw_spawn Greydwarf giant,frost");
         Host.Seconds(1.5f);
         float size = gd.GetComponent<MutagenHost>().SizeFactor();
         Color tint = gd.GetComponent<TintMark>().color;
-        var hit = new HitData();
-        hit.m_damage.m_blunt = 100000f;
-        hit.SetAttacker(player);
-        gd.Damage(hit);
+        Host.Hit(gd, 100000f, player);
         Host.Frames(2);
         Ragdoll corpse = Object.FindObjectsOfType<Ragdoll>().Single();
         ZDO z = Host.Zdo(corpse);
@@ -190,16 +181,13 @@ public class LooksTests
     public void AMimicsRevealPlaysItsOwnAlertSound()
     {
         Player player = Host.Boot();
-        var wolf = Spawned("mw_spawn Wolf mimic");
+        var wolf = Host.Spawned("mw_spawn Wolf mimic");
         Host.Seconds(1.5f);
         Assert.True(MimicEffect.IsHidden(wolf));
         // Each cue line is logged once a session: start this one afresh.
         ((HashSet<string>)AccessTools.Field(typeof(Cue), "Logged").GetValue(null)).Clear();
         int mark = Host.Mark();
-        var hit = new HitData();
-        hit.m_damage.m_slash = 1f;
-        hit.SetAttacker(player);
-        wolf.Damage(hit);
+        Host.Hit(wolf, 1f, player);
         Host.Seconds(1);
         Assert.False(MimicEffect.IsHidden(wolf));
         Assert.Contains(Host.LogSince(mark), l => l.Contains("Sound cue 'mimic reveal': plays sfx_wolf_alerted"));

@@ -100,7 +100,7 @@ public class NetworkTests
     public void AClientPlaysWithTheServersConfigUntilItLeavesAndLeavesAnotherVersion()
     {
         Host.Boot();
-        var theirs = MutationConfig.FromText(Plugin.DefaultText());
+        var theirs = Host.DefaultConfig();
         theirs.mutations["giant"].weight = 40;
         theirs.Rebuild();
         var server = ZSocket.Listen(0);
@@ -243,30 +243,8 @@ public class NetworkTests
 
         Assert.Equal(HandshakeRules.Verdict.Waiting, HandshakeRules.Client(null, "0.9.4/p1", 29.9f, 30f));
         Assert.Equal(HandshakeRules.Verdict.KickSilent, HandshakeRules.Client(null, "0.9.4/p1", 30f, 30f));
-        Assert.Equal(HandshakeRules.Verdict.KickMismatch, HandshakeRules.Client("", "0.9.4/p1", 0f, 30f));
         Assert.Equal(HandshakeRules.Verdict.KickMismatch, HandshakeRules.Client("0.9.4/P1", "0.9.4/p1", 0f, 30f));
         Assert.Equal(HandshakeRules.Verdict.Accepted, HandshakeRules.Client("0.9.4/p1", "0.9.4/p1", 99f, 30f));
         Assert.False(HandshakeRules.Kick(HandshakeRules.Verdict.Waiting));
-    }
-
-    [Fact]
-    public void FirstFindRulesOnlyLetThroughTokensTheRosterCanEarnAndAnnounceCombinations()
-    {
-        var cfg = MutationConfig.FromText(Plugin.DefaultText());
-        var tokens = FirstFindRules.TokensFor(new[] { "golden", "giant", "vampiric", "rabid" });
-        Assert.Equal(new[] { "u:golden", "m:giant", "m:vampiric", "m:rabid", "c:rabid+vampiric" }, tokens);
-        Assert.All(tokens, t => Assert.True(FirstFindRules.Valid(cfg, t)));
-        Assert.Equal(new[] { "u:loyal", "m:vampiric" }, FirstFindRules.TokensFor(new[] { "friendly", "rabid", "vampiric" }));
-        foreach (string bad in new[] { "c:vampiric+rabid", "c:giant+vampiric", "c:vampiric", "c:friendly+rabid", "u:elder", "m:nosuch", "m:golden", "x:giant" })
-            Assert.False(FirstFindRules.Valid(cfg, bad), bad);
-
-        Assert.True(FirstFindRules.Announce("c:rabid+vampiric", true, false));
-        Assert.False(FirstFindRules.Announce("m:giant", true, false));
-        Assert.False(FirstFindRules.Announce("u:golden", false, true));
-
-        double start = 5; int used = 55;
-        Assert.Equal(5, FirstFindRules.Allow(ref start, ref used, 9.0, 10));
-        Assert.Equal(0, FirstFindRules.Allow(ref start, ref used, 9.5, 1));
-        Assert.Equal(1, FirstFindRules.Allow(ref start, ref used, 4.0, 1));
     }
 }

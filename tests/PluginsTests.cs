@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Bootstrap;
 using EpicLoot;
 using EquipmentAndQuickSlots;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 using Slots = EquipmentAndQuickSlots.API;
@@ -17,26 +15,21 @@ public class PluginsTests : IDisposable
 {
     private bool _others;
 
-    // A fresh game with other plug-ins beside this one, as Host.Load and the example's plug-ins folder do.
+    // A fresh game with other plug-ins beside this one, as the example's plug-ins folder does.
     private Player StartWith(params Type[] others)
     {
         _others = true;
-        Restart();
-        Host.Root = Host.NewRoot();
-        Chainloader.Start(Host.Root, new[] { typeof(Plugin).Assembly }.Concat(others.Select(t => t.Assembly)).ToArray());
+        ResetBridges();
+        Host.Load(null, others.Select(t => t.Assembly).ToArray());
         Player p = GameWorld.Start();
         Host.Frames(2);
         return p;
     }
 
-    // What a new run of the game starts without: the last run's plug-ins and patches, and the
-    // lookups the bridges make once per run.
-    private static void Restart()
+    // What a new run of the game starts without: the lookups the bridges make once per run.
+    private static void ResetBridges()
     {
-        foreach (string id in new[] { Plugin.Guid, EpicLootPlugin.Guid }) new Harmony(id).UnpatchAll(id);
         EpicLootDropsHelper.InstantDropsEnabled = false;
-        foreach (var info in Chainloader.PluginInfos.Values.Where(i => i.Instance != null))
-            UnityEngine.Object.DestroyImmediate(info.Instance.gameObject);
         foreach (Type t in new[] { typeof(EpicLootCompat), typeof(EaqsCompat), typeof(CompatLatePatch) })
             foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
                 if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
@@ -45,7 +38,9 @@ public class PluginsTests : IDisposable
     // Later tests get a plain start again: Host.Boot reloads, as Host.Root has changed.
     public void Dispose()
     {
-        if (_others) Restart();
+        if (!_others) return;
+        Host.Unload();
+        ResetBridges();
     }
 
     // Kills a Boar with the given mutations at x and lets its corpse spawn its loot; returns the
@@ -56,9 +51,7 @@ public class PluginsTests : IDisposable
         Assert.True(API.ApplyMutations(boar, ids, false), API.LastError);
         Host.Frames(2);
         Vector3 at = boar.transform.position;
-        var hit = new HitData { m_point = at };
-        hit.m_damage.m_blunt = 1000f;
-        boar.Damage(hit);
+        Host.Hit(boar, 1000f);
         Host.Seconds(8.5f);
         return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith(EpicLootDropsHelper.LootItem)
             && Vector3.Distance(d.transform.position, at) < 4f);

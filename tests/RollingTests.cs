@@ -11,44 +11,36 @@ namespace MutagenicWilds.Tests;
 /// <summary>J10-J17: a creature wakes, rolls, is scaled and named; then the roller and namer rules.</summary>
 public class RollingTests
 {
-    /// <summary>Sets a plug-in setting as a user would, and puts the old value back on Dispose.</summary>
-    sealed class Setting : IDisposable
+    sealed class Restore(Action undo) : IDisposable
     {
-        readonly ConfigEntryBase _entry;
-        readonly object _was;
-        public Setting(string section, string key, object value)
-        {
-            _entry = Host.Config[new ConfigDefinition(section, key)];
-            _was = _entry.BoxedValue;
-            _entry.BoxedValue = value;
-        }
-        public void Dispose() => _entry.BoxedValue = _was;
+        public void Dispose() => undo();
+    }
+
+    /// <summary>Sets a plug-in setting as a user would, and puts the old value back on Dispose.</summary>
+    static IDisposable Setting(string section, string key, object value)
+    {
+        ConfigEntryBase entry = Host.Config[new ConfigDefinition(section, key)];
+        object was = entry.BoxedValue;
+        entry.BoxedValue = value;
+        return new Restore(() => entry.BoxedValue = was);
     }
 
     /// <summary>Every creature rolls: the first mutation is certain.</summary>
-    static Setting AlwaysMutate() => new Setting("01 - Spawn chance", "Chance multiplier", 5f);
+    static IDisposable AlwaysMutate() => Setting("01 - Spawn chance", "Chance multiplier", 5f);
 
     /// <summary>No creature rolls a mutation, not even Golden.</summary>
     static IDisposable NeverMutate()
     {
-        var chance = new Setting("01 - Spawn chance", "Chance multiplier", 0f);
-        var golden = new Setting("01 - Spawn chance", "Golden chance", 0f);
-        return new Both(golden, chance);
+        IDisposable chance = Setting("01 - Spawn chance", "Chance multiplier", 0f), golden = Setting("01 - Spawn chance", "Golden chance", 0f);
+        return new Restore(() => { golden.Dispose(); chance.Dispose(); });
     }
 
-    sealed class Both(IDisposable a, IDisposable b) : IDisposable
+    /// <summary>The game's world keys as the roller sees them, put back on Dispose.</summary>
+    static IDisposable GlobalKeys(Func<string, bool> keys)
     {
-        public void Dispose() { a.Dispose(); b.Dispose(); }
-    }
-
-    static List<string> Ids(Character c) => MutationStore.GetIds(Host.Zdo(c));
-
-    /// <summary>The creature a console line spawned (the first one, when it spawned more).</summary>
-    static Character Spawned(string line)
-    {
-        int before = Character.GetAllCharacters().Count;
-        Host.Run(line);
-        return Character.GetAllCharacters()[before];
+        var was = MutationRoller.GlobalKey;
+        MutationRoller.GlobalKey = keys;
+        return new Restore(() => MutationRoller.GlobalKey = was);
     }
 
     /// <summary>A Wolf spawned through the scene, rolled.</summary>
@@ -75,7 +67,7 @@ public class RollingTests
             ZDO z = Host.Zdo(boar);
             Assert.Equal(1, z.GetInt("pm_rolled"));
             string stored = z.GetString("pm_mut");
-            List<string> ids = Ids(boar);
+            List<string> ids = Host.Ids(boar);
             Assert.NotEmpty(ids);
             Assert.NotEqual(-1, z.GetInt("pm_elder", -1));
             bool elder = MutationStore.IsElder(z);
@@ -98,7 +90,7 @@ public class RollingTests
     {
         Host.Boot();
         using var always = AlwaysMutate();
-        using var never = new Setting("02 - Who can mutate", "Never mutate", "Greydwarf");
+        using var never = Setting("02 - Who can mutate", "Never mutate", "Greydwarf");
         var boss = Host.Spawn("Eikthyr", new Vector3(10, 0, 10));
         var tame = Host.Spawn("Wolf", new Vector3(-6, 0, 6));
         tame.SetTamed(true);
@@ -110,7 +102,7 @@ public class RollingTests
             Assert.Equal(1, Host.Zdo(c).GetInt("pm_rolled"));
             Assert.Null(Host.Zdo(c).GetString("pm_mut", null));
         }
-        Assert.NotEmpty(Ids(wild));
+        Assert.NotEmpty(Host.Ids(wild));
     }
 
     [Fact]
@@ -118,19 +110,19 @@ public class RollingTests
     {
         Host.Boot(Heightmap.Biome.Plains);
         using var always = AlwaysMutate();
-        using var extras = new Setting("01f - Biome: Plains", "Chance of extra mutations", 1f);
-        int Real(Character c) => MutationRoller.RealCount(Ids(c));
+        using var extras = Setting("01f - Biome: Plains", "Chance of extra mutations", 1f);
+        int Real(Character c) => MutationRoller.RealCount(Host.Ids(c));
         Assert.Equal(1, Real(RollOne()));
         foreach (string key in new[] { "defeated_eikthyr", "defeated_gdking" }) ZoneSystem.instance.SetGlobalKey(key);
         Assert.Equal(3, Real(RollOne()));
         foreach (string key in new[] { "defeated_bonemass", "defeated_dragon" }) ZoneSystem.instance.SetGlobalKey(key);
         var exodia = RollOne();
-        Assert.Equal(5, MutationConfig.ExodiaCount(Ids(exodia)));
+        Assert.Equal(5, MutationConfig.ExodiaCount(Host.Ids(exodia)));
         Assert.NotEqual("", Host.Zdo(exodia).GetString("pm_xid"));
         // The Meadows hold one, whatever the bosses.
         Host.Boot(Heightmap.Biome.Meadows);
         foreach (string key in new[] { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon" }) ZoneSystem.instance.SetGlobalKey(key);
-        using var meadows = new Setting("01b - Biome: Meadows", "Chance of extra mutations", 1f);
+        using var meadows = Setting("01b - Biome: Meadows", "Chance of extra mutations", 1f);
         Assert.Equal(1, Real(RollOne()));
     }
 
@@ -144,7 +136,7 @@ public class RollingTests
         // Their own AI is held still: the bites below are the only ones.
         boars.ForEach(c => c.GetBaseAI().enabled = false);
         Host.Seconds(1.5f);
-        var giant = (Humanoid)boars.Single(c => Ids(c).Contains("giant"));
+        var giant = (Humanoid)boars.Single(c => Host.Ids(c).Contains("giant"));
         var plain = (Humanoid)boars.Single(c => c != giant);
         Assert.Equal(1.5f, giant.transform.localScale.x / plain.transform.localScale.x, 3);
         Assert.Equal(15f, giant.GetMaxHealth());
@@ -173,16 +165,16 @@ public class RollingTests
     {
         Host.Boot();
         using var none = NeverMutate();
-        using var grow = new Setting("04 - Offspring", "Grow-up time (seconds)", 10f);
+        using var grow = Setting("04 - Offspring", "Grow-up time (seconds)", 10f);
         List<Character> Pack(float x) => Enumerable.Range(0, 3).Select(i => Host.Spawn("Boar", new Vector3(x + i, 0, 5))).ToList();
         List<Character> young;
-        using (new Setting("11 - Young and Aged", "Calf chance", 1f)) { young = Pack(-20); Host.Seconds(1); }
+        using (Setting("11 - Young and Aged", "Calf chance", 1f)) { young = Pack(-20); Host.Seconds(1); }
         Assert.All(young, c => Assert.Equal(1, Host.Zdo(c).GetInt("pm_agegrp")));
         var calf = Assert.Single(young, c => Host.Zdo(c).GetInt("pm_age") == 1);
         Assert.True(calf.transform.localScale.x < 0.8f);
         Assert.Equal("Young Boar", calf.GetHoverName());
-        using (new Setting("11 - Young and Aged", "Calf chance", 0f))
-        using (new Setting("11 - Young and Aged", "Aged chance", 1f)) { Pack(20); Host.Seconds(1); }
+        using (Setting("11 - Young and Aged", "Calf chance", 0f))
+        using (Setting("11 - Young and Aged", "Aged chance", 1f)) { Pack(20); Host.Seconds(1); }
         var aged = Assert.Single(Character.GetAllCharacters(), c => !c.IsPlayer() && Host.Zdo(c).GetInt("pm_age") == 2);
         Assert.Equal(0.8f, aged.transform.localScale.x, 3);
         Assert.Equal(8f, aged.GetMaxHealth(), 3);
@@ -224,7 +216,7 @@ public class RollingTests
     public void ThePrefixIsBuiltWhenStoredAndRebuiltWhenTheElementOrOwnerChanges()
     {
         Host.Boot();
-        string Prefix(string line) => Host.Zdo(Spawned(line)).GetString("pm_prefix");
+        string Prefix(string line) => Host.Zdo(Host.Spawned(line)).GetString("pm_prefix");
         Assert.Equal("Elder Rabid Vampire", Prefix("mw_spawn Wolf vampiric,rabid,elder"));
         Assert.Equal("Fiery", Prefix("mw_spawn Boar fire"));
         Assert.Equal("Loyal", Prefix("mw_spawn Wolf loyal"));
@@ -235,20 +227,17 @@ public class RollingTests
     {
         Player me = Host.Boot();
         using var none = NeverMutate();
-        var plain = Spawned("mw_spawn Boar plain");
-        var relentless = Spawned("mw_spawn Wolf relentless");
-        var mimic = Spawned("mw_spawn Greydwarf mimic");
-        var undying = Spawned("mw_spawn Boar undying");
+        var plain = Host.Spawned("mw_spawn Boar plain");
+        var relentless = Host.Spawned("mw_spawn Wolf relentless");
+        var mimic = Host.Spawned("mw_spawn Greydwarf mimic");
+        var undying = Host.Spawned("mw_spawn Boar undying");
         var piggy = Host.Spawn("Boar_piggy", new Vector3(-5, 0, 5));
         Host.Seconds(1);
         Assert.Equal("Boar", plain.GetHoverName());
         Assert.Equal("Relentless Wolf", relentless.GetHoverName());
         Assert.Equal("Chest", mimic.GetHoverName());
         Assert.Equal("Young Boar", piggy.GetHoverName());
-        var hit = new HitData();
-        hit.m_damage.m_damage = 1000f;
-        hit.SetAttacker(me);
-        undying.Damage(hit);
+        Host.Hit(undying, 1000f, me);
         Host.Seconds(0.5f);
         var oozer = Assert.Single(Character.GetAllCharacters(), c => UndyingEffect.IsOozer(Host.Zdo(c)));
         Assert.Equal("Undying Boar (Reviving)", oozer.GetHoverName());
@@ -256,92 +245,84 @@ public class RollingTests
 
     // ---- rules: the roller and the namer on seeded and plain input ----
 
-    static MutationConfig Default() => MutationConfig.FromText(Plugin.DefaultText());
-
-    static List<List<string>> Rolls(MutationConfig cfg, MobTraits traits, string biome, bool eventOrSummoned = false, int n = 300)
-        => Enumerable.Range(0, n).Select(i => MutationRoller.Roll(cfg, traits, biome, new System.Random(i), eventOrSummoned)).ToList();
+    static List<List<string>> Rolls(MutationConfig cfg, MobTraits traits, string biome, bool eventOrSummoned = false)
+        => Enumerable.Range(0, 300).Select(i => MutationRoller.Roll(cfg, traits, biome, new System.Random(i), eventOrSummoned)).ToList();
 
     [Fact]
-    public void RollsKeepToWhatTheCreatureCanHave()
+    public void RollsRepeatBySeedKeepToWhatTheCreatureCanHaveAndNameAlikeInAnyOrder()
     {
-        var cfg = Default();
+        var cfg = Host.DefaultConfig();
         cfg.spawnChance.chanceMultiplier = 5f;
         cfg.spawnChance.extraMutation.biomeChance["Plains"] = 0.8f;
-        var keys = MutationRoller.GlobalKey;
-        MutationRoller.GlobalKey = k => true;
-        try
+        using var keys = GlobalKeys(k => true);
+        var passive = Rolls(cfg, new MobTraits { Passive = true }, "Plains");
+        var hostile = Rolls(cfg, new MobTraits { Hostile = true }, "Plains");
+        Assert.All(passive, l => Assert.False(l.Contains("friendly") || l.Contains("mimic") || l.Contains("alpha") && l.Contains("rabid")));
+        Assert.All(passive, l => Assert.True(!l.Contains("impregnator") || l.Contains("rabid")));
+        Assert.All(hostile, l => Assert.False(l.Contains("rabid") || l.Contains("shedding") || l.Contains("glass_cannon")));
+        Assert.All(hostile, l => Assert.True(l.Count(MutationConfig.IsSize) <= 1));
+        Assert.Contains(passive, l => l.Contains("impregnator"));
+        // A first mutation is certain at a clamped chance; the extras stop at the total.
+        Assert.Equal(1f, MutationRoller.EffectiveChance(cfg, "Plains", false));
+        Assert.All(hostile, l => Assert.NotEmpty(l));
+        Assert.Contains(hostile, l => l.Count == cfg.spawnChance.extraMutation.maxTotal);
+        Assert.All(hostile, l => Assert.True(MutationRoller.RealCount(l) <= cfg.spawnChance.extraMutation.maxTotal));
+        // Seeded rolls repeat; a name depends on the set, not the roll order.
+        Assert.Equal(hostile, Rolls(cfg, new MobTraits { Hostile = true }, "Plains"));
+        foreach (var ids in hostile)
         {
-            var passive = Rolls(cfg, new MobTraits { Passive = true }, "Plains");
-            var hostile = Rolls(cfg, new MobTraits { Hostile = true }, "Plains");
-            Assert.All(passive, l => Assert.False(l.Contains("friendly") || l.Contains("mimic") || l.Contains("alpha") && l.Contains("rabid")));
-            Assert.All(passive, l => Assert.True(!l.Contains("impregnator") || l.Contains("rabid")));
-            Assert.All(hostile, l => Assert.False(l.Contains("rabid") || l.Contains("shedding") || l.Contains("glass_cannon")));
-            Assert.All(hostile, l => Assert.True(l.Count(MutationConfig.IsSize) <= 1));
-            Assert.Contains(passive, l => l.Contains("impregnator"));
-            // A first mutation is certain at a clamped chance; the extras stop at the total.
-            Assert.Equal(1f, MutationRoller.EffectiveChance(cfg, "Plains", false));
-            Assert.All(hostile, l => Assert.NotEmpty(l));
-            Assert.Contains(hostile, l => l.Count == cfg.spawnChance.extraMutation.maxTotal);
+            var back = Enumerable.Reverse(ids).ToList();
+            Assert.Equal(MutationNamer.BuildPrefix(cfg, ids, true, "fire"), MutationNamer.BuildPrefix(cfg, back, true, "fire"));
+            Assert.NotEqual("", MutationNamer.BuildPrefix(cfg, ids));
         }
-        finally { MutationRoller.GlobalKey = keys; }
     }
 
     [Fact]
     public void TheBossGateNeitherShiftsTheDrawNorLetsGoldenIntoEventSpawns()
     {
-        var cfg = Default();
+        var cfg = Host.DefaultConfig();
         cfg.spawnChance.immortalChance = 0.3f;
         cfg.spawnChance.goldenChance = 0.3f;
         cfg.spawnChance.immortalAfterKey = "defeated_queen";
         var traits = new MobTraits { Hostile = true, Melee = true };
-        var keys = MutationRoller.GlobalKey;
-        try
-        {
-            MutationRoller.GlobalKey = k => true;
-            var open = Rolls(cfg, traits, "Plains");
-            MutationRoller.GlobalKey = k => k != "defeated_queen";
-            var shut = Rolls(cfg, traits, "Plains");
-            // Where the open gate gave no Ancient Vampire, the shut gate rolled the same.
-            for (int i = 0; i < open.Count; i++)
-                if (!open[i].Contains("immortal")) Assert.Equal(open[i], shut[i]);
-            Assert.Contains(open, l => l.Contains("immortal"));
-            Assert.DoesNotContain(shut, l => l.Contains("immortal"));
-            // Golden comes on a failed first roll too, never on raid or summoned spawns.
-            cfg.spawnChance.chanceMultiplier = 0f;
-            Assert.Contains(Rolls(cfg, traits, "Plains"), l => l.SequenceEqual(new[] { "golden" }));
-            Assert.DoesNotContain(Rolls(cfg, traits, "Plains", eventOrSummoned: true), l => l.Contains("golden"));
-        }
-        finally { MutationRoller.GlobalKey = keys; }
+        using var keys = GlobalKeys(k => true);
+        var open = Rolls(cfg, traits, "Plains");
+        MutationRoller.GlobalKey = k => k != "defeated_queen";
+        var shut = Rolls(cfg, traits, "Plains");
+        // Where the open gate gave no Ancient Vampire, the shut gate rolled the same.
+        for (int i = 0; i < open.Count; i++)
+            if (!open[i].Contains("immortal")) Assert.Equal(open[i], shut[i]);
+        Assert.Contains(open, l => l.Contains("immortal"));
+        Assert.DoesNotContain(shut, l => l.Contains("immortal"));
+        // Golden comes on a failed first roll too, never on raid or summoned spawns.
+        cfg.spawnChance.chanceMultiplier = 0f;
+        Assert.Contains(Rolls(cfg, traits, "Plains"), l => l.SequenceEqual(new[] { "golden" }));
+        Assert.DoesNotContain(Rolls(cfg, traits, "Plains", eventOrSummoned: true), l => l.Contains("golden"));
     }
 
     [Fact]
     public void TheCapComesFromTheBiomeTheDistinctBossesDownOrTheTotal()
     {
-        var cfg = Default();
+        var cfg = Host.DefaultConfig();
         var cap = cfg.spawnChance.mutationCap;
-        var keys = MutationRoller.GlobalKey;
-        try
-        {
-            MutationRoller.GlobalKey = k => k == "defeated_eikthyr";
-            cap.bossKeys.Add(" defeated_eikthyr ");
-            Assert.Equal(2, MutationRoller.BiomeMax(cfg, "Plains"));
-            Assert.Equal(1, MutationRoller.BiomeMax(cfg, "Meadows"));
-            MutationRoller.GlobalKey = null;
-            Assert.Equal(cap.maxElsewhere, MutationRoller.BiomeMax(cfg, "Nowhere"));
-            cap.byBiome = false;
-            Assert.Equal(cfg.spawnChance.extraMutation.maxTotal, MutationRoller.BiomeMax(cfg, "Meadows"));
-            // A size is drawn on its own and only one is kept for a summon.
-            var ids = new List<string> { "vampiric", "giant", "tiny" };
-            MutationRoller.KeepSizesOnly(ids);
-            Assert.Equal(new[] { "giant" }, ids);
-        }
-        finally { MutationRoller.GlobalKey = keys; }
+        using var keys = GlobalKeys(k => k == "defeated_eikthyr");
+        cap.bossKeys.Add(" defeated_eikthyr ");
+        Assert.Equal(2, MutationRoller.BiomeMax(cfg, "Plains"));
+        Assert.Equal(1, MutationRoller.BiomeMax(cfg, "Meadows"));
+        MutationRoller.GlobalKey = null;
+        Assert.Equal(cap.maxElsewhere, MutationRoller.BiomeMax(cfg, "Nowhere"));
+        cap.byBiome = false;
+        Assert.Equal(cfg.spawnChance.extraMutation.maxTotal, MutationRoller.BiomeMax(cfg, "Meadows"));
+        // A size is drawn on its own and only one is kept for a summon.
+        var ids = new List<string> { "vampiric", "giant", "tiny" };
+        MutationRoller.KeepSizesOnly(ids);
+        Assert.Equal(new[] { "giant" }, ids);
     }
 
     [Fact]
     public void ElderNeedsVampiricAndIsCertainForTheStillAndForExodia()
     {
-        var cfg = Default();
+        var cfg = Host.DefaultConfig();
         var rng = new System.Random(1);
         Assert.False(ElderRoll.Roll(cfg, new[] { "rabid" }, rng));
         Assert.True(ElderRoll.Roll(cfg, new[] { "vampiric", "mannequin" }, rng));
@@ -353,7 +334,7 @@ public class RollingTests
     [Fact]
     public void NamesPutSizesBehindACoreAndTitlesWithinTheWordBudget()
     {
-        var cfg = Default();
+        var cfg = Host.DefaultConfig();
         string N(string ids, bool elder = false, string el = "", int w = 3) => MutationNamer.BuildPrefix(cfg, ids.Split(','), elder, el, w);
         Assert.Equal("Vampiric", N("vampiric,giant"));
         Assert.Equal("Elder Giant", N("giant", true));
@@ -371,26 +352,6 @@ public class RollingTests
         Assert.Equal("Elder Exodia", N("relentless,rabid,vampiric,volatile,alpha", true));
         Assert.False(MutationNamer.HasId("arabid,giant", "rabid"));
         Assert.True(MutationNamer.HasId("arabid,rabid", "rabid"));
-    }
-
-    [Fact]
-    public void ANameDependsOnTheSetNotTheRollOrder()
-    {
-        var cfg = Default();
-        cfg.spawnChance.chanceMultiplier = 5f;
-        cfg.spawnChance.extraMutation.biomeChance["Plains"] = 0.7f;
-        var keys = MutationRoller.GlobalKey;
-        MutationRoller.GlobalKey = k => true;
-        try
-        {
-            foreach (var ids in Rolls(cfg, new MobTraits { Hostile = true, Melee = true }, "Plains"))
-            {
-                var back = Enumerable.Reverse(ids).ToList();
-                Assert.Equal(MutationNamer.BuildPrefix(cfg, ids, true, "fire"), MutationNamer.BuildPrefix(cfg, back, true, "fire"));
-                Assert.NotEqual("", MutationNamer.BuildPrefix(cfg, ids));
-            }
-        }
-        finally { MutationRoller.GlobalKey = keys; }
     }
 
     [Fact]

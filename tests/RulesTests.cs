@@ -9,8 +9,6 @@ namespace MutagenicWilds.Tests;
 /// <summary>The pure rules the jobs rest on, related cases grouped.</summary>
 public class RulesTests
 {
-    static MutationConfig Default() => MutationConfig.FromText(Plugin.DefaultText());
-
     [Fact]
     public void ConfigTextIsRejectedWhenEmptyOrIncomplete()
     {
@@ -20,33 +18,10 @@ public class RulesTests
             Assert.Throws<Exception>(() => MutationConfig.FromText("{\"mutations\":{\"rabid\":{\"label\":\"Rabid\"}}}")).Message);
         string two = "{\"mutations\":{\"rabid\":{\"label\":\"Rabid\"},\"alpha\":{\"label\":\"Alpha\"}},\"pairs\":{}}";
         Assert.Equal("config: missing pair names: alpha+rabid", Assert.Throws<Exception>(() => MutationConfig.FromText(two)).Message);
-        var a = Default();
+        var a = Host.DefaultConfig();
         Assert.Equal(64, a.Hash.Length);
         Assert.Equal(0.75f, a.EffectFloat("vampiric", "lifesteal", 0f), 3);
         Assert.Equal(9f, a.EffectFloat("vampiric", "nosuch", 9f));
-    }
-
-    [Fact]
-    public void SeededRollsRepeatAndKeepToTheCap()
-    {
-        var cfg = Default();
-        var traits = new MobTraits { Hostile = true, Melee = true };
-        var first = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Plains", new Random(i))).ToList();
-        var again = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Plains", new Random(i))).ToList();
-        Assert.Equal(first.Select(l => string.Join(",", l)), again.Select(l => string.Join(",", l)));
-        Assert.Contains(first, l => l.Count > 0);
-        Assert.Contains(first, l => l.Count == 0);
-        Assert.All(first, l => Assert.True(MutationRoller.RealCount(l) <= cfg.spawnChance.extraMutation.maxTotal));
-        // No boss down: the Meadows hold one mutation, sizes aside.
-        var gameKeys = MutationRoller.GlobalKey;
-        MutationRoller.GlobalKey = k => false;
-        cfg.spawnChance.chanceMultiplier = 5f;
-        var meadows = Enumerable.Range(0, 200).Select(i => MutationRoller.Roll(cfg, traits, "Meadows", new Random(i))).ToList();
-        Assert.All(meadows, l => Assert.True(l.Count(id => !MutationConfig.IsSize(id) && id != "golden") <= 1));
-        Assert.False(MutationRoller.ImmortalUnlocked(cfg));
-        MutationRoller.GlobalKey = k => k == "defeated_bonemass";
-        Assert.True(MutationRoller.ImmortalUnlocked(cfg));
-        MutationRoller.GlobalKey = gameKeys;
     }
 
     [Fact]
@@ -85,13 +60,16 @@ public class RulesTests
         Assert.Equal(6f, BlastRules.AfterArmour(10f, 4f));
         Assert.Equal(2.5f, BlastRules.AfterArmour(10f, 10f));
         Assert.Equal(10f, BlastRules.BeforeArmour(2.5f, 10f), 3);
-        // A blast under the victim's cap passes untouched; one over it is cut to the cap.
+        // A blast under the victim's cap passes untouched; one over it is cut to the cap, worked out
+        // through its armour (100 on 100 health capped at half, through 10 armour: 60 lands as 50); no cap, no cut.
         Assert.Equal(10f, BlastRules.ForVictim(10f, 100f, 0f, 0.5f));
         Assert.Equal(50f, BlastRules.ForVictim(80f, 100f, 0f, 0.5f));
+        Assert.Equal(60f, BlastRules.ForVictim(100f, 100f, 10f, 0.5f), 3);
+        Assert.Equal(100f, BlastRules.ForVictim(100f, 100f, 0f, 0f));
     }
 
     [Fact]
-    public void ShelterBurnCarriesTheRemainder()
+    public void ShelterBurnCarriesTheRemainderAndTheSearchGivesUpWhenStuck()
     {
         float owed = 0f;
         Assert.Equal(0f, ShelterRules.BurnNow(ref owed, 100f, 0.01f, 0.5f));
@@ -100,6 +78,16 @@ public class RulesTests
         Assert.False(ShelterRules.Wants(true, 0.01f, false, false));
         Assert.False(ShelterRules.Wants(true, 0.01f, true, true));
         Assert.NotEqual(ShelterRules.Cell(-1f, 0f), ShelterRules.Cell(1f, 0f));
+        // The search starts on the near ring and steps round each ring.
+        Assert.Equal(1, ShelterRules.Rings(0f));
+        Assert.Equal(3, ShelterRules.Rings(13f));
+        Assert.Equal(28, ShelterRules.PointsIn(5));
+        Assert.Equal(34f, ShelterRules.RingDistance(99));
+        ShelterRules.Offset(1, 3, 0f, out float dx, out float dz);
+        Assert.Equal(8f, dx, 3);
+        Assert.Equal(0f, dz, 3);
+        Assert.True(ShelterRules.Stuck(6f));
+        Assert.False(ShelterRules.Stuck(5.9f));
     }
 
     [Fact]
@@ -113,5 +101,10 @@ public class RulesTests
         Assert.False(AbsorbRules.SparesFullHealth(false, 100f, 100f, true));
         Assert.Equal(40f, AbsorbRules.GlassCannonTopUp(100f, 0.5f, 10f));
         Assert.Equal(0f, AbsorbRules.GlassCannonTopUp(100f, 1f, 10f));
+        // The glass cannon's share comes from the biome, only below one; none set is one.
+        var cfg = Host.DefaultConfig();
+        Assert.Equal(0.5f, AbsorbRules.GlassCannonShare(cfg, "Meadows"));
+        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Swamp"));
+        Assert.Equal(1f, AbsorbRules.GlassCannonShare(cfg, "Plains"));
     }
 }

@@ -35,7 +35,7 @@ namespace BepInEx.Bootstrap
                         log.LogWarning("Skipping [" + meta.Name + "]: a plug-in with GUID " + meta.GUID + " is already loaded");
                         continue;
                     }
-                    var info = new PluginInfo { Metadata = meta, Location = asm.Location };
+                    var info = new PluginInfo { Metadata = meta };
                     PluginInfos[meta.GUID] = info;
                     found.Add((info, t));
                 }

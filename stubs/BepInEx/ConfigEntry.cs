@@ -51,8 +51,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -92,9 +90,7 @@ namespace BepInEx.Configuration
             return Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-
-        internal abstract void RaiseOwnChanged(object sender, SettingChangedEventArgs e);
+        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender);
 
         internal void WriteDescription(StreamWriter writer)
         {
@@ -117,16 +113,14 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        public event EventHandler SettingChanged;
-
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
         {
             _value = ClampValue(defaultValue);
         }
 
-        // A new value (after the acceptable-values clamp) raises SettingChanged on the entry
-        // and on its file, and saves the file when SaveOnConfigSet is on.
+        // A new value (after the acceptable-values clamp) raises SettingChanged on its file and
+        // saves the file.
         public T Value
         {
             get => _value;
@@ -144,7 +138,5 @@ namespace BepInEx.Configuration
             get => Value;
             set => Value = (T)value;
         }
-
-        internal override void RaiseOwnChanged(object sender, SettingChangedEventArgs e) => SettingChanged?.Invoke(sender, e);
     }
 }

@@ -20,12 +20,9 @@ namespace BepInEx.Configuration
         bool _reloading;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
@@ -58,7 +55,7 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(text);
                 OrphanedEntries.Remove(configDefinition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -113,14 +110,11 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        internal void OnSettingChanged(object sender)
         {
-            var args = new SettingChangedEventArgs(changed);
-            try { changed.RaiseOwnChanged(sender, args); }
+            try { SettingChanged?.Invoke(sender, new SettingChangedEventArgs()); }
             catch (Exception e) { Log.LogError(e); }
-            try { SettingChanged?.Invoke(sender, args); }
-            catch (Exception e) { Log.LogError(e); }
-            if (SaveOnConfigSet && !_reloading) Save();
+            if (!_reloading) Save();
         }
     }
 }

@@ -34,8 +34,6 @@ namespace BepInEx.Configuration
         // Pressed this frame, with every modifier held.
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
         bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public bool Equals(KeyboardShortcut other) => (_keys ?? new KeyCode[0]).SequenceEqual(other._keys ?? new KeyCode[0]);

@@ -4,18 +4,7 @@ using System.Collections.Generic;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel
-    {
-        None = 0,
-        Fatal = 1,
-        Error = 2,
-        Warning = 4,
-        Message = 8,
-        Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
-    }
+    public enum LogLevel { Error, Warning, Info }
 
     public class ManualLogSource
     {

@@ -27,14 +27,12 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
         public override string ToString() => Metadata?.Name + " " + Metadata?.Version;
     }
 
     // Config and logger exist from the constructor on, so Awake can bind at once.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
@@ -45,10 +43,8 @@ namespace BepInEx
                 throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute");
             if (Paths.ConfigPath == null)
                 throw new InvalidOperationException("Chainloader.Start sets the paths before a plug-in is made");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) || info.Instance != null)
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) && info.Instance == null)
+                info.Instance = this;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

@@ -33,26 +33,19 @@ namespace BepInEx.Configuration
             throw new InvalidOperationException("Cannot convert to type " + valueType);
         }
 
+        // Each special character and the letter that stands for it after a backslash.
+        const string Plain = "\0\a\b\t\n\v\f\r'\\\"";
+        const string Coded = "0abtnvfr'\\\"";
+
         static string Escape(string s)
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
             var sb = new StringBuilder(s.Length + 2);
             foreach (char c in s)
-                switch (c)
-                {
-                    case '\0': sb.Append(@"\0"); break;
-                    case '\a': sb.Append(@"\a"); break;
-                    case '\b': sb.Append(@"\b"); break;
-                    case '\t': sb.Append(@"\t"); break;
-                    case '\n': sb.Append(@"\n"); break;
-                    case '\v': sb.Append(@"\v"); break;
-                    case '\f': sb.Append(@"\f"); break;
-                    case '\r': sb.Append(@"\r"); break;
-                    case '\'': sb.Append(@"\'"); break;
-                    case '\\': sb.Append(@"\\"); break;
-                    case '"': sb.Append("\\\""); break;
-                    default: sb.Append(c); break;
-                }
+            {
+                int k = Plain.IndexOf(c);
+                if (k >= 0) sb.Append('\\').Append(Coded[k]); else sb.Append(c);
+            }
             return sb.ToString();
         }
 
@@ -65,19 +58,8 @@ namespace BepInEx.Configuration
                 char c = s[i];
                 if (c != '\\' || i + 1 == s.Length) { sb.Append(c); continue; }
                 char n = s[++i];
-                switch (n)
-                {
-                    case '0': sb.Append('\0'); break;
-                    case 'a': sb.Append('\a'); break;
-                    case 'b': sb.Append('\b'); break;
-                    case 't': sb.Append('\t'); break;
-                    case 'n': sb.Append('\n'); break;
-                    case 'v': sb.Append('\v'); break;
-                    case 'f': sb.Append('\f'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case '\'': case '\\': case '"': sb.Append(n); break;
-                    default: sb.Append('\\').Append(n); break;
-                }
+                int k = Coded.IndexOf(n);
+                if (k >= 0) sb.Append(Plain[k]); else sb.Append('\\').Append(n);
             }
             return sb.ToString();
         }

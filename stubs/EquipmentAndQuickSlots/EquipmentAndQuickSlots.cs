@@ -17,14 +17,14 @@ namespace EquipmentAndQuickSlots
     {
         public const int MaxCustomSlots = 3;
 
-        internal static readonly List<(string id, string owner, string label, Func<ItemDrop.ItemData, bool> accepts, Func<bool> enabled)> Slots =
-            new List<(string, string, string, Func<ItemDrop.ItemData, bool>, Func<bool>)>();
+        internal static readonly List<(string id, Func<ItemDrop.ItemData, bool> accepts, Func<bool> enabled)> Slots =
+            new List<(string, Func<ItemDrop.ItemData, bool>, Func<bool>)>();
 
         // False when the id is taken or every custom slot is in use.
         public static bool AddSlot(string id, string owner, string label, Func<ItemDrop.ItemData, bool> isSlotItem, Func<bool> isEnabled)
         {
             if (Slots.Count >= MaxCustomSlots || Slots.Exists(s => s.id == id)) return false;
-            Slots.Add((id, owner, label, isSlotItem, isEnabled));
+            Slots.Add((id, isSlotItem, isEnabled));
             return true;
         }
 

@@ -6,7 +6,6 @@ public class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 30f;
     public bool m_avoidFire;
-    public bool m_afraidOfFire;
     public bool m_avoidWater = true;
     public bool m_avoidLava = true;
     public bool m_avoidLavaFlee = true;
@@ -57,7 +56,7 @@ public class BaseAI : MonoBehaviour
 
     private static bool IsMonster(Character.Faction f)
     {
-        return f != Character.Faction.Players && f != Character.Faction.AnimalsVeg && f != Character.Faction.Dverger;
+        return f != Character.Faction.Players && f != Character.Faction.AnimalsVeg;
     }
 
     public bool IsAlerted() { return m_alerted; }
@@ -93,7 +92,7 @@ public class BaseAI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool AvoidFire(float dt, Character moveToTarget, bool superAfraid)
     {
-        if (!m_avoidFire && !m_afraidOfFire) return false;
+        if (!m_avoidFire) return false;
         EffectArea fire = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Fire, 3f);
         if (fire == null) return false;
         return Flee(dt, fire.transform.position);

@@ -14,8 +14,6 @@ public class Bed : MonoBehaviour, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CheckEnemies(Player human)
     {

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour, IDestructible, Hoverable
+public class Character : MonoBehaviour, IDestructible
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, Boss, PlayerSpawned }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -34,7 +34,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
     protected bool m_dead;
-    protected bool m_dodgeInvincible;
 
     public static List<Character> GetAllCharacters() { return s_characters; }
 
@@ -57,7 +56,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     private void SetupHealthOnce()
     {
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetFloat("max_health", 0f) <= 0f)
+        if (IsOwner() && m_nview.GetZDO().GetFloat("max_health", 0f) <= 0f)
             SetupMaxHealth();
     }
 
@@ -160,7 +159,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual bool IsBlocking() { return false; }
 
-    public bool IsDodgeInvincible() { return m_dodgeInvincible; }
+    public bool IsDodgeInvincible() { return false; }
 
     public bool IsOnGround() { return !m_flying; }
 
@@ -248,9 +247,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        if (GetHealth() <= 0f || IsDead()) return;
-        if (hit.m_dodgeable && IsDodgeInvincible()) return;
+        if (!IsOwner() || GetHealth() <= 0f || IsDead()) return;
         Character attacker = hit.GetAttacker();
         m_lastHit = hit;
         if (hit.m_blockable && IsBlocking()) BlockAttack(hit, attacker);

@@ -44,13 +44,9 @@ public class CharacterDrop : MonoBehaviour
         int level = m_character != null ? m_character.GetLevel() : 1;
         foreach (Drop drop in m_drops)
         {
-            if (drop.m_prefab == null) continue;
-            float chance = drop.m_chance;
-            if (drop.m_levelMultiplier && drop.m_levelMultiplierNotAmount) chance *= level;
-            if (Random.value > chance) continue;
+            if (drop.m_prefab == null || Random.value > drop.m_chance) continue;
             int amount = Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
-            if (drop.m_levelMultiplier && !drop.m_levelMultiplierNotAmount) amount *= level;
-            if (drop.m_onePerPlayer) amount = Player.GetAllPlayers().Count;
+            if (drop.m_levelMultiplier) amount *= level;
             if (amount > 0) result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
         }
         return result;

@@ -6,7 +6,7 @@ using UnityEngine;
 public class EffectArea : MonoBehaviour
 {
     [Flags]
-    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+    public enum Type { None = 0, Fire = 2 }
 
     private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
 
@@ -31,16 +31,5 @@ public class EffectArea : MonoBehaviour
             if (Vector3.Distance(area.transform.position, p) <= area.GetRadius() + radius) return area;
         }
         return null;
-    }
-
-    private void Update()
-    {
-        if (string.IsNullOrEmpty(m_statusEffect)) return;
-        int hash = m_statusEffect.GetStableHashCode();
-        foreach (Character c in Character.GetAllCharacters())
-        {
-            if (c == null || c.IsDead() || !c.IsOwner()) continue;
-            if (Vector3.Distance(c.transform.position, transform.position) <= GetRadius()) c.GetSEMan().AddStatusEffect(hash, true);
-        }
     }
 }

@@ -17,7 +17,6 @@ public class EnemyHud : MonoBehaviour
 
     public class HudData
     {
-        public Character m_character;
         public GameObject m_gui;
         public GuiBar m_healthSlow;
         public UnityEngine.UI.Text m_name;
@@ -58,7 +57,6 @@ public class EnemyHud : MonoBehaviour
         ((RectTransform)name.transform).sizeDelta = new Vector2(m_barSize.x * 1.5f, 16f);
         m_huds[c] = new HudData
         {
-            m_character = c,
             m_gui = gui,
             m_healthSlow = health.AddComponent<GuiBar>(),
             m_name = name.AddComponent<UnityEngine.UI.Text>(),
@@ -91,8 +89,6 @@ public class EnemyHud : MonoBehaviour
             }
             else hud.m_gui.transform.position = top;
             if (hud.m_gui.activeSelf != visible) hud.m_gui.SetActive(visible);
-            float max = c.GetMaxHealth();
-            hud.m_healthSlow.SetValue(max > 0f ? c.GetHealth() / max : 0f);
             hud.m_healthSlow.SetColor(player != null && !BaseAI.IsEnemy(player, c) ? new Color(0.3f, 0.8f, 0.2f) : new Color(0.8f, 0.1f, 0.1f));
             hud.m_name.text = c.GetHoverName();
         }

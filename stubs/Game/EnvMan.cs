@@ -28,7 +28,5 @@ public class EnvMan : MonoBehaviour
         return f >= 0.25f && f <= 0.75f;
     }
 
-    public bool IsNight() { return !IsDay(); }
-
     public static bool IsDaylight() { return instance != null && instance.IsDay(); }
 }

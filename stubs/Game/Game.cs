@@ -9,7 +9,6 @@ public class Game : MonoBehaviour
 
     public string m_playerName = "Player";
     private PlayerProfile m_playerProfile;
-    public bool m_loggedOut;
 
     private void Awake()
     {
@@ -25,8 +24,5 @@ public class Game : MonoBehaviour
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Logout()
-    {
-        m_loggedOut = true;
-    }
+    public void Logout() { }
 }

@@ -22,7 +22,6 @@ public static class GameContent
     // The English texts of the content's "$word" tokens (Localization loads them).
     public static Dictionary<string, string> Words { get { Build(); return s_words; } }
     public static List<SpawnSystemList> SpawnLists { get { Build(); return s_spawnLists; } }
-    public static GameObject Get(string name) { Build(); return s_byName.TryGetValue(name, out GameObject go) ? go : null; }
 
     public static void FillScene(ZNetScene scene)
     {
@@ -52,7 +51,7 @@ public static class GameContent
         tex.SetPixels(px);
         s_icon = Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
         foreach (var w in new[] { "KEY_Use:E", "KEY_AltPlace:Shift", "KEY_AltKeys:Shift", "hud_rename:Rename", "piece_use:Open",
-            "hud_tame:Tame", "hud_pet:Pet", "hud_tamefollow:follows", "hud_tamestay:stays", "inventory_damage:Damage",
+            "hud_tame:Tame", "hud_pet:Pet", "inventory_damage:Damage",
             "item_stack:Stack", "item_weight:Weight", "msg_bedenemiesnearby:Enemies nearby" })
             s_words[w.Substring(0, w.IndexOf(':'))] = w.Substring(w.IndexOf(':') + 1);
 
@@ -325,6 +324,7 @@ public static class GameContent
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         visual.AddComponent<Animator>(); // its playback speed is the pace of the creature's attacks
+        go.AddComponent<ZSyncTransform>();
         Character c = animal ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
         c.m_name = Word("enemy_" + low.Replace("_", ""), text);
         c.m_faction = faction;

@@ -14,7 +14,7 @@ public static class GameWorld
     // openPort >= 0 opens the server to players on that loopback port (0: any free one); a serverHost
     // makes this game a client of the server there instead (it connects on the first frame).
     public static Player Start(string worldName = "World", Heightmap.Biome biome = Heightmap.Biome.Meadows,
-        long playerID = 1L, string playerName = "Player", int openPort = -1, string serverHost = null, int serverPort = 0)
+        string playerName = "Player", int openPort = -1, string serverHost = null, int serverPort = 0)
     {
         if (ZNet.instance != null) Stop();
         ZNet.m_isServer = serverHost == null;
@@ -57,7 +57,7 @@ public static class GameWorld
 
         var player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), SpawnPoint, Quaternion.identity).GetComponent<Player>();
         player.SetLocalPlayer();
-        player.SetPlayerID(playerID, playerName);
+        player.SetPlayerID(1L, playerName);
         return player;
     }
 
@@ -79,12 +79,6 @@ public static class GameWorld
         Chat.instance = null;
     }
 
-    // Runs frames for a span of game time.
-    public static void Run(float seconds, float dt = 0.02f)
-    {
-        for (float t = 0f; t < seconds - 1e-4f; t += dt) EngineLoop.Step(dt);
-    }
-
     // Runs a console line as if typed (no echo) and returns the lines the console printed.
     public static List<string> Command(string line)
     {
@@ -101,12 +95,5 @@ public static class GameWorld
     {
         GameObject p = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
         return p != null ? Object.Instantiate(p, position, Quaternion.identity) : null;
-    }
-
-    // The same, a distance ahead of the local player.
-    public static GameObject Spawn(string prefab, float ahead = 4f)
-    {
-        Transform me = Player.m_localPlayer != null ? Player.m_localPlayer.transform : null;
-        return Spawn(prefab, me != null ? me.position + me.forward * ahead : SpawnPoint + Vector3.forward * ahead);
     }
 }

@@ -28,8 +28,6 @@ public class Humanoid : Character
         base.Start();
         if (m_nview == null || !m_nview.IsOwner()) return;
         foreach (GameObject prefab in m_defaultItems) GiveItem(prefab);
-        if (m_randomWeapon != null && m_randomWeapon.Length > 0)
-            GiveItem(m_randomWeapon[Random.Range(0, m_randomWeapon.Length)]);
     }
 
     private void GiveItem(GameObject prefab)
@@ -103,7 +101,8 @@ public class Humanoid : Character
         float pace = animator != null && animator.enabled && animator.speed > 0.01f ? animator.speed : 1f;
         m_attackEnd = Time.time + m_currentAttack.m_attackDuration / pace;
         m_attackHit = Time.time + m_currentAttack.m_attackDuration * m_currentAttack.m_hitTime / pace;
-        return m_currentAttack.Start(this, weapon, target);
+        m_currentAttack.Start(this, weapon);
+        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,13 +6,12 @@ public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
 
-    private bool m_visible;
+    public bool m_visible;
 
     private void Awake() { instance = this; }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
-    public void Show() { m_visible = true; }
     public void Hide() { m_visible = false; }
 }

@@ -23,13 +23,10 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization,
-            Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir,
-            Fish, TwoHandedWeaponLeft, AmmoNonEquipable
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Ammo, Trophy, Torch, Misc
         }
 
         public int m_stack = 1;
-        public bool m_equipped;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
 

@@ -12,22 +12,13 @@ public class Localization
     {
         get
         {
-            if (m_instance == null) Initialize();
+            if (m_instance == null) (m_instance = new Localization()).SetupLanguage("English");
             return m_instance;
         }
     }
 
-    // The language the next Localization starts in.
-    public static string m_startLanguage = "English";
-
     private string m_language = "English";
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
-
-    public static void Initialize()
-    {
-        m_instance = new Localization();
-        m_instance.SetupLanguage(m_startLanguage);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetupLanguage(string language)

@@ -9,10 +9,7 @@ public class MessageHud : MonoBehaviour
 
     public struct Message
     {
-        public MessageType m_type;
         public string m_text;
-        public int m_amount;
-        public Sprite m_icon;
     }
 
     public static MessageHud instance;
@@ -27,7 +24,7 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool notifyBackground = false, bool localize = true)
     {
         if (localize && Localization.instance != null) text = Localization.instance.Localize(text);
-        m_messages.Add(new Message { m_type = type, m_text = text, m_amount = amount, m_icon = icon });
+        m_messages.Add(new Message { m_text = text });
         if (m_messages.Count > m_maxKept) m_messages.RemoveAt(0);
     }
 

@@ -19,11 +19,6 @@ public class MonsterAI : BaseAI
 
     public bool IsEventCreature() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("EventCreature", false); }
 
-    public void SetEventCreature(bool set)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("EventCreature", set);
-    }
-
     public GameObject GetFollowTarget() { return m_follow; }
 
     public void SetFollowTarget(GameObject go) { m_follow = go; }

@@ -4,8 +4,6 @@ using UnityEngine;
 // A buildable piece; Requirement is one ingredient of a piece or recipe.
 public class Piece : MonoBehaviour
 {
-    public Requirement[] m_resources = new Requirement[0];
-
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }

@@ -7,22 +7,17 @@ public class Player : Humanoid
 {
     public class Food
     {
-        public string m_name;
         public ItemDrop.ItemData m_item;
-        public float m_time;
     }
 
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public float m_maxInteractDistance = 5f;
 
     private readonly List<Food> m_foods = new List<Food>();
     private GameObject m_hovering;
     private Character m_hoveringCreature;
-    private bool m_ghostMode;
-    private bool m_inDodge;
 
     public static List<Player> GetAllPlayers() { return s_players; }
 
@@ -61,16 +56,14 @@ public class Player : Humanoid
         return m_dead || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("dead", false));
     }
 
-    public bool InGhostMode() { return m_ghostMode; }
+    public bool InGhostMode() { return false; }
 
-    public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
-
-    public bool InDodge() { return m_inDodge; }
+    public bool InDodge() { return false; }
 
     public void EatFood(ItemDrop.ItemData item)
     {
         if (item == null) return;
-        m_foods.Add(new Food { m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name, m_item = item, m_time = 1200f });
+        m_foods.Add(new Food { m_item = item });
     }
 
     public GameObject GetHoverObject() { return m_hovering; }
@@ -99,7 +92,7 @@ public class Player : Humanoid
         m_hovering = null;
         m_hoveringCreature = null;
         Vector3 eye = GetEyePoint();
-        float best = m_maxInteractDistance;
+        float best = 5f;
         foreach (Character c in GetAllCharacters())
         {
             if (c == this || c == null || c.IsDead()) continue;

@@ -5,8 +5,6 @@ using UnityEngine;
 
 public class Ragdoll : MonoBehaviour
 {
-    public float m_ttl = 8f;
-
     private ZNetView m_nview;
     private List<KeyValuePair<GameObject, int>> m_drops;
 
@@ -14,7 +12,7 @@ public class Ragdoll : MonoBehaviour
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        Invoke("DestroyNow", m_ttl);
+        Invoke("DestroyNow", 8f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -23,14 +23,9 @@ public class SEMan
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short worldLevel = 0)
     {
         if (nameHash == 0) return null;
-        StatusEffect existing = GetStatusEffect(nameHash);
-        if (existing != null)
-        {
-            if (resetTime) existing.ResetTime();
-            return null;
-        }
-        StatusEffect template = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
-        return template != null ? AddStatusEffect(template, resetTime, itemLevel, skillLevel) : null;
+        // One already on: the other overload only resets it.
+        StatusEffect se = GetStatusEffect(nameHash) ?? (ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null);
+        return AddStatusEffect(se, resetTime, itemLevel, skillLevel);
     }
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
@@ -54,7 +49,6 @@ public class SEMan
     {
         StatusEffect se = GetStatusEffect(nameHash);
         if (se == null) return false;
-        se.Stop();
         m_statusEffects.Remove(se);
         return true;
     }

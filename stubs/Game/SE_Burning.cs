@@ -4,15 +4,12 @@ using UnityEngine;
 
 public class SE_Burning : StatusEffect
 {
-    public float m_damageInterval = 1f;
-
     private HitData.DamageTypes m_damage;
-    private float m_timer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddFireDamage(float damage)
     {
-        int ticks = Mathf.Max(1, (int)(m_ttl / Mathf.Max(0.1f, m_damageInterval)));
+        int ticks = Mathf.Max(1, (int)m_ttl); // one tick a second
         float perTick = damage / ticks;
         if (perTick < m_damage.m_fire) return false;
         ResetTime();
@@ -23,13 +20,6 @@ public class SE_Burning : StatusEffect
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        if (m_timer < m_damageInterval || m_character == null || !m_character.IsOwner()) return;
-        m_timer -= m_damageInterval;
-        HitData hit = new HitData();
-        hit.m_damage = m_damage;
-        hit.m_point = m_character.GetCenterPoint();
-        hit.m_hitType = HitData.HitType.Burning;
-        m_character.ApplyDamage(hit, true, false);
+        DamageTick(dt, 1f, m_damage, HitData.HitType.Burning);
     }
 }

@@ -12,7 +12,6 @@ public class SE_Frost : StatusEffect
         public float m_multiplier = 1f;
     }
 
-    public float m_minSpeedFactor = 0.4f;
     public List<FrostSlowMultiplier> m_frostSlowMultipliers = new List<FrostSlowMultiplier>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -24,7 +23,7 @@ public class SE_Frost : StatusEffect
     public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
     {
         float slow = m_ttl > 0f ? Mathf.Clamp01(1f - m_time / m_ttl) : 0f;
-        speed -= baseSpeed * (1f - m_minSpeedFactor) * slow;
+        speed -= baseSpeed * 0.6f * slow;
         if (speed < 0f) speed = 0f;
     }
 }

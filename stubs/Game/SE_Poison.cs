@@ -8,7 +8,6 @@ public class SE_Poison : StatusEffect
 
     private float m_damageLeft;
     private float m_damagePerHit;
-    private float m_timer;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDamage(float damage)
@@ -22,14 +21,9 @@ public class SE_Poison : StatusEffect
     public override void UpdateStatusEffect(float dt)
     {
         base.UpdateStatusEffect(dt);
-        m_timer += dt;
-        if (m_timer < m_damageInterval || m_damageLeft <= 0f || m_character == null || !m_character.IsOwner()) return;
-        m_timer -= m_damageInterval;
-        HitData hit = new HitData();
-        hit.m_damage.m_poison = Mathf.Min(m_damagePerHit, m_damageLeft);
-        m_damageLeft -= hit.m_damage.m_poison;
-        hit.m_point = m_character.GetCenterPoint();
-        hit.m_hitType = HitData.HitType.Poisoned;
-        m_character.ApplyDamage(hit, true, false);
+        if (m_damageLeft <= 0f) return;
+        HitData.DamageTypes damage = default;
+        damage.m_poison = Mathf.Min(m_damagePerHit, m_damageLeft);
+        if (DamageTick(dt, m_damageInterval, damage, HitData.HitType.Poisoned)) m_damageLeft -= damage.m_poison;
     }
 }

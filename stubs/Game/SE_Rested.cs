@@ -4,14 +4,11 @@ using UnityEngine;
 
 public class SE_Rested : SE_Stats
 {
-    public float m_baseTTL = 300f;
-    public float m_TTLPerComfortLevel = 60f;
-
     public override void Setup(Character character)
     {
         base.Setup(character);
         int comfort = CalculateComfortLevel(true, character != null ? character.transform.position : Vector3.zero);
-        m_ttl = m_baseTTL + (comfort - 1) * m_TTLPerComfortLevel;
+        m_ttl = 300f + (comfort - 1) * 60f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,10 +5,6 @@ using UnityEngine;
 public class SpawnAbility : MonoBehaviour
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];
-    public float m_spawnRadius = 3f;
-    public float m_initialSpawnDelay = 0.5f;
-    public float m_spawnDelay = 0.5f;
-    public bool m_setTamed;
 
     private Character m_owner;
 
@@ -20,16 +16,14 @@ public class SpawnAbility : MonoBehaviour
 
     private IEnumerator Spawn()
     {
-        yield return new WaitForSeconds(m_initialSpawnDelay);
+        yield return new WaitForSeconds(0.5f);
         foreach (GameObject prefab in m_spawnPrefab)
         {
             if (prefab == null) continue;
-            Vector3 offset = Random.insideUnitSphere * m_spawnRadius;
+            Vector3 offset = Random.insideUnitSphere * 3f;
             offset.y = 0f;
-            GameObject go = Instantiate(prefab, transform.position + offset, Quaternion.identity);
-            Character character = go.GetComponent<Character>();
-            if (character != null && m_setTamed) character.SetTamed(true);
-            yield return new WaitForSeconds(m_spawnDelay);
+            Instantiate(prefab, transform.position + offset, Quaternion.identity);
+            yield return new WaitForSeconds(0.5f);
         }
         if (ZNetScene.instance != null && GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);

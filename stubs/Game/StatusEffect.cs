@@ -13,6 +13,7 @@ public class StatusEffect : ScriptableObject
     protected Character m_character;
     protected float m_time;
     protected int m_nameHash;
+    private float m_tickTimer;
 
     public int NameHash()
     {
@@ -35,8 +36,6 @@ public class StatusEffect : ScriptableObject
 
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
 
-    public virtual void Stop() { }
-
     public void ResetTime() { m_time = 0f; }
 
     public float GetRemaningTime() { return m_ttl - m_time; }
@@ -46,6 +45,20 @@ public class StatusEffect : ScriptableObject
     public virtual string GetIconText()
     {
         return m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
+    }
+
+    // The damage-over-time tick of burning, smoke and poison: once an interval, on the owner; true when it hit.
+    protected bool DamageTick(float dt, float interval, HitData.DamageTypes damage, HitData.HitType hitType)
+    {
+        m_tickTimer += dt;
+        if (m_tickTimer < interval || m_character == null || !m_character.IsOwner()) return false;
+        m_tickTimer -= interval;
+        HitData hit = new HitData();
+        hit.m_damage = damage;
+        hit.m_point = m_character.GetCenterPoint();
+        hit.m_hitType = hitType;
+        m_character.ApplyDamage(hit, true, false);
+        return true;
     }
 
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }

@@ -4,16 +4,9 @@ using UnityEngine;
 
 public class Tameable : MonoBehaviour, Interactable
 {
-    public bool m_commandable = true;
-
     private Character m_character;
-    private MonsterAI m_monsterAI;
 
-    private void Awake()
-    {
-        m_character = GetComponent<Character>();
-        m_monsterAI = GetComponent<MonsterAI>();
-    }
+    private void Awake() { m_character = GetComponent<Character>(); }
 
     public string GetHoverText()
     {
@@ -21,24 +14,9 @@ public class Tameable : MonoBehaviour, Interactable
         return m_character.GetHoverName() + " ( $hud_tame )\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet";
     }
 
-    public void Tame()
-    {
-        if (m_character == null || m_character.IsTamed()) return;
-        m_character.SetTamed(true);
-        if (m_monsterAI != null) m_monsterAI.SetAlerted(false);
-    }
-
+    // The game's own command for a tame that is not the plug-in's companion: none here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid user, bool hold, bool alt)
-    {
-        if (hold || m_character == null || !m_character.IsTamed() || !m_commandable || m_monsterAI == null) return false;
-        bool follow = m_monsterAI.GetFollowTarget() != user.gameObject;
-        m_monsterAI.SetFollowTarget(follow ? user.gameObject : null);
-        if (follow) m_monsterAI.ResetPatrolPoint();
-        else m_monsterAI.SetPatrolPoint();
-        if (user is Player player) player.Message(MessageHud.MessageType.Center, m_character.GetHoverName() + (follow ? " $hud_tamefollow" : " $hud_tamestay"));
-        return true;
-    }
+    public bool Interact(Humanoid user, bool hold, bool alt) { return false; }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }

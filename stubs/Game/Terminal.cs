@@ -23,18 +23,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
-        public bool IsCheat;
         private readonly ConsoleEvent action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command.ToLowerInvariant();
-            Description = description;
-            IsCheat = isCheat;
             this.action = action;
-            commands[Command] = this;
+            commands[command.ToLowerInvariant()] = this;
         }
 
         public void RunAction(ConsoleEventArgs args) { action(args); }
@@ -92,13 +86,6 @@ public class Terminal : MonoBehaviour
         m_chatBuffer.Add(text);
         m_added++;
         while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
-    }
-
-    // Runs a typed line, echoing it first as the console does.
-    public void InputText(string text)
-    {
-        AddString(text);
-        TryRunCommand(text);
     }
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)

@@ -6,9 +6,7 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
 
-    public string m_topic = "";
-    public string m_text = "";
-    public int m_charLimit;
+    private int m_charLimit;
     private TextReceiver m_queuedSign;
     private bool m_visible;
 
@@ -21,9 +19,7 @@ public class TextInput : MonoBehaviour
     public void RequestText(TextReceiver sign, string topic, int charLimit)
     {
         m_queuedSign = sign;
-        m_topic = topic;
         m_charLimit = charLimit;
-        m_text = sign.GetText() ?? "";
         m_visible = true;
     }
 
@@ -34,12 +30,6 @@ public class TextInput : MonoBehaviour
         m_visible = false;
         if (m_charLimit > 0 && text != null && text.Length > m_charLimit) text = text.Substring(0, m_charLimit);
         m_queuedSign?.SetText(text);
-        m_queuedSign = null;
-    }
-
-    public void Hide()
-    {
-        m_visible = false;
         m_queuedSign = null;
     }
 }

@@ -2,6 +2,5 @@
 
 public interface TextReceiver
 {
-    string GetText();
     void SetText(string text);
 }

@@ -5,11 +5,10 @@ using UnityEngine;
 public class TimedDestruction : MonoBehaviour
 {
     public float m_timeout = 1f;
-    public bool m_triggerOnAwake = true;
 
     private void Awake()
     {
-        if (m_triggerOnAwake) Invoke(nameof(DestroyNow), m_timeout);
+        Invoke(nameof(DestroyNow), m_timeout);
     }
 
     public void DestroyNow()

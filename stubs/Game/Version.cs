@@ -4,6 +4,4 @@
 public static class Version
 {
     public static GameVersion CurrentVersion { get; } = new GameVersion(1, 0, 20);
-
-    public static string GetVersionString() { return CurrentVersion.ToString(); }
 }

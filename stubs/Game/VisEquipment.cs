@@ -12,20 +12,16 @@ public class VisEquipment : MonoBehaviour
     private GameObject m_leftItemInstance;
     private GameObject m_rightItemInstance;
 
-    public void SetRightItem(string name)
-    {
-        if (name == m_rightItem) return;
-        m_rightItem = name;
-        if (m_rightItemInstance != null) Destroy(m_rightItemInstance);
-        m_rightItemInstance = m_rightHand != null && name.Length > 0 ? AttachItem(name.GetStableHashCode(), 0, m_rightHand) : null;
-    }
+    public void SetRightItem(string name) { SetItem(name, ref m_rightItem, ref m_rightItemInstance, m_rightHand); }
 
-    public void SetLeftItem(string name)
+    public void SetLeftItem(string name) { SetItem(name, ref m_leftItem, ref m_leftItemInstance, m_leftHand); }
+
+    private void SetItem(string name, ref string item, ref GameObject instance, Transform hand)
     {
-        if (name == m_leftItem) return;
-        m_leftItem = name;
-        if (m_leftItemInstance != null) Destroy(m_leftItemInstance);
-        m_leftItemInstance = m_leftHand != null && name.Length > 0 ? AttachItem(name.GetStableHashCode(), 0, m_leftHand) : null;
+        if (name == item) return;
+        item = name;
+        if (instance != null) Destroy(instance);
+        instance = hand != null && name.Length > 0 ? AttachItem(name.GetStableHashCode(), 0, hand) : null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

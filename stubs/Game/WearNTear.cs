@@ -5,15 +5,13 @@ using UnityEngine;
 // A built piece's health: hits wear it down until it breaks.
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    public float m_health = 100f;
-
     private ZNetView m_nview;
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public float GetHealth()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", 100f) : 100f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,7 +10,6 @@ public class ZDO
     private long m_owner;
     private int m_prefab;
     private Vector3 m_position;
-    private Quaternion m_rotation = Quaternion.identity;
     private bool m_valid = true;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
@@ -20,7 +19,6 @@ public class ZDO
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
     private readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
 
-    public ZDO() { }
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
 
     public bool IsValid() { return m_valid; }
@@ -33,43 +31,30 @@ public class ZDO
     public int GetPrefab() { return m_prefab; }
     public void SetPrefab(int prefab) { m_prefab = prefab; }
     public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 pos) { m_position = pos; }
-    public Quaternion GetRotation() { return m_rotation; }
-    public void SetRotation(Quaternion rot) { m_rotation = rot; }
+    public void SetPosition(Vector3 position) { m_position = position; }
 
     private static int H(string name) { return name.GetStableHashCode(); }
 
-    public void Set(string name, float value) { Set(H(name), value); }
-    public void Set(int hash, float value) { m_floats[hash] = value; }
-    public void Set(string name, int value) { Set(H(name), value); }
-    public void Set(int hash, int value) { m_ints[hash] = value; }
-    public void Set(string name, long value) { Set(H(name), value); }
-    public void Set(int hash, long value) { m_longs[hash] = value; }
-    public void Set(string name, bool value) { Set(H(name), value ? 1 : 0); }
-    public void Set(int hash, bool value) { Set(hash, value ? 1 : 0); }
-    public void Set(string name, string value) { Set(H(name), value); }
-    public void Set(int hash, string value) { m_strings[hash] = value; }
-    public void Set(string name, Vector3 value) { Set(H(name), value); }
-    public void Set(int hash, Vector3 value) { m_vec3[hash] = value; }
-    public void Set(string name, ZDOID value) { Set(H(name), value); }
-    public void Set(int hash, ZDOID value) { m_zdoids[hash] = value; }
+    private static T Get<T>(Dictionary<int, T> values, string name, T defaultValue)
+    {
+        return values.TryGetValue(H(name), out T v) ? v : defaultValue;
+    }
 
-    public float GetFloat(string name, float defaultValue = 0f) { return GetFloat(H(name), defaultValue); }
-    public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
-    public int GetInt(string name, int defaultValue = 0) { return GetInt(H(name), defaultValue); }
-    public int GetInt(int hash, int defaultValue = 0) { return m_ints.TryGetValue(hash, out int v) ? v : defaultValue; }
-    public long GetLong(string name, long defaultValue = 0L) { return GetLong(H(name), defaultValue); }
-    public long GetLong(int hash, long defaultValue = 0L) { return m_longs.TryGetValue(hash, out long v) ? v : defaultValue; }
-    public bool GetBool(string name, bool defaultValue = false) { return GetBool(H(name), defaultValue); }
-    public bool GetBool(int hash, bool defaultValue = false) { return m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue; }
-    public string GetString(string name, string defaultValue = "") { return GetString(H(name), defaultValue); }
-    public string GetString(int hash, string defaultValue = "") { return m_strings.TryGetValue(hash, out string v) ? v : defaultValue; }
-    public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(H(name), defaultValue); }
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) { return m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue; }
-    public bool GetVec3(string name, out Vector3 value) { return GetVec3(H(name), out value); }
-    public bool GetVec3(int hash, out Vector3 value) { return m_vec3.TryGetValue(hash, out value); }
-    public ZDOID GetZDOID(string name) { return GetZDOID(H(name)); }
-    public ZDOID GetZDOID(int hash) { return m_zdoids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None; }
+    public void Set(string name, float value) { m_floats[H(name)] = value; }
+    public void Set(string name, int value) { m_ints[H(name)] = value; }
+    public void Set(string name, long value) { m_longs[H(name)] = value; }
+    public void Set(string name, bool value) { m_ints[H(name)] = value ? 1 : 0; }
+    public void Set(string name, string value) { m_strings[H(name)] = value; }
+    public void Set(string name, Vector3 value) { m_vec3[H(name)] = value; }
+    public void Set(string name, ZDOID value) { m_zdoids[H(name)] = value; }
+
+    public float GetFloat(string name, float defaultValue = 0f) { return Get(m_floats, name, defaultValue); }
+    public int GetInt(string name, int defaultValue = 0) { return Get(m_ints, name, defaultValue); }
+    public long GetLong(string name, long defaultValue = 0L) { return Get(m_longs, name, defaultValue); }
+    public bool GetBool(string name, bool defaultValue = false) { return Get(m_ints, name, defaultValue ? 1 : 0) != 0; }
+    public string GetString(string name, string defaultValue = "") { return Get(m_strings, name, defaultValue); }
+    public bool GetVec3(string name, out Vector3 value) { return m_vec3.TryGetValue(H(name), out value); }
+    public ZDOID GetZDOID(string name) { return Get(m_zdoids, name, ZDOID.None); }
 
     public override string ToString() { return "ZDO " + m_uid; }
 }

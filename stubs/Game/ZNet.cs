@@ -18,7 +18,6 @@ public class ZNet : MonoBehaviour
     public static bool m_isServer = true;
     public static bool m_isDedicated;
     public static string m_worldName = "World";
-    public static long m_worldUID = 1L;
     public static bool m_openServer;
     public static int m_hostPort;
     public static string m_serverHost = "";
@@ -106,7 +105,7 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() { return m_isDedicated; }
     public static long GetUID() { return ZDOMan.GetSessionID(); }
     public string GetWorldName() { return m_worldName; }
-    public long GetWorldUID() { return m_worldUID; }
+    public long GetWorldUID() { return 1L; }
     public int GetHostPort() { return m_listener != null ? ((IPEndPoint)m_listener.LocalEndpoint).Port : 0; }
     public ConnectionStatus GetConnectionStatus() { return m_connectionStatus; }
 

@@ -31,28 +31,18 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
-
-    public GameObject GetPrefab(int hash)
+    public GameObject GetPrefab(string name)
     {
-        return m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
+        return m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out GameObject go) ? go : null;
     }
-
-    public int GetPrefabHash(GameObject go) { return go.name.GetStableHashCode(); }
 
     internal void AddInstance(ZDO zdo, ZNetView nview) { m_instances[zdo] = nview; }
     internal void RemoveInstance(ZDO zdo) { m_instances.Remove(zdo); }
 
-    public ZNetView FindInstance(ZDO zdo)
-    {
-        return zdo != null && m_instances.TryGetValue(zdo, out ZNetView nv) && nv != null ? nv : null;
-    }
-
     public GameObject FindInstance(ZDOID id)
     {
         ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
-        ZNetView nv = FindInstance(zdo);
-        return nv != null ? nv.gameObject : null;
+        return zdo != null && m_instances.TryGetValue(zdo, out ZNetView nv) && nv != null ? nv.gameObject : null;
     }
 
     // Removes a networked object for everybody: its ZDO goes with it.

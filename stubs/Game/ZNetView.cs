@@ -1,7 +1,6 @@
 // Stand-in for the game's own assembly: see README.md.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 // Ties a GameObject to its ZDO: a new instance gets a new ZDO (owned here) when it wakes.
@@ -17,7 +16,6 @@ public class ZNetView : MonoBehaviour
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -42,20 +40,11 @@ public class ZNetView : MonoBehaviour
     // Calls go to the ZDO's owner; only calls for this peer (or everybody) run here.
     public void InvokeRPC(string method, params object[] parameters)
     {
-        if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters);
-    }
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!IsValid() || (targetID != ZRoutedRpc.Everybody && targetID != ZDOMan.GetSessionID())) return;
+        if (!IsValid() || (m_zdo.GetOwner() != ZRoutedRpc.Everybody && !m_zdo.IsOwner())) return;
         if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
         var args = new object[(parameters?.Length ?? 0) + 1];
         args[0] = ZDOMan.GetSessionID();
         if (parameters != null) Array.Copy(parameters, 0, args, 1, parameters.Length);
-        try { f.DynamicInvoke(args); }
-        catch (TargetInvocationException e) when (e.InnerException != null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-        }
+        ZRpc.Run(f, args);
     }
 }

@@ -59,7 +59,6 @@ public class ZPackage
             case bool b: Write(b); break;
             case string s: Write(s); break;
             case null: Write(""); break;
-            case byte[] arr: Write(arr); break;
             case ZPackage p: Write(p); break;
             case ZDOID z: Write(z); break;
             case Vector3 v: Write(v); break;
@@ -76,7 +75,6 @@ public class ZPackage
         if (t == typeof(double)) return ReadDouble();
         if (t == typeof(bool)) return ReadBool();
         if (t == typeof(string)) return ReadString();
-        if (t == typeof(byte[])) return ReadByteArray();
         if (t == typeof(ZPackage)) return ReadPackage();
         if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(Vector3)) return ReadVector3();

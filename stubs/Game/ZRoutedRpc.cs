@@ -1,7 +1,6 @@
 // Stand-in for the game's own assembly: see README.md.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 // Calls addressed to a peer id (or to everybody): run here when they are for this peer, passed on
 // over the peers' ZRpc otherwise. Arguments always go through a ZPackage, as on the wire.
@@ -90,15 +89,6 @@ public class ZRoutedRpc
 
     private void HandleLocal(long sender, int method, ZPackage args)
     {
-        if (!m_functions.TryGetValue(method, out Delegate f)) return;
-        Type[] ts = f.GetType().GetGenericArguments();
-        var values = new object[ts.Length];
-        values[0] = sender;
-        for (int i = 1; i < ts.Length; i++) values[i] = args.ReadObject(ts[i]);
-        try { f.DynamicInvoke(values); }
-        catch (TargetInvocationException e) when (e.InnerException != null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-        }
+        if (m_functions.TryGetValue(method, out Delegate f)) ZRpc.Call(f, sender, args);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's own assembly: see README.md.
 using UnityEngine;
 
+// The owner keeps its object's position in the ZDO, where the rest of the game reads it.
 public class ZSyncTransform : MonoBehaviour
 {
     private ZNetView m_nview;
@@ -9,17 +10,6 @@ public class ZSyncTransform : MonoBehaviour
 
     private void LateUpdate()
     {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        ZDO zdo = m_nview.GetZDO();
-        if (m_nview.IsOwner())
-        {
-            zdo.SetPosition(transform.position);
-            zdo.SetRotation(transform.rotation);
-        }
-        else
-        {
-            transform.position = zdo.GetPosition();
-            transform.rotation = zdo.GetRotation();
-        }
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(transform.position);
     }
 }

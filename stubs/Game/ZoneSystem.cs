@@ -2,20 +2,19 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// The world's zones: flat ground at a settable height, and the world's global keys.
+// The world's zones: flat ground at height 0, and the world's global keys.
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
-    public float m_groundHeight;
     public HashSet<string> m_globalKeys = new HashSet<string>();
 
     private void Awake() { instance = this; }
 
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public float GetGroundHeight(Vector3 p) { return m_groundHeight; }
-    public float GetSolidHeight(Vector3 p) { return m_groundHeight; }
+    public float GetGroundHeight(Vector3 p) { return 0f; }
+    public float GetSolidHeight(Vector3 p) { return 0f; }
     public bool IsLava(Vector3 p, bool defaultTrue = false) { return false; }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }

@@ -8,11 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -69,13 +65,9 @@ namespace UnityEngine
         public static implicit operator bool(Object exists) => !IsNull(exists);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)Cloner.Clone(original, parent, worldPositionStays, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Clone(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Clone(original, parent, true, (position, rotation));
 
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t)
@@ -83,8 +75,7 @@ namespace UnityEngine
             if (IsNull(obj)) return;
             EngineLoop.ScheduleDestroy(obj, t);
         }
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!IsNull(obj)) EngineLoop.DestroyNow(obj);
         }
@@ -151,10 +142,9 @@ namespace UnityEngine
     {
         internal bool m_awoken, m_live;
 
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             EngineLoop.Wake(so);
             return so;
         }
@@ -168,7 +158,6 @@ namespace UnityEngine
         internal bool m_keep;
         Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] components)
         {
@@ -278,7 +267,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -323,7 +312,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if ((object)parent == m_parent || m_destroyed) return;
@@ -355,31 +343,27 @@ namespace UnityEngine
             }
             return t;
         }
-        public IEnumerator GetEnumerator() { for (int i = 0; i < m_children.Count; i++) yield return m_children[i]; }
     }
 
     public sealed class RectTransform : Transform
     {
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        // Corners around the middle (the pivot), from the bottom left, clockwise.
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            var r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+            float x = sizeDelta.x * 0.5f, y = sizeDelta.y * 0.5f;
+            fourCornersArray[0] = TransformPoint(new Vector3(-x, -y)); fourCornersArray[1] = TransformPoint(new Vector3(-x, y));
+            fourCornersArray[2] = TransformPoint(new Vector3(x, y)); fourCornersArray[3] = TransformPoint(new Vector3(x, -y));
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour m_owner;
                 internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -407,28 +391,11 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Emit(string msg, string stack, LogType type) => logMessageReceived?.Invoke(msg, stack, type);
-    }
-
     public static class Debug
     {
-        public static void LogError(object message)
-        {
-            System.Console.WriteLine("[Error] " + message);
-            Application.Emit(message?.ToString() ?? "Null", "", LogType.Error);
-        }
+        public static void LogError(object message) => System.Console.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => LogException(exception, null);
-        public static void LogException(Exception exception, Object context)
-        {
-            System.Console.WriteLine("[Exception] " + exception);
-            Application.Emit(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        }
+        public static void LogException(Exception exception, Object context) => System.Console.WriteLine("[Exception] " + exception);
     }
 
     public static class Resources
@@ -436,12 +403,10 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Loaded().OfType<T>().ToArray();
     }
 
+    // Nothing here saves preferences: every key is absent.
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
-        public static bool HasKey(string key) => s_values.ContainsKey(key);
-        public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static void SetFloat(string key, float value) => s_values[key] = value;
-        public static void DeleteAll() => s_values.Clear();
+        public static bool HasKey(string key) => false;
+        public static float GetFloat(string key, float defaultValue = 0f) => defaultValue;
     }
 }

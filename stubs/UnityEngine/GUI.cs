@@ -5,23 +5,20 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum FontStyle { Normal, Bold }
+    public enum TextAnchor { UpperLeft, MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum TextClipping { Clip = 1 }
+    public enum EventType { Repaint = 7, Layout = 8 }
+    public enum CursorLockMode { None, Locked }
 
     // No OS fonts are read: a named font holds Latin letters, one made from the OS holds all.
     public class Font : Object
     {
         bool _dynamic;
-        public Font() { }
-        public Font(string name) { this.name = name; }
         public bool HasCharacter(char c) => _dynamic || c < 0x250;
         public static string[] GetOSInstalledFontNames() => new string[0];
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { _dynamic = true };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) =>
-            CreateDynamicFontFromOSFont(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "", size);
+            new Font { name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "", _dynamic = true };
     }
 
     public class RectOffset
@@ -45,7 +42,6 @@ namespace UnityEngine
     {
         public static GUIContent none => new GUIContent("");
         public string text;
-        public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
     }
 
@@ -53,9 +49,8 @@ namespace UnityEngine
     public class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
-        public string name = "";
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
+        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState();
         public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset();
         public Font font;
         public int fontSize;
@@ -63,15 +58,15 @@ namespace UnityEngine
         public TextAnchor alignment;
         public bool wordWrap, richText = true;
         public TextClipping clipping;
-        public float fixedWidth, fixedHeight;
+        public float fixedWidth;
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; fixedWidth = other.fixedWidth;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
+            onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy();
             border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy();
         }
 
@@ -85,12 +80,10 @@ namespace UnityEngine
             int longest = 0;
             foreach (var l in lines) longest = Math.Max(longest, l.Length);
             float w = fixedWidth > 0 ? fixedWidth : longest * CharWidth + padding.horizontal;
-            float h = fixedHeight > 0 ? fixedHeight : lines.Length * lineHeight + padding.vertical;
-            return new Vector2(w, h);
+            return new Vector2(w, lines.Length * lineHeight + padding.vertical);
         }
         public float CalcHeight(GUIContent content, float width)
         {
-            if (fixedHeight > 0) return fixedHeight;
             int rows = 0;
             int perRow = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
             foreach (var l in Plain(content?.text).Split('\n'))
@@ -101,14 +94,13 @@ namespace UnityEngine
 
     public class GUISkin : ScriptableObject
     {
-        public GUIStyle box = new GUIStyle { name = "box", padding = new RectOffset(4, 4, 4, 4), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle label = new GUIStyle { name = "label", padding = new RectOffset(2, 2, 1, 2), margin = new RectOffset(4, 4, 2, 2), wordWrap = true };
-        public GUIStyle button = new GUIStyle { name = "button", padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 3, 3), alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle = new GUIStyle { name = "toggle", padding = new RectOffset(15, 0, 3, 0), margin = new RectOffset(4, 4, 2, 2) };
-        public GUIStyle textField = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 2, 2) };
-        public GUIStyle horizontalScrollbar = new GUIStyle { name = "horizontalscrollbar", fixedHeight = 15 };
-        public GUIStyle verticalScrollbar = new GUIStyle { name = "verticalscrollbar", fixedWidth = 15 };
-        public GUIStyle verticalScrollbarThumb = new GUIStyle { name = "verticalscrollbarthumb", fixedWidth = 15 };
+        public GUIStyle box = new GUIStyle { padding = new RectOffset(4, 4, 4, 4), margin = new RectOffset(4, 4, 4, 4) };
+        public GUIStyle label = new GUIStyle { padding = new RectOffset(2, 2, 1, 2), margin = new RectOffset(4, 4, 2, 2), wordWrap = true };
+        public GUIStyle button = new GUIStyle { padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 3, 3), alignment = TextAnchor.MiddleCenter };
+        public GUIStyle textField = new GUIStyle { padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 2, 2) };
+        public GUIStyle horizontalScrollbar = new GUIStyle();
+        public GUIStyle verticalScrollbar = new GUIStyle { fixedWidth = 15 };
+        public GUIStyle verticalScrollbarThumb = new GUIStyle { fixedWidth = 15 };
     }
 
     public sealed class GUILayoutOption
@@ -124,16 +116,12 @@ namespace UnityEngine
         // Outside a host-driven GUI pass the current event is a repaint; the host may set it.
         public static Event current { get => _current; set => _current = value ?? new Event { type = EventType.Repaint }; }
         public EventType type { get; set; }
-        public KeyCode keyCode { get; set; }
-        public Vector2 mousePosition { get; set; }
-        public void Use() => type = EventType.Used;
     }
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Cursor
@@ -164,9 +152,7 @@ namespace UnityEngine
             GUIUtility.keyboardControl = id;
         }
 
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
     }
@@ -175,26 +161,22 @@ namespace UnityEngine
     // GetLastRect answers from that; nothing is drawn.
     public static class GUILayout
     {
-        sealed class Group { public bool horizontal; public Vector2 origin, cursor, size; }
+        sealed class Group { public bool horizontal; public Vector2 cursor, size; }
         static readonly Stack<Group> _groups = new Stack<Group>();
         internal static Rect _last;
 
         static Group Top => _groups.Count > 0 ? _groups.Peek() : Push(false, Vector2.zero);
         static Group Push(bool horizontal, Vector2 origin)
         {
-            var g = new Group { horizontal = horizontal, origin = origin, cursor = origin };
+            var g = new Group { horizontal = horizontal, cursor = origin };
             _groups.Push(g);
             return g;
         }
-        static Rect Pop()
+        // A closed group takes its size in the one around it.
+        static void End() => Place(_groups.Count > 0 ? _groups.Pop().size : Vector2.zero);
+        // A given width or height replaces the estimated one.
+        internal static Vector2 Sized(Vector2 s, GUILayoutOption[] options)
         {
-            if (_groups.Count == 0) return default;
-            var g = _groups.Pop();
-            return new Rect(g.origin.x, g.origin.y, g.size.x, g.size.y);
-        }
-        static Vector2 Measure(GUIContent content, GUIStyle style, GUILayoutOption[] options)
-        {
-            Vector2 s = (style ?? GUIStyle.none).CalcSize(content ?? GUIContent.none);
             if (options != null)
                 foreach (var o in options)
                 {
@@ -211,48 +193,35 @@ namespace UnityEngine
             else { g.cursor.y += size.y; g.size.y += size.y; g.size.x = Math.Max(g.size.x, size.x); }
             return _last = r;
         }
-        static void Control(GUIContent content, GUIStyle style, GUILayoutOption[] options) => Place(Measure(content, style, options));
+        static void Control(GUIContent content, GUIStyle style, GUILayoutOption[] options) => Place(Sized((style ?? GUIStyle.none).CalcSize(content ?? GUIContent.none), options));
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(0, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(1, height);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(2, expand ? 1 : 0);
 
-        public static void BeginArea(Rect screenRect) { _groups.Clear(); Push(false, new Vector2(screenRect.x, screenRect.y)); }
-        public static void BeginArea(Rect screenRect, GUIStyle style) => BeginArea(screenRect);
+        public static void BeginArea(Rect screenRect, GUIStyle style) { _groups.Clear(); Push(false, new Vector2(screenRect.x, screenRect.y)); }
         public static void EndArea() => _groups.Clear();
         public static void BeginHorizontal(params GUILayoutOption[] options) => Push(true, Top.cursor);
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Push(true, Top.cursor);
-        public static void EndHorizontal() { var r = Pop(); Place(new Vector2(r.width, r.height)); }
+        public static void EndHorizontal() => End();
         public static void BeginVertical(params GUILayoutOption[] options) => Push(false, Top.cursor);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Push(false, Top.cursor);
-        public static void EndVertical() { var r = Pop(); Place(new Vector2(r.width, r.height)); }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options)
+        public static void EndVertical() => End();
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical,
+            GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options)
         {
             Push(false, Top.cursor);
             return scrollPosition;
         }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) =>
-            BeginScrollView(scrollPosition, options);
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical,
-            GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => BeginScrollView(scrollPosition, options);
-        public static void EndScrollView() { var r = Pop(); Place(new Vector2(r.width, r.height)); }
+        public static void EndScrollView() => End();
 
         public static void Space(float pixels) => Place(Top.horizontal ? new Vector2(pixels, 0f) : new Vector2(0f, pixels));
         public static void FlexibleSpace() { }
 
-        public static void Label(string text, params GUILayoutOption[] options) => Control(new GUIContent(text), GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Control(new GUIContent(text), style, options);
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Control(content, style, options);
-        public static void Box(string text, params GUILayoutOption[] options) => Control(new GUIContent(text), GUI.skin.box, options);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Control(new GUIContent(text), style, options);
         public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Control(content, style, options);
-        public static bool Button(string text, params GUILayoutOption[] options) { Control(new GUIContent(text), GUI.skin.button, options); return false; }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { Control(new GUIContent(text), style, options); return false; }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { Control(new GUIContent(text), GUI.skin.toggle, options); return value; }
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { Control(new GUIContent(text), style, options); return value; }
-        public static string TextField(string text, params GUILayoutOption[] options) { Control(new GUIContent(text), GUI.skin.textField, options); return text; }
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { Control(new GUIContent(text), style, options); return text; }
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
         {
             Control(new GUIContent(text), style, options);
@@ -263,20 +232,7 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetLastRect() => GUILayout._last;
-        public static Rect GetRect(float width, float height) => GUILayout.Place(new Vector2(width, height));
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUILayout.Place(Size(width, height, options));
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GUILayout.Place(Size(width, height, options));
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            var s = (style ?? GUIStyle.none).CalcSize(content ?? GUIContent.none);
-            return GUILayout.Place(Size(s.x, s.y, options));
-        }
-        static Vector2 Size(float w, float h, GUILayoutOption[] options)
-        {
-            if (options != null)
-                foreach (var o in options) { if (o.kind == 0) w = o.value; else if (o.kind == 1) h = o.value; }
-            return new Vector2(w, h);
-        }
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUILayout.Place(GUILayout.Sized(new Vector2(width, height), options));
     }
 
     public class CanvasGroup : Behaviour
@@ -289,11 +245,10 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    // A text on a canvas: the text and the width it needs (half the font size a character, tags left out).
+    // A text on a canvas: the text and the width it needs (7 a character, half the font size 14; tags left out).
     public class Text : Behaviour
     {
         public string text = "";
-        public int fontSize = 14;
-        public float preferredWidth => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "").Length * fontSize * 0.5f;
+        public float preferredWidth => System.Text.RegularExpressions.Regex.Replace(text ?? "", "<[^>]*>", "").Length * 7f;
     }
 }

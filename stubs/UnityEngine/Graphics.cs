@@ -5,14 +5,14 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum SpriteMaskInteraction { None }
 
     // Textures keep their pixels (row by row from the bottom left, as the engine does); nothing is drawn.
     public class Texture : Object
@@ -23,7 +23,6 @@ namespace UnityEngine
         public int height => _h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public virtual bool isReadable => true;
 
         internal void Resize()
         {
@@ -35,21 +34,15 @@ namespace UnityEngine
         internal Color Sample(int x, int y) =>
             _px == null || _w <= 0 || _h <= 0 ? default : _px[Math.Clamp(y, 0, _h - 1) * _w + Math.Clamp(x, 0, _w - 1)];
 
-        internal static Color32 To32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
         internal static Color From32(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        static byte B(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
     }
 
     public class Texture2D : Texture
     {
-        bool _readable = true;
-        public TextureFormat format { get; private set; }
-        public override bool isReadable => _readable;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            _w = width; _h = height; format = textureFormat; Resize();
+            _w = width; _h = height; Resize();
         }
 
         public Color GetPixel(int x, int y) => Sample(x, y);
@@ -57,22 +50,18 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = color;
         }
-        public Color[] GetPixels() => (Color[])_px.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, _px, Math.Min(colors.Length, _px.Length));
         public Color32[] GetPixels32()
         {
             var o = new Color32[_px.Length];
-            for (int i = 0; i < o.Length; i++) o[i] = To32(_px[i]);
+            for (int i = 0; i < o.Length; i++) o[i] = _px[i];
             return o;
         }
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < colors.Length && i < _px.Length; i++) _px[i] = From32(colors[i]);
         }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
-        {
-            if (makeNoLongerReadable) _readable = false;
-        }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 
         // Copies a rectangle of the active render texture into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -91,12 +80,11 @@ namespace UnityEngine
         static readonly List<RenderTexture> _pool = new List<RenderTexture>();
         bool _inUse;
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
         {
-            _w = width; _h = height; this.depth = depth; this.format = format; Resize();
+            _w = width; _h = height; this.format = format; Resize();
         }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
@@ -121,20 +109,16 @@ namespace UnityEngine
                 for (int x = 0; x < dest._w; x++)
                     dest._px[y * dest._w + x] = source.Sample(x * source._w / Math.Max(1, dest._w), y * source._h / Math.Max(1, dest._h));
         }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
+        public Rect textureRect { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
     // A shader is a name and its property list. Shader.Find gives any name the engine's two
@@ -142,8 +126,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> _found = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> _ids = new Dictionary<string, int>();
-        static readonly List<string> _names = new List<string>();
         internal readonly List<KeyValuePair<string, ShaderPropertyType>> _props = new List<KeyValuePair<string, ShaderPropertyType>>();
 
         public static Shader Find(string name)
@@ -155,12 +137,6 @@ namespace UnityEngine
             s.Declare("_MainTex", ShaderPropertyType.Texture);
             return _found[name] = s;
         }
-        public static int PropertyToID(string name)
-        {
-            if (!_ids.TryGetValue(name, out int id)) { id = _names.Count + 1; _ids[name] = id; _names.Add(name); }
-            return id;
-        }
-        internal static string NameOf(int id) => id > 0 && id <= _names.Count ? _names[id - 1] : "";
 
         internal void Declare(string name, ShaderPropertyType type)
         {
@@ -171,50 +147,34 @@ namespace UnityEngine
         public int GetPropertyCount() => _props.Count;
         public string GetPropertyName(int propertyIndex) => _props[propertyIndex].Key;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => _props[propertyIndex].Value;
-        public int renderQueue { get; set; } = 2000;
     }
 
     // Material values live in dictionaries keyed by property name.
     public class Material : Object
     {
         internal Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        internal Dictionary<string, float> _floats = new Dictionary<string, float>();
         internal Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        internal HashSet<string> _keywords = new HashSet<string>();
-        int _queue = -1;
         internal Renderer _owner;
 
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; _queue = source._queue;
+            shader = source.shader; name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
-            _floats = new Dictionary<string, float>(source._floats);
             _textures = new Dictionary<string, Texture>(source._textures);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get => _queue >= 0 ? _queue : shader != null ? shader.renderQueue : 2000; set => _queue = value; }
 
-        public bool HasProperty(string name) => (shader != null && shader.Has(name)) || _colors.ContainsKey(name) || _floats.ContainsKey(name) || _textures.ContainsKey(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
+        public bool HasProperty(string name) => (shader != null && shader.Has(name)) || _colors.ContainsKey(name) || _textures.ContainsKey(name);
 
         void Declare(string name, ShaderPropertyType type) => shader?.Declare(name, type);
         public void SetColor(string name, Color value) { _colors[name] = value; Declare(name, ShaderPropertyType.Color); }
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : (name == "_Color" ? new Color(1f, 1f, 1f, 1f) : default);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-        public void SetFloat(string name, float value) { _floats[name] = value; Declare(name, ShaderPropertyType.Float); }
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) { _textures[name] = value; Declare(name, ShaderPropertyType.Texture); }
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public string[] GetTexturePropertyNames()
         {
             var names = new List<string>();
@@ -222,31 +182,17 @@ namespace UnityEngine
             foreach (var k in _textures.Keys) if (!names.Contains(k)) names.Add(k);
             return names.ToArray();
         }
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal Dictionary<string, Color> _colors = new Dictionary<string, Color>();
-        internal Dictionary<string, float> _floats = new Dictionary<string, float>();
-        internal Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        public bool isEmpty => _colors.Count + _floats.Count + _textures.Count == 0;
-        public void Clear() { _colors.Clear(); _floats.Clear(); _textures.Clear(); }
+        public void Clear() => _colors.Clear();
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : default;
-        public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var f) ? f : 0f;
-        public void SetTexture(string name, Texture value) => _textures[name] = value;
-        public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
         internal void CopyTo(MaterialPropertyBlock o)
         {
             o.Clear();
             foreach (var kv in _colors) o._colors[kv.Key] = kv.Value;
-            foreach (var kv in _floats) o._floats[kv.Key] = kv.Value;
-            foreach (var kv in _textures) o._textures[kv.Key] = kv.Value;
         }
     }
 
@@ -325,14 +271,10 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        Bounds? _localBounds;
-        public Bounds localBounds { get => _localBounds ?? (sharedMesh != null ? sharedMesh.bounds : default); set => _localBounds = value; }
+        public Bounds localBounds { get; set; }
         internal override Bounds LocalBounds => localBounds;
     }
-
-    public class LineRenderer : Renderer { }
 
     public class Mesh : Object
     {
@@ -342,7 +284,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Light : Behaviour
@@ -385,36 +326,23 @@ namespace UnityEngine
         }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-
     public class AnimatorControllerParameter
     {
         public string name = "";
-        public AnimatorControllerParameterType type;
-        public int nameHash => Animator.StringToHash(name);
     }
 
-    // No animation plays. The parameters stand in for the controller asset: the host lists them;
-    // values set are kept by name.
+    // No animation plays. The parameters stand in for the controller asset: the host lists them.
     public class Animator : Behaviour
     {
-        readonly Dictionary<string, float> _values = new Dictionary<string, float>();
         public float speed { get; set; } = 1f;
         public AnimatorControllerParameter[] parameters { get; set; } = new AnimatorControllerParameter[0];
-        public static int StringToHash(string name) => Shader.PropertyToID(name);
-        public void SetTrigger(string name) => _values[name] = 1f;
-        public void ResetTrigger(string name) => _values.Remove(name);
-        public void SetBool(string name, bool value) => _values[name] = value ? 1f : 0f;
-        public bool GetBool(string name) => _values.TryGetValue(name, out var v) && v != 0f;
-        public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out var v) ? v : 0f;
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ShadowCastingMode { Off, On }
+    public enum ShaderPropertyType { Color, Texture = 4 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum LightProbeUsage { Off, BlendProbes }
 }

@@ -15,24 +15,17 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 
-    // Keys are pressed by the host or a test: a press or release is seen until EndFrame, which
+    // Keys are pressed by the host or a test: a press is seen until EndFrame, which
     // the engine loop calls at the end of each frame; a pressed key is held until released.
     public static class Input
     {
-        static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>(), _up = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>(), _held = new HashSet<KeyCode>();
 
-        public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => _held.Count > 0;
-        public static bool anyKeyDown => _down.Count > 0;
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
         public static bool GetKey(KeyCode key) => _held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static void SimulateKeyDown(KeyCode key) { if (_held.Add(key)) _down.Add(key); }
-        public static void SimulateKeyUp(KeyCode key) { if (_held.Remove(key)) _up.Add(key); }
-        public static void EndFrame() { _down.Clear(); _up.Clear(); }
+        public static void SimulateKeyUp(KeyCode key) => _held.Remove(key);
+        public static void EndFrame() => _down.Clear();
     }
 }

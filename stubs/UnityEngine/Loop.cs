@@ -65,27 +65,6 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        /// <summary>Destroys every object (OnDisable/OnDestroy run) and sets Time back to zero.</summary>
-        public static void Reset()
-        {
-            for (int pass = 0; pass < 10 && GameObject.s_scene.Count > 0; pass++)
-                foreach (var go in GameObject.s_scene.ToArray())
-                    if (!go.m_destroyed && go.transform.m_parent is null) DestroyNow(go);
-            foreach (var o in Object.Loaded().ToArray()) DestroyNow(o);
-            GameObject.s_scene.Clear();
-            s_behaviours.Clear();
-            s_coroutines.Clear();
-            s_invokes.Clear();
-            s_destroys.Clear();
-            Time.s_time = Time.s_unscaled = Time.s_fixed = 0;
-            Time.s_inFixed = false;
-            Time.deltaTime = 0f;
-            Time.unscaledDeltaTime = 0f;
-            Time.frameCount = 0;
-            Time.timeScale = 1f;
-            Time.fixedDeltaTime = 0.02f;
-        }
-
         /// <summary>Unloads the scene as a scene change does: destroys, newest first, every root object not
         /// kept with DontDestroyOnLoad (OnDisable/OnDestroy run). Time runs on.</summary>
         public static void UnloadScene()

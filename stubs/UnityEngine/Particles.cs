@@ -4,15 +4,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemCullingMode { Automatic, PauseAndCatchup, Pause, AlwaysSimulate }
-    public enum ParticleSystemNoiseQuality { Low, Medium, High }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants = 3 }
+    public enum ParticleSystemCullingMode { Pause = 2 }
+    public enum ParticleSystemNoiseQuality { Low, High = 2 }
 
     // Nothing is drawn, but particles are kept: emission by rate and shape, Emit, ageing,
     // velocity and gravity are simulated lazily from Time.time, and by Simulate.
@@ -36,7 +36,7 @@ namespace UnityEngine
             public bool shEnabled = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public float radius = 1f, radiusThickness = 1f, arc = 360f, angle = 25f;
-            public Vector3 shPosition, shRotation, shScale = new Vector3(1f, 1f, 1f);
+            public Vector3 shRotation, shScale = new Vector3(1f, 1f, 1f);
 
             public bool colEnabled, cbsEnabled, trEnabled, solEnabled, volEnabled, lightsEnabled, collEnabled, noiseEnabled;
             public MinMaxGradient col = new Color(1f, 1f, 1f, 1f), cbsCol = new Color(1f, 1f, 1f, 1f);
@@ -72,9 +72,6 @@ namespace UnityEngine
         public NoiseModule noise => new NoiseModule(_s);
 
         public bool isPlaying { get { Sync(); return _s.playing; } }
-        public bool isPaused => _s.paused;
-        public bool isStopped { get { Sync(); return !_s.playing && !_s.paused; } }
-        public int particleCount { get { Sync(); return _s.parts.Count; } }
 
         IEnumerable<ParticleSystem> Family(bool withChildren) =>
             withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -97,10 +94,6 @@ namespace UnityEngine
                 p._s.playing = p._s.emitting = p._s.paused = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p._s.parts.Clear();
             }
-        }
-        public void Clear(bool withChildren = true)
-        {
-            foreach (var p in Family(withChildren)) p._s.parts.Clear();
         }
         public bool IsAlive(bool withChildren = true)
         {
@@ -137,10 +130,9 @@ namespace UnityEngine
             for (int i = 0; i < count && _s.parts.Count < _s.maxParticles; i++)
             {
                 var p = Spawn();
-                if (emitParams._pos) p.position = emitParams.applyShapeToPosition ? p.position + emitParams._position : emitParams._position;
+                if (emitParams._pos) p.position = emitParams._position;
                 if (emitParams._vel) p.velocity = emitParams._velocity;
                 if (emitParams._life) p.startLifetime = p.remainingLifetime = emitParams._startLifetime;
-                if (emitParams._size) p.startSize = emitParams._startSize;
                 if (emitParams._col) p.startColor = emitParams._startColor;
                 _s.parts.Add(p);
             }
@@ -238,7 +230,7 @@ namespace UnityEngine
                         break;
                 }
                 var rot = Quaternion.Euler(s.shRotation);
-                pos = rot * Vector3.Scale(pos, s.shScale) + s.shPosition;
+                pos = rot * Vector3.Scale(pos, s.shScale);
                 dir = rot * dir;
             }
             Vector3 vel = dir * s.startSpeed.Evaluate(t, Random.value);
@@ -262,37 +254,28 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
-            public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
 
-            public float Evaluate(float time) => Evaluate(time, 1f);
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (mode)
                 {
                     case ParticleSystemCurveMode.TwoConstants: return constantMin + (constantMax - constantMin) * lerpFactor;
                     case ParticleSystemCurveMode.Curve: return curveMax != null ? curveMax.Evaluate(time) * curveMultiplier : 0f;
-                    case ParticleSystemCurveMode.TwoCurves:
-                        float a = curveMin != null ? curveMin.Evaluate(time) : 0f, b = curveMax != null ? curveMax.Evaluate(time) : 0f;
-                        return (a + (b - a) * lerpFactor) * curveMultiplier;
                     default: return constantMax;
                 }
             }
             // The engine's "...Multiplier" properties: the curve multiplier for curves, else the (max) constant.
-            internal float Mult => mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves ? curveMultiplier : constantMax;
+            internal float Mult => mode == ParticleSystemCurveMode.Curve ? curveMultiplier : constantMax;
             internal MinMaxCurve WithMult(float v)
             {
                 var c = this;
-                if (mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves) c.curveMultiplier = v; else c.constantMax = v;
+                if (mode == ParticleSystemCurveMode.Curve) c.curveMultiplier = v; else c.constantMax = v;
                 return c;
             }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -349,16 +332,14 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            internal bool _pos, _vel, _life, _size, _col;
+            internal bool _pos, _vel, _life, _col;
             internal Vector3 _position, _velocity;
-            internal float _startLifetime, _startSize;
+            internal float _startLifetime;
             internal Color32 _startColor;
             public Vector3 position { get => _position; set { _position = value; _pos = true; } }
             public Vector3 velocity { get => _velocity; set { _velocity = value; _vel = true; } }
             public float startLifetime { get => _startLifetime; set { _startLifetime = value; _life = true; } }
-            public float startSize { get => _startSize; set { _startSize = value; _size = true; } }
             public Color32 startColor { get => _startColor; set { _startColor = value; _col = true; } }
-            public bool applyShapeToPosition { get; set; }
         }
 
         public struct MainModule
@@ -400,8 +381,6 @@ namespace UnityEngine
             public float radius { get => s.radius; set => s.radius = value; }
             public float radiusThickness { get => s.radiusThickness; set => s.radiusThickness = value; }
             public float arc { get => s.arc; set => s.arc = value; }
-            public float angle { get => s.angle; set => s.angle = value; }
-            public Vector3 position { get => s.shPosition; set => s.shPosition = value; }
             public Vector3 rotation { get => s.shRotation; set => s.shRotation = value; }
             public Vector3 scale { get => s.shScale; set => s.shScale = value; }
         }

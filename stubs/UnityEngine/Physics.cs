@@ -5,14 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16,
-        FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-    }
+    public enum RigidbodyConstraints { FreezeAll = 126 }
 
     public struct LayerMask
     {
@@ -26,10 +22,6 @@ namespace UnityEngine
             named.CopyTo(s_names, 8);
         }
 
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -43,14 +35,10 @@ namespace UnityEngine
     // a hit filled by an `out` inside a short-circuit condition without a definite-assignment error.
     public struct RaycastHit
     {
-        sealed class Data { public Vector3 point, normal; public float distance; public Collider collider; }
+        sealed class Data { public float distance; }
         readonly Data m_Data;
-        internal RaycastHit(Vector3 point, Vector3 normal, float distance, Collider collider)
-            => m_Data = new Data { point = point, normal = normal, distance = distance, collider = collider };
-        public Vector3 point => m_Data?.point ?? default;
-        public Vector3 normal => m_Data?.normal ?? default;
+        internal RaycastHit(float distance) => m_Data = new Data { distance = distance };
         public float distance => m_Data?.distance ?? 0f;
-        public Collider collider => m_Data?.collider;
     }
 
     public static class Physics
@@ -74,7 +62,7 @@ namespace UnityEngine
             {
                 if (go.m_destroyed || (mask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
                 foreach (var c in go.GetComponents<Collider>())
-                    if (c.enabled && (triggers || !c.isTrigger)) yield return c;
+                    if (triggers || !c.isTrigger) yield return c;
             }
         }
 
@@ -99,8 +87,7 @@ namespace UnityEngine
                     {
                         if (!any || t < hit.distance)
                         {
-                            Vector3 n = c.Normal(p);
-                            hit = new RaycastHit(p - n * radius, n, t, c);
+                            hit = new RaycastHit(t);
                             any = true;
                         }
                         break;
@@ -114,47 +101,34 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         // World-space distance from a point to the shape's surface (negative inside).
         internal virtual float Distance(Vector3 p) => float.PositiveInfinity;
-        internal Vector3 Normal(Vector3 p)
-        {
-            const float e = 1e-3f;
-            var n = new Vector3(Distance(p + new Vector3(e, 0, 0)) - Distance(p - new Vector3(e, 0, 0)),
-                Distance(p + new Vector3(0, e, 0)) - Distance(p - new Vector3(0, e, 0)),
-                Distance(p + new Vector3(0, 0, e)) - Distance(p - new Vector3(0, 0, e)));
-            return n.normalized;
-        }
         internal static float MaxAbs(float a, float b) => Mathf.Max(Mathf.Abs(a), Mathf.Abs(b));
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         float WorldRadius { get { var s = transform.lossyScale; return radius * MaxAbs(MaxAbs(s.x, s.y), s.z); } }
-        public override Bounds bounds { get { float r = WorldRadius; return new Bounds(transform.TransformPoint(center), new Vector3(r, r, r) * 2f); } }
-        internal override float Distance(Vector3 p) => (p - transform.TransformPoint(center)).magnitude - WorldRadius;
+        public override Bounds bounds { get { float r = WorldRadius; return new Bounds(transform.position, new Vector3(r, r, r) * 2f); } }
+        internal override float Distance(Vector3 p) => (p - transform.position).magnitude - WorldRadius;
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
 
+        // Along the local y axis.
         void Segment(out Vector3 a, out Vector3 b, out float r)
         {
             var s = transform.lossyScale;
-            int i = Mathf.Clamp(direction, 0, 2);
-            r = radius * (i == 0 ? MaxAbs(s.y, s.z) : i == 1 ? MaxAbs(s.x, s.z) : MaxAbs(s.x, s.y));
-            float half = Mathf.Max(height * Mathf.Abs(s[i]) * 0.5f - r, 0f);
-            var axis = Vector3.zero; axis[i] = 1f;
-            Vector3 c = transform.TransformPoint(center), d = transform.rotation * axis;
+            r = radius * MaxAbs(s.x, s.z);
+            float half = Mathf.Max(height * Mathf.Abs(s.y) * 0.5f - r, 0f);
+            Vector3 c = transform.position, d = transform.rotation * Vector3.up;
             a = c - d * half; b = c + d * half;
         }
         public override Bounds bounds
@@ -178,7 +152,6 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
         Vector3 Half { get { var s = transform.lossyScale; return new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), Mathf.Abs(size.z * s.z)) * 0.5f; } }
@@ -186,7 +159,7 @@ namespace UnityEngine
         {
             get
             {
-                Vector3 h = Half, c = transform.TransformPoint(center);
+                Vector3 h = Half, c = transform.position;
                 Quaternion q = transform.rotation;
                 Vector3 x = q * new Vector3(h.x, 0, 0), y = q * new Vector3(0, h.y, 0), z = q * new Vector3(0, 0, h.z);
                 var ext = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
@@ -195,7 +168,7 @@ namespace UnityEngine
         }
         internal override float Distance(Vector3 p)
         {
-            Vector3 l = Quaternion.Inverse(transform.rotation) * (p - transform.TransformPoint(center)), h = Half;
+            Vector3 l = Quaternion.Inverse(transform.rotation) * (p - transform.position), h = Half;
             var d = new Vector3(Mathf.Abs(l.x) - h.x, Mathf.Abs(l.y) - h.y, Mathf.Abs(l.z) - h.z);
             return Vector3.Max(d, Vector3.zero).magnitude + Mathf.Min(Mathf.Max(d.x, Mathf.Max(d.y, d.z)), 0f);
         }
