@@ -36,15 +36,15 @@ public static class Host
 
     static string _bootRoot;
 
-    /// <summary>A fresh world with the local player, the plug-in loaded with default settings.</summary>
-    public static Player Boot(Heightmap.Biome biome = Heightmap.Biome.Meadows)
+    /// <summary>A fresh world with the local player, the plug-in loaded with default settings (open to players on a loopback port when one is given, 0: any free one).</summary>
+    public static Player Boot(Heightmap.Biome biome = Heightmap.Biome.Meadows, int openPort = -1)
     {
         if (_bootRoot == null || Root != _bootRoot)
         {
             Load();
             _bootRoot = Root;
         }
-        Player p = GameWorld.Start(biome: biome);
+        Player p = GameWorld.Start(biome: biome, openPort: openPort);
         Frames(2);
         return p;
     }

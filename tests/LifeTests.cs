@@ -69,26 +69,31 @@ public class LifeTests
     [Fact]
     public void DeathLogoutAndDisconnectBearTheFirstChildAndDropTheRest()
     {
-        var me = Host.Boot();
+        var me = Host.Boot(openPort: 0);
         var father = Mob("Greydwarf", Away + new Vector3(0f, 0f, 3f), "impregnator");
         var boar = Mob("Boar", Away);
-        var remote = Host.Spawn("Player", new Vector3(100f, 0f, 40f)); // a connected player's body, out of sight
+        // Two connected players' bodies, out of sight: Ann's connection ends, Bob says that he leaves.
+        var ann = Host.Spawn("Player", new Vector3(100f, 0f, 40f));
+        var bob = Host.Spawn("Player", new Vector3(100f, 0f, 60f));
         Host.Seconds(2);
-        var victims = new Character[] { boar, me, remote };
+        var victims = new Character[] { boar, me, ann, bob };
         var zdos = victims.Select(Host.Zdo).ToList();
-        for (int i = 0; i < 2; i++) { foreach (var v in victims) Host.Hit(v, 1f, father); Host.Seconds(2); }
-        Assert.Equal("2,2,2", string.Join(",", zdos.Select(PregnancyStore.Count)));
+        ZRpc annLink = NetworkTests.Join("Ann", 11, zdos[2].m_uid), bobLink = NetworkTests.Join("Bob", 12, zdos[3].m_uid);
+        ann.transform.position += new Vector3(0f, 0f, -10f); // she walks on before she leaves
+        for (int i = 0; i < 2; i++) { foreach (var v in victims) Host.Hit(v, 1f, father); NetworkTests.Pump(2f, annLink, bobLink); }
+        Assert.Equal("2,2,2,2", string.Join(",", zdos.Select(PregnancyStore.Count)));
 
         Host.Hit(boar, 1000f); // a fall, no father
         Game.instance.Logout();
-        var peer = new ZNetPeer(new ZRpc(), false) { m_uid = 42L, m_characterID = zdos[2].m_uid };
-        ZNet.instance.OnNewConnection(peer);
-        ZNet.instance.Disconnect(peer);
-        Host.Frames(2);
+        annLink.Unlink();
+        bobLink.Invoke("Disconnect");
+        NetworkTests.Pump(1f);
 
         Assert.True(boar == null);
+        Assert.Empty(ZNet.instance.GetPeers());
         Assert.All(zdos, z => Assert.Equal(0, PregnancyStore.Count(z)));
-        Assert.Equal(4, Mobs("Greydwarf").Count);
+        Assert.Equal(5, Mobs("Greydwarf").Count);
+        Assert.Contains(Mobs("Greydwarf"), c => Vector3.Distance(c.transform.position, ann.transform.position) < 2.5f);
     }
 
     [Fact]

@@ -18,26 +18,26 @@ public class NetworkTests
         GameWorld.Start(world, openPort: 0);
     }
 
-    /// <summary>A bare client joining the open server as the game's client does: its peer info first.</summary>
-    static ZRpc Join(string name, long uid)
+    /// <summary>A bare client joining the open server as the game's client does: its peer info first (with its player's ZDO, if given).</summary>
+    internal static ZRpc Join(string name, long uid, ZDOID character = default)
     {
         var rpc = new ZRpc(ZSocket.Connect("127.0.0.1", ZNet.instance.GetHostPort()));
-        rpc.Invoke("PeerInfo", Info(uid, name));
+        rpc.Invoke("PeerInfo", Info(uid, name, character));
         return rpc;
     }
 
-    static ZPackage Info(long uid, string name)
+    static ZPackage Info(long uid, string name, ZDOID character = default)
     {
         var pkg = new ZPackage();
         pkg.Write(uid);
         pkg.Write(name);
-        pkg.Write(ZDOID.None);
+        pkg.Write(character);
         pkg.Write(0.0);
         return pkg;
     }
 
     /// <summary>Runs the game for a span of time in coarse frames, the bare peers reading what came.</summary>
-    static void Pump(float seconds, params ZRpc[] peers)
+    internal static void Pump(float seconds, params ZRpc[] peers)
     {
         for (float t = 0f; t < seconds; t += 0.25f)
         {

@@ -171,6 +171,7 @@ public static class GameContent
         var playerGO = Net("Player");
         playerGO.layer = LayerMask.NameToLayer("character");
         playerGO.AddComponent<CapsuleCollider>();
+        playerGO.AddComponent<ZSyncTransform>();
         var player = playerGO.AddComponent<Player>();
         player.m_name = Word("human", "Human");
         player.m_faction = Faction.Players;

@@ -11,6 +11,8 @@ public class ZDO
     private int m_prefab;
     private Vector3 m_position;
     private bool m_valid = true;
+    // Raised by each change, so that its owner knows what its peers have not been sent yet.
+    public uint DataRevision;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
@@ -25,13 +27,18 @@ public class ZDO
     internal void Invalidate() { m_valid = false; }
 
     public long GetOwner() { return m_owner; }
-    public void SetOwner(long uid) { m_owner = uid; }
+    public void SetOwner(long uid) { m_owner = uid; DataRevision++; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
     public int GetPrefab() { return m_prefab; }
     public void SetPrefab(int prefab) { m_prefab = prefab; }
     public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 position) { m_position = position; }
+    public void SetPosition(Vector3 position)
+    {
+        if (position == m_position) return;
+        m_position = position;
+        DataRevision++;
+    }
 
     private static int H(string name) { return name.GetStableHashCode(); }
 
@@ -40,13 +47,15 @@ public class ZDO
         return values.TryGetValue(H(name), out T v) ? v : defaultValue;
     }
 
-    public void Set(string name, float value) { m_floats[H(name)] = value; }
-    public void Set(string name, int value) { m_ints[H(name)] = value; }
-    public void Set(string name, long value) { m_longs[H(name)] = value; }
-    public void Set(string name, bool value) { m_ints[H(name)] = value ? 1 : 0; }
-    public void Set(string name, string value) { m_strings[H(name)] = value; }
-    public void Set(string name, Vector3 value) { m_vec3[H(name)] = value; }
-    public void Set(string name, ZDOID value) { m_zdoids[H(name)] = value; }
+    private void Put<T>(Dictionary<int, T> values, string name, T value) { values[H(name)] = value; DataRevision++; }
+
+    public void Set(string name, float value) { Put(m_floats, name, value); }
+    public void Set(string name, int value) { Put(m_ints, name, value); }
+    public void Set(string name, long value) { Put(m_longs, name, value); }
+    public void Set(string name, bool value) { Put(m_ints, name, value ? 1 : 0); }
+    public void Set(string name, string value) { Put(m_strings, name, value); }
+    public void Set(string name, Vector3 value) { Put(m_vec3, name, value); }
+    public void Set(string name, ZDOID value) { Put(m_zdoids, name, value); }
 
     public float GetFloat(string name, float defaultValue = 0f) { return Get(m_floats, name, defaultValue); }
     public int GetInt(string name, int defaultValue = 0) { return Get(m_ints, name, defaultValue); }
@@ -55,6 +64,45 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") { return Get(m_strings, name, defaultValue); }
     public bool GetVec3(string name, out Vector3 value) { return m_vec3.TryGetValue(H(name), out value); }
     public ZDOID GetZDOID(string name) { return Get(m_zdoids, name, ZDOID.None); }
+
+    // The whole record on the wire (ZDOMan sends the ZDOs a game owns to its peers).
+    internal void Serialize(ZPackage pkg)
+    {
+        pkg.Write(m_owner);
+        pkg.Write(m_prefab);
+        pkg.Write(m_position);
+        Write(pkg, m_floats, pkg.Write);
+        Write(pkg, m_ints, pkg.Write);
+        Write(pkg, m_longs, pkg.Write);
+        Write(pkg, m_strings, pkg.Write);
+        Write(pkg, m_vec3, pkg.Write);
+        Write(pkg, m_zdoids, pkg.Write);
+    }
+
+    internal void Deserialize(ZPackage pkg)
+    {
+        m_owner = pkg.ReadLong();
+        m_prefab = pkg.ReadInt();
+        m_position = pkg.ReadVector3();
+        Read(pkg, m_floats, pkg.ReadSingle);
+        Read(pkg, m_ints, pkg.ReadInt);
+        Read(pkg, m_longs, pkg.ReadLong);
+        Read(pkg, m_strings, pkg.ReadString);
+        Read(pkg, m_vec3, pkg.ReadVector3);
+        Read(pkg, m_zdoids, pkg.ReadZDOID);
+    }
+
+    private static void Write<T>(ZPackage pkg, Dictionary<int, T> values, System.Action<T> write)
+    {
+        pkg.Write(values.Count);
+        foreach (var kv in values) { pkg.Write(kv.Key); write(kv.Value); }
+    }
+
+    private static void Read<T>(ZPackage pkg, Dictionary<int, T> values, System.Func<T> read)
+    {
+        values.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) values[pkg.ReadInt()] = read();
+    }
 
     public override string ToString() { return "ZDO " + m_uid; }
 }

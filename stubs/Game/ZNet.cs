@@ -87,8 +87,9 @@ public class ZNet : MonoBehaviour
         foreach (ZNetPeer peer in m_peers.ToArray())
         {
             peer.m_rpc.Update();
-            if (m_peers.Contains(peer) && !peer.m_rpc.IsConnected()) RemovePeer(peer);
+            if (m_peers.Contains(peer) && !peer.m_rpc.IsConnected()) Disconnect(peer);
         }
+        m_zdoMan.Update();
         Vector3 refPos = GetReferencePosition();
         foreach (ZNetPeer peer in m_peers.ToArray())
             if (peer.IsReady()) peer.m_rpc.Invoke("RefPos", refPos);
@@ -137,6 +138,7 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<int>("Error", RPC_Error);
         peer.m_rpc.Register<Vector3>("RefPos", (rpc, pos) => peer.m_refPos = pos);
         m_routedRpc.AddPeer(peer);
+        m_zdoMan.AddPeer(peer);
         if (!m_isServer) peer.m_rpc.Invoke("PeerInfo", MyPeerInfo());
     }
 
@@ -182,7 +184,7 @@ public class ZNet : MonoBehaviour
     private void RPC_Disconnect(ZRpc rpc)
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer != null) RemovePeer(peer);
+        if (peer != null) Disconnect(peer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -197,6 +199,7 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Remove(peer);
         m_routedRpc.RemovePeer(peer);
+        m_zdoMan.RemovePeer(peer);
         peer.m_rpc.Unlink();
         if (m_isServer) System.Console.WriteLine("[ZNet] " + (peer.m_playerName.Length > 0 ? peer.m_playerName : "A player") + " left");
         else if (peer.m_server && m_connectionStatus < ConnectionStatus.ErrorVersion) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
