@@ -290,8 +290,10 @@ public class CombatTests
     public void UndyingComesBackAsAnOozerThatRegrowsOrTakesTheOriginalWithIt()
     {
         Player p = Host.Boot();
-        Character first = Spawn("mw_spawn Boar undying dist=3");
-        Character second = Spawn("mw_spawn Boar undying dist=12");
+        // The one left to regrow stands beyond the other, so the blobs that burst from the killed oozer
+        // (which may roll a harmful aura) run at the player without passing it.
+        Character first = Spawn("mw_spawn Boar undying dist=12");
+        Character second = Spawn("mw_spawn Boar undying dist=3");
         Host.Frames(3);
         Host.Hit(first, 50f, p);
         Host.Frames(2);
