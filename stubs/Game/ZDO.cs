@@ -12,7 +12,7 @@ public class ZDO
     private Vector3 m_position;
     private bool m_valid = true;
     // Raised by each change, so that its owner knows what its peers have not been sent yet.
-    public uint DataRevision;
+    internal uint DataRevision;
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
