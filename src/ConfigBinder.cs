@@ -222,6 +222,12 @@ namespace MutagenicWilds
             { "slowHoldSeconds",new[]{0f,5f} },
             { "debuffSeconds",new[]{0.5f,5f} },
             { "parryStunSeconds",new[]{0f,5f} },
+            { "windupSeconds",new[]{0f,3600f} },
+            { "chargeSeconds",new[]{0f,3600f} },
+            { "loseSeconds",new[]{0f,3600f} },
+            { "digestSeconds",new[]{0f,3600f} },
+            { "maxPursuitDistance",new[]{0f,500f} },
+            { "companionAggroRange",new[]{0f,500f} },
             { "vanishSeconds",new[]{0f,3600f} },
             { "vanishDistance",new[]{0f,150f} },
             { "daylightBurnPctMaxHpPerSec",new[]{0f,1f} },
@@ -305,8 +311,8 @@ namespace MutagenicWilds
             // so such a value without its own range cannot be set to 0.
             if (k.EndsWith("sec") || k.EndsWith("seconds"))
                 return new ConfigDescription(help, new AcceptableValueRange<float>(0.1f, 3600f));
-            // For example, "herdRadius", "companionAggroRange" and "maxPursuitDistance" get
-            // 0.5..500. A listed key such as "vanishDistance" keeps its own 0..150.
+            // For example, "herdRadius" gets 0.5..500. A listed key such as "vanishDistance"
+            // keeps its own 0..150.
             if (k.EndsWith("radius") || k.EndsWith("range") || k.EndsWith("distance"))
                 return new ConfigDescription(help, new AcceptableValueRange<float>(0.5f, 500f));
             // Any other float, such as "leash" or "lifesteal", is unbounded.

@@ -36,10 +36,12 @@ public class StartTests
     {
         Host.Load();
         string root = Host.Root;
-        string text = File.ReadAllText(Host.CfgPath).Replace("Chance multiplier = 1\n", "Chance multiplier = 2.5\n");
+        string text = File.ReadAllText(Host.CfgPath).Replace("Chance multiplier = 1\n", "Chance multiplier = 2.5\n")
+            .Replace("Lose seconds = 4\n", "Lose seconds = 0\n"); // its help offers 0: never gives up
         File.WriteAllText(Host.CfgPath, text);
         Host.Load(root);
         Assert.Equal(2.5f, Plugin.Cfg.spawnChance.chanceMultiplier);
+        Assert.Equal(0f, Plugin.Cfg.EffectFloat("rabid", "loseSeconds", 4f));
         Assert.NotEqual(MutationConfig.FromText(Plugin.DefaultText()).Rebuild().Hash, Plugin.Cfg.Hash);
     }
 
