@@ -782,6 +782,7 @@ namespace MutagenicWilds
             if (_sfx != null && want == _sfxWant && cls == _sfxClip)
             {
                 _sfx.volume = SfxVol[cls] * vol;
+                if (!_sfx.isPlaying && _sfx.isActiveAndEnabled) _sfx.Play();
                 return;
             }
             StopSound();

@@ -127,6 +127,7 @@ public class LooksTests
         Host.Boot();
         var frost = Host.Spawned("mw_spawn Greydwarf frost");
         var fire = Host.Spawned("mw_spawn Greydwarf fire");
+        var skin = fire.transform.Find("Visual").gameObject.AddComponent<SkinnedMeshRenderer>();
         var bolt = Host.Spawned("mw_spawn Greydwarf lightning");
         Host.Seconds(2);
         Assert.Equal(ElementalEffect.ColourOf("frost"), frost.GetComponent<ElementalMark>().col);
@@ -136,6 +137,12 @@ public class LooksTests
         Assert.Equal("fire", fire.GetComponent<FireBody>().kind);
         // A body under 1.7 m burns with the campfire's own loop.
         Assert.Contains(Object.FindObjectsOfType<AudioSource>(), a => a.loop && a.clip.name == "sfx_fire_pit_loop");
+        // Off the screen and back: the loop plays again.
+        skin.forceRenderingOff = true;
+        Host.Seconds(2);
+        skin.forceRenderingOff = false;
+        Host.Seconds(2);
+        Assert.True(Object.FindObjectsOfType<AudioSource>().Single(a => a.loop).isPlaying);
         Assert.True(bolt.GetComponent<FireBody>().weapon);
     }
 

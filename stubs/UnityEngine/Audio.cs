@@ -21,7 +21,9 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float time { get; set; }
-        public void Play() { }
+        internal bool m_playing;
+        public bool isPlaying => m_playing;
+        public void Play() => m_playing = isActiveAndEnabled;
     }
 
     public class AudioClip : Object

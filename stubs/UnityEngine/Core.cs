@@ -127,6 +127,7 @@ namespace UnityEngine
             get => m_enabled;
             set { if (m_enabled == value) return; m_enabled = value; if (this is MonoBehaviour mb) EngineLoop.Refresh(mb); }
         }
+        public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -232,6 +233,8 @@ namespace UnityEngine
         {
             if (m_active == value || m_destroyed) return;
             m_active = value;
+            // A source switched off with its object stops, and stays stopped when it is switched on.
+            if (!value) foreach (var a in GetComponentsInChildren<AudioSource>(true)) a.m_playing = false;
             EngineLoop.Refresh(this);
         }
 
