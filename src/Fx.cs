@@ -80,11 +80,11 @@ namespace MutagenicWilds
                     string[] parts = name.Substring(sep + 1).Split('|');
                     float.TryParse(parts[0], System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture, out alpha);
-                    // A life that fails to parse keeps the default of 6 s. A parsed life is
+                    // A life that fails to parse, or is NaN, keeps the default of 6 s. Any other is
                     // clamped to 0.3–6 s, so a message cannot keep an effect alive longer than a
                     // local default.
                     if (parts.Length > 1 && float.TryParse(parts[1], System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out life)) life = Mathf.Clamp(life, 0.3f, 6f);
+                        System.Globalization.CultureInfo.InvariantCulture, out life)) life = float.IsNaN(life) ? 6f : Mathf.Clamp(life, 0.3f, 6f);
                     name = name.Substring(0, sep);
                 }
                 if (!Approved(name))
