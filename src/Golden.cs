@@ -131,7 +131,8 @@ namespace MutagenicWilds
                     Vector3 dir = Quaternion.Euler(0f, GoldenRules.OffsetDegrees(k, N), 0f) * away;
                     // Headings fan out from the line away by GoldenRules.OffsetDegrees, and each
                     // is open up to 6 m unless a solid is hit first.
-                    bool hit = _solid != 0 && Physics.SphereCast(origin, r, dir, out RaycastHit h, 6f, _solid, QueryTriggerInteraction.Ignore);
+                    RaycastHit h = default(RaycastHit);
+                    bool hit = _solid != 0 && Physics.SphereCast(origin, r, dir, out h, 6f, _solid, QueryTriggerInteraction.Ignore);
                     _clear[k] = hit ? h.distance : 6f;
                     // Each heading keeps the shorter of its solid clearance and its dry distance.
                     _clear[k] = GoldenRules.Open(_clear[k], DryDistance(dir, 6f));
@@ -169,7 +170,8 @@ namespace MutagenicWilds
                 // away is probed instead.
                 if (dir.sqrMagnitude < 0.01f) dir = away;
                 dir.Normalize();
-                bool hit = _solid != 0 && Physics.SphereCast(_c.GetCenterPoint(), ProbeRadius(), dir, out RaycastHit h, 2.2f, _solid, QueryTriggerInteraction.Ignore);
+                RaycastHit h = default(RaycastHit);
+                bool hit = _solid != 0 && Physics.SphereCast(_c.GetCenterPoint(), ProbeRadius(), dir, out h, 2.2f, _solid, QueryTriggerInteraction.Ignore);
                 // NaN stands for no hit within 2.2 m. A hit counts only when it is closer than
                 // GoldenRules.AboutToHit allows for 1.3.
                 return GoldenRules.AboutToHit(hit ? h.distance : float.NaN, 1.3f) || WetAhead(dir);

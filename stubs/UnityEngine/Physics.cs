@@ -35,10 +35,9 @@ namespace UnityEngine
     // a hit filled by an `out` inside a short-circuit condition without a definite-assignment error.
     public struct RaycastHit
     {
-        sealed class Data { public float distance; }
-        readonly Data m_Data;
-        internal RaycastHit(float distance) => m_Data = new Data { distance = distance };
-        public float distance => m_Data?.distance ?? 0f;
+        readonly float m_Distance;
+        internal RaycastHit(float distance) => m_Distance = distance;
+        public float distance => m_Distance;
     }
 
     public static class Physics
