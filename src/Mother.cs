@@ -90,7 +90,7 @@ namespace MutagenicWilds
                 if (AtLifetimeCap(z)) { dues.Clear(); dirty = true; break; }
                 // A crowded area only skips this calf. The pregnancy stays pending and the born
                 // count does not grow.
-                if (!CrowdedAround(c)) { Birth(c, z); z.Set(KBorn, z.GetInt(KBorn, 0) + 1); }
+                if (!CrowdedAround(c)) { Birth(c, z); z.Set(KBorn, z.GetInt(KBorn, 0) + 1); dues.RemoveAt(i); i--; }
             }
             if (dirty) z.Set(KDue, string.Join(",", dues.Select(d => d.ToString(CultureInfo.InvariantCulture))));
         }

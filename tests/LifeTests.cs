@@ -40,6 +40,8 @@ public class LifeTests
         {
             Host.Zdo(mom).Set("pm_mom_due", Now.ToString());
             Host.Seconds(2);
+            // The first comes among fewer than three young: its calf is born and it ends.
+            if (i == 0) Assert.Equal(0, MotherEffect.Stacks(Host.Zdo(mom)));
         }
         Assert.Equal(3, Mobs("Boar").Count(c => c != mom));
         Assert.Equal(3, MotherEffect.Born(Host.Zdo(mom)));
