@@ -220,6 +220,7 @@ namespace MutagenicWilds
             if (string.IsNullOrEmpty(csv)) return 0;
             int n = 0;
             bool f = false, r = false;
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             int start = 0;
             // The loop runs one step past the end so the last segment is closed without a trailing
             // comma. Empty segments from ",," are skipped.
@@ -229,9 +230,9 @@ namespace MutagenicWilds
                 int len = i - start;
                 if (len > 0)
                 {
-                    // Only golden is excluded here, not loyal; "loyal" counts as 1 in this list
-                    // form but 0 in ExodiaCount.
-                    if (len != 6 || string.CompareOrdinal(csv, start, "golden", 0, 6) != 0) n++;
+                    // Free ids and repeats are excluded, as in ExodiaCount.
+                    string seg = csv.Substring(start, len);
+                    if (seen.Add(seg) && !IsFree(seg)) n++;
                     if (len == 8 && string.CompareOrdinal(csv, start, Friendly, 0, 8) == 0) f = true;
                     else if (len == 5 && string.CompareOrdinal(csv, start, Rabid, 0, 5) == 0) r = true;
                 }
