@@ -151,13 +151,17 @@ namespace MutagenicWilds
             BirthAllFromZdo(nv.GetZDO(), c.transform.position);
         }
 
-        // Births the first carried child and drops the rest.
+        // Births every carried child, one per stack.
         public static void BirthAllFromZdo(ZDO z, Vector3 pos)
         {
             if (z == null || PregnancyStore.Count(z) <= 0) return;
-            PregnancyEntry e = PregnancyStore.PopFirst(z);
+            List<PregnancyEntry> entries = new List<PregnancyEntry>();
+            int n = PregnancyStore.Count(z);
+            for (int i = 0; i < n && PregnancyStore.Count(z) > 0; i++)
+                entries.Add(PregnancyStore.PopFirst(z));
             PregnancyStore.Clear(z);
-            if (e != null) OffspringSpawner.Spawn(pos, e, z);
+            foreach (PregnancyEntry e in entries)
+                if (e != null) OffspringSpawner.Spawn(pos, e, z);
         }
     }
 

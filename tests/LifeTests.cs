@@ -69,7 +69,7 @@ public class LifeTests
     }
 
     [Fact]
-    public void DeathLogoutAndDisconnectBearTheFirstChildAndDropTheRest()
+    public void DeathLogoutAndDisconnectBearEveryCarriedChild()
     {
         var me = Host.Boot(openPort: 0);
         var father = Mob("Greydwarf", Away + new Vector3(0f, 0f, 3f), "impregnator");
@@ -94,7 +94,7 @@ public class LifeTests
         Assert.True(boar == null);
         Assert.Empty(ZNet.instance.GetPeers());
         Assert.All(zdos, z => Assert.Equal(0, PregnancyStore.Count(z)));
-        Assert.Equal(5, Mobs("Greydwarf").Count);
+        Assert.Equal(9, Mobs("Greydwarf").Count);
         Assert.Contains(Mobs("Greydwarf"), c => Vector3.Distance(c.transform.position, ann.transform.position) < 2.5f);
     }
 
