@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J43-J54: whom the mutated creatures fight and how they move.</summary>
+/// <summary>Whom the mutated creatures fight and how they move.</summary>
 public class AiTests
 {
     /// <summary>A creature spawned by the console with these ids (or "plain"), then placed.</summary>

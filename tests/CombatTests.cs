@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J29-J42: combat mutations, driven through Character.Damage, attacks and frames.</summary>
+/// <summary>Combat mutations, driven through Character.Damage, attacks and frames.</summary>
 public class CombatTests
 {
     /// <summary>The creature an mw_spawn line made, its AI switched off before its first frame unless it should move.</summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>The console commands (J18–J28), typed into the game's console after a plain start.</summary>
+/// <summary>The console commands, typed into the game's console after a plain start.</summary>
 public class ConsoleTests
 {
     private static string[] Lines(string line) => Host.Run(line).Split('\n');

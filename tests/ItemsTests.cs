@@ -11,7 +11,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J67-J79: items, loot, the Compendium and first finds, driven from the real start.</summary>
+/// <summary>Items, loot, the Compendium and first finds, driven from the real start.</summary>
 public class ItemsTests
 {
     static readonly string[] Crafted = { "pm_ArrowAllblack", "pm_BoltAllblack", "pm_SwordAllblack", "pm_SpearAllblack",

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J55-J66: mothers, impregnators, breeding, growth and loyal companions.</summary>
+/// <summary>Mothers, impregnators, breeding, growth and loyal companions.</summary>
 public class LifeTests
 {
     static List<Character> Mobs(string prefab) =>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J8, J80-J88: texts and translations, the HUD (bar height, fading, glyphs, name colours) and looks.</summary>
+/// <summary>Texts and translations, the HUD (bar height, fading, glyphs, name colours) and looks.</summary>
 public class LooksTests
 {
     static object HudOf(Character c) =>

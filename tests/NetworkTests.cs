@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J78, J89-J91: the game in this process is a server (or a client) on a loopback port; the
+/// <summary>The game in this process is a server (or a client) on a loopback port; the
 /// other end is a bare peer speaking the game's wire through its own ZSocket and ZRpc.</summary>
 public class NetworkTests
 {

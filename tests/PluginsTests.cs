@@ -10,7 +10,7 @@ using Slots = EquipmentAndQuickSlots.API;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>The other plug-ins (J93–J95), loaded beside this one, and the public API (J92).</summary>
+/// <summary>The other plug-ins, loaded beside this one, and the public API.</summary>
 public class PluginsTests : IDisposable
 {
     private bool _others;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J10-J17: a creature wakes, rolls, is scaled and named; then the roller and namer rules.</summary>
+/// <summary>A creature wakes, rolls, is scaled and named; then the roller and namer rules.</summary>
 public class RollingTests
 {
     sealed class Restore(Action undo) : IDisposable

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MutagenicWilds.Tests;
 
-/// <summary>J1-J5, J7: the loader starts the real plug-in.</summary>
+/// <summary>The loader starts the real plug-in.</summary>
 public class StartTests
 {
     [Fact]
