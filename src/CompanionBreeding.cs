@@ -397,7 +397,7 @@ public static class CompanionBreeding
             GameObject go = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
             if (go != null) UnityEngine.Object.Instantiate(go, pos, Quaternion.identity);
         }
-        catch (Exception e) { Safe.Err(e, "Effect"); }
+        catch (Exception e) { Safe.Err(e); }
     }
 }
 

@@ -70,7 +70,7 @@ namespace MutagenicWilds
             // The game's cursor calls may throw. The Unity cursor is still set after them either
             // way.
             try { ZCursor.LockState = CursorLockMode.None; ZCursor.Show(); }
-            catch (Exception ex) { Safe.Err(ex, "ShowCursor"); }
+            catch (Exception ex) { Safe.Err(ex); }
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
         }

@@ -712,7 +712,7 @@ namespace MutagenicWilds
                 __result = false;
                 return false;
             }
-            catch (Exception ex) { Safe.Err("Fire avoidance", ex, "Prefix"); return true; }
+            catch (Exception ex) { Safe.Err("Fire avoidance", ex); return true; }
         }
     }
 
@@ -731,7 +731,7 @@ namespace MutagenicWilds
                 __result = false;
                 return false;
             }
-            catch (Exception ex) { Safe.Err("Status hold", ex, "Prefix"); return true; }
+            catch (Exception ex) { Safe.Err("Status hold", ex); return true; }
         }
     }
 
@@ -758,7 +758,7 @@ namespace MutagenicWilds
                     hit.m_damage = m;
                 }
             }
-            catch (Exception ex) { Safe.Err("Elemental DoT capture", ex, "Prefix"); }
+            catch (Exception ex) { Safe.Err("Elemental DoT capture", ex); }
         }
     }
 
@@ -774,7 +774,7 @@ namespace MutagenicWilds
             // bit.
             if ((ElementalEffect.DotFit & 1) == 0) return;
             try { __instance.m_ttl = ElementalEffect.DebuffSeconds; }
-            catch (Exception ex) { Safe.Err("Elemental burn length", ex, "Prefix"); }
+            catch (Exception ex) { Safe.Err("Elemental burn length", ex); }
         }
     }
     /// Poison's own averaging: its damage lives per tick (m_damagePerHit),
@@ -794,7 +794,7 @@ namespace MutagenicWilds
             __state = -1f;
             if ((ElementalEffect.DotFit & 2) == 0) return;
             try { __state = Left(__instance); }
-            catch (Exception ex) { Safe.Err("Elemental poison read", ex, "Prefix"); }
+            catch (Exception ex) { Safe.Err("Elemental poison read", ex); }
         }
 
         static void Postfix(SE_Poison __instance, float damage, float __state)
@@ -813,7 +813,7 @@ namespace MutagenicWilds
                     / Mathf.Max(0.1f, __instance.m_damageInterval)));
                 PerHit(__instance) = Left(__instance) / ticks;
             }
-            catch (Exception ex) { Safe.Err("Elemental poison length", ex, "Postfix"); }
+            catch (Exception ex) { Safe.Err("Elemental poison length", ex); }
         }
     }
 
@@ -837,7 +837,7 @@ namespace MutagenicWilds
                 __result = null;
                 return false;
             }
-            catch (Exception ex) { Safe.Err("Elemental no-cold", ex, "Prefix"); return true; }
+            catch (Exception ex) { Safe.Err("Elemental no-cold", ex); return true; }
         }
     }
 }

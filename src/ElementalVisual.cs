@@ -96,7 +96,7 @@ namespace MutagenicWilds
                 var mark = __instance.GetComponentInParent<ElementalMark>();
                 if (mark != null) mark.OnItemAttached(__result);
             }
-            catch (Exception ex) { Safe.Err("Weapon recolour", ex, "Postfix"); }
+            catch (Exception ex) { Safe.Err("Weapon recolour", ex); }
         }
     }
 }

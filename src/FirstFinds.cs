@@ -234,7 +234,7 @@ namespace MutagenicWilds
                 // Target 0 sends to everyone, with the announce flag set.
                 Send(0L, fresh, true, true);
             }
-            catch (Exception e) { Safe.Err("FirstFinds report", e, "OnReport", "/home/gallebex/mw/src/MutagenicWilds/Effects/FirstFinds.cs", 169); }
+            catch (Exception e) { Safe.Err("FirstFinds report", e); }
         }
 
         static void OnAsk(long sender, ZPackage pkg)
@@ -262,7 +262,7 @@ namespace MutagenicWilds
                     Send(sender, all.GetRange(i, Math.Min(Chunk, all.Count - i)), false,
                         i + Chunk >= all.Count);
             }
-            catch (Exception e) { Safe.Err("FirstFinds ask", e, "OnAsk", "/home/gallebex/mw/src/MutagenicWilds/Effects/FirstFinds.cs", 186); }
+            catch (Exception e) { Safe.Err("FirstFinds ask", e); }
         }
 
         const int Chunk = 150;
@@ -392,7 +392,7 @@ namespace MutagenicWilds
                 // answer.
                 if (!announce) _answered = true;
             }
-            catch (Exception e) { Safe.Err("FirstFinds found", e, "OnFound", "/home/gallebex/mw/src/MutagenicWilds/Effects/FirstFinds.cs", 249); }
+            catch (Exception e) { Safe.Err("FirstFinds found", e); }
         }
 
         static int _asks;
@@ -449,7 +449,7 @@ namespace MutagenicWilds
                             MessageFor(f, more));
                 }
             }
-            catch (Exception e) { Safe.Err("FirstFinds tick", e, "Tick", "/home/gallebex/mw/src/MutagenicWilds/Effects/FirstFinds.cs", 291); }
+            catch (Exception e) { Safe.Err("FirstFinds tick", e); }
         }
     }
 }

@@ -153,7 +153,7 @@ namespace MutagenicWilds
                 // Returning false skips the game's AddDamage for this instance.
                 return false;
             }
-            catch (System.Exception e) { Safe.Err("Frost add damage", e, "Prefix", "/home/gallebex/mw/src/MutagenicWilds/Effects/FrostStatus.cs", 102); return true; }
+            catch (System.Exception e) { Safe.Err("Frost add damage", e); return true; }
         }
     }
 }

@@ -261,7 +261,7 @@ namespace MutagenicWilds
                     return _glow;
                 }
             }
-            catch (Exception ex) { Safe.Err(ex, "Glow"); }
+            catch (Exception ex) { Safe.Err(ex); }
             // 2) A particle effect prefab's own material: known to show something at least.
             var scene = ZNetScene.instance;
             foreach (string pre in new[] { "radiation", "vfx_Potion_eitr_minor", "fx_Fader_Fireball_hit" })
@@ -299,7 +299,7 @@ namespace MutagenicWilds
                 Material m = r.material;                                 // a copy, so the texture below is this mob's alone
                 if (m != null && m.HasProperty("_MainTex")) m.mainTexture = SoftDot();
             }
-            catch (Exception ex) { Safe.Err(ex, "MakeSystem"); }
+            catch (Exception ex) { Safe.Err(ex); }
             return ps;
         }
 
@@ -487,7 +487,7 @@ namespace MutagenicWilds
                 c.a *= Mathf.Clamp01(Plugin.Cfg.EffectFloat("radiating", "flashStrength", 0.25f));
                 _color.SetValue(image, c, null);
             }
-            catch (Exception e) { Safe.Err(e, "Soften"); }
+            catch (Exception e) { Safe.Err(e); }
         }
     }
 

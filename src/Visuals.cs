@@ -401,7 +401,7 @@ namespace MutagenicWilds
                 for (Transform? t = r.transform; t != null && t != root; t = t.parent)
                     if (bones.Contains(t)) return true;
             }
-            catch (Exception e) { Safe.Err(e, "IsHeld"); }
+            catch (Exception e) { Safe.Err(e); }
             return false;
         }
 

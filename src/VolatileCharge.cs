@@ -156,7 +156,7 @@ public class VolatileCharge : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Safe.Err("Volatile charge", ex, "Update", "/home/gallebex/mw/src/MutagenicWilds/Effects/Volatile.cs", 449);
+            Safe.Err("Volatile charge", ex);
         }
     }
 

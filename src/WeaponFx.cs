@@ -139,7 +139,7 @@ public class WeaponFx : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            Safe.Err("WeaponFx", e, "LateUpdate", "/home/gallebex/mw/src/MutagenicWilds/Effects/WeaponFx.cs", 54);
+            Safe.Err("WeaponFx", e);
             // Stops for good after one error rather than logging every frame.
             _failed = true;
             Hide();
@@ -507,7 +507,7 @@ public class WeaponFx : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            Safe.Err("WeaponFx.material", e, "MaterialFor", "/home/gallebex/mw/src/MutagenicWilds/Effects/WeaponFx.cs", 204);
+            Safe.Err("WeaponFx.material", e);
             return null;
         }
     }
@@ -569,7 +569,7 @@ public class WeaponFx : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            Safe.Err("WeaponFx.harvest", e, "Harvest", "/home/gallebex/mw/src/MutagenicWilds/Effects/WeaponFx.cs", 229);
+            Safe.Err("WeaponFx.harvest", e);
             return null;
         }
     }
