@@ -8,12 +8,10 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using Newtonsoft.Json;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using Component = UnityEngine.Component;
 namespace MutagenicWilds;
 
 public class MobEntry
@@ -137,7 +135,7 @@ public class MobEntry
 				_youngChecked = true;
 				try
 				{
-					Growup component = ((Component)c).GetComponent<Growup>();
+					Growup component = c.GetComponent<Growup>();
 					_youngForm = component != null && component.m_grownPrefab != null;
 				}
 				catch (Exception)
@@ -176,10 +174,10 @@ public static class MobRegistry
 				c = c,
 				nv = nv,
 				flags = flags,
-				ai = ((Component)c).GetComponent<BaseAI>()
+				ai = c.GetComponent<BaseAI>()
 			};
 			ByChar[c] = value;
-			if ((Object)value.ai != (Object)null)
+			if (value.ai != null)
 			{
 				ByAI[value.ai] = value;
 			}
@@ -209,7 +207,7 @@ public static class MobRegistry
 		{
 			ByChar.Remove(c);
 			ImmortalRules.Marked.Remove(c);
-			if ((Object)value.ai != (Object)null)
+			if (value.ai != null)
 			{
 				ByAI.Remove(value.ai);
 			}
@@ -232,7 +230,7 @@ public static class MobRegistry
 	public static Mut FlagsOf(object ai)
 	{
 		BaseAI baseAI = ai as BaseAI;
-		if ((Object)baseAI == (Object)null || ByAI.Count <= 0 || !ByAI.TryGetValue(baseAI, out var value))
+		if (baseAI == null || ByAI.Count <= 0 || !ByAI.TryGetValue(baseAI, out var value))
 		{
 			return Mut.None;
 		}
@@ -242,7 +240,7 @@ public static class MobRegistry
 	public static bool IsCompanionAI(object ai)
 	{
 		BaseAI key = ai as BaseAI;
-		if ((Object)key == (Object)null || ByAI.Count <= 0)
+		if (key == null || ByAI.Count <= 0)
 		{
 			return false;
 		}
@@ -260,7 +258,7 @@ public static class MobRegistry
 	public static Mut TargetingFlagsOf(object ai)
 	{
 		BaseAI baseAI = ai as BaseAI;
-		if ((Object)baseAI == (Object)null || ByAI.Count == 0 || !ByAI.TryGetValue(baseAI, out var value))
+		if (baseAI == null || ByAI.Count == 0 || !ByAI.TryGetValue(baseAI, out var value))
 		{
 			return Mut.None;
 		}
@@ -310,14 +308,14 @@ public static class Safe
 			string at = FileName(file) + ":" + line + " " + member;
 			// When 200 distinct keys have been seen, later errors are dropped and a single notice
 			// is logged.
-			if (Seen.Count >= 200)
+			if (Seen.Count >= Cap)
 			{
 				if (!_capLogged)
 				{
 					_capLogged = true;
 					if (Plugin.Log != null)
 					{
-						Plugin.Log!.LogError((object)("Mutagenic Wilds: " + 200 + " different errors reported; further errors are suppressed"));
+						Plugin.Log.LogError("Mutagenic Wilds: " + Cap + " different errors reported; further errors are suppressed");
 					}
 				}
 			}
@@ -331,24 +329,7 @@ public static class Safe
 				}
 				if (Plugin.Log != null)
 				{
-					ManualLogSource log = Plugin.Log;
-					string[] parts = new string[6] { "Mutagenic Wilds: error in ", null, null, null, null, null };
-					string prefix;
-					if (string.IsNullOrEmpty(where))
-					{
-						prefix = "";
-					}
-					else
-					{
-						prefix = where + " ";
-					}
-					parts[1] = prefix;
-					parts[2] = "(";
-					parts[3] = at;
-					parts[4] = ", reported once): ";
-					Exception error = e;
-					parts[5] = ((error != null) ? error.ToString() : null);
-					log.LogError((object)string.Concat(parts));
+					Plugin.Log.LogError("Mutagenic Wilds: error in " + (string.IsNullOrEmpty(where) ? "" : where + " ") + "(" + at + ", reported once): " + e);
 				}
 			}
 		}
@@ -391,7 +372,7 @@ public static class MobClassifier
 
 	public static string PrefabName(Character c)
 	{
-		return Utils.GetPrefabName(((Component)c).gameObject);
+		return Utils.GetPrefabName(c.gameObject);
 	}
 
 	public static MobTraits Classify(Character c)
@@ -410,22 +391,22 @@ public static class MobClassifier
 		}
 		else
 		{
-			passive = (Object)((Component)c).GetComponent<AnimalAI>() != (Object)null;
+			passive = c.GetComponent<AnimalAI>() != null;
 		}
 		Humanoid humanoid = c as Humanoid;
 		return new MobTraits
 		{
 			Passive = passive,
 			Hostile = !passive,
-			Melee = (Object)humanoid != (Object)null && HasMeleeAttack(humanoid) && !mobOverrides.RangedSet.Contains(key),
+			Melee = humanoid != null && HasMeleeAttack(humanoid) && !mobOverrides.RangedSet.Contains(key),
 			Elemental = mobOverrides.ElementalMap.ContainsKey(key),
-			Armed = (passive && (Object)((Component)c).GetComponent<MonsterAI>() != (Object)null)
+			Armed = (passive && c.GetComponent<MonsterAI>() != null)
 		};
 	}
 
 	public static bool PlayerSummon(Character c)
 	{
-		if ((Object)c == (Object)null || c.IsPlayer())
+		if (c == null || c.IsPlayer())
 		{
 			return false;
 		}
@@ -435,8 +416,8 @@ public static class MobClassifier
 		{
 			return true;
 		}
-		ZNetView component = ((Component)c).GetComponent<ZNetView>();
-		if ((Object)component != (Object)null && component.IsValid())
+		ZNetView component = c.GetComponent<ZNetView>();
+		if (component != null && component.IsValid())
 		{
 			return component.GetZDO().GetInt("pm_psummon") == 1;
 		}
@@ -445,13 +426,13 @@ public static class MobClassifier
 
 	public static bool EventOrSummoned(Character c)
 	{
-		MonsterAI component = ((Component)c).GetComponent<MonsterAI>();
-		if ((Object)component != (Object)null && component.IsEventCreature())
+		MonsterAI component = c.GetComponent<MonsterAI>();
+		if (component != null && component.IsEventCreature())
 		{
 			return true;
 		}
-		ZNetView netView = ((Component)c).GetComponent<ZNetView>();
-		if ((Object)netView != (Object)null && netView.IsValid())
+		ZNetView netView = c.GetComponent<ZNetView>();
+		if (netView != null && netView.IsValid())
 		{
 			return netView.GetZDO().GetInt("pm_summoned") == 1;
 		}
@@ -465,7 +446,7 @@ public static class MobClassifier
 			Attack attack = item.m_itemData.m_shared.m_attack;
 			// Projectile attacks do not count; only horizontal, vertical and area swings make a
 			// creature melee.
-			if (attack != null && !((Object)attack.m_attackProjectile != (Object)null))
+			if (attack != null && !(attack.m_attackProjectile != null))
 			{
 				Attack.AttackType attackType = attack.m_attackType;
 				if (attackType == Attack.AttackType.Horizontal || attackType == Attack.AttackType.Vertical || attackType == Attack.AttackType.Area)
@@ -484,7 +465,7 @@ public static class MobClassifier
 		{
 			return false;
 		}
-		if ((Object)((Component)c).GetComponent<Trader>() != (Object)null)
+		if (c.GetComponent<Trader>() != null)
 		{
 			return false;
 		}
@@ -533,7 +514,7 @@ public static class Weapons
 			}
 			foreach (GameObject prefab in list)
 			{
-				ItemDrop drop = (((Object)prefab != (Object)null) ? prefab.GetComponent<ItemDrop>() : null);
+				ItemDrop drop = ((prefab != null) ? prefab.GetComponent<ItemDrop>() : null);
 				if (drop != null)
 				{
 					yield return drop;
@@ -549,13 +530,13 @@ internal static class CharacterAwakePatch
 
 	private static void Postfix(Character __instance)
 	{
-		if ((Object)__instance == (Object)null)
+		if (__instance == null)
 		{
 			return;
 		}
-		if ((Object)((Component)__instance).GetComponent<MutagenHost>() == (Object)null)
+		if (__instance.GetComponent<MutagenHost>() == null)
 		{
-			((Component)__instance).gameObject.AddComponent<MutagenHost>();
+			__instance.gameObject.AddComponent<MutagenHost>();
 		}
 		if (!__instance.IsPlayer())
 		{
@@ -563,8 +544,8 @@ internal static class CharacterAwakePatch
 			// from a summon.
 			if (SummonTrack.Depth > 0)
 			{
-				ZNetView component = ((Component)__instance).GetComponent<ZNetView>();
-				if ((Object)component != (Object)null && component.IsValid() && component.IsOwner())
+				ZNetView component = __instance.GetComponent<ZNetView>();
+				if (component != null && component.IsValid() && component.IsOwner())
 				{
 					component.GetZDO().Set("pm_summoned", 1);
 					if (SummonTrack.PlayerDepth > 0)
@@ -573,7 +554,7 @@ internal static class CharacterAwakePatch
 					}
 				}
 			}
-			((MonoBehaviour)__instance).StartCoroutine(RollNextFrame(__instance, BreedTrack.Capture()));
+			__instance.StartCoroutine(RollNextFrame(__instance, BreedTrack.Capture()));
 		}
 	}
 
@@ -582,12 +563,12 @@ internal static class CharacterAwakePatch
 		// Waits one frame so the creature finishes initialising and any breeding or summon context
 		// has been captured before rolling.
 		yield return null;
-		if ((Object)c == (Object)null)
+		if (c == null)
 		{
 			yield break;
 		}
-		ZNetView nview = ((Component)c).GetComponent<ZNetView>();
-		if ((Object)nview == (Object)null || !nview.IsValid())
+		ZNetView nview = c.GetComponent<ZNetView>();
+		if (nview == null || !nview.IsValid())
 		{
 			yield break;
 		}
@@ -601,7 +582,7 @@ internal static class CharacterAwakePatch
 				yield break;
 			}
 			yield return Half;
-			if ((Object)c == (Object)null || (Object)nview == (Object)null || !nview.IsValid())
+			if (c == null || nview == null || !nview.IsValid())
 			{
 				yield break;
 			}
@@ -611,8 +592,8 @@ internal static class CharacterAwakePatch
 		// is rolled here.
 		if (!nview.IsOwner())
 		{
-			MutagenHost component = ((Component)c).GetComponent<MutagenHost>();
-			if ((Object)component != (Object)null)
+			MutagenHost component = c.GetComponent<MutagenHost>();
+			if (component != null)
 			{
 				component.RollGaveUp = true;
 			}
@@ -628,7 +609,7 @@ internal static class CharacterAwakePatch
 				yield break;
 			}
 			yield return Half;
-			if ((Object)c == (Object)null || (Object)nview == (Object)null || !nview.IsValid())
+			if (c == null || nview == null || !nview.IsValid())
 			{
 				yield break;
 			}
@@ -636,9 +617,9 @@ internal static class CharacterAwakePatch
 		}
 		if (!ConfigSync.MayRoll())
 		{
-			MutagenHost host = ((Component)c).GetComponent<MutagenHost>();
+			MutagenHost host = c.GetComponent<MutagenHost>();
 			// Only a handshake still in the Waiting state marks the roll as given up.
-			if ((Object)host != (Object)null && ConfigSync.Handshake() == HandshakeRules.State.Waiting)
+			if (host != null && ConfigSync.Handshake() == HandshakeRules.State.Waiting)
 			{
 				host.RollGaveUp = true;
 			}
@@ -689,7 +670,7 @@ internal static class CharacterAwakePatch
 					else
 					{
 						System.Diagnostics.Stopwatch stopwatch = Perf.Start();
-						string biome = Heightmap.FindBiome(((Component)c).transform.position).ToString();
+						string biome = Heightmap.FindBiome(c.transform.position).ToString();
 						// A fresh GUID hash, mixed, seeds each roll, so rolls do not repeat
 						// between creatures or sessions.
 						System.Random rng = new System.Random(MutationRoller.MixSeed(Guid.NewGuid().GetHashCode()));
@@ -725,10 +706,10 @@ internal static class CharacterAwakePatch
 
 	internal static void ApplyNow(Character c)
 	{
-		if (!((Object)c == (Object)null))
+		if (!(c == null))
 		{
-			MutagenHost component = ((Component)c).GetComponent<MutagenHost>();
-			if ((Object)component != (Object)null)
+			MutagenHost component = c.GetComponent<MutagenHost>();
+			if (component != null)
 			{
 				System.Diagnostics.Stopwatch stopwatch = Perf.Start();
 				component.Tick();
@@ -752,8 +733,8 @@ internal static class BreedingPatch
 
 	private static void Prefix(Procreation __instance)
 	{
-		ZNetView component = ((Component)__instance).GetComponent<ZNetView>();
-		if ((Object)component != (Object)null && component.IsValid() && component.IsOwner())
+		ZNetView component = __instance.GetComponent<ZNetView>();
+		if (component != null && component.IsValid() && component.IsOwner())
 		{
 			BreedTrack.Begin(component, __instance);
 		}
@@ -797,12 +778,12 @@ public static class BreedTrack
 		// Cleared first so a failed or empty begin never leaves the previous parent's data for the
 		// next newborn.
 		_current = null;
-		if ((Object)motherNv == (Object)null || !motherNv.IsValid())
+		if (motherNv == null || !motherNv.IsValid())
 		{
 			return;
 		}
 		ZDO zdo = motherNv.GetZDO();
-		if ((Object)proc == (Object)null)
+		if (proc == null)
 		{
 			if (!MutationStore.IsRolled(zdo))
 			{
@@ -856,8 +837,8 @@ public static class BreedTrack
 	{
 		try
 		{
-			ZNetView component = ((Component)proc).GetComponent<ZNetView>();
-			if ((Object)component == (Object)null || !component.IsValid())
+			ZNetView component = proc.GetComponent<ZNetView>();
+			if (component == null || !component.IsValid())
 			{
 				return null;
 			}
@@ -868,14 +849,14 @@ public static class BreedTrack
 			ZDO result = null;
 			foreach (Character other in Character.GetAllCharacters())
 			{
-				if ((Object)other == (Object)null || (Object)((Component)other).gameObject == (Object)((Component)proc).gameObject || !other.IsTamed() || (Object)((Component)other).GetComponent<Procreation>() == (Object)null)
+				if (other == null || other.gameObject == proc.gameObject || !other.IsTamed() || other.GetComponent<Procreation>() == null)
 				{
 					continue;
 				}
-				ZNetView otherView = ((Component)other).GetComponent<ZNetView>();
-				if (!((Object)otherView == (Object)null) && otherView.IsValid() && otherView.GetZDO().GetPrefab() == prefab)
+				ZNetView otherView = other.GetComponent<ZNetView>();
+				if (!(otherView == null) && otherView.IsValid() && otherView.GetZDO().GetPrefab() == prefab)
 				{
-					float sqrMagnitude = (((Component)other).transform.position - ((Component)proc).transform.position).sqrMagnitude;
+					float sqrMagnitude = (other.transform.position - proc.transform.position).sqrMagnitude;
 					if (sqrMagnitude <= bestSqr)
 					{
 						bestSqr = sqrMagnitude;
@@ -944,8 +925,8 @@ internal static class SummonSpawnPatch
 		try
 		{
 			SpawnAbility spawnAbility = ((FThis != null) ? (FThis.GetValue(__instance) as SpawnAbility) : null);
-			Character character = ((((Object)spawnAbility != (Object)null && FOwner != null) ? (FOwner.GetValue(spawnAbility) as Character) : null));
-			if ((Object)character != (Object)null && character.IsPlayer())
+			Character character = (((spawnAbility != null && FOwner != null) ? (FOwner.GetValue(spawnAbility) as Character) : null));
+			if (character != null && character.IsPlayer())
 			{
 				SummonTrack.PlayerDepth++;
 				__state = true;
@@ -1010,7 +991,7 @@ public static class SplitBook
 			return;
 		}
 		string[] children;
-		bool splits = cfg.mobOverrides.SplitMap.TryGetValue(Utils.GetPrefabName(((Component)c).gameObject), out children);
+		bool splits = cfg.mobOverrides.SplitMap.TryGetValue(Utils.GetPrefabName(c.gameObject), out children);
 		ZDO zdo = nv.GetZDO();
 		if (!splits || UndyingEffect.IsOozer(zdo))
 		{
@@ -1025,7 +1006,7 @@ public static class SplitBook
 			Notes.RemoveAll((Note n) => Time.time - n.time > 4f);
 			Notes.Add(new Note
 			{
-				pos = ((Component)c).transform.position,
+				pos = c.transform.position,
 				time = Time.time,
 				ids = ids,
 				element = ElementalEffect.Of(zdo),
@@ -1044,7 +1025,7 @@ public static class SplitBook
 			return null;
 		}
 		Notes.RemoveAll((Note n) => Time.time - n.time > 4f);
-		string prefab = Utils.GetPrefabName(((Component)c).gameObject);
+		string prefab = Utils.GetPrefabName(c.gameObject);
 		Note note = null;
 		// 64 is Reach squared (8 × 8): only notes within 8 units can match, and the closest wins.
 		float best = 64f;
@@ -1052,7 +1033,7 @@ public static class SplitBook
 		{
 			if (Array.IndexOf(candidate.children, prefab) >= 0)
 			{
-				float sqrMagnitude = (candidate.pos - ((Component)c).transform.position).sqrMagnitude;
+				float sqrMagnitude = (candidate.pos - c.transform.position).sqrMagnitude;
 				if (sqrMagnitude <= best)
 				{
 					note = candidate;
