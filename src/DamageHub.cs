@@ -80,7 +80,7 @@ namespace MutagenicWilds
             { Nullify(hit, false); return; }
             // Moronic: every hit deals exactly 1 point, with no stagger, knockback or
             // status effect attached. Hits of tool tier 779 stay as they are.
-            if (attEntry != null && attEntry.Has(Mut.Moronic) && !attEntry.VanillaCombat && hit.m_toolTier != 779)
+            if (attEntry != null && attEntry.Has(Mut.Moronic) && !attEntry.VanillaCombat && hit.m_toolTier != GlassCannonEffect.EffectMarker)
             {
                 // The whole damage table is replaced, so every element is zeroed and only one
                 // plain point remains.
@@ -175,7 +175,7 @@ namespace MutagenicWilds
                 {
                     float gain = __state.before - (cur > 0f ? cur : 0f);
                     // Hits of tool tier 779 heal through the effect path.
-                    if (hit.m_toolTier == 779) VampiricEffect.EffectLifesteal(a, __state.attackerNv, gain);
+                    if (hit.m_toolTier == GlassCannonEffect.EffectMarker) VampiricEffect.EffectLifesteal(a, __state.attackerNv, gain);
                     else VampiricEffect.Lifesteal(a, gain, ae);
                     // Drain plays only when some health was actually taken.
                     if (gain > 0f) AmbientNet.Drain(__instance, a);

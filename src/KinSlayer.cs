@@ -356,7 +356,7 @@ namespace MutagenicWilds
                 // The added damage is three times max health plus 1000, so a 200-health creature
                 // takes at least 1600 extra and always dies.
                 hit.m_damage.m_damage += __instance.GetMaxHealth() * 3f + 1000f;
-                hit.m_toolTier = 778;
+                hit.m_toolTier = ImmortalRules.KinMarker;
             }
             catch (Exception ex) { Safe.Err(ex); }
         }

@@ -22,7 +22,7 @@ namespace MutagenicWilds
             ZDO az = attackerNv.GetZDO();
             if (!MutationStore.Has(az, "impregnator")) return;
             // Hits that carry tool tier 779 never add a stack.
-            if (hit != null && hit.m_toolTier == 779) return;
+            if (hit != null && hit.m_toolTier == GlassCannonEffect.EffectMarker) return;
 
             SEMan sm = victim.GetSEMan();
             if (sm != null && sm.HaveStatusEffect(SE_Childfree.Hash))

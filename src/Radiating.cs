@@ -157,7 +157,7 @@ namespace MutagenicWilds
             ZDO z = e.nv.GetZDO();
             var hd = new HitData();
             hd.m_attacker = z.m_uid;
-            hd.m_toolTier = 779;
+            hd.m_toolTier = GlassCannonEffect.EffectMarker;
             hd.m_point = v.transform.position + Vector3.up;
             hd.m_dir = Vector3.up;
             // Zero push and stagger are what RadiationFlash.IsAuraHit checks to recognise this hit

@@ -164,7 +164,7 @@ namespace MutagenicWilds
             hit.m_staggerMultiplier = 0f;
             // This tool tier marks the hit as shock damage and is passed on to
             // GlassCannonEffect.Ignores.
-            hit.m_toolTier = 779;
+            hit.m_toolTier = GlassCannonEffect.EffectMarker;
             if (!GlassCannonEffect.Ignores(_c, hit))
             {
                 _c.ApplyDamage(hit, true, false); // showDamageText = true

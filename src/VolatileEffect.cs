@@ -402,7 +402,7 @@ public static class VolatileEffect
             dir.y = 0f;
             var hit = new HitData();
             hit.m_attacker = z.m_uid;
-            hit.m_toolTier = 779;
+            hit.m_toolTier = GlassCannonEffect.EffectMarker;
             hit.m_point = v.transform.position;
             // A victim standing at the creature's centre is pushed straight up rather than along a
             // zero vector.
