@@ -271,7 +271,7 @@ public static class AllConsumingEffect
             : "";
         if (age.Length > 0 && name.StartsWith(age + " ", StringComparison.Ordinal))
             name = name.Substring(age.Length + 1);
-        s.name = CleanName(name, z != null ? MutationStore.DisplayPrefix(z, 3) : "");
+        s.name = CleanName(name, z != null ? MutationStore.DisplayPrefix(z, MutationNamer.MaxWords) : "");
         // Adds three times the victim's max health plus 1000, e.g. 1800 extra for a 200 HP victim,
         // so the hit kills through ordinary armour.
         hit.m_damage.m_damage += s.maxHp * 3f + 1000f;

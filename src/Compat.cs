@@ -44,7 +44,7 @@ namespace MutagenicWilds
                     if (p == null) continue;
                     // The mod's own Harmony id is left out, so only other owners are listed, each
                     // once.
-                    string[] owners = p.Prefixes.Concat(p.Postfixes).Concat(p.Finalizers).Concat(p.Transpilers).Select(x => x.owner).Where(o => o != "wellalia.mutagenicwilds").Distinct().ToArray();
+                    string[] owners = p.Prefixes.Concat(p.Postfixes).Concat(p.Finalizers).Concat(p.Transpilers).Select(x => x.owner).Where(o => o != Plugin.Guid).Distinct().ToArray();
                     if (owners.Length > 0) notes.Add("  " + kv.Key + ": also patched by " + string.Join(", ", owners));
                 }
                 if (notes.Count > 0)

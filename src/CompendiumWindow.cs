@@ -173,7 +173,6 @@ namespace MutagenicWilds
         {
             Texture2D tex = Make(size, size);
             Color[] px = new Color[size * size];
-            Color stud = new Color(0.96f, 0.8f, 0.42f);
             int studAt = edgeW + 4;
             for (int y = 0; y < size; y++)
             {
@@ -194,7 +193,7 @@ namespace MutagenicWilds
                         int cy = Mathf.Min(y, size - 1 - y);
                         // The stud is a small diamond of radius 2, measured from the point edgeW +
                         // 4 in from each corner. The corner is mirrored, so all four get one.
-                        if (Mathf.Abs(cx - studAt) + Mathf.Abs(cy - studAt) <= 2) c = stud;
+                        if (Mathf.Abs(cx - studAt) + Mathf.Abs(cy - studAt) <= 2) c = Gold;
                     }
                     px[y * size + x] = c;
                 }

@@ -56,7 +56,7 @@ namespace MutagenicWilds
         /// the given length: what is left of the total, at least two and at
         /// most three.</summary>
         public static int BudgetFor(int creatureWords)
-            => System.Math.Max(2, System.Math.Min(MaxWords,
+            => System.Math.Max(CoreWords, System.Math.Min(MaxWords,
                 TotalWords - System.Math.Max(1, creatureWords)));
 
         /// <summary>The whole prefix for mutations, in roll order. The

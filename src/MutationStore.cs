@@ -25,7 +25,7 @@ namespace MutagenicWilds
         /// The display prefix built from the current settings view with at most maxWords words,
         /// cached per mutation list. Falls back to the stored prefix.
         /// </summary>
-        public static string DisplayPrefix(ZDO z, int maxWords = 3)
+        public static string DisplayPrefix(ZDO z, int maxWords = MutationNamer.MaxWords)
         {
             string shipped = z.GetString(KPrefix, "");
             // A creature without a stored prefix shows no prefix, and nothing is built or cached
@@ -35,7 +35,7 @@ namespace MutagenicWilds
             {
                 MutationConfig view = NameBook.View(Plugin.Cfg);
                 // With the full word count and no translated view, the stored prefix is shown.
-                if (maxWords >= 3 && (view == null || !view.Localised)) return shipped;
+                if (maxWords >= MutationNamer.MaxWords && (view == null || !view.Localised)) return shipped;
                 if (view == null) view = Plugin.Cfg;
                 // The cache is keyed by reference to the view object, so any new view object
                 // empties it, even one with the same contents.
@@ -97,7 +97,7 @@ namespace MutagenicWilds
         /// <summary>
         /// The Exodia check needs five counted parts; a list with fewer gives false.
         /// </summary>
-        public static bool IsExodia(ZDO z) => Counted(z) >= 5;
+        public static bool IsExodia(ZDO z) => Counted(z) >= MutationConfig.ExodiaSize;
 
         /// <summary>Number of ids in the stored list, counted by its commas.</summary>
         public static int Count(ZDO z)

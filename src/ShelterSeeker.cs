@@ -65,7 +65,7 @@ public class ShelterSeeker : MonoBehaviour
                 float gap = Flat(pos - _spot).magnitude;
                 // Progress only counts when the gap shrinks by more than 0.7 m, so shuffling on
                 // the spot does not reset the stuck timer.
-                if (gap < _best - 0.7f) { _best = gap; _bestAt = now; }
+                if (gap < _best - ShelterRules.MinProgress) { _best = gap; _bestAt = now; }
                 // Within 3.5 m counts as arrived; after 2.5 s there still unsheltered, the spot is
                 // given up.
                 bool near = gap <= 3.5f;
@@ -73,7 +73,7 @@ public class ShelterSeeker : MonoBehaviour
                 else _exposedAt = -1f;
                 // _exposedAt is set whenever near holds, so the subtraction never uses the -1
                 // sentinel.
-                if (ShelterRules.Stuck(now - _bestAt) || (near && now - _exposedAt >= 2.5f))
+                if (ShelterRules.Stuck(now - _bestAt) || (near && now - _exposedAt >= ShelterRules.ExposedSeconds))
                 {
                     // The creature cannot reach it, or has reached the cell and finds it in the sun anyway: this 1 m cell
                     // is not offered to this creature again for now.
@@ -89,7 +89,7 @@ public class ShelterSeeker : MonoBehaviour
                 // With nothing found, wait 10 s and forget the bad cells, since the sun or the
                 // ground may have changed.
                 if (Find(pos, out Vector3 spot)) Place(spot, pos, hold: false);
-                else { _nextSearch = now + 10f; _bad.Clear(); }
+                else { _nextSearch = now + ShelterRules.RetrySeconds; _bad.Clear(); }
             }
         }
         catch (Exception ex) { Safe.Err("Vampiric shelter", ex); Release(); }
@@ -107,7 +107,7 @@ public class ShelterSeeker : MonoBehaviour
             Vector3 toIt = Flat(spot - from);
             // A spot 5 m away marks 8 m out along the same line; a spot within 0.1 m keeps the
             // mark on it, as there is no usable direction.
-            if (toIt.sqrMagnitude > 0.01f) mark = spot + toIt.normalized * 3f;
+            if (toIt.sqrMagnitude > 0.01f) mark = spot + toIt.normalized * ShelterRules.StopShort;
         }
         _marker = new GameObject("MutagenicWilds_shade");
         _marker.transform.position = mark;
