@@ -418,7 +418,7 @@ namespace MutagenicWilds
                 if (ServerId() == 0) return;
 
                 // Up to three asks, 20 seconds apart, until some reply has answered.
-                if (!_answered && _asks < 3 && Time.time >= _askAt)
+                if (!_answered && _asks < MaxAsks && Time.time >= _askAt)
                 {
                     _asks++;
                     _askAt = Time.time + AskEvery;
@@ -428,7 +428,7 @@ namespace MutagenicWilds
                 {
                     var pkg = new ZPackage();
                     // At most five tokens per tick; the rest stay in the batch for the next tick.
-                    int n = Math.Min(_batch.Count, 5);
+                    int n = Math.Min(_batch.Count, PerTick);
                     pkg.Write(n);
                     for (int i = 0; i < n; i++) pkg.Write(_batch[i]);
                     _batch.RemoveRange(0, n);
@@ -437,7 +437,7 @@ namespace MutagenicWilds
 
                 // At most one message every 4 seconds: the first waiting claim is shown, the
                 // others are only counted, and the queue is emptied.
-                if (_queue.Count > 0 && Time.time - _lastShown >= 4.0f)
+                if (_queue.Count > 0 && Time.time - _lastShown >= MessageGap)
                 {
                     var f = _queue[0];
                     int more = _queue.Count - 1;

@@ -54,7 +54,7 @@ namespace MutagenicWilds
                 // Depth is measured from the solid ground up to the liquid surface there, so only
                 // water deeper than half a metre counts. Shallow puddles stay walkable.
                 float surface = Floating.GetLiquidLevel(new Vector3(p.x, solid, p.z), 1f, LiquidType.All);
-                if (surface - solid > 0.5f) return true;
+                if (surface - solid > GoldenRules.WadeDepth) return true;
             }
             if ((_ai.m_avoidLava || _ai.m_avoidLavaFlee) && zs.IsLava(p, false)) return true;
             return false;
@@ -73,8 +73,8 @@ namespace MutagenicWilds
                 if (WetAt(fromP)) return max;            // standing in it already; that is nothing to avoid
                 // Samples every 1.5 m and returns the last dry sample before the first wet one.
                 // With max 6 and wet first found at 4.5, it returns 3.
-                for (float d = 1.5f; d <= max + 0.01f; d += 1.5f)
-                    if (WetAt(fromP + dir * d)) return d - 1.5f;
+                for (float d = GoldenRules.WetStep; d <= max + 0.01f; d += GoldenRules.WetStep)
+                    if (WetAt(fromP + dir * d)) return d - GoldenRules.WetStep;
                 return max;
             }
             catch (Exception e) { Safe.Err("Golden water look", e); return max; }
@@ -125,17 +125,17 @@ namespace MutagenicWilds
                     _solid = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "vehicle");
                 Vector3 origin = _c.GetCenterPoint();
                 float r = ProbeRadius();
-                const int N = 8;
+                const int N = GoldenRules.Probes;
                 for (int k = 0; k < N; k++)
                 {
                     Vector3 dir = Quaternion.Euler(0f, GoldenRules.OffsetDegrees(k, N), 0f) * away;
                     // Headings fan out from the line away by GoldenRules.OffsetDegrees, and each
                     // is open up to 6 m unless a solid is hit first.
                     RaycastHit h = default(RaycastHit);
-                    bool hit = _solid != 0 && Physics.SphereCast(origin, r, dir, out h, 6f, _solid, QueryTriggerInteraction.Ignore);
-                    _clear[k] = hit ? h.distance : 6f;
+                    bool hit = _solid != 0 && Physics.SphereCast(origin, r, dir, out h, GoldenRules.LookAhead, _solid, QueryTriggerInteraction.Ignore);
+                    _clear[k] = hit ? h.distance : GoldenRules.LookAhead;
                     // Each heading keeps the shorter of its solid clearance and its dry distance.
-                    _clear[k] = GoldenRules.Open(_clear[k], DryDistance(dir, 6f));
+                    _clear[k] = GoldenRules.Open(_clear[k], DryDistance(dir, GoldenRules.LookAhead));
                 }
                 // Without any solid layer the straight-away heading is marked closed, so a step
                 // always turns off it.
@@ -143,13 +143,13 @@ namespace MutagenicWilds
 
                 // The previous heading is passed in so the pick can favour it. A negative result
                 // means no heading is open enough, and the caller falls back.
-                int best = GoldenRules.PickHeading(_clear, _sideK, cornered, 6f, 1.4f);
+                int best = GoldenRules.PickHeading(_clear, _sideK, cornered, GoldenRules.LookAhead, GoldenRules.MinClear);
                 if (best < 0) return false;
                 _sideK = best;
                 _side = Quaternion.Euler(0f, GoldenRules.OffsetDegrees(best, N), 0f) * away;
                 // A cornered break-out holds a fixed 2.5 s. Otherwise the hold comes from how open
                 // the heading is and how fast the cat runs.
-                _sideUntil = now + (cornered ? 2.5f : GoldenRules.HoldSeconds(_clear[best], _c.m_runSpeed));
+                _sideUntil = now + (cornered ? GoldenRules.EscapeHold : GoldenRules.HoldSeconds(_clear[best], _c.m_runSpeed));
                 return true;
             }
             catch (Exception e) { Safe.Err("Golden sidestep", e); return false; }
@@ -171,10 +171,10 @@ namespace MutagenicWilds
                 if (dir.sqrMagnitude < 0.01f) dir = away;
                 dir.Normalize();
                 RaycastHit h = default(RaycastHit);
-                bool hit = _solid != 0 && Physics.SphereCast(_c.GetCenterPoint(), ProbeRadius(), dir, out h, 2.2f, _solid, QueryTriggerInteraction.Ignore);
+                bool hit = _solid != 0 && Physics.SphereCast(_c.GetCenterPoint(), ProbeRadius(), dir, out h, GoldenRules.AheadLook, _solid, QueryTriggerInteraction.Ignore);
                 // NaN stands for no hit within 2.2 m. A hit counts only when it is closer than
                 // GoldenRules.AboutToHit allows for 1.3.
-                return GoldenRules.AboutToHit(hit ? h.distance : float.NaN, 1.3f) || WetAhead(dir);
+                return GoldenRules.AboutToHit(hit ? h.distance : float.NaN, GoldenRules.AheadMin) || WetAhead(dir);
             }
             catch (Exception e) { Safe.Err("Golden ahead", e); return false; }
         }
