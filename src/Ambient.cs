@@ -114,19 +114,19 @@ namespace MutagenicWilds
             Root();
             switch (slot)
             {
-                case 0: // friendly: hearts drifting up
+                case AmbientRules.Hearts: // friendly: hearts drifting up
                     e = new AmbientEmitter(_root.transform, "hearts", 1, 0.16f, 0.24f, 0.4f, 0.95f);
                     if (e.Ok) { e.Life(2.4f); e.Sphere(); e.Drift(0f, 0.55f, 0f, 0f); e.Fade(0.15f, 0.65f); }
                     break;
-                case 1: // immortal: a faint aura
+                case AmbientRules.Mist: // immortal: a faint aura
                     e = new AmbientEmitter(_root.transform, "mist", 0, 1f, 1.6f, 0.9f, 0.07f);
                     if (e.Ok) { e.Life(2.6f); e.FlatCircle(false); e.Drift(0f, 0.08f, 0f, 0f); e.Fade(0.3f, 0.6f); e.Grow(1.5f); }
                     break;
-                case 2: // drenching: wet drips
+                case AmbientRules.Drips: // drenching: wet drips
                     e = new AmbientEmitter(_root.transform, "drips", 3, 0.09f, 0.13f, 0.45f, 0.55f);
                     if (e.Ok) { e.Life(0.85f); e.Gravity(0.7f); e.Sphere(); e.Fade(0.05f, 0.7f); }
                     break;
-                case 3: // undying: wisps rising
+                case AmbientRules.Wisp: // undying: wisps rising
                     e = new AmbientEmitter(_root.transform, "wisp", 0, 0.5f, 0.8f, 0.35f, 0.5f);
                     if (e.Ok)
                     {
@@ -136,25 +136,25 @@ namespace MutagenicWilds
                         n.quality = ParticleSystemNoiseQuality.Low;
                     }
                     break;
-                case 4: // moronic: little stars
+                case AmbientRules.Stars: // moronic: little stars
                     e = new AmbientEmitter(_root.transform, "stars", 2, 0.17f, 0.21f, 0.45f, 1.1f);
                     if (e.Ok) { e.Life(2.4f); e.FlatCircle(true); e.Drift(0f, 0f, 0f, 2.5f); e.Fade(0.1f, 0.8f); }
                     break;
-                case 5: // relentless: hoof dust, and only while moving (decided in Tick)
+                case AmbientRules.Dust: // relentless: hoof dust, and only while moving (decided in Tick)
                     e = new AmbientEmitter(_root.transform, "dust", 0, 0.35f, 0.5f, 0.35f, 0.06f);
                     if (e.Ok) { e.Life(0.8f); e.Trail(0.25f); e.FlatCircle(false); e.Fade(0.15f, 0.5f); e.Grow(2.2f); }
                     break;
-                case 6: // volatile embers, scaled with proximity and charge
+                case AmbientRules.Embers: // volatile embers, scaled with proximity and charge
                     e = new AmbientEmitter(_root.transform, "embers", 0, 0.06f, 0.1f, 0.4f, 0.6f);
                     if (e.Ok) { e.Life(2.0f); e.Sphere(); e.Drift(0f, 0.7f, 0f, 0f); e.Fade(0.1f, 0.6f); }
                     break;
-                case 7: // volatile halo
-                case 8: // mother halo
-                    e = new AmbientEmitter(_root.transform, slot == 7 ? "volatile_halo" : "mother_halo",
+                case Halo: // volatile halo
+                case MotherHalo: // mother halo
+                    e = new AmbientEmitter(_root.transform, slot == Halo ? "volatile_halo" : "mother_halo",
                         0, 1.3f, 1.6f, 0f, 0.55f);
                     if (e.Ok) { e.Life(1.5f); e.NoShape(); e.Fade(0.45f, 0.55f); }
                     break;
-                case 9: // new-born sparkle, one burst on the born count rising
+                case Birth: // new-born sparkle, one burst on the born count rising
                     e = new AmbientEmitter(_root.transform, "birth", 1, 0.2f, 0.3f, 0.5f, 0.8f);
                     if (e.Ok) { e.Life(1.9f); e.Sphere(); e.Drift(0f, 0.8f, 0f, 0f); e.Fade(0.1f, 0.6f); }
                     break;
@@ -277,12 +277,12 @@ namespace MutagenicWilds
             {
                 _nextCfg = UnityEngine.Time.time + 1f;
                 _looks.Clear();
-                if (_e.Has(Mut.Friendly) && On("friendly")) _looks.Add(0);
-                if (_e.Has(Mut.Immortal) && On("immortal")) _looks.Add(1);
-                if (_e.Has(Mut.Drenching) && On("drenching")) _looks.Add(2);
-                if (_e.Has(Mut.Undying) && On("undying")) _looks.Add(3);
-                if (_e.Has(Mut.Moronic) && On("moronic")) _looks.Add(4);
-                if (_e.Has(Mut.Relentless) && On("relentless")) _looks.Add(5);
+                if (_e.Has(Mut.Friendly) && On("friendly")) _looks.Add(AmbientRules.Hearts);
+                if (_e.Has(Mut.Immortal) && On("immortal")) _looks.Add(AmbientRules.Mist);
+                if (_e.Has(Mut.Drenching) && On("drenching")) _looks.Add(AmbientRules.Drips);
+                if (_e.Has(Mut.Undying) && On("undying")) _looks.Add(AmbientRules.Wisp);
+                if (_e.Has(Mut.Moronic) && On("moronic")) _looks.Add(AmbientRules.Stars);
+                if (_e.Has(Mut.Relentless) && On("relentless")) _looks.Add(AmbientRules.Dust);
             }
 
             bool dead = _c.IsDead() || Vital.Dead(_c) || MimicEffect.IsHidden(_c);
@@ -304,7 +304,7 @@ namespace MutagenicWilds
             for (int i = 0; i < _looks.Count; i++)
             {
                 // Slot 5 is dust, which is only a candidate while the mob moves.
-                if (_looks[i] == 5 && !_moving) continue;
+                if (_looks[i] == AmbientRules.Dust && !_moving) continue;
                 _now.Add(_looks[i]);
             }
             // Golden gets no idle paint over its own tint
@@ -312,11 +312,11 @@ namespace MutagenicWilds
 
             // Only one idle look is picked, and only within 30 m and while the shared budget
             // allows this mob; otherwise -1 turns them all off.
-            int sel = _wantsIdle && dist <= 30f && AmbientBudget.Ok(this)
+            int sel = _wantsIdle && dist <= AmbientRules.IdleRange && AmbientBudget.Ok(this)
                 ? AmbientRules.Turn(_now, UnityEngine.Time.time, _seed) : -1;
             // The moving-dust trail is turned off when not selected, so it cannot linger after the
             // mob stops.
-            if (sel != 5 && _em[5] != null) _em[5].Off();
+            if (sel != AmbientRules.Dust && _em[AmbientRules.Dust] != null) _em[AmbientRules.Dust].Off();
 
             for (int i = 0; i <= 5; i++)
             {
@@ -329,17 +329,17 @@ namespace MutagenicWilds
                 float rate = AmbientRules.RateScale(share, hasElem);
                 switch (i)
                 {
-                    case 0:
+                    case AmbientRules.Hearts:
                         Set(i, 0.45f * rate, Colour("friendly", "ambient", new Color(0.35f, 0.85f, 0.42f)), 1f);
                         break;
-                    case 1:
+                    case AmbientRules.Mist:
                     {
                         Color c = Colour("immortal", "ambient", new Color(0.45f, 0.25f, 0.80f));
                         c.a = 0.22f;
                         Set(i, 5f * rate, c, 1f);
                         break;
                     }
-                    case 2:
+                    case AmbientRules.Drips:
                     {
                         Color c = DrenchingEffect.TintOf(_c);
                         // Lifts the mob's drench tint a little, e.g. 0.5 becomes 0.625, so drips
@@ -350,7 +350,7 @@ namespace MutagenicWilds
                         Set(i, 3.0f * rate, c, 1f);
                         break;
                     }
-                    case 3:
+                    case AmbientRules.Wisp:
                     {
                         Color c = hasElem ? ElementalEffect.ColourOf(elem)
                             : Colour("undying", "ambient", new Color(0.80f, 0.78f, 0.64f));
@@ -358,10 +358,10 @@ namespace MutagenicWilds
                         Set(i, 1.6f * rate, c, 1f);
                         break;
                     }
-                    case 4:
+                    case AmbientRules.Stars:
                         Set(i, 1.25f * rate, Colour("moronic", "ambient", new Color(1f, 0.88f, 0.30f)), 1f);
                         break;
-                    case 5:
+                    case AmbientRules.Dust:
                     {
                         Color c = Colour("relentless", "ambient", new Color(0.62f, 0.55f, 0.42f));
                         c.a = 0.4f;
@@ -390,17 +390,17 @@ namespace MutagenicWilds
                     Color bc = fireCol;
                     // Halo alpha runs from 0.10 at k=0.2 to 0.38 at k=1.
                     bc.a = 0.10f + (0.28f * ((k - 0.2f) / 0.8f));
-                    Set(7, 1.5f, bc, 1f);
+                    Set(Halo, 1.5f, bc, 1f);
                     Color ec = fireCol;
                     ec.a = 0.95f;
                     // While charging, embers ignore the distance share so the warning is never
                     // thinned out.
-                    Set(6, AmbientRules.EmberRate(k) * (charging ? 1f : share), ec, 1f);
+                    Set(AmbientRules.Embers, AmbientRules.EmberRate(k) * (charging ? 1f : share), ec, 1f);
                 }
                 else
                 {
-                    Set(7, 0f, fireCol, 1f);
-                    Set(6, 0f, fireCol, 1f);
+                    Set(Halo, 0f, fireCol, 1f);
+                    Set(AmbientRules.Embers, 0f, fireCol, 1f);
                 }
                 if (charging && LodRules.LightsOn(dist))
                 {
@@ -411,8 +411,8 @@ namespace MutagenicWilds
             }
             else
             {
-                Set(7, 0f, Color.white, 1f);
-                Set(6, 0f, Color.white, 1f);
+                Set(Halo, 0f, Color.white, 1f);
+                Set(AmbientRules.Embers, 0f, Color.white, 1f);
             }
 
             float motherProgress = 0f;
@@ -421,7 +421,7 @@ namespace MutagenicWilds
                 List<long> trigger = MotherEffect.Dues(z);
                 motherProgress = AmbientRules.MotherGlow(
                     AmbientRules.SecondsToBirth(trigger, ZNet.instance.GetTime().Ticks),
-                    5f);
+                    AmbientRules.MotherLead);
                 bool exodia = MutationStore.IsExodia(z);
                 Color mc = exodia ? Colour("mother", "exodia", new Color(1f, 0.12f, 0.10f))
                     : Colour("mother", "ambient", new Color(1f, 0.45f, 0.68f));
@@ -432,11 +432,11 @@ namespace MutagenicWilds
                     float pulse = AmbientRules.MotherPulse(motherProgress);
                     Color hc = mc;
                     hc.a = 0.45f * motherProgress;
-                    AmbientEmitter he = Get(8);
+                    AmbientEmitter he = Get(MotherHalo);
                     // The halo lifetime is the inverse of the pulse, so each pulse cycle lasts one
                     // particle lifetime.
                     if (he != null) he.Life(1f / pulse);
-                    Set(8, 1.4f * pulse, hc, 1f);
+                    Set(MotherHalo, 1.4f * pulse, hc, 1f);
                     _breathHz = pulse;
                     // The mother glow only wins over a brighter volatile glow that is already set.
                     if (LodRules.LightsOn(dist) && glow < 1f * motherProgress)
@@ -444,13 +444,13 @@ namespace MutagenicWilds
                         glow = 1f * motherProgress; range = 3.5f + (1.5f * _size); lightCol = mc;
                     }
                 }
-                else Set(8, 0f, mc, 1f);
+                else Set(MotherHalo, 0f, mc, 1f);
 
                 int count = MotherEffect.Born(z);
                 // The sparkle fires only when the born count goes up, within 30 m.
                 if (AmbientRules.Born(_lastBorn, count) && dist <= 30f)
                 {
-                    AmbientEmitter be = Get(9);
+                    AmbientEmitter be = Get(Birth);
                     if (be != null)
                     {
                         Color bc = Colour("mother", "ambient", new Color(1f, 0.45f, 0.68f));
@@ -462,7 +462,7 @@ namespace MutagenicWilds
                 // afterwards.
                 _lastBorn = count;
             }
-            else if (_em[8] != null) _em[8].Off();
+            else if (_em[MotherHalo] != null) _em[MotherHalo].Off();
 
             Glow(glow, range, lightCol);
         }

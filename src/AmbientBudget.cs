@@ -53,7 +53,7 @@ internal static class AmbientBudget
 
         int most = Plugin.AmbientMost != null ? Plugin.AmbientMost.Value : 12;
         // Budget returns indices into Dist, which match Cand.
-        foreach (int i in AmbientRules.Budget(Dist, most, 30))
+        foreach (int i in AmbientRules.Budget(Dist, most, AmbientRules.IdleRange))
         {
             Allowed.Add(Cand[i]);
         }
