@@ -37,7 +37,7 @@ namespace MutagenicWilds
             Terminal t = args.Context;
             try
             {
-                Say(t, "Mutagenic Wilds 0.9.4: " + MobRegistry.ByChar.Count + " mutated creature(s) loaded, "
+                Say(t, "Mutagenic Wilds " + Plugin.Version + ": " + MobRegistry.ByChar.Count + " mutated creature(s) loaded, "
                     + MobRegistry.Companions.Count + " companion(s), " + MobRegistry.Wardens.Count + " diplomat(s)");
                 System.Collections.Generic.Dictionary<string, int> byMut = new System.Collections.Generic.Dictionary<string, int>();
                 // A creature with several mutations is counted once under each of them, so the

@@ -104,7 +104,7 @@ namespace MutagenicWilds
                     State st = Get(it.gui);
                     // Hysteresis: a covered bar needs only 1.5% overlap to stay covered but 3% to
                     // become covered, so it does not flicker at the edge.
-                    float threshold = st != null && st.covered ? 0.015f : 0.03f;
+                    float threshold = st != null && st.covered ? LayoutRules.FadeOff : LayoutRules.FadeOn;
                     float worst = 0f;
                     float wanted = 1f;
                     if (it.c != aimed)

@@ -15,7 +15,7 @@ namespace MutagenicWilds
                 string bep = typeof(Paths).Assembly.GetName().Version.ToString();
                 // The running version is compared with the fixed version this build was checked
                 // against.
-                GameStatus s = ReleaseRules.Compare(game, "1.0.20");
+                GameStatus s = ReleaseRules.Compare(game, ReleaseRules.TestedGame);
                 // Anything ReleaseRules cannot place as older, newer or the same is reported as
                 // not comparable.
                 string note = s == GameStatus.Older ? "this game is older" : s == GameStatus.Newer ? "this game is newer" : s == GameStatus.Same ? "the same version" : "version not comparable";

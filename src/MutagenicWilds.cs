@@ -419,7 +419,7 @@ public static class MobClassifier
 		ZNetView component = c.GetComponent<ZNetView>();
 		if (component != null && component.IsValid())
 		{
-			return component.GetZDO().GetInt("pm_psummon") == 1;
+			return component.GetZDO().GetInt(KPlayerSummon) == 1;
 		}
 		return false;
 	}
@@ -434,7 +434,7 @@ public static class MobClassifier
 		ZNetView netView = c.GetComponent<ZNetView>();
 		if (netView != null && netView.IsValid())
 		{
-			return netView.GetZDO().GetInt("pm_summoned") == 1;
+			return netView.GetZDO().GetInt(KSummoned) == 1;
 		}
 		return false;
 	}
@@ -547,10 +547,10 @@ internal static class CharacterAwakePatch
 				ZNetView component = __instance.GetComponent<ZNetView>();
 				if (component != null && component.IsValid() && component.IsOwner())
 				{
-					component.GetZDO().Set("pm_summoned", 1);
+					component.GetZDO().Set(MobClassifier.KSummoned, 1);
 					if (SummonTrack.PlayerDepth > 0)
 					{
-						component.GetZDO().Set("pm_psummon", 1);
+						component.GetZDO().Set(MobClassifier.KPlayerSummon, 1);
 					}
 				}
 			}
@@ -1003,7 +1003,7 @@ public static class SplitBook
 		if (ids.Count != 0)
 		{
 			// Notes older than the 4 second window are dropped before a new one is added.
-			Notes.RemoveAll((Note n) => Time.time - n.time > 4f);
+			Notes.RemoveAll((Note n) => Time.time - n.time > Window);
 			Notes.Add(new Note
 			{
 				pos = c.transform.position,
@@ -1024,11 +1024,11 @@ public static class SplitBook
 		{
 			return null;
 		}
-		Notes.RemoveAll((Note n) => Time.time - n.time > 4f);
+		Notes.RemoveAll((Note n) => Time.time - n.time > Window);
 		string prefab = Utils.GetPrefabName(c.gameObject);
 		Note note = null;
-		// 64 is Reach squared (8 × 8): only notes within 8 units can match, and the closest wins.
-		float best = 64f;
+		// Reach squared: only notes within 8 units can match, and the closest wins.
+		float best = Reach * Reach;
 		foreach (Note candidate in Notes)
 		{
 			if (Array.IndexOf(candidate.children, prefab) >= 0)

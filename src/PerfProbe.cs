@@ -37,7 +37,7 @@ namespace MutagenicWilds
                     }
                 }
                 Plugin.Log.LogInfo("Slow frames: " + worst.ToString("0.0") + " ms on average (" +
-                    (1000f / Mathf.Max(1f, worst)).ToString("0") + " fps) over " + 3f.ToString("0") + " s. " +
+                    (1000f / Mathf.Max(1f, worst)).ToString("0") + " fps) over " + PerfWindow.WindowSeconds.ToString("0") + " s. " +
                     "This mod had: " + FireBody.Live + " element look(s) and " + WeaponFx.Live +
                     " weapon look(s) live, " + elem + " Elemental(s) and " + volatiles + " Volatile (" +
                     charging + " charging) among " + mutated + " mutated creatures; effect copies made: " +

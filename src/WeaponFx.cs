@@ -295,7 +295,7 @@ public class WeaponFx : MonoBehaviour
             return;
         }
 
-        if (Time.time - _lostAt > 0.8f)
+        if (Time.time - _lostAt > WeaponFxRules.LostGrace)
         {
             Hide();
         }
