@@ -18,15 +18,15 @@ public static class ConfigUpgrade {
             // step applies to such a file.
             ConfigEntry<int> marker = f.Bind("00 - Mod", "Settings version", 0, new ConfigDescription("Used by the mod to carry your settings across updates. Leave it alone."));
             if (!fileExisted) {
-                // Stamping 7 here keeps later versions from treating the new defaults as old-era
+                // Stamping the latest version here keeps later versions from treating the new defaults as old-era
                 // values the player chose.
-                marker.Value = 7; // a fresh file has no history to reconcile.
+                marker.Value = ConfigVersionRules.Latest; // a fresh file has no history to reconcile.
                 return;
             }
             int found = marker.Value;
-            if (found >= 7) { return; }
+            if (found >= ConfigVersionRules.Latest) { return; }
             // Reads the value stored in the file, not ConfigEntry.DefaultValue.
-            List<ConfigVersionRules.Change> plan = ConfigVersionRules.Plan(ConfigVersionRules.Steps, found, 7, (section, key) => {
+            List<ConfigVersionRules.Change> plan = ConfigVersionRules.Plan(ConfigVersionRules.Steps, found, ConfigVersionRules.Latest, (section, key) => {
                 foreach (ConfigDefinition def in f.Keys) {
                     if (def.Section == section && def.Key == key) { return f[def].GetSerializedValue(); }
                 }
@@ -63,7 +63,7 @@ public static class ConfigUpgrade {
             }
             // Written last, so a failure part way leaves the old version and the steps run again
             // next time.
-            marker.Value = ConfigVersionRules.After(found, 7);
+            marker.Value = ConfigVersionRules.After(found, ConfigVersionRules.Latest);
         } catch (Exception e) {
             Plugin.Log.LogWarning($"Settings: the update of an older settings file did not run ({e.Message})");
         }

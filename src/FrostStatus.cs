@@ -40,9 +40,9 @@ namespace MutagenicWilds
             // clamp, and 2 gives 0.65; the slow is never more than 0.9.
             float max = Mathf.Clamp(1f - floor / mult, 0f, 0.9f);
             float hold = Plugin.Cfg != null
-                ? Plugin.Cfg.EffectFloat("elemental", "slowHoldSeconds", 2f) : 2f;
+                ? Plugin.Cfg.EffectFloat("elemental", "slowHoldSeconds", FrostRules.HoldSeconds) : FrostRules.HoldSeconds;
             // A ttl of zero or less is treated as 5 seconds.
-            max *= FrostRules.SlowShare(m_time, m_ttl > 0f ? m_ttl : 5f, hold);
+            max *= FrostRules.SlowShare(m_time, m_ttl > 0f ? m_ttl : FrostRules.TotalSeconds, hold);
 
             // Speed never drops below zero.
             speed = speed - baseSpeed * max;
