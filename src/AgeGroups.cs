@@ -20,7 +20,7 @@ namespace MutagenicWilds
         {
             // The adult prefab is stored as its stable hash, which matches across clients.
             z.Set(KKidOf, adultPrefab.GetStableHashCode());   // mimic/golden look it up
-            if (youngLook) z.Set(KAge, 1);
+            if (youngLook) z.Set(KAge, AgeRules.Calf);
         }
 
         // Mimic/Golden copy the ADULT a kid imitates, not the kid
@@ -34,7 +34,7 @@ namespace MutagenicWilds
             var age = Plugin.Cfg.ageGroups;
             var z = nv.GetZDO();
             int backup = AgeOf(z);   // re-apply must not reroll
-            if (backup != 0) return backup;
+            if (backup != AgeRules.None) return backup;
             // A mob whose group flag is already set never starts a new roll.
             if (!age.enabled || z.GetInt(KGroup, 0) == 1) return 0;
             int prefab = z.GetPrefab();
@@ -52,7 +52,7 @@ namespace MutagenicWilds
                 var oz = onv.GetZDO();
                 // Members that are already calves are left out of the pack, so they neither count
                 // toward groupSize nor get re-rolled.
-                if (oz.GetPrefab() != prefab || AgeOf(oz) == 1) continue;
+                if (oz.GetPrefab() != prefab || AgeOf(oz) == AgeRules.Calf) continue;
                 pack.Add(other);
             }
             if (pack.Count < age.groupSize) return 0;
@@ -84,14 +84,14 @@ namespace MutagenicWilds
             // The ancient chance is clamped to 0..1 after the multipliers are applied, e.g. 0.4 ×
             // 3 = 1.2 becomes 1.
             int got = AgeRules.Pick(rng.NextDouble(), calf, Mathf.Clamp01((float)anc));
-            if (got == 0) return 0;
+            if (got == AgeRules.None) return 0;
 
             // a random owned, unrolled adult of the pack takes the rolled age
             var eligible = pack.Where(m =>
             {
                 var onv = m.GetComponent<ZNetView>();
                 return onv.IsOwner() && !MutationStore.IsRolled(onv.GetZDO())
-                    && AgeOf(onv.GetZDO()) == 0 && MobClassifier.Eligible(m);
+                    && AgeOf(onv.GetZDO()) == AgeRules.None && MobClassifier.Eligible(m);
             }).ToList();
             if (eligible.Count == 0) return 0;
             var calfMob = eligible[rng.Next(eligible.Count)];
@@ -106,15 +106,15 @@ namespace MutagenicWilds
         // by ancientMultiplier.
         public static StatMult Apply(ZDO z, int age, IList<string> ids, StatMult mult)
         {
-            if (age == 0) return mult;
+            if (age == AgeRules.None) return mult;
             // Instead of staying ancient, the stored age is reset to adult and no stats change.
-            if (age == 2 && (ids.Contains("vampiric") || ids.Contains("immortal")))
+            if (age == AgeRules.Ancient && (ids.Contains("vampiric") || ids.Contains("immortal")))
             {
-                z.Set(KAge, 0);   // vampiric and immortal mobs reject ancient
+                z.Set(KAge, AgeRules.None);   // vampiric and immortal mobs reject ancient
                 return mult;
             }
             z.Set(KAge, age);
-            if (age == 1) StatMods.StartGrowing(z);
+            if (age == AgeRules.Calf) StatMods.StartGrowing(z);
             else
             {
                 float mul = Plugin.Cfg.ageGroups.ancientMultiplier;
@@ -128,7 +128,7 @@ namespace MutagenicWilds
             int a = AgeOf(z);
             // A calf only gets its word while it is still growing; adults and grown calves show
             // the word for their age (possibly empty).
-            return a != 1 || StatMods.IsGrowing(z) ? AgeRules.Word(a) : "";
+            return a != AgeRules.Calf || StatMods.IsGrowing(z) ? AgeRules.Word(a) : "";
         }
     }
 }

@@ -267,7 +267,7 @@ public static class AllConsumingEffect
         // age word for 1; otherwise no word is used.
         string age = z != null
             ? (AgeGroups.Word(z).Length > 0 ? AgeGroups.Word(z)
-                : HoverNamePatch.AdultNameOfYoung(victim, z) != null ? AgeRules.Word(1) : "")
+                : HoverNamePatch.AdultNameOfYoung(victim, z) != null ? AgeRules.Word(AgeRules.Calf) : "")
             : "";
         if (age.Length > 0 && name.StartsWith(age + " ", StringComparison.Ordinal))
             name = name.Substring(age.Length + 1);

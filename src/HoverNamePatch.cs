@@ -145,7 +145,7 @@ namespace MutagenicWilds
                 MutationNamer.BudgetFor(MutationNamer.Words(bare)));
             string age = AgeGroups.Word(z);
             // Young creatures always get the first age word even when no age is stored.
-            if (grown != null && age.Length == 0) age = AgeRules.Word(1);
+            if (grown != null && age.Length == 0) age = AgeRules.Word(AgeRules.Calf);
             if (prefix.Length == 0)
             {
                 // Without a mutation prefix only the age word is added.

@@ -123,7 +123,7 @@ namespace MutagenicWilds
                 // The count takes in kids that name this prefab as their kid prefab, and also
                 // same-prefab creatures that are age group 1 or still growing. Adults of the same
                 // kind do not count.
-                if (AgeGroups.KidOfPrefab(z) == myPrefab || (z.GetPrefab() == myPrefab && (AgeGroups.AgeOf(z) == 1 || StatMods.IsGrowing(z)))) n++;
+                if (AgeGroups.KidOfPrefab(z) == myPrefab || (z.GetPrefab() == myPrefab && (AgeGroups.AgeOf(z) == AgeRules.Calf || StatMods.IsGrowing(z)))) n++;
             }
             return n >= cap;
         }
