@@ -384,7 +384,7 @@ namespace MutagenicWilds
             {
                 // Shifting by t times the slab depth makes the strap follow the slab's diagonal
                 // backward.
-                float yy = y - t * 8f;
+                float yy = y - t * DY;
                 if (yy > ty0 && yy < ty1)
                 {
                     float m = 0.85f + 0.3f * (1f - (yy - ty0) / (ty1 - ty0));

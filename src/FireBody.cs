@@ -131,7 +131,7 @@ namespace MutagenicWilds
         {
             if (_c == null) _c = GetComponent<Character>();
             if (_c == null || _c.IsDead() || MimicEffect.IsHidden(_c) || Time.time < _flashNext) return;
-            _flashNext = Time.time + UnityEngine.Random.Range(0.35f, BlendShare);
+            _flashNext = Time.time + UnityEngine.Random.Range(WeaponFxRules.BurstGapMin, WeaponFxRules.BurstGapMax);
             // Bring it near the player and no further. Flashing around every named creature in the
             // world that carries a hot weapon is not a thing anyone sees or needs, so those that are
             // nowhere near the player are left to go on without one.
@@ -158,7 +158,7 @@ namespace MutagenicWilds
             Color c = ElementalEffect.ColourOf("lightning"); c.a = 0.8f;
             GameObject flash = FxPlayer.SpawnLocal(head, prefab,
                 Mathf.Clamp(longest * 0.3f, 0.1f, 1.5f) * Mathf.Max(0.05f, Plugin.Cfg.EffectFloat("elemental", "fireScale", 1f)),
-                1.2f, c, false);
+                WeaponFxRules.BurstLife, c, false);
             StickToWeapon(flash);
         }
 

@@ -127,14 +127,14 @@ namespace MutagenicWilds
                 // Real time is used, so the pause menu or a changed time scale does not change the
                 // gap. The timestamp is only moved when a flash passes, so a steady stream of
                 // blocked flashes never pushes the gap further out.
-                if (!FlashRules.Allow(realT, _lastFlash, 1.5f)) return null;
+                if (!FlashRules.Allow(realT, _lastFlash, FlashRules.ReducedGap)) return null;
                 _lastFlash = realT;
                 if (tint.HasValue)
                 {
                     Color c = tint.Value;
                     // The dimming only touches a tint. An untinted flash passes the gap check but
                     // keeps its full brightness.
-                    c.a *= 0.6f;
+                    c.a *= FlashRules.ReducedAlpha;
                     tint = c;
                 }
             }
@@ -148,7 +148,7 @@ namespace MutagenicWilds
                 {
                     // Warning flashes have their own clock, so they are not hushed by ordinary
                     // flashes, and ordinary flashes are not hushed by them.
-                    if (FlashRules.Allow(realT, _lastWarnSound, 0.12f)) _lastWarnSound = realT;
+                    if (FlashRules.Allow(realT, _lastWarnSound, SoundRules.WarnSoundGap)) _lastWarnSound = realT;
                     else silent = true;
                 }
                 else
@@ -156,12 +156,12 @@ namespace MutagenicWilds
                     // The crowd count includes the flash that finally gets the sound, and it is
                     // reset only when a sound plays.
                     _flashCrowd++;
-                    if (FlashRules.Allow(realT, _lastFlashSound, 0.45f))
+                    if (FlashRules.Allow(realT, _lastFlashSound, SoundRules.FlashSoundGap))
                     {
                         _lastFlashSound = realT;
                         // The 0.6 lowers every flash sound, and CrowdGain then weights it by the
                         // number of flashes heard and unheard since the last sound.
-                        gain *= 0.6f * SoundRules.CrowdGain(_flashCrowd);
+                        gain *= SoundRules.FlashGain * SoundRules.CrowdGain(_flashCrowd);
                         _flashCrowd = 0;
                     }
                     else
@@ -279,12 +279,12 @@ namespace MutagenicWilds
                 if (isFlash && Plugin.ReduceFlashing != null && Plugin.ReduceFlashing.Value)
                 {
                     float realT = Time.unscaledTime;
-                    if (!FlashRules.Allow(realT, _lastFlash, 1.5f)) return null;
+                    if (!FlashRules.Allow(realT, _lastFlash, FlashRules.ReducedGap)) return null;
                     _lastFlash = realT;
                     if (tint.HasValue)
                     {
                         Color c = tint.Value;
-                        c.a *= 0.6f;
+                        c.a *= FlashRules.ReducedAlpha;
                         tint = c;
                     }
                 }
@@ -302,10 +302,10 @@ namespace MutagenicWilds
                     float realT = Time.unscaledTime;
                     if (warning)
                     {
-                        if (FlashRules.Allow(realT, _lastWarnSound, 0.12f)) _lastWarnSound = realT;
+                        if (FlashRules.Allow(realT, _lastWarnSound, SoundRules.WarnSoundGap)) _lastWarnSound = realT;
                         else silent = true;
                     }
-                    else if (!FlashRules.Allow(realT, _lastFlashSound, 0.45f)) silent = true;
+                    else if (!FlashRules.Allow(realT, _lastFlashSound, SoundRules.FlashSoundGap)) silent = true;
                     else _lastFlashSound = realT;
                 }
                 // The template sits under an inactive holder, so the copy stays hidden until

@@ -187,7 +187,7 @@ public static class VolatileEffect
             GameObject sound = WindSoundOf(kind ?? "");
             if (sound == null) return;
             _lastWindSound = Time.unscaledTime;
-            FxPlayer.SpawnPrefab(sound, pos, 2f, SoundRules.TickGain(intensity) * wanted * (lethal ? 1.25f : 1f), 1f, 4f);
+            FxPlayer.SpawnPrefab(sound, pos, 2f, SoundRules.TickGain(intensity) * wanted * (lethal ? 1.25f : 1f), 1f, SoundRules.TickNear);
         }
         catch (Exception e) { Safe.Err("Volatile wind sound play", e); }
     }
@@ -289,13 +289,13 @@ public static class VolatileEffect
             float near = SoundRules.BlastNear(scale);
             for (int i = 0; i < list.Count; i++)
             {
-                FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * 1.4f, 1f, near);
+                FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * SoundRules.BlastGain, 1f, near);
                 // The main sound is layered at three pitches, 1, 0.86 and 0.72, for a deeper
                 // blast.
                 if (i == 0)
                 {
-                    FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * 1.4f, 0.72f, near);
-                    FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * 1.4f, 0.86f, near);
+                    FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * SoundRules.BlastGain, 0.72f, near);
+                    FxPlayer.SpawnPrefab(list[i], pos, 5f, wanted * SoundRules.Loud(scale) * SoundRules.BlastGain, 0.86f, near);
                 }
             }
         }
@@ -320,10 +320,10 @@ public static class VolatileEffect
         {
             Color c = tint.Value;
             // Each channel moves 65% of the way to white: a red of 0.2 becomes 0.72.
-            c.r = Mathf.Lerp(c.r, 1f, 0.65f);
-            c.g = Mathf.Lerp(c.g, 1f, 0.65f);
-            c.b = Mathf.Lerp(c.b, 1f, 0.65f);
-            c.a *= 0.5f;
+            c.r = Mathf.Lerp(c.r, 1f, ChargeRules.PulsePale);
+            c.g = Mathf.Lerp(c.g, 1f, ChargeRules.PulsePale);
+            c.b = Mathf.Lerp(c.b, 1f, ChargeRules.PulsePale);
+            c.a *= ChargeRules.PulseFade;
             return c;
         }
         // Lethal keeps the blast opacity but swaps in the danger red, which stays at full opacity
@@ -350,7 +350,7 @@ public static class VolatileEffect
     internal static void Prewarm(ZDO z)
     {
         string fx = ExplosionFx();
-        if (fx != null) FxPlayer.Prewarm(fx, z == null ? null : BlastTint(z), 2);
+        if (fx != null) FxPlayer.Prewarm(fx, z == null ? null : BlastTint(z), FxPlayer.BlastLights);
     }
 
     /// Whether a charge is running, with the seconds since it started.
