@@ -230,7 +230,7 @@ public static class AllConsumingEffect
     }
 
     /// <summary>Highest total damage among the creature's weapons.</summary>
-    public static float AvgDamage(Character c)
+    public static float BestWeaponDamage(Character c)
     {
         // Non-humanoids have no weapon list and yield 0 damage.
         var h = c as Humanoid;
@@ -258,7 +258,7 @@ public static class AllConsumingEffect
 
         s.boosted = true;
         s.maxHp = victim.GetMaxHealth();
-        s.damage = AvgDamage(victim);
+        s.damage = BestWeaponDamage(victim);
         var view = victim.GetComponent<ZNetView>();
         ZDO z = view != null && view.IsValid() ? view.GetZDO() : null;
         s.tier = z != null ? MutationStore.Counted(z) : 0;

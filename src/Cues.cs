@@ -31,10 +31,10 @@ namespace MutagenicWilds
         /// <summary>The sounds among a list's effects.</summary>
         public static List<GameObject> Sounds(EffectList list)
         {
-            var names = new List<GameObject>();
+            var sounds = new List<GameObject>();
             try
             {
-                if (list == null || list.m_effectPrefabs == null) return names;
+                if (list == null || list.m_effectPrefabs == null) return sounds;
                 var pr = list.m_effectPrefabs;
                 // The three flags are parallel to the effect list, so an index from CueRules maps
                 // straight back to the same entry.
@@ -51,12 +51,12 @@ namespace MutagenicWilds
                 }
                 // Which of the flagged entries become sounds is decided by CueRules, so the
                 // indices it returns are the only ones played.
-                foreach (var i in CueRules.SoundEntries(enabled, audio, body)) names.Add(pr[i].m_prefab);
+                foreach (var i in CueRules.SoundEntries(enabled, audio, body)) sounds.Add(pr[i].m_prefab);
             }
             catch (System.Exception e) { Safe.Err("Cue.Sounds", e); }
             // An empty list comes back on null input and on a failure, never null, so callers can
             // count it.
-            return names;
+            return sounds;
         }
 
         /// <summary>Plays the first sound the lists give us. Lists are tried in the order asked,
@@ -112,10 +112,10 @@ namespace MutagenicWilds
                 // without counting them all first.
                 for (int i = 0; i < lists.Length; i++)
                 {
-                    var names = Sounds(lists[i]);
-                    if (names.Count == 0) continue;
+                    var sounds = Sounds(lists[i]);
+                    if (sounds.Count == 0) continue;
                     var played = new List<string>();
-                    foreach (var s in names) { FxPlayer.SpawnPrefab(s, pos, 4f, 1f, pitch, 0f); played.Add(s.name); }
+                    foreach (var s in sounds) { FxPlayer.SpawnPrefab(s, pos, 4f, 1f, pitch, 0f); played.Add(s.name); }
                     Note(what, "plays " + string.Join(", ", played.ToArray()) + " at pitch " + pitch.ToString("0.##") + " (from its effect list " + (i + 1) + " of " + lists.Length + ")");
                     return true;
                 }
@@ -131,14 +131,14 @@ namespace MutagenicWilds
         {
             try
             {
-                var zoo = ZNetScene.instance;
-                if (zoo == null || (ZNet.instance != null && ZNet.instance.IsDedicated())) return false;
+                var scene = ZNetScene.instance;
+                if (scene == null || (ZNet.instance != null && ZNet.instance.IsDedicated())) return false;
                 // A name missing from the scene, or one whose prefab has no sound, is skipped for
                 // the next one.
                 foreach (var n in names)
                 {
                     // The prefab itself is not written into; its sound-only copy is played.
-                    var prefab = zoo.GetPrefab(n);
+                    var prefab = scene.GetPrefab(n);
                     if (prefab == null || !HasAudio(prefab)) continue;
                     // A prefab that cannot be copied, such as one with a ZNetView or with nothing
                     // to strip, is played as it is.
@@ -219,7 +219,7 @@ namespace MutagenicWilds
                         // lives for the whole session.
                         Object.DontDestroyOnLoad(_soundHolder);
                     }
-                    cached = Object.Instantiate(prefab, _soundHolder.transform) as GameObject;
+                    cached = Object.Instantiate(prefab, _soundHolder.transform);
                     cached.name = prefab.name + "_sound";
                     // Particles, renderers and lights are stripped, so the copy can only be heard.
                     FxPlayer.Strip<ParticleSystem>(cached);

@@ -181,8 +181,7 @@ namespace MutagenicWilds
                     if (gain > 0f) AmbientNet.Drain(__instance, a);
                 }
                 if (ae != null && ae.Has(Mut.Elemental) && !mercyDeath) ElementalEffect.OnLanded(__instance, ae.nv.GetZDO(), hit);
-                var ae2 = v;
-                if (ae2 != null && ae2.IsCompanion && !a.IsPlayer()) CompanionEffect.Provoke(a, __instance, true);
+                if (v != null && v.IsCompanion && !a.IsPlayer()) CompanionEffect.Provoke(a, __instance, true);
                 if (v != null && v.Has(Mut.Alpha)) AlphaEffect.Rally(__instance, a, mercyDeath);
                 Pregnancy.OnHit(__instance, nv, a, __state.attackerNv, mercyDeath, hit);
                 if (!__state.slap) WardenEffect.Announce(__instance, hit.m_attacker, a);

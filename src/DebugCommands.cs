@@ -365,30 +365,30 @@ namespace MutagenicWilds
                 {
                     foreach (string raw in a[2].Split(','))
                     {
-                        string t2 = Norm(raw);
-                        if (t2.Length == 0) continue;
-                        if (t2 == "elder") elder = true;
-                        else if (t2 == "loyal") { loyal = true; if (!ids.Contains("friendly")) ids.Add("friendly"); }
+                        string token = Norm(raw);
+                        if (token.Length == 0) continue;
+                        if (token == "elder") elder = true;
+                        else if (token == "loyal") { loyal = true; if (!ids.Contains("friendly")) ids.Add("friendly"); }
                         else
                         {
                             // "electric" and "shock" are accepted as other names for lightning
                             // before the element lookup.
-                            if (t2 == "electric" || t2 == "shock") t2 = "lightning";
-                            if (Array.IndexOf(ElementalEffect.All, t2) >= 0)
+                            if (token == "electric" || token == "shock") token = "lightning";
+                            if (Array.IndexOf(ElementalEffect.All, token) >= 0)
                             {
                                 // Any element name needs the elemental mutation switched on. It
                                 // adds the single "elemental" id, and the element is stored apart
                                 // from the ids. If several elements are listed, the last one wins.
                                 if (!Plugin.Cfg.IsOn("elemental")) { Say(t, "mw_spawn: Elemental is switched off"); return; }
-                                element = t2;
+                                element = token;
                                 if (!ids.Contains("elemental")) ids.Add("elemental");
                             }
                             else
                             {
                                 // Any bad id stops the whole command before anything spawns, so a
                                 // typo never produces a partial set.
-                                if (!Plugin.Cfg.IsOn(t2)) { Say(t, "mw_spawn: unknown or disabled mutation '" + raw + "' (mw_list shows the ids)"); return; }
-                                if (!ids.Contains(t2)) ids.Add(t2);
+                                if (!Plugin.Cfg.IsOn(token)) { Say(t, "mw_spawn: unknown or disabled mutation '" + raw + "' (mw_list shows the ids)"); return; }
+                                if (!ids.Contains(token)) ids.Add(token);
                             }
                         }
                     }
@@ -398,8 +398,8 @@ namespace MutagenicWilds
                     // own: say what was added so the result matches the ask
                     try
                     {
-                        MobTraits passive = MobClassifier.Classify(prefab.GetComponent<Character>());
-                        System.Collections.Generic.List<string> added = MutationRoller.AddNeeded(Plugin.Cfg, passive, ids);
+                        MobTraits traits = MobClassifier.Classify(prefab.GetComponent<Character>());
+                        System.Collections.Generic.List<string> added = MutationRoller.AddNeeded(Plugin.Cfg, traits, ids);
                         if (added.Count > 0)
                         {
                             string note = "note: a " + prefab.name + " is a passive animal: added " + string.Join(", ", added.ToArray())
@@ -410,7 +410,7 @@ namespace MutagenicWilds
                         // and say when what was asked for still cannot be kept (a mutation
                         // turned off, or two that conflict), so a result without one is not a mystery
                         System.Collections.Generic.List<string> check = new System.Collections.Generic.List<string>(ids);
-                        if (MutationRoller.RepairPassive(Plugin.Cfg, passive, check))
+                        if (MutationRoller.RepairPassive(Plugin.Cfg, traits, check))
                             Say(t, "warning: a " + prefab.name + " can't keep " + string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(ids, x => !check.Contains(x)))) + " here (it needs a mutation that is switched off or can't go with the others); it will be removed on its first tick");
                     }
                     catch (Exception ex) { Safe.Err("mw_spawn passive check", ex); }

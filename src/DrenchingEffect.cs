@@ -42,21 +42,21 @@ namespace MutagenicWilds
         /// <summary>Shows the mist and applies the field to the local player when in range.</summary>
         public static void Tick(MobEntry e)
         {
-            Character bc = e.c;
-            if (bc == null || bc.IsDead()) return;
+            Character c = e.c;
+            if (c == null || c.IsDead()) return;
             // A hidden mimic neither shows the mist nor wets anyone, so it cannot give itself
             // away.
-            if (MimicEffect.IsHidden(bc)) return;
+            if (MimicEffect.IsHidden(c)) return;
 
-            float r = AuraSize.Radius(bc, Id, 3.2f);
+            float r = AuraSize.Radius(c, Id, 3.2f);
             if (F("auraVisual", 1f) > 0.5f)
             {
                 if (ZNet.instance == null || !ZNet.instance.IsDedicated())
                 {
                     // The mist is added once; DrenchAura then follows the radius itself, so this
                     // value is only its start.
-                    if (bc.GetComponent<DrenchAura>() == null)
-                        bc.gameObject.AddComponent<DrenchAura>().radius = r;
+                    if (c.GetComponent<DrenchAura>() == null)
+                        c.gameObject.AddComponent<DrenchAura>().radius = r;
                 }
             }
 
@@ -66,7 +66,7 @@ namespace MutagenicWilds
             if (e.VanillaCombat && CompanionEffect.OnPlayerSide(p)) return;
             // Squared distances are compared: with the default radius of 3.2, the player must be
             // within 3.2 units, 10.24 squared.
-            if ((p.transform.position - bc.transform.position).sqrMagnitude > r * r) return;
+            if ((p.transform.position - c.transform.position).sqrMagnitude > r * r) return;
 
             var sem = p.GetSEMan();
             if (sem == null) return;
@@ -78,7 +78,7 @@ namespace MutagenicWilds
             if (own == "frost") { ElementalEffect.ApplyWet(sem); ElementalEffect.ApplyFrost(sem, 0f); return; }
             if (own == "poison") { ElementalEffect.ApplyPoison(sem, F("poisonDamage", 10f)); ElementalEffect.Cap(sem, "Poison".GetStableHashCode(), ElementalEffect.DebuffSeconds); ElementalEffect.ApplyWet(sem); return; }
             if (own == "fire") { ElementalEffect.ApplySteam(sem, Plugin.Cfg.EffectFloat("elemental", "burnDamage", 5f)); ElementalEffect.ApplyHeat(sem); return; }
-            if (own == "lightning") { ShockDot.Add(p, ShockDot.Amount(bc)); ElementalEffect.ApplyWet(sem); return; }
+            if (own == "lightning") { ShockDot.Add(p, ShockDot.Amount(c)); ElementalEffect.ApplyWet(sem); return; }
             if (own == "spirit") { ElementalEffect.ApplyCold(sem); ElementalEffect.ApplyWet(sem); return; }
 
             // When Wet cannot be added anew, the one already on the player is looked up and

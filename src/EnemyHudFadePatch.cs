@@ -201,8 +201,8 @@ namespace MutagenicWilds
         private static bool Measure(object hud, GameObject gui, out Rect rect)
         {
             rect = default(Rect);
-            var effects = EnemyHudBarPatch.FieldOf(hud, "m_healthSlow") as Component;
-            var fillRect = effects != null ? effects.transform as RectTransform : null;
+            var healthSlow = EnemyHudBarPatch.FieldOf(hud, "m_healthSlow") as Component;
+            var fillRect = healthSlow != null ? healthSlow.transform as RectTransform : null;
             if (fillRect == null) return false;
             fillRect.GetWorldCorners(Corners);
             float minX = Corners[0].x, minY = Corners[0].y, maxX = Corners[2].x, maxY = Corners[2].y;

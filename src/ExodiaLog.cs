@@ -66,10 +66,10 @@ namespace MutagenicWilds
                 var p = Player.m_localPlayer;
                 // A peer with no local player records nothing.
                 if (p == null) return;
-                var c = CompendiumStore.Get(p);
+                var book = CompendiumStore.Get(p);
                 // Saving happens only when MarkSlain reports a change, so a repeated notice for
                 // the same key does not write again.
-                if (c.MarkSlain(key, when)) CompendiumStore.Save(p);
+                if (book.MarkSlain(key, when)) CompendiumStore.Save(p);
             }
             catch (Exception e) { Plugin.Log.LogWarning($"Exodia log: {e.Message}"); }
         }

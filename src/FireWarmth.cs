@@ -7,7 +7,7 @@ namespace MutagenicWilds
     public static class FireWarmth
     {
         // no warmth is granted before this time
-        private static float _off;
+        private static float _holdOffUntil;
 
         // when this last granted the game's fire warmth
         private static float _granted;
@@ -16,7 +16,7 @@ namespace MutagenicWilds
         {
             // While the hold-off runs no warmth is granted at all, so frost that was just cleared
             // is not followed at once by the fire effect.
-            if (Time.time < _off) return;
+            if (Time.time < _holdOffUntil) return;
             var se = p.GetSEMan();
             if (se == null) return;
 
@@ -25,7 +25,7 @@ namespace MutagenicWilds
             if (ElementalEffect.HasFrost(se))
             {
                 ElementalEffect.DropFrostNow(se);
-                _off = Time.time + ElementalEffect.DebuffSeconds;
+                _holdOffUntil = Time.time + ElementalEffect.DebuffSeconds;
             }
             else { p.OnNearFire(from); _granted = Time.time; }
         }
@@ -40,7 +40,7 @@ namespace MutagenicWilds
             // same player's SEMan; older effects and other SEMans pass through untouched.
             if (p == null || se == null || p.GetSEMan() != se
                 || Time.time - _granted > 1f) return false;
-            _off = Time.time + ElementalEffect.DebuffSeconds;
+            _holdOffUntil = Time.time + ElementalEffect.DebuffSeconds;
             // Moved far into the past so that a second check within the same second cannot match
             // this grant again.
             _granted = -100f;

@@ -345,10 +345,10 @@ namespace MutagenicWilds
             float now = Time.time;
 
             // Pinned in one spot: break out whichever way is open.
-            bool back = _pin.Step(now, transform.position.x, transform.position.z);
+            bool pinned = _pin.Step(now, transform.position.x, transform.position.z);
             // The pin check runs first, so a stuck cat breaks out even in the middle of a side
             // step.
-            if (back && Sidestep(want, now, true))
+            if (pinned && Sidestep(want, now, true))
             {
                 // The message is logged at most five times per session, across all ghosts.
                 if (_pinLogged++ < 5) Plugin.Log.LogInfo("Golden: cornered, breaking out another way");

@@ -33,8 +33,8 @@ namespace MutagenicWilds
                 * Clamp(guiScale <= 0f ? 1f : guiScale, 0.8f, 1.5f)
                 * Clamp(userScale <= 0f ? 1f : userScale, 0.75f, 1.5f);
             // Example: width 1680 allows a scale of at most 2.
-            float minW = Math.Max(screenW / MinLayoutWidth, 0.75f);
-            return Clamp(Math.Min(f, minW), 0.75f, 3f);
+            float maxByWidth = Math.Max(screenW / MinLayoutWidth, 0.75f);
+            return Clamp(Math.Min(f, maxByWidth), 0.75f, 3f);
         }
 
         /// <summary>

@@ -128,24 +128,24 @@ namespace MutagenicWilds
         }
 
         // Each extra item is a roll against the decimal part.
-        static void Scale(CharacterDrop __instance, ZDO z,
-            List<KeyValuePair<GameObject, int>> __result, bool young)
+        static void Scale(CharacterDrop drop, ZDO z,
+            List<KeyValuePair<GameObject, int>> drops, bool young)
         {
-            if (__result.Count == 0) return;
+            if (drops.Count == 0) return;
             var ids = MutationStore.GetIds(z);
-            float m = Plugin.Cfg.LootMultiplier(ids, IsTamedOrLoyal(__instance, z),
+            float m = Plugin.Cfg.LootMultiplier(ids, IsTamedOrLoyal(drop, z),
                 AllConsumingEffect.MealsEaten(z));
             if (young) m *= Mathf.Max(0f, Plugin.Cfg.loot.youngMultiplier);
 
             // A multiplier of about 1 changes nothing, so the random rolls are skipped.
             if (Mathf.Approximately(m, 1f)) return;
 
-            var fixedDrops = Plugin.Cfg.loot.scaleFixedDrops ? null : FixedDrops(__instance);
+            var fixedDrops = Plugin.Cfg.loot.scaleFixedDrops ? null : FixedDrops(drop);
 
             // Walks backwards so RemoveAt does not shift entries still to visit.
-            for (int i = __result.Count - 1; i >= 0; i--)
+            for (int i = drops.Count - 1; i >= 0; i--)
             {
-                var kv = __result[i];
+                var kv = drops[i];
                 if (fixedDrops != null && kv.Key != null && fixedDrops.Contains(kv.Key)) continue;
                 float exact = kv.Value * m;
                 int   whole = Mathf.FloorToInt(exact);
@@ -153,8 +153,8 @@ namespace MutagenicWilds
 
                 // A multiplier below 1 can round a stack to 0; that entry is removed. For example,
                 // 1 × 0.4 drops nothing 60% of the time.
-                if (whole <= 0) __result.RemoveAt(i);
-                else            __result[i] = new KeyValuePair<GameObject, int>(kv.Key, whole);
+                if (whole <= 0) drops.RemoveAt(i);
+                else            drops[i] = new KeyValuePair<GameObject, int>(kv.Key, whole);
             }
         }
     }

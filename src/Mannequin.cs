@@ -145,10 +145,10 @@ namespace MutagenicWilds
 
     public class MannequinPoseHold : MonoBehaviour
     {
-        private Transform[] _t;
-        private Vector3[] _p;
-        private Quaternion[] _r;
-        private Vector3[] _s;
+        private Transform[] _bones;
+        private Vector3[] _positions;
+        private Quaternion[] _rotations;
+        private Vector3[] _scales;
         private Behaviour[] _animators;
         private Renderer _view;
 
@@ -158,14 +158,14 @@ namespace MutagenicWilds
         public void Capture(Transform root, List<Transform> bones, Behaviour[] animators)
         {
             int n = bones.Count;
-            _t = new Transform[n]; _p = new Vector3[n]; _r = new Quaternion[n]; _s = new Vector3[n];
+            _bones = new Transform[n]; _positions = new Vector3[n]; _rotations = new Quaternion[n]; _scales = new Vector3[n];
             for (int i = 0; i < n; i++)
             {
                 Transform t = bones[i];
-                _t[i] = t;
-                _p[i] = t.localPosition;
-                _r[i] = t.localRotation;
-                _s[i] = t.localScale;
+                _bones[i] = t;
+                _positions[i] = t.localPosition;
+                _rotations[i] = t.localRotation;
+                _scales[i] = t.localScale;
             }
             _animators = animators;
             _view = root.GetComponentInChildren<SkinnedMeshRenderer>(true);
@@ -174,20 +174,20 @@ namespace MutagenicWilds
         // While the figure is visible, its animators stay off and the captured pose is held.
         private void LateUpdate()
         {
-            if (_t == null) return;
+            if (_bones == null) return;
             // Off-screen figures are skipped to save work; the pose is reapplied once they are
             // visible again.
             if (_view != null && !_view.isVisible) return;
             if (_animators != null)
                 for (int i = 0; i < _animators.Length; i++)
                     if (_animators[i] != null && _animators[i].enabled) _animators[i].enabled = false;
-            for (int i = 0; i < _t.Length; i++)
+            for (int i = 0; i < _bones.Length; i++)
             {
-                Transform t = _t[i];
+                Transform t = _bones[i];
                 if (t == null) continue;
-                t.localPosition = _p[i];
-                t.localRotation = _r[i];
-                t.localScale    = _s[i];
+                t.localPosition = _positions[i];
+                t.localRotation = _rotations[i];
+                t.localScale    = _scales[i];
             }
         }
     }

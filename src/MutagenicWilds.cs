@@ -70,7 +70,7 @@ public class MobEntry
 		// cached.
 		if (_baseDamage < 0f)
 		{
-			_baseDamage = AllConsumingEffect.AvgDamage(c);
+			_baseDamage = AllConsumingEffect.BestWeaponDamage(c);
 		}
 		return _baseDamage;
 	}

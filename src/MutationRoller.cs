@@ -199,9 +199,9 @@ namespace MutagenicWilds
             // free ones are left, friendly is added even past it.
             while (MutationConfig.CapCount(ids) + 1 > cap && ids.Count > 0)
             {
-                var mortal = ids.Where(i => !MutationConfig.IsFree(i)).ToList();
-                if (mortal.Count == 0) break;
-                ids.Remove(mortal[rng.Next(mortal.Count)]);
+                var removable = ids.Where(i => !MutationConfig.IsFree(i)).ToList();
+                if (removable.Count == 0) break;
+                ids.Remove(removable[rng.Next(removable.Count)]);
             }
             ids.Add("friendly");
         }

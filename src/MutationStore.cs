@@ -44,12 +44,12 @@ namespace MutagenicWilds
                     Shown.Clear(); // new view: rebuild every name once
                     _shownFor = view;
                 }
-                string key = z.GetString(KList, "");
+                string list = z.GetString(KList, "");
                 string elem = z.GetString("pm_elem", "");
                 bool elder = IsElder(z);
                 // The key holds everything the name depends on: list, Elder, element, word count
                 // and loyalty, so two creatures with equal values share one entry.
-                string cacheKey = MutationNamer.ShownKey(key, elder, elem, maxWords, IsLoyal(z));
+                string cacheKey = MutationNamer.ShownKey(list, elder, elem, maxWords, IsLoyal(z));
                 if (Shown.TryGetValue(cacheKey, out string hit)) return hit;
                 var ids = ViewIds(z);
                 string shown = ids.Count == 0 ? shipped

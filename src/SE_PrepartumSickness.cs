@@ -73,8 +73,7 @@ namespace MutagenicWilds
                 // m_foods is private, so it is reached by reflection; any failure is logged and
                 // treated as no food.
                 System.Reflection.FieldInfo fi = AccessTools.Field(typeof(Player), "m_foods");
-                object val = fi != null ? fi.GetValue(p) : null;
-                System.Collections.IList foods = val as System.Collections.IList;
+                System.Collections.IList foods = fi != null ? fi.GetValue(p) as System.Collections.IList : null;
                 if (foods == null || foods.Count == 0) return null;
                 int i = UnityEngine.Random.Range(0, foods.Count);
                 object f = foods[i];

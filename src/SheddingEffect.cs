@@ -30,11 +30,11 @@ namespace MutagenicWilds
             GameObject pfb = string.IsNullOrEmpty(prefab) ? null : ZNetScene.instance.GetPrefab(prefab);
             if (pfb == null) return;
             var inst = Object.Instantiate(pfb, c.transform.position + Vector3.up * 0.6f, Quaternion.identity);
-            ItemDrop id = inst.GetComponent<ItemDrop>();
+            ItemDrop drop = inst.GetComponent<ItemDrop>();
             int amount = Mathf.Max(1, Mathf.RoundToInt(Plugin.Cfg.EffectFloat(Id, "amount", 1f)));
             // The stack is capped at the item's maximum stack size; items without an ItemDrop
             // always drop one.
-            if (id != null && amount > 1) id.m_itemData.m_stack = Mathf.Min(amount, id.m_itemData.m_shared.m_maxStackSize);
+            if (drop != null && amount > 1) drop.m_itemData.m_stack = Mathf.Min(amount, drop.m_itemData.m_shared.m_maxStackSize);
         }
 
         /// <summary>First match wins, then a `default=`. No match and no default is nothing.</summary>

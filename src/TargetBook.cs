@@ -42,11 +42,11 @@ namespace MutagenicWilds
         {
             if (c is null || _booked.Count == 0) return;
             _booked.Remove(c);
-            List<Character> at = null;
+            List<Character> hunters = null;
             foreach (KeyValuePair<Character, Character> kv in _booked)
-                if (ReferenceEquals(kv.Value, c)) (at ??= new List<Character>()).Add(kv.Key);
-            if (at != null)
-                foreach (Character h in at) _booked.Remove(h);
+                if (ReferenceEquals(kv.Value, c)) (hunters ??= new List<Character>()).Add(kv.Key);
+            if (hunters != null)
+                foreach (Character h in hunters) _booked.Remove(h);
         }
 
         /// <summary>

@@ -119,15 +119,15 @@ namespace MutagenicWilds
             Strip<TimedDestruction>(go);
             Strip<ZNetView>(go);
             // 1 = the prefab's own size.
-            float up = Plugin.Cfg.EffectFloat("toxic", "cloudVisualScale", 1f);
+            float visualScale = Plugin.Cfg.EffectFloat("toxic", "cloudVisualScale", 1f);
             // The parent is dropped only after the stripping, so the copy wakes at the world
             // position it was given.
             go.transform.SetParent(null, false);
             go.transform.position = pos;
             go.transform.rotation = Quaternion.identity;
-            if (up > 0f && !Mathf.Approximately(up, 1f))
+            if (visualScale > 0f && !Mathf.Approximately(visualScale, 1f))
             {
-                go.transform.localScale *= up;
+                go.transform.localScale *= visualScale;
             }
             go.SetActive(true);
             // the holder is inactive so the stripped components never Awake.
@@ -550,12 +550,12 @@ namespace MutagenicWilds
         /// <summary>The first prefab carrying an Aoe among the creature's effects and its weapons' attacks and effects.</summary>
         private static GameObject FindAoe(GameObject root)
         {
-            List<GameObject> children = new List<GameObject>();
+            List<GameObject> candidates = new List<GameObject>();
             Character ch = root.GetComponent<Character>();
             if (ch != null)
             {
-                AddEffects(children, ch.m_deathEffects);
-                AddEffects(children, ch.m_hitEffects);
+                AddEffects(candidates, ch.m_deathEffects);
+                AddEffects(candidates, ch.m_hitEffects);
             }
             Humanoid hu = root.GetComponent<Humanoid>();
             if (hu != null)
@@ -566,15 +566,15 @@ namespace MutagenicWilds
                     if (sh.m_attack != null)
                     {
                         // The attack entries can be null. The search loop skips null entries.
-                        children.Add(sh.m_attack.m_attackProjectile);
-                        children.Add(sh.m_attack.m_spawnOnTrigger);
+                        candidates.Add(sh.m_attack.m_attackProjectile);
+                        candidates.Add(sh.m_attack.m_spawnOnTrigger);
                     }
-                    AddEffects(children, sh.m_triggerEffect);
-                    AddEffects(children, sh.m_hitEffect);
-                    AddEffects(children, sh.m_startEffect);
+                    AddEffects(candidates, sh.m_triggerEffect);
+                    AddEffects(candidates, sh.m_hitEffect);
+                    AddEffects(candidates, sh.m_startEffect);
                 }
             }
-            foreach (GameObject c in children)
+            foreach (GameObject c in candidates)
             {
                 if (c != null && c.GetComponentInChildren<Aoe>(true) != null)
                 {

@@ -164,11 +164,11 @@ namespace MutagenicWilds
             float rate = F("daylightBurnPctMaxHpPerSec", 0.01f);
             if (rate <= 0f) return;
             // the one second's share
-            float now = ShelterRules.BurnNow(ref e.sunOwed, c.GetMaxHealth(), rate, 1f);
-            if (now <= 0f) return;
+            float burn = ShelterRules.BurnNow(ref e.sunOwed, c.GetMaxHealth(), rate, 1f);
+            if (burn <= 0f) return;
             var fake = new HitData();
             fake.m_point = c.transform.position;
-            fake.m_damage.m_damage = now;
+            fake.m_damage.m_damage = burn;
             c.Damage(fake);
         }
     }
