@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace MutagenicWilds
 {
-    // ---- 2. FindEnemy postfix: narrow an ALREADY-FOUND target ----
+    // ---- FindEnemy postfix: narrow an ALREADY-FOUND target ----
     // Acquisition stays vanilla.
     [HarmonyPatch]
     static class FindEnemyPatch
@@ -52,7 +52,7 @@ namespace MutagenicWilds
         }
     }
 
-    // ---- 3. IsEnemy postfix: the single source of truth for "hostile?" ----
+    // ---- IsEnemy postfix: the single source of truth for "hostile?" ----
     [HarmonyPatch]
     static class IsEnemyPatch
     {
@@ -156,7 +156,7 @@ namespace MutagenicWilds
         }
     }
 
-    // ---- 4. MonsterAI.UpdateTarget ----
+    // ---- MonsterAI.UpdateTarget ----
     // friendly/golden mobs skip it; moronic/warden mobs and companions may
     // drop a building target afterwards.
     [HarmonyPatch]

@@ -167,9 +167,9 @@ namespace MutagenicWilds
     // the loyal's own epithets.
     public static List<string> Regular(IList<string> ids)
     {
-      bool L = MutationNamer.IsLoyal(ids);
+      bool loyal = MutationNamer.IsLoyal(ids);
       // On a loyal creature "friendly" and "rabid" are dropped as the loyal's own epithets.
-      return ids.Distinct().Where(i => i != Ancient && i != Mimic && i != Golden && i != Loyal && (!L || (i != "friendly" && i != "rabid"))).ToList();
+      return ids.Distinct().Where(i => i != Ancient && i != Mimic && i != Golden && i != Loyal && (!loyal || (i != "friendly" && i != "rabid"))).ToList();
     }
 
     public List<CompendiumFind> Record(IList<string> ids)
@@ -263,10 +263,10 @@ namespace MutagenicWilds
       // A combination is kept when its parts are what this configuration rolls and they are
       // compatible; a combination holding a size falls back to its compatible core.
       var regular = new HashSet<string>(CompendiumRules.RegularIds(cfg));
-      int remain = 0;
+      int hidden = 0;
       // A stored "m:immortal" token is promoted to the unique token and counted in the return
       // value; it is then hidden below, since immortal is not among the regular ids.
-      if (_seen.Contains("m:immortal") && _seen.Add("u:immortal")) remain++;
+      if (_seen.Contains("m:immortal") && _seen.Add("u:immortal")) hidden++;
       foreach (var t in _seen.ToList())
       {
         if (t.StartsWith("u:", StringComparison.Ordinal))
@@ -274,7 +274,7 @@ namespace MutagenicWilds
           if (t != "u:immortal" && t != "u:loyal" && t != "u:mimic" && t != "u:golden")
           {
             _seen.Remove(t); _hidden.Add(t);
-            remain++;
+            hidden++;
           }
           continue;
         }
@@ -285,7 +285,7 @@ namespace MutagenicWilds
         if (ids.All(regular.Contains) && (ids.Length == 1 || (CompendiumRules.Compatible(cfg, ids) && !hasSize))) continue;
         _seen.Remove(t);
         _hidden.Add(t);
-        remain++;
+        hidden++;
         // The size-bearing token stays hidden, but its core of two or more compatible regular ids
         // is added back as a plain combination, e.g. "a+b+size" yields "c:a+b".
         if (hasSize)
@@ -295,7 +295,7 @@ namespace MutagenicWilds
             _seen.Add("c:" + Key(core));
         }
       }
-      return remain;
+      return hidden;
     }
 
     public void Clear()

@@ -1179,13 +1179,13 @@ namespace MutagenicWilds
                 + (_book.HasUnique("mimic") ? 1 : 0) + (_book.HasUnique("golden") ? 1 : 0);
             int bigger = _bigger;
 
-            string sCmp = Loc.T("cmp_advanced");
+            string advancedLabel = Loc.T("cmp_advanced");
             // The toggle's width fits its translated label plus 30, kept between 210 and 340.
-            float togW = Mathf.Clamp(_toggle.CalcSize(new GUIContent(sCmp)).x + 30, 210, 340);
+            float togW = Mathf.Clamp(_toggle.CalcSize(new GUIContent(advancedLabel)).x + 30, 210, 340);
             GUILayout.BeginHorizontal(GUILayout.Height(40));
             GUILayout.Label(Loc.T("item_compendium"), _title, GUILayout.Height(40));
             GUILayout.FlexibleSpace();
-            bool adv = PadToggle("adv", 0, Advanced, sCmp, _toggle, GUILayout.Width(togW), GUILayout.Height(34));
+            bool adv = PadToggle("adv", 0, Advanced, advancedLabel, _toggle, GUILayout.Width(togW), GUILayout.Height(34));
             if (adv != Advanced && Plugin.CompendiumAdvanced != null) _pendAdv = adv;
             GUILayout.Space(10);
             if (PadBtn("x", 0, "X", _close, GUILayout.Width(36), GUILayout.Height(34))) _open = false;
@@ -1488,7 +1488,7 @@ namespace MutagenicWilds
             }
 
             // Uniques - after the regular ones, and only once discovered.
-            bool unknown = false;
+            bool uniqueHeadShown = false;
             foreach (string u in Uniques)
             {
                 // Uniques are only listed once discovered, and their heading appears only above
@@ -1496,9 +1496,9 @@ namespace MutagenicWilds
                 if (!_book.HasUnique(u)) continue;
                 if (Searching && !(Hit(CompendiumRules.UniqueLabel(cfg, u)) || Hit(DescOf(cfg, u)))) continue;
                 shown++;
-                if (!unknown)
+                if (!uniqueHeadShown)
                 {
-                    unknown = true;
+                    uniqueHeadShown = true;
                     GUILayout.Space(6);
                     GUILayout.Label(Loc.T("cmp_unique_head"), _heading, GUILayout.Height(28));
                 }

@@ -245,16 +245,15 @@ namespace MutagenicWilds
             // Warmth cancels the frost.
             if (FireWarmth.CancelsWith(se)) return "warmed";
 
-            var hot = Heated(se);
-            if (hot) return "heated";
+            if (Heated(se)) return "heated";
 
             // 0 disables the slow.
-            float seconds2 = Plugin.Cfg.EffectFloat(Id, "freezeSeconds", 5f);
+            float configured = Plugin.Cfg.EffectFloat(Id, "freezeSeconds", 5f);
             // The config value, not the argument, decides whether the slow is on. A positive
             // seconds argument cannot turn it back on.
-            if (seconds2 <= 0f) return "off";
+            if (configured <= 0f) return "off";
 
-            float secs = seconds > 0f ? seconds : seconds2;
+            float secs = seconds > 0f ? seconds : configured;
 
             // Refresh rather than stack — a second frost hit continues the
             // slow instead of laying a duplicate.

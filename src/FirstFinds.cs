@@ -124,12 +124,12 @@ namespace MutagenicWilds
             // A null or empty name still gives a usable file name.
             if (string.IsNullOrEmpty(s)) return "world";
             var invalid = System.IO.Path.GetInvalidFileNameChars();
-            var sb = s.ToCharArray();
-            for (int i = 0; i < sb.Length; i++)
+            var chars = s.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
             {
-                if (Array.IndexOf(invalid, sb[i]) >= 0 || sb[i] == ' ') sb[i] = '_';
+                if (Array.IndexOf(invalid, chars[i]) >= 0 || chars[i] == ' ') chars[i] = '_';
             }
-            return new string(sb);
+            return new string(chars);
         }
 
         static string _path;

@@ -180,8 +180,8 @@ namespace MutagenicWilds
                     string name = item != null ? item.name : "";
                     if (name == "Tin" || name == "TinOre")
                     {
-                        var irn = PregnancyItems.Find(db, name == "Tin" ? "Iron" : "IronOre");
-                        var iron = irn != null ? irn.GetComponent<ItemDrop>() : null;
+                        var ironPrefab = PregnancyItems.Find(db, name == "Tin" ? "Iron" : "IronOre");
+                        var iron = ironPrefab != null ? ironPrefab.GetComponent<ItemDrop>() : null;
                         if (iron != null) item = iron;
                     }
                     cost.Add(new Piece.Requirement {

@@ -217,7 +217,6 @@ namespace MutagenicWilds
         // A bare copy of the chest: no colliders, no body, no scripts.
         private void BuildChest(GameObject prefab)
         {
-            Character c = _c;
             // Colliders, bodies and scripts are stripped so the chest cannot block, fall or act as
             // a real chest.
             _chest = FxPlayer.Clean(prefab);
@@ -226,7 +225,7 @@ namespace MutagenicWilds
             FxPlayer.Strip<Rigidbody>(_chest);
             foreach (MonoBehaviour mb in _chest.GetComponentsInChildren<MonoBehaviour>(true))
                 UnityEngine.Object.DestroyImmediate(mb);
-            _chest.transform.SetParent(c.transform, false);
+            _chest.transform.SetParent(_c.transform, false);
             _chest.transform.localPosition = Vector3.zero;
             _chest.transform.localRotation = Quaternion.identity;
             _chest.SetActive(true);

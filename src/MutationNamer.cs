@@ -72,7 +72,7 @@ namespace MutagenicWilds
             if (maxWords < CoreWords) maxWords = CoreWords;
             bool immortal = ids.Contains("immortal") && cfg.IsOn("immortal");
             bool loyal = IsLoyal(ids);
-            bool mirage = ids.Contains("mimic") && cfg.IsOn("mimic");
+            bool mimic = ids.Contains("mimic") && cfg.IsOn("mimic");
             bool golden = ids.Contains("golden") && cfg.IsOn("golden");
             bool exodia = MutationConfig.IsExodia(ids);
 
@@ -94,7 +94,7 @@ namespace MutagenicWilds
             int width = Words(core);
             // The titles take the room that is left, in this order: immortal,
             // loyal, golden, elder, mimic.
-            bool doImmortal = false, tookLoyal = false, doGolden = false, doElder = false, doMirage = false;
+            bool doImmortal = false, tookLoyal = false, doGolden = false, doElder = false, doMimic = false;
             // Titles are admitted one word at a time against the cap; a title that does not fit is
             // dropped while later ones may still fit.
             if (immortal) doImmortal = Fits(ref width, 1, maxWords);
@@ -107,7 +107,7 @@ namespace MutagenicWilds
             if (elder && !doImmortal && (core.Length > 0 || sized))
                 doElder = Fits(ref width, 1, maxWords);
             // Mimic yields to Exodia and to loyal, so it is never shown next to them.
-            if (mirage && !exodia && !tookLoyal) doMirage = Fits(ref width, 1, maxWords);
+            if (mimic && !exodia && !tookLoyal) doMimic = Fits(ref width, 1, maxWords);
 
             // Golden on an empty core stands alone as its label; otherwise its adjective goes in
             // front of the core.
@@ -121,7 +121,7 @@ namespace MutagenicWilds
                 core = NameBook.Title(cfg, core, cfg.mutations["immortal"].label);
             else if (tookLoyal)
                 core = NameBook.Title(cfg, core, NameBook.LoyalTitle(cfg));
-            if (doMirage)
+            if (doMimic)
                 core = NameBook.Title(cfg, core, cfg.mutations["mimic"].label);
             return core;
         }
@@ -207,9 +207,8 @@ namespace MutagenicWilds
         {
             // These are the three ways to split four items into two pairs.
             int[][] splits = { new[] { 0, 1, 2, 3 }, new[] { 0, 2, 1, 3 }, new[] { 0, 3, 1, 2 } };
-            string best = null!;
             long bestKey = long.MinValue;
-            PairDef? bp = null; PairDef? bs = null;
+            PairDef? bestFirst = null; PairDef? bestSecond = null;
             foreach (int[] sp in splits)
             {
                 PairDef p1 = cfg.PairFor(s[sp[0]], s[sp[1]], element);
@@ -221,14 +220,14 @@ namespace MutagenicWilds
                 // priorities stay below 1000.
                 long key = (first.isTitle ? 1000000L : 0L) + first.priority * 1000L + second.priority;
                 // Only a strictly greater key replaces the best, so the earliest split wins a tie.
-                if (key > bestKey) { bp = first; bs = second; bestKey = key; }
+                if (key > bestKey) { bestFirst = first; bestSecond = second; bestKey = key; }
             }
-            if (bp == null) return "";
+            if (bestFirst == null) return "";
             // The weaker pair goes in front, the best one next to the creature.
-            best = NameBook.Join(cfg, bs!.name, bp.name);
+            string best = NameBook.Join(cfg, bestSecond!.name, bestFirst.name);
             if (Words(best) <= room) return best;
             // When both do not fit, the best pair stays alone.
-            return bp.name;
+            return bestFirst.name;
         }
     }
 }

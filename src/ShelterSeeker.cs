@@ -36,14 +36,13 @@ public class ShelterSeeker : MonoBehaviour
     {
         try
         {
-            Character c = e.c;
             // A seeker reused by another AI must not leave the old one following a marker it no
             // longer owns.
             if (_ai != ai) { Release(); _ai = ai; }
             Vector3 pos = transform.position;
             float now = Time.time;
 
-            if (VampiricEffect.Sheltered(c))
+            if (VampiricEffect.Sheltered(e.c))
             {
                 // Standing in the shade: stop where you are rather than walking back to the marker.
                 if (!_holding) Place(pos, pos, hold: true);

@@ -118,7 +118,6 @@ namespace MutagenicWilds
             MutationStore.Assign(zdo, keepIds);
 
             // scale the oozer to the original's hitbox
-            var sm2 = StatMods.Read(z);
             float fit = FitScale(c, blob);
             // Within 2% of the blob's own size nothing is written, so the oozer keeps its stock
             // multipliers.
@@ -132,9 +131,9 @@ namespace MutagenicWilds
             zdo.Set(KElder, MutationStore.IsElder(z) ? 1 : 0);
             zdo.Set(KLevel, c.GetLevel());
             zdo.Set(KName, c.GetHoverName());
-            zdo.Set(KSize, sm2.size);
-            zdo.Set(KHp, sm2.hp);
-            zdo.Set(KDmg, sm2.dmg);
+            zdo.Set(KSize, sm.size);
+            zdo.Set(KHp, sm.hp);
+            zdo.Set(KDmg, sm.dmg);
             zdo.Set(KMax, max);
             zdo.Set(KXid, ExodiaLog.KeyOf(z));
             Stash(c, z, zdo);
@@ -214,10 +213,10 @@ namespace MutagenicWilds
             if (c.IsTamed()) oz.Set(KTamed, 1);
             string eaten = from.GetString("pm_eaten", "");
             if (eaten.Length > 0) oz.Set(KEatenCopy, eaten);
-            float ha = from.GetFloat("pm_hpadd", 0f);
-            float dm = from.GetFloat("pm_dmgadd", 0f);
-            if (ha != 0) oz.Set(KHpAddCopy, ha);
-            if (dm != 0) oz.Set(KDmgAddCopy, dm);
+            float hpAdd = from.GetFloat("pm_hpadd", 0f);
+            float dmgAdd = from.GetFloat("pm_dmgadd", 0f);
+            if (hpAdd != 0) oz.Set(KHpAddCopy, hpAdd);
+            if (dmgAdd != 0) oz.Set(KDmgAddCopy, dmgAdd);
             string el = from.GetString("pm_elem", "");
             if (el.Length > 0) oz.Set(KElemCopy, el);
             if (from.GetInt("pm_mom_init", 0) == 1) oz.Set(KMomCopy, 1);
@@ -233,10 +232,10 @@ namespace MutagenicWilds
             if (oz.GetInt(KStay, 0) == 1) z.Set("pm_stay", true);
             string eaten = oz.GetString(KEatenCopy, "");
             if (eaten.Length > 0) z.Set("pm_eaten", eaten);
-            float ha = oz.GetFloat(KHpAddCopy, 0f);
-            float dm = oz.GetFloat(KDmgAddCopy, 0f);
-            if (ha != 0) z.Set("pm_hpadd", ha);
-            if (dm != 0) z.Set("pm_dmgadd", dm);
+            float hpAdd = oz.GetFloat(KHpAddCopy, 0f);
+            float dmgAdd = oz.GetFloat(KDmgAddCopy, 0f);
+            if (hpAdd != 0) z.Set("pm_hpadd", hpAdd);
+            if (dmgAdd != 0) z.Set("pm_dmgadd", dmgAdd);
             string el = oz.GetString(KElemCopy, "");
             // The name is rebuilt after the element returns, so it includes the element.
             if (el.Length > 0) { z.Set("pm_elem", el); MutationStore.Rename(z); }
@@ -289,11 +288,11 @@ namespace MutagenicWilds
             // regenerate, slowly, only once it has been left alone
             float max = z.GetFloat(KMax, oz.GetMaxHealth());
             long now = ZNet.instance.GetTime().Ticks;
-            long last = now - z.GetLong(KLast, now);
+            long sinceHit = now - z.GetLong(KLast, now);
             long delay = TimeSpan.FromSeconds(Pct("regenDelaySec", 5f)).Ticks;
             // For example, with a 5 s delay and 5% per second, a 100 hp cap regains 5 hp per tick
             // once 5 s pass with no hit.
-            if (last >= delay && oz.GetHealth() < max)
+            if (sinceHit >= delay && oz.GetHealth() < max)
             {
                 float add = max * Pct("regenPctPerSec", 0.05f);
                 oz.SetHealth(Mathf.Min(max, oz.GetHealth() + add));
@@ -355,14 +354,14 @@ namespace MutagenicWilds
 
             // the mutations exactly as they were, ids included
             string ids = oz.GetString(KIds, "");
-            var keepIds = ids.Length == 0 ? new List<string>() : ids.Split(',').ToList();
+            var origIds = ids.Length == 0 ? new List<string>() : ids.Split(',').ToList();
             var sm = new StatMult { size = oz.GetFloat(KSize, 1f), hp = oz.GetFloat(KHp, 1f), dmg = oz.GetFloat(KDmg, 1f) };
-            MutationStore.Assign(zdo, keepIds, sm, elder: oz.GetInt(KElder, 0) == 1);
+            MutationStore.Assign(zdo, origIds, sm, elder: oz.GetInt(KElder, 0) == 1);
 
             // carry the exodia identity across the rebuild
             string xid = oz.GetString(KXid, "");
             // The exodia key is kept only if the restored ids still form an exodia set.
-            if (xid.Length > 0 && CompendiumBook.IsExodia(keepIds))
+            if (xid.Length > 0 && CompendiumBook.IsExodia(origIds))
                 zdo.Set("pm_xid", xid);
 
             zdo.Set(KUsed, 1);

@@ -151,8 +151,8 @@ namespace MutagenicWilds
                 ps.gameObject.AddComponent<TintedParticles>();
                 ParticleSystem.MainModule m = ps.main;
                 m.startColor = HueOf(m.startColor, col);
-                ParticleSystem.ColorOverLifetimeModule col_ = ps.colorOverLifetime;
-                if (col_.enabled) col_.color = HueOf(col_.color, col);
+                ParticleSystem.ColorOverLifetimeModule overLifetime = ps.colorOverLifetime;
+                if (overLifetime.enabled) overLifetime.color = HueOf(overLifetime.color, col);
                 ParticleSystem.ColorBySpeedModule cbs = ps.colorBySpeed;
                 if (cbs.enabled) cbs.color = HueOf(cbs.color, col);
                 ParticleSystem.TrailModule t = ps.trails;
@@ -237,11 +237,11 @@ namespace MutagenicWilds
                         // Particle renderers get a neutral grey so the colour comes from the
                         // particle system's own hued colours; glows take the tint scaled by 0.8,
                         // or by the golden glow level for vivid meshes.
-                        Color fx = particles ? Neutral(c0) : (glow ? col * (vivid && mesh ? goldGlow : 0.8f) : col);
+                        Color tinted = particles ? Neutral(c0) : (glow ? col * (vivid && mesh ? goldGlow : 0.8f) : col);
                         // The original alpha is kept so transparency does not change with the
                         // tint.
-                        fx.a = c0.a;
-                        m.SetColor(pn, fx);
+                        tinted.a = c0.a;
+                        m.SetColor(pn, tinted);
                     }
                 }
             }

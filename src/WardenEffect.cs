@@ -133,10 +133,10 @@ public static class WardenEffect
             return;
         }
 
-        float i = F("noticeRadius", 25f);
+        float radius = F("noticeRadius", 25f);
         // The notice radius is squared once so the loop compares squared distances, 25 m giving
         // 625.
-        float rad = i * i;
+        float radiusSq = radius * radius;
         Vector3 at = victim.transform.position;
         for (int k = 0; k < all.Count; k++)
         {
@@ -156,7 +156,7 @@ public static class WardenEffect
                 continue;
             }
 
-            if ((e.c.transform.position - at).sqrMagnitude > rad)
+            if ((e.c.transform.position - at).sqrMagnitude > radiusSq)
             {
                 continue;
             }
