@@ -33,8 +33,8 @@ namespace MutagenicWilds
         {
             var age = Plugin.Cfg.ageGroups;
             var z = nv.GetZDO();
-            int backup = AgeOf(z);   // re-apply must not reroll
-            if (backup != AgeRules.None) return backup;
+            int stored = AgeOf(z);   // re-apply must not reroll
+            if (stored != AgeRules.None) return stored;
             // A mob whose group flag is already set never starts a new roll.
             if (!age.enabled || z.GetInt(KGroup, 0) == 1) return 0;
             int prefab = z.GetPrefab();
@@ -83,7 +83,7 @@ namespace MutagenicWilds
 
             // The ancient chance is clamped to 0..1 after the multipliers are applied, e.g. 0.4 ×
             // 3 = 1.2 becomes 1.
-            int got = AgeRules.Pick(rng.NextDouble(), calf, Mathf.Clamp01((float)anc));
+            int got = AgeRules.Pick(rng.NextDouble(), calf, Mathf.Clamp01(anc));
             if (got == AgeRules.None) return 0;
 
             // a random owned, unrolled adult of the pack takes the rolled age
@@ -94,11 +94,11 @@ namespace MutagenicWilds
                     && AgeOf(onv.GetZDO()) == AgeRules.None && MobClassifier.Eligible(m);
             }).ToList();
             if (eligible.Count == 0) return 0;
-            var calfMob = eligible[rng.Next(eligible.Count)];
+            var chosen = eligible[rng.Next(eligible.Count)];
             // When another member is chosen, its age is stored on its ZDO and the caller gets 0;
             // that member picks up the age when it is applied.
-            if (calfMob == c) return got;   // the loader hits each member anyway
-            calfMob.GetComponent<ZNetView>().GetZDO().Set(KAge, got);
+            if (chosen == c) return got;   // the loader hits each member anyway
+            chosen.GetComponent<ZNetView>().GetZDO().Set(KAge, got);
             return 0;
         }
 

@@ -76,7 +76,7 @@ namespace MutagenicWilds
                 for (int col = 0; col < size; col++)
                 {
                     int i = row * size + col;
-                    float page = 0;
+                    float outline = 0;
                     for (int dr = -pad; dr <= pad; dr++)
                     {
                         for (int dc = -pad; dc <= pad; dc++)
@@ -88,22 +88,22 @@ namespace MutagenicWilds
                             // The last 0.8px of the radius fades linearly to zero, giving the
                             // outline an antialiased rim.
                             float w = dist <= thick - 0.8f ? 1f : (thick - dist) / 0.8f;     // soft outer edge
-                            page = Math.Max(page, coverA[rr * size + cc] * w);
+                            outline = Math.Max(outline, coverA[rr * size + cc] * w);
                         }
                     }
                     float ca = coverA[i];
                     // The outline is composited under the cover: the cover keeps its own alpha,
                     // and the outline fills only what is left.
-                    float outA = ca + (1f - ca) * page;
+                    float outA = ca + (1f - ca) * outline;
                     // The outline's red channel reuses X0, so changing the footprint also changes
                     // the outline colour.
                     float edgeR = X0, edgeG = 13f, edgeB = 9f;      // the outline colour
                     float cR = ca > 0 ? coverRGB[i * 3] : edgeR;
                     float cG = ca > 0 ? coverRGB[i * 3 + 1] : edgeG;
                     float cB = ca > 0 ? coverRGB[i * 3 + 2] : edgeB;
-                    float outR = outA > 0 ? (cR * ca + edgeR * (1f - ca) * page) / outA : 0;
-                    float outG = outA > 0 ? (cG * ca + edgeG * (1f - ca) * page) / outA : 0;
-                    float outB = outA > 0 ? (cB * ca + edgeB * (1f - ca) * page) / outA : 0;
+                    float outR = outA > 0 ? (cR * ca + edgeR * (1f - ca) * outline) / outA : 0;
+                    float outG = outA > 0 ? (cG * ca + edgeG * (1f - ca) * outline) / outA : 0;
+                    float outB = outA > 0 ? (cB * ca + edgeB * (1f - ca) * outline) / outA : 0;
                     // Rows are computed top-down but stored bottom-up, matching texture row order.
                     int di = ((size - 1 - row) * size + col) * 4;   // flip to bottom-up
                     data[di] = Cl(outR); data[di + 1] = Cl(outG); data[di + 2] = Cl(outB);
@@ -377,9 +377,9 @@ namespace MutagenicWilds
             float g = (Noise(x * 2.1f, y * 2.1f) - 0.5f) * 10f;
             c.R += g; c.G += g; c.B += g;
             // the clasp strap carries on across the page edges of the foredge
-            float bullet = 80f;
+            float coverHeight = 80f;
             // 80 is the cover height, so the strap lines up with the cover's strap band.
-            float ty0 = Y0 + 0.455f * bullet, ty1 = Y0 + 0.545f * bullet;
+            float ty0 = Y0 + 0.455f * coverHeight, ty1 = Y0 + 0.545f * coverHeight;
             if (fore)
             {
                 // Shifting by t times the slab depth makes the strap follow the slab's diagonal

@@ -53,8 +53,7 @@ namespace MutagenicWilds
             var cells = new List<string>();
             foreach (var e in ElementalEffect.All)
             {
-                var pr = cfg.PairFor("elemental", other, e);
-                cells.Add(pr.name);
+                cells.Add(cfg.PairFor("elemental", other, e).name);
             }
             return cells.ToArray();
         }
@@ -381,16 +380,16 @@ namespace MutagenicWilds
                     if (elemental != null && cfg.elementalPairs != null && cfg.elementalPairs.Count > 0)
                     {
                         var vals = new List<string>();
-                        bool heralding = false;
+                        bool anyTitle = false;
                         foreach (var e in ElementalEffect.All)
                         {
                             var p = cfg.PairFor(id, o, e);
                             vals.Add(p.name);
                             // The row counts as a title if any elemental outcome is one.
-                            heralding |= p.isTitle;
+                            anyTitle |= p.isTitle;
                         }
                         row.name = string.Join(" / ", vals.ToArray());
-                        row.isTitle = heralding;
+                        row.isTitle = anyTitle;
                     }
                     else
                     {

@@ -33,8 +33,7 @@ namespace MutagenicWilds
             // Zero or negative total or burn gives no share, so callers never split a blow by
             // zero.
             if (total <= 0f || burnDamage <= 0f) return 0f;
-            float share = System.Math.Min(total, burnDamage);
-            return share;
+            return System.Math.Min(total, burnDamage);
         }
 
         // Moves up to shockDamage of a blow into lightning: from its elements

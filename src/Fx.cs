@@ -207,7 +207,7 @@ namespace MutagenicWilds
         {
             // Each colour channel is bucketed into 16 steps, so tints that differ only slightly
             // share a template. Example: r 0.50 and r 0.52 both give 7.
-            string key = name + "|" + (tint.HasValue
+            return name + "|" + (tint.HasValue
                 ? ((int)(tint.Value.r * 15)) + "." + ((int)(tint.Value.g * 15)) + "." + ((int)(tint.Value.b * 15))
                 + "." + ((int)(tint.Value.a * 15)) : "-")
                 // The colour settings are applied while a template is built, so a template has to be
@@ -215,7 +215,6 @@ namespace MutagenicWilds
                 + "|" + lights + "|" + maxParticles + "|" + (Plugin.VfxSaturation != null
                     ? ((int)(Plugin.VfxSaturation.Value * 20)) + "." + ((int)(Plugin.VfxBrightness.Value * 20))
                         + "." + ((int)(Plugin.VfxOpacity.Value * 20)) : "");
-            return key;
         }
         // maxLights trims the template's lights to at most that many, and maxParticles caps each
         // emitter's particle count.
@@ -553,12 +552,12 @@ namespace MutagenicWilds
             {
                 case ParticleSystemGradientMode.Gradient:
                 case ParticleSystemGradientMode.TwoGradients:
-                    var old2 = old.mode == ParticleSystemGradientMode.Gradient ? old.gradient : old.gradientMax;
+                    var source = old.mode == ParticleSystemGradientMode.Gradient ? old.gradient : old.gradientMax;
                     var g = new Gradient();
                     // Only the colour is replaced. The alpha curve, and so the fade, is kept and
                     // scaled by the tint's alpha.
                     g.SetKeys(new[] { new GradientColorKey(col, 0f), new GradientColorKey(col, 1f) },
-                              Faded(old2 != null ? old2.alphaKeys : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) }, col.a));
+                              Faded(source != null ? source.alphaKeys : new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) }, col.a));
                     return new ParticleSystem.MinMaxGradient(g);
                 case ParticleSystemGradientMode.TwoColors:
                     var c = col;

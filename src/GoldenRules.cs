@@ -115,15 +115,15 @@ namespace MutagenicWilds
         {
             if (clear == null || clear.Length == 0 || look <= 0f) return -1;
             int n = clear.Length;
-            int best = -1, least = 0;
+            int best = -1, longest = 0;
             float bestScore = -1f;
             for (int i = 0; i < n; i++)
             {
                 float dist = float.IsNaN(clear[i]) ? 0f : Math.Max(0f, clear[i]);
                 // The fallback tracks the heading with the longest clear run, counting refused
                 // probes as zero.
-                float lv = float.IsNaN(clear[least]) ? 0f : Math.Max(0f, clear[least]);
-                if (dist > lv) least = i;
+                float longestRun = float.IsNaN(clear[longest]) ? 0f : Math.Max(0f, clear[longest]);
+                if (dist > longestRun) longest = i;
                 if (dist < minClear) continue;        // wall within a body's length: don't start
                 // The n > 1 test keeps a single heading selectable even when cornered.
                 if (cornered && i == previous && n > 1) continue;   // the dead end's only way out
@@ -139,7 +139,7 @@ namespace MutagenicWilds
             }
             // Never -1 once there is at least one probe: with no heading passing, the longest run
             // wins even under the minimum.
-            return best >= 0 ? best : least;
+            return best >= 0 ? best : longest;
         }
 
         /// <summary>

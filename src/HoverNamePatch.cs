@@ -160,8 +160,7 @@ namespace MutagenicWilds
             string named = MutationStore.Has(z, "immortal") ? prefix : prefix + " " + __result;
             if (hud)
             {
-                int n = MutationStore.Counted(z);
-                named = NameColor.Wrap(named, n);
+                named = NameColor.Wrap(named, MutationStore.Counted(z));
             }
             if (MutationStore.Has(z, "all_consuming")) named += AteSuffix(z, hud);
             __result = named;

@@ -146,23 +146,23 @@ public class MutagenHost : MonoBehaviour
         // flags and registers the entry again
         if (_epoch != Plugin.CfgEpoch)
         {
-            var start = _epoch < 0;
+            var firstTick = _epoch < 0;
             _epoch = Plugin.CfgEpoch;
             // Clearing _noFlags and _plain lets Mutated evaluate the mob again under the new
             // config on this same tick.
-            if (!start && MutationStore.IsRolled(z))
+            if (!firstTick && MutationStore.IsRolled(z))
             {
                 _noFlags = false;
                 _plain = false;
                 if (_entry != null)
                 {
                     var ids = MutFlags.FromIds(MutationStore.ViewIds(z));
-                    var wasValuable = _entry.Has(Mut.Relentless);
+                    var wasRelentless = _entry.Has(Mut.Relentless);
                     // Registering again replaces the entry so its flags follow the current config;
                     // Relentless is loaded only when it newly appears, so an existing one is not
                     // loaded twice.
                     _entry = MobRegistry.Register(_c, _nv, ids);
-                    if (_entry.Has(Mut.Relentless) && !wasValuable)
+                    if (_entry.Has(Mut.Relentless) && !wasRelentless)
                     {
                         RelentlessEffect.Load(_entry);
                     }

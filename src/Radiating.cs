@@ -97,11 +97,11 @@ namespace MutagenicWilds
             var cand = new List<Character>();
             // Candidates are gathered once, 10 m beyond the radius, so targets moving in during
             // the one-second wave can still be hit.
-            float cand0 = radius + 10f;
+            float gatherRadius = radius + 10f;
             foreach (Character o in Character.GetAllCharacters())
             {
                 if (o == null || o == c || o.IsDead()) continue;
-                if ((o.transform.position - c.transform.position).sqrMagnitude > cand0 * cand0) continue;
+                if ((o.transform.position - c.transform.position).sqrMagnitude > gatherRadius * gatherRadius) continue;
                 if (MimicEffect.IsHidden(o)) continue;                         // not until it stops being one
                 // Same faction is spared unless the mob is Moronic.
                 if (o.GetFaction() == faction && !e.Has(Mut.Moronic)) continue;

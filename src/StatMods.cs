@@ -175,7 +175,7 @@ namespace MutagenicWilds
         static void Climb(ZDO z, float t, out float size, out float hp, out float dmg, out float move, out float atk)
         {
             var l = Ladder();
-            float born = z.GetFloat(KSize, 1f);
+            float adultSize = z.GetFloat(KSize, 1f);
 
             var rungs = new System.Collections.Generic.List<float>();
             int below = -1;
@@ -184,26 +184,26 @@ namespace MutagenicWilds
             {
                 // The last rung at or under the adult size, with slack for float error; -1 if the
                 // adult is smaller than every rung.
-                if (l[i].size <= born + 0.001f) below = i;
+                if (l[i].size <= adultSize + 0.001f) below = i;
             }
             // Two rungs below the adult, clamped to the first rung and never above the adult: a
             // giant starts at the unmutated size when all five rungs exist.
-            bodyNow = l.Count > 0 ? Mathf.Min(l[Mathf.Max(0, below - 2)].size, born) : born;
+            bodyNow = l.Count > 0 ? Mathf.Min(l[Mathf.Max(0, below - 2)].size, adultSize) : adultSize;
             rungs.Add(bodyNow);
 
             // The rungs crossed on the way up, excluding both ends.
             foreach (var r in l)
             {
-                if (r.size > bodyNow + 0.001f && r.size < born - 0.001f) rungs.Add(r.size);
+                if (r.size > bodyNow + 0.001f && r.size < adultSize - 0.001f) rungs.Add(r.size);
             }
             // The adult size is the last stop even when it falls between rungs.
-            if (born > bodyNow + 0.001f) rungs.Add(born);
+            if (adultSize > bodyNow + 0.001f) rungs.Add(adultSize);
 
             int n = rungs.Count - 1;
             if (n <= 0)
             {
                 // No climb at all.
-                size = born;
+                size = adultSize;
             }
             else
             {
@@ -215,7 +215,7 @@ namespace MutagenicWilds
                 size = Mathf.Lerp(rungs[c], rungs[c + 1], s - c);
             }
 
-            Rung body = LadderAt(l, size), adult = LadderAt(l, born);
+            Rung body = LadderAt(l, size), adult = LadderAt(l, adultSize);
             // Divided by the adult's rung so these multiply onto the stored adult multipliers; the
             // 0.01 floor keeps a zero rung from dividing by zero.
             hp = body.hp / Mathf.Max(0.01f, adult.hp);
@@ -275,13 +275,13 @@ namespace MutagenicWilds
             // A mob already marked as doomed is left alone.
             if (z.GetInt("pm_ud_doomed", 0) == 1) return;
             float bonus = z.GetFloat(KHpAdd, 0f);
-            MobEntry flawless;
+            MobEntry entry;
             // Exodia may keep its normal health even with Glass Cannon, by config.
-            bool flawlessMut = MobRegistry.TryGet(c, out flawless)
-                && flawless.Has(Mut.GlassCannon) && !KeepsHealthAsExodia(z);
+            bool glassCannon = MobRegistry.TryGet(c, out entry)
+                && entry.Has(Mut.GlassCannon) && !KeepsHealthAsExodia(z);
 
             // Nothing to change: only mark the mob as handled.
-            if (!flawlessMut && Mathf.Approximately(m.hp, 1f) && Mathf.Approximately(bonus, 0f))
+            if (!glassCannon && Mathf.Approximately(m.hp, 1f) && Mathf.Approximately(bonus, 0f))
             {
                 if (z.GetInt(KHpApplied, 0) == 0) z.Set(KHpApplied, 1);
                 return;
@@ -289,7 +289,7 @@ namespace MutagenicWilds
 
             // Glass Cannon sets the health outright; everything else scales the
             // base health by the level and the multiplier.
-            float max = flawlessMut
+            float max = glassCannon
                 ? Plugin.Cfg.EffectFloat("glass_cannon", "health", 1f) + bonus
                 : c.GetMaxHealthBase() * c.GetLevel() * m.hp + bonus;
             // Health never drops below 1, so a tiny multiplier cannot leave a mob at zero.

@@ -40,7 +40,7 @@ namespace MutagenicWilds
                 foreach (ParticleSystem p in all)
                 {
                     string name = p.name.ToLowerInvariant();
-                    bool rose = name.Contains("blue") || name.Contains("purple");
+                    bool blueOrPurple = name.Contains("blue") || name.Contains("purple");
                     if (name.Contains(keep))
                     {
                         // Inactive parents would keep the kept system hidden, so every ancestor up
@@ -54,7 +54,7 @@ namespace MutagenicWilds
                             p.gameObject.AddComponent<NoRecolour>();
                         }
                     }
-                    else if (!rose && p.GetComponentsInChildren<ParticleSystem>(true).Length == 1)
+                    else if (!blueOrPurple && p.GetComponentsInChildren<ParticleSystem>(true).Length == 1)
                     {
                         p.gameObject.SetActive(false);
                     }

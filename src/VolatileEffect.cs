@@ -91,8 +91,8 @@ public static class VolatileEffect
     {
         try
         {
-            float cap = v is Player p ? p.GetBodyArmor() : 0f;
-            return BlastRules.ForVictim(blast, v.GetMaxHealth(), cap, F("maxHealthShare", 0.5f));
+            float armour = v is Player p ? p.GetBodyArmor() : 0f;
+            return BlastRules.ForVictim(blast, v.GetMaxHealth(), armour, F("maxHealthShare", 0.5f));
         }
         catch (Exception) { return blast; }
     }
@@ -257,8 +257,8 @@ public static class VolatileEffect
             if (prefab != null)
             {
                 list.Add(prefab);
-                string blast = ShockDot.FlashFx();
-                GameObject fx = blast.Length > 0 ? scene.GetPrefab(blast) : null;
+                string flash = ShockDot.FlashFx();
+                GameObject fx = flash.Length > 0 ? scene.GetPrefab(flash) : null;
                 GameObject s = fx != null ? Cue.SoundOnlyOf(fx) : null;
                 // The flash sound is added only when it differs from the main one, so the same
                 // sound does not play twice.
@@ -266,8 +266,8 @@ public static class VolatileEffect
             }
             else
             {
-                string blast = ShockDot.FlashFx();
-                GameObject fx = blast.Length > 0 ? scene.GetPrefab(blast) : null;
+                string flash = ShockDot.FlashFx();
+                GameObject fx = flash.Length > 0 ? scene.GetPrefab(flash) : null;
                 GameObject s = fx != null ? Cue.SoundOnlyOf(fx) : null;
                 if (s != null) list.Add(s); else if (fx != null) list.Add(fx);
             }
